@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DevionGames.UIWidgets;
 using Mirror;
 using UnityEngine;
 using UnityEngine.SceneManagement;

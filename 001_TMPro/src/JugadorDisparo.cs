@@ -1,6 +1,5 @@
 using UnityEngine;
 using Mirror;
-using UnityEngine.Purchasing;
 using TMPro;
 using System.Collections;
 using System.Collections.Generic;

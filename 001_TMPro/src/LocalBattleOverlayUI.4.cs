@@ -1,4 +1,3 @@
-using LocalConfig;
 using Mirror;
 using TMPro;
 using UnityEngine;

@@ -104,8 +104,12 @@ namespace UnityEngine
             return new Vector3(Div(q.x, escalaLocal.x), Div(q.y, escalaLocal.y), Div(q.z, escalaLocal.z));
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
+        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
         public void SetPositionAndRotation(Vector3 p, Quaternion q) { position = p; rotation = q; }
         public void LookAt(Vector3 objetivo) => rotation = Quaternion.LookRotation(objetivo - position);
+        public void LookAt(Vector3 objetivo, Vector3 arriba) => rotation = Quaternion.LookRotation(objetivo - position, arriba);
         public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Translate(Vector3 d) => position += rotation * d;

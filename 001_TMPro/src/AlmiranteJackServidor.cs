@@ -204,8 +204,8 @@ public class AlmiranteJackServidor : MonoBehaviour
                 // A ship within 1 HP of full stays full when max HP changes. Otherwise its current
                 // HP is clamped into 1 and the new max.
                 bool estabaCompleto = npc.hp >= npc.hpMax - 1;
-                npc.NetworkhpMax = _hp;
-                npc.Networkhp = estabaCompleto ? _hp : Mathf.Clamp(npc.hp, 1, _hp);
+                npc.hpMax = _hp;
+                npc.hp = estabaCompleto ? _hp : Mathf.Clamp(npc.hp, 1, _hp);
             }
             // Applied again on every payload, so changes from the admin or the Captain Jack
             // settings reach ships that are already alive.
@@ -230,15 +230,15 @@ public class AlmiranteJackServidor : MonoBehaviour
         // s.
         npc.intervaloDisparoCfg = Mathf.Max(0.35f, intervalo * _factorIntervalo);
         npc.rangoAgresion = Mathf.Clamp(rango, 1f, 24f);
-        npc.NetworkoroMin = _oro;
-        npc.NetworkoroMax = _oro;
-        npc.Networkexp = _exp;
+        npc.oroMin = _oro;
+        npc.oroMax = _oro;
+        npc.exp = _exp;
         // The boss never drops pearls, and gold is a fixed amount.
-        npc.NetworkperlasMin = 0;
-        npc.NetworkperlasMax = 0;
+        npc.perlasMin = 0;
+        npc.perlasMax = 0;
         npc.pelRecompensa = _pel;
-        npc.NetworktamanoVisual = _tamano;
-        npc.Networknombre = _nombre;
+        npc.tamanoVisual = _tamano;
+        npc.nombre = _nombre;
     }
 
     /// <summary>Spawn del Jack de la zona en su mapa. Devuelve null si este mapa no gestiona esa zona.</summary>
@@ -276,7 +276,7 @@ public class AlmiranteJackServidor : MonoBehaviour
         var npc = n.GetComponent<NPCBarco>();
         if (npc != null)
         {
-            npc.NetworkrolEventoNpc = RolAlmirante;
+            npc.rolEventoNpc = RolAlmirante;
             AplicarStats(npc, nivelMapa);
         }
 

@@ -150,7 +150,7 @@ public class Cofre : NetworkBehaviour
         {
             JugadorDatos d = jugador.GetComponent<JugadorDatos>();
             if (d != null && d.idUsuario > 0)
-                jugador.NetworkidUsuario = d.idUsuario;
+                jugador.idUsuario = d.idUsuario;
         }
 
         if (jugador.idUsuario <= 0)

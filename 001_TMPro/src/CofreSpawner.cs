@@ -93,7 +93,7 @@ public class CofreSpawner : NetworkBehaviour
         {
             Cofre c = lista[i];
             if (c == null || c.esEvento || !MapaRutas.MismoCodigo(c.mapa, mapa)) continue;
-            c.NetworkesEvento = true;
+            c.esEvento = true;
             c.ForzarAspectoEventoClientes();
             n++;
         }
@@ -324,8 +324,8 @@ public class CofreSpawner : NetworkBehaviour
         Cofre cof = nuevoCofre.GetComponent<Cofre>();
         if (cof != null)
         {
-            cof.Networkmapa = mapa;
-            cof.NetworkesEvento = evento;
+            cof.mapa = mapa;
+            cof.esEvento = evento;
         }
 
         NetworkServer.Spawn(nuevoCofre);

@@ -350,9 +350,9 @@ public class GameNetworkManager : NetworkManager
             JugadorDatos datosExistente = conn.identity.GetComponent<JugadorDatos>();
             if (datosExistente != null)
             {
-                datosExistente.NetworkidUsuario = msg.idUsuario;
-                datosExistente.Networkelite = msg.elite;
-                datosExistente.NetworkdanioTotal = msg.danioTotal;
+                datosExistente.idUsuario = msg.idUsuario;
+                datosExistente.elite = msg.elite;
+                datosExistente.danioTotal = msg.danioTotal;
             }
             EventoJefeServidor.EnviarEstadoA(conn);
             TableroEventosRed.EnviarHistorialA(conn);
@@ -367,9 +367,9 @@ public class GameNetworkManager : NetworkManager
         JugadorDatos datos = player.GetComponent<JugadorDatos>();
         if (datos != null)
         {
-            datos.NetworkidUsuario = msg.idUsuario;
-            datos.Networkelite = msg.elite;
-            datos.NetworkdanioTotal = msg.danioTotal;
+            datos.idUsuario = msg.idUsuario;
+            datos.elite = msg.elite;
+            datos.danioTotal = msg.danioTotal;
         }
         NetworkServer.AddPlayerForConnection(conn, player);
         EventoJefeServidor.EnviarEstadoA(conn);

@@ -321,19 +321,19 @@ public static class IslaConquistaServicio
         {
             // hpMax is never allowed to fall below the current hp, e.g. hp 500 with hp_max 300
             // gives hpMax 500.
-            t.NetworkhpMax = Mathf.Max(t.hp, hpMax);
+            t.hpMax = Mathf.Max(t.hp, hpMax);
         }
         if (danio > 0)
         {
-            t.Networkdanio = danio;
+            t.danio = danio;
         }
         if (rango > 0f)
         {
-            t.Networkrango = rango;
+            t.rango = rango;
         }
         if (cad > 0f)
         {
-            t.Networkcadencia = cad;
+            t.cadencia = cad;
         }
         t.AplicarEstadoReparacion(reparando, reparandoHpInicio, segTotal, segRestantes);
 

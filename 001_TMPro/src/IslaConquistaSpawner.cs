@@ -257,13 +257,13 @@ public class IslaConquistaSpawner : MonoBehaviour
                 torre.Configurar(mapa, slot, nivel, hp, clanId, tag);
 
                 if (item["danio"] != null)
-                    torre.Networkdanio = Mathf.Max(1, item["danio"].AsInt);
+                    torre.danio = Mathf.Max(1, item["danio"].AsInt);
                 if (item["rango"] != null)
-                    torre.Networkrango = Mathf.Max(1f, item["rango"].AsFloat);
+                    torre.rango = Mathf.Max(1f, item["rango"].AsFloat);
                 if (item["cadencia"] != null)
-                    torre.Networkcadencia = Mathf.Max(0.3f, item["cadencia"].AsFloat);
+                    torre.cadencia = Mathf.Max(0.3f, item["cadencia"].AsFloat);
                 if (item["hp_max"] != null)
-                    torre.NetworkhpMax = Mathf.Max(torre.hp, item["hp_max"].AsInt);
+                    torre.hpMax = Mathf.Max(torre.hp, item["hp_max"].AsInt);
 
                 bool rep = item["reparando"] != null && item["reparando"].AsBool;
                 int repIni = item["reparando_hp_inicio"] != null ? item["reparando_hp_inicio"].AsInt : hp;

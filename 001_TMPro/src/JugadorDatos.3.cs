@@ -104,7 +104,7 @@ public partial class JugadorDatos : NetworkBehaviour
         // Both checks read state that changes below: mapaActual is overwritten next, and
         // _posAntesBonoValida is cleared further down. Keep this line before both.
         bool returnCell = _posAntesBonoValida && MapaRutas.MismoCodigo(mapaDestino, _mapaAntesBono);
-        NetworkmapaActual = mapaDestino;
+        mapaActual = mapaDestino;
         transform.SetParent(mapaGo, false);
         if (returnCell)
         {

@@ -30,7 +30,7 @@ public partial class JugadorDatos : NetworkBehaviour
     void CmdActualizarNivelDesbloqueado(int nivel)
     {
         int nuevo = Mathf.Max(1, nivel);
-        NetworknivelDesbloqueado = nuevo;
+        nivelDesbloqueado = nuevo;
         if (_nivelAnunciadoTablero <= 0)
         {
             _nivelAnunciadoTablero = nuevo;
@@ -202,7 +202,7 @@ _mapaAntesBono = mapaActual;
 _posAntesBonoLocal = transform.localPosition;   // esta posición es local al mapa PVE (hijo del Mapa Principal)
 _posAntesBonoValida = true;
 
-        NetworkmapaActual = codigoBono; 
+        mapaActual = codigoBono; 
 
         SpawnZonaMapa.ColocarEnAgua(transform, zonaBono, codigoBono);
         if (transform.parent != zonaBono)

@@ -461,7 +461,7 @@ public partial class JugadorDatos : NetworkBehaviour
         if (EsMapaPlaceholder(mapa) || MapaRutas.EsMapaBono(mapa))
             mapa = "Mapa_1_1";
 
-        NetworkmapaActual = mapa;
+        mapaActual = mapa;
 
         Transform padre = MapasDesdeAdmin.Buscar(mapa);
         float tAgua = 0f;
@@ -566,7 +566,7 @@ public partial class JugadorDatos : NetworkBehaviour
             yield break;
 
         bool activo = json["activo"] != null && json["activo"].AsBool;
-        NetworkcubiertaCalderoActiva = activo;
+        cubiertaCalderoActiva = activo;
     }
 
     // [SERVIDOR] Envía la sincronización de la magia del Saco de Huesos Mágico (sin viajar)

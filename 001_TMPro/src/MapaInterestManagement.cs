@@ -100,12 +100,12 @@ public class MapaInterestManagement : InterestManagement
             // lookup at the end.
             if (!string.IsNullOrEmpty(disparo.mapaOrigen))
                 return disparo.mapaOrigen;
-            if (disparo.NetworkobjetivoAsociado != null)
+            if (disparo.objetivoAsociado != null)
             {
-                string obj = MapaRutas.CodigoDeEntidad(disparo.NetworkobjetivoAsociado.transform);
+                string obj = MapaRutas.CodigoDeEntidad(disparo.objetivoAsociado.transform);
                 if (!string.IsNullOrEmpty(obj)) return obj;
-                JugadorDatos owner = disparo.NetworkobjetivoAsociado.GetComponent<JugadorDatos>()
-                    ?? disparo.NetworkobjetivoAsociado.GetComponentInParent<JugadorDatos>();
+                JugadorDatos owner = disparo.objetivoAsociado.GetComponent<JugadorDatos>()
+                    ?? disparo.objetivoAsociado.GetComponentInParent<JugadorDatos>();
                 if (owner != null)
                 {
                     string me = owner.MapaEfectivo();

@@ -396,10 +396,10 @@ public class Monster : NetworkBehaviour, ISeleccionable
         int aplicado = cantidad;
         UltimoDanioAplicado = aplicado;
 
-        // Hp is written through Networkhp so Mirror marks the SyncVar dirty; it is clamped at 0,
+        // Hp is written to the SyncVar field, so Mirror marks it dirty; it is clamped at 0,
         // so a hit larger than the remaining hp still leaves hp at exactly 0, and the kill check
         // below fires once.
-        Networkhp = Mathf.Max(0, hp - aplicado);
+        hp = Mathf.Max(0, hp - aplicado);
 
         int idAtacante = IdUsuarioDeAtacante(atacante);
         if (idAtacante > 0)

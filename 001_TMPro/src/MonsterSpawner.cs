@@ -387,23 +387,23 @@ public class MonsterSpawner : MonoBehaviour
 
         mon.spawner = this;
         // A missing id gives 0, which matches the Monster_0 name used above.
-        mon.NetworkmonsterId = m["id"].AsInt;
-        mon.Networknombre    = m["nombre"]        != null ? m["nombre"].Value : "Monstruo";
-        mon.NetworkmapaActual = mapa;
+        mon.monsterId = m["id"].AsInt;
+        mon.nombre    = m["nombre"]        != null ? m["nombre"].Value : "Monstruo";
+        mon.mapaActual = mapa;
         // hp is at least 1, so a new monster never starts out counted as dead.
-        mon.Networkhp        = Mathf.Max(1, m["hp"].AsInt);
-        mon.NetworkhpMax     = mon.hp;
-        mon.NetworkoroMin    = m["oro_min"].AsInt;
-        mon.NetworkoroMax    = m["oro_max"].AsInt;
-        mon.Networkexp       = m["exp"].AsInt;
-        mon.Networknivel     = m["nivel"].AsInt;
-        mon.Networktipo      = m["tipo"].AsInt;
-        mon.Networkzona      = m["zona"]   != null ? m["zona"].AsInt   : 1;
+        mon.hp        = Mathf.Max(1, m["hp"].AsInt);
+        mon.hpMax     = mon.hp;
+        mon.oroMin    = m["oro_min"].AsInt;
+        mon.oroMax    = m["oro_max"].AsInt;
+        mon.exp       = m["exp"].AsInt;
+        mon.nivel     = m["nivel"].AsInt;
+        mon.tipo      = m["tipo"].AsInt;
+        mon.zona      = m["zona"]   != null ? m["zona"].AsInt   : 1;
         // Harpoon damage defaults to 40, 80 and 160 when those fields are absent.
-        mon.NetworkdanioBronce = m["danio_arpon_bronce"] != null ? m["danio_arpon_bronce"].AsInt : 40;
-        mon.NetworkdanioPlata  = m["danio_arpon_plata"]  != null ? m["danio_arpon_plata"].AsInt  : 80;
-        mon.NetworkdanioOro    = m["danio_arpon_oro"]    != null ? m["danio_arpon_oro"].AsInt    : 160;
-        mon.NetworkmodeloUrl = m["modelo_url"] != null ? m["modelo_url"].Value : "";
+        mon.danioBronce = m["danio_arpon_bronce"] != null ? m["danio_arpon_bronce"].AsInt : 40;
+        mon.danioPlata  = m["danio_arpon_plata"]  != null ? m["danio_arpon_plata"].AsInt  : 80;
+        mon.danioOro    = m["danio_arpon_oro"]    != null ? m["danio_arpon_oro"].AsInt    : 160;
+        mon.modeloUrl = m["modelo_url"] != null ? m["modelo_url"].Value : "";
 
         // Prefab de la escena registrado o respaldo desde Resources/Monster.prefab
         NetworkServer.Spawn(go);

@@ -527,26 +527,26 @@ public class NPCSpawner : NetworkBehaviour
 
         // Missing keys read as 0, so a template without "hp" spawns with 0 health.
         int hpMax = npc["hp"].AsInt;
-        script.NetworknpcId = npc["id"].AsInt;
-        script.Networknombre = (string)npc["nombre"];
-        script.Networkhp = hpMax;
-        script.NetworkhpMax = hpMax;
-        script.NetworkoroMin = npc["oro_min"].AsInt;
-        script.NetworkoroMax = npc["oro_max"].AsInt;
-        script.Networkexp = npc["exp"].AsInt;
-        script.NetworktipoNPC = npc["tipo"].AsInt;
-        script.NetworkmapaActual = nombreMapa;
+        script.npcId = npc["id"].AsInt;
+        script.nombre = (string)npc["nombre"];
+        script.hp = hpMax;
+        script.hpMax = hpMax;
+        script.oroMin = npc["oro_min"].AsInt;
+        script.oroMax = npc["oro_max"].AsInt;
+        script.exp = npc["exp"].AsInt;
+        script.tipoNPC = npc["tipo"].AsInt;
+        script.mapaActual = nombreMapa;
         // The NPC keeps its own clone, separate from the template passed in.
         script.jsonOriginal = ClonarJson(npc);
         AplicarStatsCombate(script, script.jsonOriginal);
-        script.NetworkspriteUrl = script.jsonOriginal != null && script.jsonOriginal.HasKey("sprite_url")
+        script.spriteUrl = script.jsonOriginal != null && script.jsonOriginal.HasKey("sprite_url")
             ? (string)script.jsonOriginal["sprite_url"]
             : "";
         script.spawner = this;
 
         NPCVisibilidad vis = npcObj.GetComponent<NPCVisibilidad>();
         if (vis != null)
-            vis.NetworkmapaAsignado = nombreMapa;
+            vis.mapaAsignado = nombreMapa;
 
         // Every networked field is set before Spawn so clients receive the full state in the spawn
         // message.
@@ -827,17 +827,17 @@ public class NPCSpawner : NetworkBehaviour
 
         // Event NPCs without a sprite id get a negative id, so PlantillaPorId never finds a
         // template for them. Example: rolEvento 2 with a roll of 5 gives -1205.
-        script.NetworknpcId = spriteNpcId > 0 ? spriteNpcId : -1000 - rolEvento * 100 - UnityEngine.Random.Range(0, 99);
-        script.Networknombre = nombreNpc;
-        script.Networkhp = Mathf.Max(1, vida);
-        script.NetworkhpMax = Mathf.Max(1, vida);
-        script.NetworkoroMin = oroMinN;
-        script.NetworkoroMax = oroMaxN;
-        script.NetworkperlasMin = perlasMinN;
-        script.NetworkperlasMax = perlasMaxN;
-        script.Networkexp = expN;
-        script.NetworktipoNPC = tipoVisual > 0 ? tipoVisual : rolEvento;
-        script.NetworkmapaActual = mapa.name;
+        script.npcId = spriteNpcId > 0 ? spriteNpcId : -1000 - rolEvento * 100 - UnityEngine.Random.Range(0, 99);
+        script.nombre = nombreNpc;
+        script.hp = Mathf.Max(1, vida);
+        script.hpMax = Mathf.Max(1, vida);
+        script.oroMin = oroMinN;
+        script.oroMax = oroMaxN;
+        script.perlasMin = perlasMinN;
+        script.perlasMax = perlasMaxN;
+        script.exp = expN;
+        script.tipoNPC = tipoVisual > 0 ? tipoVisual : rolEvento;
+        script.mapaActual = mapa.name;
         // Without a given damage it is a twentieth of the health, at least 1: 400 health gives 20.
         script.danioAtaque = danio > 0 ? Mathf.Max(1, danio) : Mathf.Max(1, vida / 20);
         script.rangoAgresion = 6f;
@@ -850,14 +850,14 @@ public class NPCSpawner : NetworkBehaviour
         // No template is stored, and AplicarStatsAEste skips event NPCs, so the values set here
         // are not overwritten by stat refreshes.
         script.jsonOriginal = null;
-        script.NetworkrolEventoNpc = rolEvento;
-        script.NetworkspriteUrl = spriteUrl ?? "";
-        script.NetworkmodeloUrl = modeloUrl ?? "";
-        script.NetworkbonoDueñoUsuarioId = bonoDueñoUsuarioId > 0 ? bonoDueñoUsuarioId : 0;
+        script.rolEventoNpc = rolEvento;
+        script.spriteUrl = spriteUrl ?? "";
+        script.modeloUrl = modeloUrl ?? "";
+        script.bonoDueñoUsuarioId = bonoDueñoUsuarioId > 0 ? bonoDueñoUsuarioId : 0;
 
         NPCVisibilidad vis = npcObj.GetComponent<NPCVisibilidad>();
         if (vis != null)
-            vis.NetworkmapaAsignado = mapa.name;
+            vis.mapaAsignado = mapa.name;
 
         NetworkServer.Spawn(npcObj);
         npcsInstanciados.Add(npcObj);
@@ -908,10 +908,10 @@ public class NPCSpawner : NetworkBehaviour
             return;
 
         if (npc.HasKey("glb_id"))
-            script.NetworkglbId = npc["glb_id"].AsInt;
+            script.glbId = npc["glb_id"].AsInt;
 
         if (npc.HasKey("tamano"))
-            script.NetworktamanoVisual = npc["tamano"].AsFloat;
+            script.tamanoVisual = npc["tamano"].AsFloat;
 
         int danio = LeerDanio(npc);
         // With no damage in the template, 40 is used.
@@ -952,7 +952,7 @@ public class NPCSpawner : NetworkBehaviour
         // An NPC found by name gets the template's id, so later counts and lookups can find it by
         // id.
         if (n.npcId <= 0 && plantilla.HasKey("id"))
-            n.NetworknpcId = plantilla["id"].AsInt;
+            n.npcId = plantilla["id"].AsInt;
 
         AplicarStatsCombate(n, plantilla);
     }

@@ -218,7 +218,7 @@ public class RegistrarDanio : MonoBehaviour
                 if (atacanteParaSincronizar != null)
                 {
                     int elitePrev = atacanteParaSincronizar.elite;
-                    atacanteParaSincronizar.Networkelite = eliteNuevo;
+                    atacanteParaSincronizar.elite = eliteNuevo;
                     // Max HP is only reapplied when the rank actually changed and the server sent
                     // a positive value.
                     if (hpMaxElite > 0 && eliteNuevo != elitePrev)

@@ -260,13 +260,13 @@ public class AlmiranteJackServidor : MonoBehaviour
         Vector3 p = posLocal ?? SpawnZonaMapa.CapitanJack.PuntoAleatorio();
         p = SpawnZonaMapa.CapitanJack.ClampLocal(new Vector3(p.x, p.y, 0f));
         GameObject n = sp.SpawnNpcEvento(z.mapaVivo, _nombre, _hp, _oro, _oro, _exp,
-            rolEventoNpc: RolAlmirante,
-            tipo: cj != null ? cj.TipoVisual : 1,
-            idLibreria: 0, idLibrariaMapa: 0,
-            urlSprite: cj != null ? cj.SpriteUrl : "",
+            rolEvento: RolAlmirante,
+            tipoVisual: cj != null ? cj.TipoVisual : 1,
+            spriteNpcId: 0,
+            spriteUrl: cj != null ? cj.SpriteUrl : "",
             danio: dmg, intervaloDisparo: intervalo * _factorIntervalo,
-            velocidad: cj != null ? cj.Velocidad : 1.15f, hpRegenPct: 0,
-            imagenMapaUrl: "", posicionLocal: p);
+            velocidad: cj != null ? cj.Velocidad : 1.15f,
+            posLocalFija: p);
         if (n == null)
         {
             Debug.LogWarning($"[Almirante] Spawn falló en {z.mapaVivo}");

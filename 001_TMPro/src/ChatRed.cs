@@ -176,7 +176,7 @@ public class ChatRed : MonoBehaviour
         // The message is broadcast before it is saved. A mute returned by the backend applies only
         // to later messages, never to this one.
         Difundir(outMsg, mapa, conn);
-        CorrutinaHost.Run(CoGuardarHistorial(uid, autor, canal, texto, clanId, conn));
+        StartCoroutine(CoGuardarHistorial(uid, autor, canal, texto, clanId, conn));
     }
 
     private static string SessionNombre(JugadorDatos datos)
@@ -494,7 +494,7 @@ public class ChatRed : MonoBehaviour
                 }
 
                 if (tipo == "ban" && idU > 0)
-                    CorrutinaHost.Run(CoExpulsarBaneado(idU));
+                    StartCoroutine(CoExpulsarBaneado(idU));
             }
         }
     }
@@ -586,7 +586,7 @@ public class ChatRed : MonoBehaviour
             // The flag is set before Disconnect so the player's logout goes through the authorized
             // path.
             if (j != null)
-                j.NetworkLogoutLimpioAutorizado = true;
+                j.LogoutLimpioAutorizado = true;
             cerrar[i].Disconnect();
         }
     }

@@ -1011,14 +1011,14 @@ public class DisparoJugador : NetworkBehaviour
                 JugadorVida directo = objetivo.GetComponent<JugadorVida>() ?? objetivo.GetComponentInParent<JugadorVida>();
                 if (directo != null)
                 {
-                    directo.RecibirDanio(danio, fuente != null ? fuente : gameObject, empujar: false);
+                    directo.RecibirDanio(danio, fuente != null ? fuente : gameObject);
                 }
                 else
                 {
                     JugadorDisparo directoNaval = objetivo.GetComponent<JugadorDisparo>() ?? objetivo.GetComponentInParent<JugadorDisparo>();
                     if (directoNaval != null)
                     {
-                        directoNaval.RecibirDanio(danio, fuente != null ? fuente : gameObject, empujar: false);
+                        directoNaval.RecibirDanio(danio, fuente != null ? fuente : gameObject);
                     }
                 }
             }

@@ -399,7 +399,7 @@ public class GameNetworkManager : NetworkManager
                 JugadorDatos da = anterior.identity.GetComponent<JugadorDatos>();
                 if (da != null)
                 {
-                    da.NetworkLogoutLimpioAutorizado = true;
+                    da.LogoutLimpioAutorizado = true;
                     da.TargetSesionReemplazada(anterior, "Tu cuenta se abrió en otro dispositivo.");
                 }
             }

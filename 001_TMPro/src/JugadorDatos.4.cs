@@ -334,17 +334,17 @@ public partial class JugadorDatos : NetworkBehaviour
             // differ, or either player is on a bonus map.
             if (string.IsNullOrEmpty(miMapa) || string.IsNullOrEmpty(locMapa))
             {
-                SetVisible(false, sinCola: true);
+                SetVisible(false, inmediato: true);
                 yield break;
             }
             if (!MapaRutas.MismoCodigo(miMapa, locMapa))
             {
-                SetVisible(false, sinCola: true);
+                SetVisible(false, inmediato: true);
                 yield break;
             }
             if (MapaRutas.EsMapaBono(mapaActual) || MapaRutas.EsMapaBono(localJugador.mapaActual))
             {
-                SetVisible(false, sinCola: true);
+                SetVisible(false, inmediato: true);
                 yield break;
             }
             // Hysteresis keeps players near the vision edge from flickering.

@@ -5,41 +5,6 @@ using System.Collections.Generic;
 
 public partial class JugadorDatos : NetworkBehaviour
 {
-    public static readonly List<JugadorDatos> todosLosJugadores = new List<JugadorDatos>();
-
-    [SyncVar]
-    public int idUsuario;
-    [SyncVar]
-    public int elite;
-    [SyncVar]
-    public int danioTotal;
-    [SyncVar]
-    public int nivelDesbloqueado;
-
-    [SyncVar(hook = nameof(OnMapaActualCambio))]
-    public string mapaActual = "Mapa_1_2";
-
-    [SyncVar]
-    public bool LogoutLimpioAutorizado;
-
-    [SyncVar(hook = nameof(OnAusentePorDesconexionCambio))]
-    public bool ausentePorDesconexion;
-
-    [SyncVar(hook = nameof(OnVipActivoCambio))]
-    public bool vipActivo;
-    [SyncVar(hook = nameof(OnCubiertaCalderoActivaCambio))]
-    public bool cubiertaCalderoActiva;
-    [SyncVar(hook = nameof(OnCubiertaHuesosActivaCambio))]
-    public bool cubiertaHuesosActiva;
-    [SyncVar]
-    public int cubiertaHuesosDanioPvpPct;
-    [SyncVar]
-    public int cubiertaHuesosDanioNpcPct;
-    [SyncVar]
-    public int cubiertaHuesosRedPvpPct;
-    [SyncVar(hook = nameof(OnCubiertasPackSyncCambio))]
-    public int cubiertasPackSync;
-
     [Command]
     public void CmdAsignarDatos(int id, int elite, int danio, string mapa, int vidaActualCliente, int vidaMaxEliteCliente, int nivelDesbloq)
     {

@@ -8,13 +8,13 @@ using SimpleJSON;
 public partial class JugadorDatos : NetworkBehaviour
 {
     [TargetRpc]
-    void TargetMapaBonoHud(NetworkConnection target, int oleada, int maxOleadas, bool finalFase, string estado)
+    public void TargetMapaBonoHud(NetworkConnection target, int oleada, int maxOleadas, bool finalFase, string estado)
     {
         MapaBonoUI.Instance?.MostrarHudOleada(oleada, maxOleadas, estado, finalFase);
     }
 
     [TargetRpc]
-    void TargetMapaBonoLoot(NetworkConnection target, int oleada, int oro, int exp, int pel, int placas, int polvora, string mensaje, bool mapaCompletado)
+    public void TargetMapaBonoLoot(NetworkConnection target, int oleada, int oro, int exp, int pel, int placas, int polvora, string mensaje, bool mapaCompletado)
     {
         if (SessionManager.instance != null)
         {
@@ -30,16 +30,25 @@ public partial class JugadorDatos : NetworkBehaviour
     }
 
     [TargetRpc]
-    void TargetMapaBonoBuff(NetworkConnection target, string buffJson)
+    public void TargetMapaBonoBuff(NetworkConnection target, string buffJson)
     {
         if (string.IsNullOrEmpty(buffJson)) return;
         // A malformed buff payload is ignored rather than breaking the RPC handler.
         try { SessionManager.AplicarBonoHpDesdeJson(JSON.Parse(buffJson)); } catch { }
     }
 
+    /// <summary>Nivel desbloqueado del jugador: el SyncVar si ya llegó; si no,
+    /// el nivel local del cliente; 1 por defecto.</summary>
+    private int NivelDesdeRecursos()
+    {
+        if (nivelDesbloqueado > 0) return nivelDesbloqueado;
+        if (isLocalPlayer) return MapaRutas.NivelJugadorLocal();
+        return 1;
+    }
+
     // Este método se ejecuta en el servidor cuando el jugador cambia de mapa
 [Command]
-void CmdCambiarMapa(string nuevoMapa, string direccionSalida, Vector3 posicionSalida)
+public void CmdCambiarMapa(string nuevoMapa, string direccionSalida, Vector3 posicionSalida)
 {
     JugadorVida vSv = GetComponent<JugadorVida>();
     if (vSv != null && vSv.EstaHundido) return;
@@ -179,6 +188,45 @@ void CmdCambiarMapa(string nuevoMapa, string direccionSalida, Vector3 posicionSa
     ActualizarMapaEnBD(nuevoMapa, "cambio");
     GameNetworkManager.RecordarMapaUsuario(idUsuario, nuevoMapa);
 }
+
+    public static Vector3 CalcularPosicionEntradaBordeLocal(string direccionSalida, Vector3 localOrigen)
+    {
+        // Null becomes empty, and case and whitespace are ignored.
+        string dir = (direccionSalida ?? "").Trim().ToLowerInvariant();
+        Vector3 p = localOrigen;
+        float borde = 45.3f;
+        // With no direction, the dominant axis of the exit point decides, and ties go vertical.
+        // For example, (10, -20) gives "abajo" and an entry at y = 45.3.
+        if (string.IsNullOrEmpty(dir) || dir == "traslado")
+        {
+            if (Mathf.Abs(p.y) >= Mathf.Abs(p.x))
+                dir = p.y < 0f ? "abajo" : "arriba";
+            else
+                dir = p.x < 0f ? "izquierda" : "derecha";
+        }
+        switch (dir)
+        {
+            // The player enters on the opposite edge: leaving left places them at x = +45.3 on the
+            // new map.
+            case "izquierda":
+                p.x = borde;
+                break;
+            case "derecha":
+                p.x = -borde;
+                break;
+            case "arriba":
+                p.y = -borde;
+                break;
+            case "abajo":
+                p.y = borde;
+                break;
+        }
+        float lim = 48.8f;
+        p.x = Mathf.Clamp(p.x, -lim, lim);
+        p.y = Mathf.Clamp(p.y, -lim, lim);
+        p.z = 0f;
+        return p;
+    }
 
     [Server]
     IEnumerator CoInterestTrasCambioMapa(string nuevoMapa, string mapaAnterior)

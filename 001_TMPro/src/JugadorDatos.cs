@@ -286,7 +286,7 @@ public partial class JugadorDatos : NetworkBehaviour
         GetComponent<JugadorHabilidades>()?.IniciarCargaLocalConReintentos();
         GetComponent<JugadorCubiertas>()?.IniciarCargaLocalConReintentos();
 
-        StartCoroutine(ColocarLocalAlEntrar(mapaEntrada));
+        StartCoroutine(CorrutinaCargaBienvenida(mapaEntrada));
         StartCoroutine(LatidoPresencia());
         StartCoroutine(EsperarYVerificarVisibilidad());
         CmdPosicionarTodos(mapaEntrada);
@@ -444,13 +444,6 @@ public partial class JugadorDatos : NetworkBehaviour
     }
 
     // --- COMANDOS Y RPCS ---
-    [Command]
-    public void CmdAsignarDatos(int id, int elite, int danio, string mapa,
-        int vidaActualCliente, int vidaMaxEliteCliente, int nivelDesbloq)
-    {
-        StartCoroutine(ServidorColocarAlEntrarAlAgua(mapa, false, Vector3.zero));
-    }
-
     /// <summary>
     /// Servidor: fija el código de mapa, espera a que exista su padre en el mundo
     /// y coloca el barco en el agua (o en la posición dada si se mantiene).
@@ -502,47 +495,6 @@ public partial class JugadorDatos : NetworkBehaviour
         RpcActivarMapa(mapa, transform.localPosition);
     }
 
-    [Command]
-    public void CmdAplicarHabilidades(int vel, int coh, int rep, int cri, int vig, float dur,
-        int dCohete, int dRep, int dCri, float rango)
-    {
-        Debug.LogWarning($"[Skill][CmdAplicarHabilidades] idUsuario={idUsuario} id={GetComponent<NetworkIdentity>()?.netId}");
-        GetComponent<JugadorHabilidades>()?.ServidorAplicarDesdePanel(
-            vel, coh, rep, cri, vig, dur, dCohete, dRep, dCri, rango);
-    }
-
-    [Command]
-    public void CmdAplicarCuraBalaReparar(int nivel, int cura)
-    {
-        Debug.LogWarning($"[Skill][CmdAplicarCuraBalaReparar] cv={nivel} cura={cura} idUsuario={idUsuario} id={GetComponent<NetworkIdentity>()?.netId}");
-        GetComponent<JugadorHabilidades>()?.ServidorAplicarCuraBalaRepararDesdePanel(nivel, cura);
-    }
-
-    [Command]
-    public void CmdAplicarCubiertas(int pack, float vida, float danio, float danioNpc,
-        float def, float pel, float oro, float exp)
-    {
-        var hc = GetComponent<JugadorCubiertas>();
-        if (hc != null) hc.ServidorAplicarDesdePanel(pack, vida, danio, danioNpc, def, pel, oro, exp);
-    }
-
-    // [SERVIDOR] El cliente envía su estado VIP al abrir la sesión,
-    // junto con el HP Máximo que debe tener la Elite.
-    [Command]
-    public void CmdSetVip(bool activo, int hpMaxNuevo)
-    {
-        if (activo != vipActivo)
-            vipActivo = activo;
-    }
-
-    // [SERVIDOR] Envía la sincronización de la magia del calderón de forma individual (sin viajar)
-    [Command]
-    public void CmdSetCubiertaCaldero(bool activo)
-    {
-        if (activo != cubiertaCalderoActiva)
-            cubiertaCalderoActiva = activo;
-    }
-
     public void ServidorRecargarCubiertaCalderoDesdePhp()
     {
         if (!NetworkServer.active) return;
@@ -567,14 +519,6 @@ public partial class JugadorDatos : NetworkBehaviour
 
         bool activo = json["activo"] != null && json["activo"].AsBool;
         cubiertaCalderoActiva = activo;
-    }
-
-    // [SERVIDOR] Envía la sincronización de la magia del Saco de Huesos Mágico (sin viajar)
-    [Command]
-    public void CmdSetCubiertaHuesos(bool activo)
-    {
-        if (activo != cubiertaHuesosActiva)
-            cubiertaHuesosActiva = activo;
     }
 
     public void ServidorRecargarCubiertaHuesosDesdePhp()
@@ -635,11 +579,6 @@ IEnumerator CoRecargarCubiertaHuesos(int id)
         GetComponent<MostrarNombreEnPrefab>()?.RefrescarCubiertasVisual();
     }
 
-    [Command]
-    public void CmdSolicitarLogoutLimpio()
-    {
-    }
-
     [Server]
     public void ServidorMarcarAusentePorCierreForzado()
     {
@@ -657,5 +596,211 @@ IEnumerator CoRecargarCubiertaHuesos(int id)
             combate.EstablecerObjetivo(null);
         var vida = GetComponent<JugadorVida>();
         vida?.ServidorDetenerReparacion();
+    }
+
+    void OnAusenteCambiado(bool _, bool ausente)
+    {
+        var n = GetComponent<MostrarNombreEnPrefab>();
+        if (n != null) n.RefrescarTextoPublico();
+    }
+    public bool QuiereVerseEnVision => _wantVisibleFade;
+
+    public void VerificarVisibilidadDeJugadores()
+    {
+        if (!isLocalPlayer) return;
+
+        // Los bonos solo ven a quien está dentro.
+        string miMapa = MapaEfectivo();
+        bool miMapaBono = MapaRutas.EsMapaBono(miMapa);
+
+        foreach (JugadorDatos jugador in todosLosJugadores)
+        {
+            if (jugador == null || jugador == this) continue; // Saltar a uno mismo explícitamente
+
+            string mapaOtro = jugador.MapaEfectivo();
+
+            // Si estoy en bono: no veo a nadie de afuera. Si el otro está en bono: no lo veo desde afuera.
+            if (miMapaBono || MapaRutas.EsMapaBono(mapaOtro))
+            {
+                jugador.SetVisible(false, true);
+                continue;
+            }
+
+            // Puede llegar mapaActual antes que idUsuario.
+            // En ese estado no mostramos jugadores todavía.
+            if (jugador.idUsuario <= 0)
+            {
+                jugador.SetVisible(false, true);
+                continue;
+            }
+            if (string.IsNullOrEmpty(mapaOtro) || string.IsNullOrEmpty(miMapa))
+            {
+                jugador.SetVisible(false, true);
+                continue;
+            }
+
+            // No usar "Contains" entre mapas: dentro_01 no debe opinar sobre
+            // dentro_10, ni viceversa.
+            if (!MapaRutas.MismoCodigo(mapaOtro, miMapa))
+            {
+                jugador.SetVisible(false, true);
+                continue;
+            }
+
+            // Histéresis del anillo de visión: encender en _ON, no apagar salvo _OFF.
+            bool inVision = NieblaVision.EstaEnVisionConHisteresis(jugador.transform.position, jugador._wantVisibleFade);
+            jugador.SetVisible(inVision, !inVision);
+        }
+    }
+
+    // Oculta/Muestra a este jugador.
+    public void SetVisible(bool visible, bool inmediato = false)
+    {
+        // Un jugador hundido en combate no se muestra.
+        var vida = GetComponent<JugadorVida>();
+        if (vida != null && vida.EstaHundido) visible = false;
+        _wantVisibleFade = visible;
+        if (visible)
+            GetComponent<JugadorDiseño>()?.IntentarCargarSiVisible(); // GLB solo si está a la vista
+        RefrescarCacheVisibilidad(inmediato || !_visCacheInit);
+
+        if (inmediato && !visible)
+        {
+            OcultarVisualYa();
+            return;
+        }
+        if (inmediato && visible)
+        {
+            _fadeVis = 1f;
+            var jdImg = GetComponent<JugadorDiseño>();
+            bool ocultarCasco = jdImg != null && jdImg.OcultarSpriteCasco;
+            if (jdImg != null && !jdImg.UsandoModelo3D) jdImg.IntentarCargarSiVisible();
+            jdImg?.RestaurarTrasReaparecer();
+            RefrescarCacheVisibilidad(true);
+            VisionDifuminado.Aplicar(_rsCache, _csCache, 1f, ocultarCasco || jdImg != null && jdImg.OcultarSpriteCasco, EsSpriteCascoJugador);
+            GetComponent<MostrarNombreEnPrefab>()?.SetNameplateVisible(true);
+            _ultimoVisible = true;
+        }
+    }
+
+    /// <summary>
+    /// Caché de Renderers y Canvas hijos; se refresca como mucho cada 1.5 s
+    /// salvo que se fuerce.
+    /// </summary>
+    private void RefrescarCacheVisibilidad(bool forzar = false)
+    {
+        if (!forzar && _visCacheInit && Time.unscaledTime < _proxRefreshVisCache)
+            return;
+        _proxRefreshVisCache = Time.unscaledTime + 1.5f;
+        _rsCache = GetComponentsInChildren<Renderer>(true);
+        _csCache = GetComponentsInChildren<Canvas>(true);
+        _visCacheInit = true;
+    }
+
+    private void ApagarRenderersRapido()
+    {
+        if (_rsCache != null)
+            for (int i = 0; i < _rsCache.Length; i++)
+                if (_rsCache[i] != null) _rsCache[i].enabled = false;
+        if (_csCache != null)
+            for (int i = 0; i < _csCache.Length; i++)
+                if (_csCache[i] != null) _csCache[i].enabled = false;
+        GetComponent<JugadorDiseño>()?.SetModeloGlbActivo(false);
+    }
+
+    private void OcultarVisualYa()
+    {
+        _fadeVis = 0f;
+        _wantVisibleFade = false;
+        RefrescarCacheVisibilidad(true);
+        var jdImg = GetComponent<JugadorDiseño>();
+        bool ocultarCasco = jdImg != null && jdImg.OcultarSpriteCasco;
+        VisionDifuminado.Aplicar(_rsCache, _csCache, 0f, ocultarCasco, EsSpriteCascoJugador);
+        if (_rsCache != null)
+            foreach (var r in _rsCache)
+                if (r != null) r.enabled = false;
+        if (_csCache != null)
+            foreach (var c in _csCache)
+                if (c != null) c.enabled = false;
+        GetComponent<MostrarNombreEnPrefab>()?.SetNameplateVisible(false);
+        GetComponent<AnilloMiBarco>()?.SetVisible(false);
+        var ss = GetComponent<JugadorSeleccionable>();
+        if (ss != null && ss.marcoSeleccion != null) ss.marcoSeleccion.SetActive(false);
+        jdImg?.SetModeloGlbActivo(false);
+        _ultimoVisible = false;
+    }
+
+    private void TickVisionFade()
+    {
+        if (!_wantVisibleFade)
+        {
+            if (Time.unscaledTime >= _proxRefreshVisCache)
+            {
+                OcultarVisualYa();
+                return;
+            }
+            // Dentro del intervalo: solo se apagan los renderers cacheados.
+            ApagarRenderersRapido();
+            return;
+        }
+        float prev = _fadeVis;
+        _fadeVis = VisionDifuminado.Avanzar(_fadeVis, _wantVisibleFade, Time.unscaledDeltaTime, 0.42f);
+        if (Mathf.Abs(prev - _fadeVis) < 0.0005f && prev >= 0.999f) return;
+
+        RefrescarCacheVisibilidad();
+
+        var jd = GetComponent<JugadorDiseño>();
+        bool hideCasco = jd != null && jd.OcultarSpriteCasco;
+        bool wasVisible = _ultimoVisible;
+
+        VisionDifuminado.Aplicar(_rsCache, _csCache, _fadeVis, hideCasco, EsSpriteCascoJugador);
+
+        bool verNombre = _fadeVis > 0.2f;
+        GetComponent<MostrarNombreEnPrefab>()?.SetNameplateVisible(verNombre);
+        if (!verNombre)
+            GetComponent<AnilloMiBarco>()?.SetVisible(false);
+
+        bool nowFullyVisible = _fadeVis > 0.5f;
+        if (nowFullyVisible && !wasVisible)
+        {
+            if (jd != null && !jd.UsandoModelo3D)
+            {
+                jd.IntentarCargarSiVisible();
+                if (!jd.UsandoModelo3D) jd.RestaurarTrasReaparecer();
+            }
+            else jd?.RestaurarTrasReaparecer();
+        }
+        _ultimoVisible = nowFullyVisible;
+    }
+
+    /// <summary>Marca la caché de visibilidad como sucia para que se
+    /// refresque en el próximo uso.</summary>
+    public void MarcarCacheVisibilidadSucio()
+    {
+        _visCacheInit = false;
+        _proxRefreshVisCache = 0f;
+    }
+
+    /// <summary>Indica si un SpriteRenderer es parte del casco del jugador:
+    /// falso si él o algún padre es un overlay (barras, marcos, textos, efectos).</summary>
+    private static bool EsSpriteCascoJugador(SpriteRenderer sr)
+    {
+        if (sr == null) return false;
+        Transform t = sr.transform;
+        while (t != null)
+        {
+            string n = t.name;
+            // Excluir overlays que no son parte del casco.
+            if (n.Contains("Canvas") || n.Contains("Barra") || n.Contains("Marco")
+                || n.Contains("Circle") || n.Contains("Insignia") || n.Contains("Anillo")
+                || n.Contains("Texto") || n.Contains("Rango")
+                || n.Contains("BrilloVelocidad") || n.Contains("LootDestello") || n.Contains("LootHumo")
+                || n.Contains("DestelloVelocidad") || n.Contains("EstelaVelocidad")
+                || n.Contains("FuegoDanio") || n.Contains("DestelloReparacion")
+                || n.Contains("CubiertasSlots"))
+                return false;
+            t = t.parent;
+        }
+        return true; // no es overlay → es un sprite del casco del jugador
     }
 }

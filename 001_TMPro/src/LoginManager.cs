@@ -545,7 +545,7 @@ public class LoginManager : MonoBehaviour
         string failRec = null;
         try
         {
-            SessionManager.AplicarRecursosClienteDesdeJson(data["recursos"], forzarPrecios: true);
+            SessionManager.AplicarRecursosClienteDesdeJson(data["recursos"]);
             TiposBalaCatalogo.AplicarDesdeLogin(data);
         }
         catch (System.Exception ex)

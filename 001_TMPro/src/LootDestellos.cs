@@ -15,7 +15,7 @@ using UnityEngine;
 [DisallowMultipleComponent]
 public class LootDestellos : MonoBehaviour
 {
-    public enum Estilo { Amarillo, Blanco }
+    public enum Estilo { Amarillo, Blanco, CofreEvento, CofreNormal, CofreLoot, BrilloLoot }
     public enum ModoFx { Destello, Humo, Arcoiris, Fuego }
     public enum TonoFx { Claro, Oscuro }
 
@@ -51,9 +51,14 @@ public class LootDestellos : MonoBehaviour
         var fx = go.GetComponent<LootDestellos>();
         if (fx == null) fx = go.AddComponent<LootDestellos>();
         fx.estilo = estilo;
-        if (estilo == Estilo.Blanco)
+        // Cofres normales y de loot brillan en blanco; el cofre de evento, en el dorado de su tinte.
+        if (estilo == Estilo.Blanco || estilo == Estilo.CofreNormal || estilo == Estilo.CofreLoot)
         {
             fx.colorBase = Color.white;
+        }
+        else if (estilo == Estilo.CofreEvento)
+        {
+            fx.colorBase = new Color(1f, 0.72f, 0.08f, 1f);
         }
         else
         {

@@ -479,7 +479,7 @@ public class MisionNivelServicio : MonoBehaviour
 
         if (n["oro"] != null)
         {
-            SessionManager.AplicarRecursosClienteDesdeJson(n, true);
+            SessionManager.AplicarRecursosClienteDesdeJson(n, soloOroYPerlas: true);
             SessionManager.NotificarClienteRecursosActualizados();
             if (RecursosHUD.instance != null)
                 RecursosHUD.instance.RefrescarTextoOroPerlasDesdeSesion();

@@ -422,8 +422,8 @@ public class MisionesServicio : MonoBehaviour
         return SpawnZonaMapa.PuntoMisionUbicacion(
             codigoMapa,
             usados,
-            minEntreDestinos: 10f,
-            anilloPorcentaje: 96);
+            sepMin: 10f,
+            intentos: 96);
     }
 
     /// <summary>Comprueba si el jugador alcanzó el punto actual, solo cuando

@@ -371,7 +371,7 @@ public class MonsterSpawner : MonoBehaviour
             var lp = mapaT.InverseTransformPoint(instanciados[i].transform.position);
             ocupados.Add(new Vector2(lp.x, lp.y));
         }
-        Vector2 pos = SpawnZonaMapa.PuntoAleatorioLejosDe(mapa, ocupados);
+        Vector2 pos = SpawnZonaMapa.PuntoAleatorioLejosDe(mapa, ocupados, SpawnZonaMapa.SepNpc);
         var go = Instantiate(prefab, mapaT);
         go.name = "Monster_" + (m["id"] != null ? m["id"].AsInt : 0);
         go.transform.localPosition = new Vector3(pos.x, pos.y, 0f);

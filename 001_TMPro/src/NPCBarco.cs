@@ -1806,9 +1806,8 @@ public class NPCBarco : NetworkBehaviour, ISeleccionable, IRecibirDanio
                 false,
                 !esDragon,
                 CombateBalance.TiempoVueloBalaActual(),
-                esBalaNpc: true,
-                origenNpc: gameObject);
-            bala.ConfigurarTextoImpacto(dañoReal, false, usoPlacas);
+                fuenteDanio: gameObject);
+            bala.ConfigurarTextoImpacto(dañoReal, false, usoPlacas, false);
             disparo.transform.localScale = Vector3.one * 0.1f;
             if (esDragon)
             {

@@ -531,7 +531,7 @@ public class ReinicioServidorPoll : MonoBehaviour
                 {
                     // Players are flagged for clean logout before DisconnectAll so the disconnect
                     // is not treated as an abrupt drop.
-                    datos.NetworkLogoutLimpioAutorizado = true;
+                    datos.LogoutLimpioAutorizado = true;
                 }
             }
         }

@@ -25,7 +25,7 @@ public class SessionManager : MonoBehaviour
     /// Aplica JSON de recursos (cliente y/o progreso) al SessionManager para UI del lobby/inventario.
     /// motivo: incluir bala_fuego, arponBronce, etc.; el servidor es autoritativo en combate.
     /// </summary>
-    public static void AplicarRecursosClienteDesdeJson(JSONNode r, bool incluirMunicion = true)
+    public static void AplicarRecursosClienteDesdeJson(JSONNode r, bool incluirMunicion = true, bool soloOroYPerlas = false)
     {
         // Only keys present in the JSON overwrite fields, so a partial payload leaves the other
         // resources unchanged.
@@ -35,6 +35,8 @@ public class SessionManager : MonoBehaviour
         JSONObject o = r.AsObject;
         if (o.HasKey("oro")) instance.oro = o["oro"].AsInt;
         if (o.HasKey("perlas")) instance.perlas = o["perlas"].AsInt;
+        // Recompensas de misiones: el resto del snapshot no se toca.
+        if (soloOroYPerlas) return;
         if (o.HasKey("exp")) instance.exp = o["exp"].AsInt;
         if (o.HasKey("pel"))
         {

@@ -24,6 +24,8 @@ public class TipoBalaInfo
 public class TiposBalaCatalogo : MonoBehaviour
 {
     public static TiposBalaCatalogo Instance { get; private set; }
+    /// <summary>Clases de munición fijas (hueca ∞, fuego, luminosa, cohete); el resto son ids del catálogo.</summary>
+    public const int ClaseMunicionHueca = 0, ClaseMunicionFuego = 1, ClaseMunicionLuminosa = 2, ClaseMunicionCohete = 4;
     public static event Action OnCatalogoListo;
 
     public readonly List<TipoBalaInfo> Tipos = new List<TipoBalaInfo>();
@@ -171,6 +173,8 @@ public class TiposBalaCatalogo : MonoBehaviour
         _reintentos = 0;
         OnCatalogoListo?.Invoke();
     }
+
+    public void Recargar() => PedirAlServidor();
 
     public void PedirAlServidor(int idUsuario = 0)
     {

@@ -155,7 +155,7 @@ public static class TortugaHub
 
     private static void AsegurarBarbosasIndependientes()
     {
-        string[] mapas = MapaRutas.TortugasDisponibles();
+        string[] mapas = MapaRutas.TortugasDisponibles().ToArray();
         for (int i = 0; i < mapas.Length; i++)
             AsegurarBarbosaEn(mapas[i]);
     }
@@ -240,7 +240,7 @@ public static class TortugaHub
 
     private static void AsegurarCalderosIndependientes()
     {
-        string[] mapas = MapaRutas.TortugasDisponibles();
+        string[] mapas = MapaRutas.TortugasDisponibles().ToArray();
         for (int i = 0; i < mapas.Length; i++)
             AsegurarCalderoEn(mapas[i]);
     }

@@ -74,7 +74,7 @@ namespace UnityEngine
         }
         internal static void CambioActivo(GameObject g, bool activado)
         {
-            foreach (var c in ComponentesBajo(g))
+            foreach (var c in ComponentesBajo(g).OrderBy(x => x is Behaviour b ? Orden(b) : 0))
             {
                 if (activado) { if (!despiertos.Contains(c)) Despertar(c); else if (c is Behaviour b && b.enabled) Enviar(c, "OnEnable"); }
                 else if (despiertos.Contains(c) && c is Behaviour b && b.enabled) { Enviar(c, "OnDisable"); DetenerCorrutinas(c as MonoBehaviour); }

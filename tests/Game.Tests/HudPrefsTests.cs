@@ -1,0 +1,61 @@
+using UnityEngine;
+using Xunit;
+
+public class HudPrefsTests : Entorno
+{
+    [Fact]
+    public void ValoresPorDefectoHudBloqueadoNieblaYLluviaSinAutoDisparoNiQuickSlots()
+    {
+        Assert.True(HudPrefs.UiBloqueado);
+        Assert.True(HudPrefs.EfectoNiebla);
+        Assert.True(HudPrefs.EfectoLluviaBono);
+        Assert.False(HudPrefs.AutoDisparoBalas);
+        Assert.False(HudPrefs.AutoDisparoCohetes);
+        Assert.False(HudPrefs.ActivoPolvora);
+        Assert.Equal(0, HudPrefs.ClaseMunicion);
+        Assert.Equal("", HudPrefs.GetQuickSlot(0));
+        Assert.Equal(Vector2.zero, HudPrefs.OffsetPopup("balas"));
+    }
+
+    [Fact]
+    public void LoGuardadoSobreviveAlReinicioYResetUiSoloDevuelveLasPosiciones()
+    {
+        HudPrefs.UiBloqueado = false;
+        HudPrefs.EfectoNiebla = false;
+        HudPrefs.AutoDisparoCohetes = true;
+        HudPrefs.ClaseArpon = 2;
+        HudPrefs.SetQuickSlot(3, "bala:3");
+        HudPrefs.UiHotbarOffsetX = 40f;
+        HudPrefs.UiHotbarOffsetY = -12.5f;
+        HudPrefs.SetOffsetPopup("items", new Vector2(20f, -10f));
+        HudPrefs.SetOffsetPopup("arpones", new Vector2(5f, 6f));
+
+        PlayerPrefs.Recargar();   // what a new run reads from disk
+        Assert.False(HudPrefs.UiBloqueado);
+        Assert.False(HudPrefs.EfectoNiebla);
+        Assert.True(HudPrefs.AutoDisparoCohetes);
+        Assert.Equal(2, HudPrefs.ClaseArpon);
+        Assert.Equal("bala:3", HudPrefs.GetQuickSlot(3));
+        Assert.Equal(40f, HudPrefs.UiHotbarOffsetX);
+        Assert.Equal(-12.5f, HudPrefs.UiHotbarOffsetY);
+        Assert.Equal(new Vector2(20f, -10f), HudPrefs.OffsetPopup("items"));
+
+        HudPrefs.ResetUiLayout();
+        PlayerPrefs.Recargar();
+        Assert.Equal(0f, HudPrefs.UiHotbarOffsetX);
+        Assert.Equal(0f, HudPrefs.UiHotbarOffsetY);
+        Assert.Equal(Vector2.zero, HudPrefs.OffsetPopup("items"));
+        Assert.Equal(Vector2.zero, HudPrefs.OffsetPopup("arpones"));
+        Assert.False(HudPrefs.UiBloqueado);
+        Assert.Equal("bala:3", HudPrefs.GetQuickSlot(3));
+    }
+
+    [Fact]
+    public void UnQuickSlotVaciadoSigueVacio()
+    {
+        HudPrefs.SetQuickSlot(0, "cohete");
+        HudPrefs.SetQuickSlot(0, "");
+        PlayerPrefs.Recargar();
+        Assert.Equal("", HudPrefs.GetQuickSlot(0));
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+/// <summary>Tiny HTTP server on 127.0.0.1 (random port) for tests: answers every request with the body the test gives, and counts requests.</summary>
+public sealed class ServidorHttpPrueba : IDisposable
+{
+    readonly HttpListener http = new HttpListener();
+    int peticiones;
+    public string Base { get; }
+    public int Peticiones => Volatile.Read(ref peticiones);
+
+    public ServidorHttpPrueba(Func<string, byte[]> responder)
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int puerto = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        Base = "http://127.0.0.1:" + puerto + "/juego";
+        http.Prefixes.Add("http://127.0.0.1:" + puerto + "/");
+        http.Start();
+        new Thread(() =>
+        {
+            while (http.IsListening)
+            {
+                HttpListenerContext c;
+                try { c = http.GetContext(); } catch { return; }
+                Interlocked.Increment(ref peticiones);
+                byte[] cuerpo = responder(c.Request.Url.AbsolutePath);
+                if (cuerpo == null) c.Response.StatusCode = 404;
+                else c.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
+                c.Response.Close();
+            }
+        }) { IsBackground = true }.Start();
+    }
+
+    public void Dispose() => http.Close();
+}

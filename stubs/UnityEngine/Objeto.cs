@@ -170,22 +170,17 @@ namespace UnityEngine
 
         public static GameObject Find(string nombre)
         {
+            bool desdeRaiz = nombre.StartsWith("/");
+            var partes = nombre.Trim('/').Split('/');
             foreach (var g in Motor.Objetos())
             {
-                if (!g.activeInHierarchy) continue;
-                if (nombre.Contains('/')) { if (g.transform.parent == null) { var r = RutaDesde(g, nombre.TrimStart('/')); if (r != null) return r; } }
-                else if (g.name == nombre) return g;
+                if (!g.activeInHierarchy || g.name != partes[partes.Length - 1]) continue;
+                var t = g.transform;
+                int i = partes.Length - 2;
+                for (; i >= 0; i--) { t = t.parent; if (t == null || t.name != partes[i]) break; }
+                if (i < 0 && (!desdeRaiz || t.parent == null)) return g;
             }
             return null;
-        }
-        static GameObject RutaDesde(GameObject raiz, string ruta)
-        {
-            int i = ruta.IndexOf('/');
-            string primero = i < 0 ? ruta : ruta.Substring(0, i);
-            if (raiz.name != primero) return null;
-            if (i < 0) return raiz;
-            var t = raiz.transform.Find(ruta.Substring(i + 1));
-            return t != null && t.gameObject.activeInHierarchy ? t.gameObject : null;
         }
         public static GameObject FindGameObjectWithTag(string t) => Motor.Objetos().FirstOrDefault(g => g.activeInHierarchy && g.tag == t);
         public static GameObject[] FindGameObjectsWithTag(string t) => Motor.Objetos().Where(g => g.activeInHierarchy && g.tag == t).ToArray();

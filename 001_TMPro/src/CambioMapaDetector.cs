@@ -33,8 +33,6 @@ public class CambioMapaDetector : MonoBehaviour
             return;
         }
 
-        var cambioMapa = other.GetComponentInParent<JugadorCambioMapa>();
-        if (cambioMapa != null)
-            cambioMapa.MostrarVentanaCambio(direccion);
+        GestorMapas.instancia?.MostrarVentanaCambio(direccion.ToString().ToLowerInvariant(), jugadorDatos?.MapaEfectivo());
     }
 }

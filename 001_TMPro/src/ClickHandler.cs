@@ -516,7 +516,7 @@ public class ClickHandler : MonoBehaviour
             speed = speedBase;
     }
 
-    void IniciarNavegacionA(Vector2 destino)
+    public void IniciarNavegacionA(Vector2 destino)
     {
         var dbg = GetComponent<JugadorDatos>();
         if (dbg != null && dbg.SnapMapaActivo)

@@ -1338,7 +1338,6 @@ public class JugadorVida : NetworkBehaviour
         GestorMapas.instancia?.OcultarVentanaCambio();
         BarbosaViajeUI.CerrarSiAbierto();
         CalderoUI.CerrarSiAbierto();
-        GetComponent<JugadorCambioMapa>()?.CancelarCambio();
     }
 
     // Reaparecer

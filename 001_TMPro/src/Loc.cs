@@ -276,6 +276,18 @@ public static class Loc
         { "clan.tower_wait", "Slot {0}: libre en {1} min", "Slot {0}: free in {1} min" },
         { "clan.towers_full", "Todos los slots están ocupados.", "All slots are taken." },
         { "clan.conquer_first", "Tu clan debe conquistar esta isla primero.", "Your clan must conquer this island first." },
+        { "evento.titulo", "Evento", "Event" },
+        { "evento.tiempo", "Tiempo: {0}:{1:00}", "Time: {0}:{1:00}" },
+        { "evento.esbirros", "Esbirros", "Minions" },
+        { "evento.bala", "Bala de evento: {0} (x{1:0.#})", "Event shot: {0} (x{1:0.#})" },
+        { "barbosa.title", "Barbosa: ¿a dónde navegamos?", "Barbosa: where do we sail?" },
+        { "mapa.world_title", "Mapa del mundo", "World map" },
+        { "bono.wave", "Oleada {0}/{1}", "Wave {0}/{1}" },
+        { "bono.final", "¡Oleada final!", "Final wave!" },
+        { "bono.left", "Quedan {0} enemigos", "{0} enemies left" },
+        { "bono.next", "¡Oleada superada! Llega la siguiente…", "Wave cleared! The next one is coming…" },
+        { "bono.loot", "Botín de la oleada {0}", "Wave {0} loot" },
+        { "bono.done", "¡Mapa bono completado!", "Bonus map cleared!" },
     };
 
     // Avisos fijos en español que envían el servidor o el propio juego.
@@ -317,6 +329,9 @@ public static class Loc
         { "No puedes entrar dos veces a la vez.", "You can't enter twice at once." },
         { "¡Tienes que ganar Shutterbug y Barril de ron otra vez antes de bucear!", "You must win Shutterbug and Rum Barrel again before diving!" },
         { "No tienes monedas suficientes para viajar.", "You don't have enough coins to travel." },
+        { "El servidor se reiniciará en 10 segundos. Guarda tu posición.", "The server restarts in 10 seconds. Save your position." },
+        { "El servidor se reiniciará en 1 minuto.", "The server restarts in 1 minute." },
+        { "El servidor se está reiniciando. Serás desconectado.", "The server is restarting. You will be disconnected." },
     };
 
     // Avisos con datos: patrón en español → formato inglés ({1}, {2}… son los grupos, también traducidos).
@@ -337,5 +352,7 @@ public static class Loc
         { @"^ID (.+) copiado\.$", "ID {1} copied." },
         { @"^La Isla del (.+) fue tomada por (.+)$", "The island of {1} was taken by {2}" },
         { @"^La isla del mapa (.+) está bajo ataque$", "The island of map {1} is under attack" },
+        { @"^Faltan (\d+) para que aparezca (.+)$", "{1} left until {2} appears" },
+        { @"^El servidor se reiniciará en (\d+) minutos\.$", "The server restarts in {1} minutes." },
     };
 }

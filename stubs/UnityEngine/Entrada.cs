@@ -67,6 +67,8 @@ namespace UnityEngine
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
         public static bool anyKeyDown => abajo.Count > 0;
+        /// <summary>No mouse wheel on the console device.</summary>
+        public static Vector2 mouseScrollDelta => Vector2.zero;
         /// <summary>No touch screen here.</summary>
         public static int touchCount => 0;
         public static Touch GetTouch(int indice) => throw new System.ArgumentException("Index out of bounds.");

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -10,6 +12,8 @@ public sealed class ServidorHttpPrueba : IDisposable
     int peticiones;
     public string Base { get; }
     public int Peticiones => Volatile.Read(ref peticiones);
+    /// <summary>Each request as "path?body" (the form fields of a POST), in arrival order.</summary>
+    public readonly ConcurrentQueue<string> Recibidas = new ConcurrentQueue<string>();
 
     public ServidorHttpPrueba(Func<string, byte[]> responder)
     {
@@ -26,6 +30,8 @@ public sealed class ServidorHttpPrueba : IDisposable
             {
                 HttpListenerContext c;
                 try { c = http.GetContext(); } catch { return; }
+                using (var lector = new StreamReader(c.Request.InputStream))
+                    Recibidas.Enqueue(c.Request.Url.AbsolutePath + "?" + lector.ReadToEnd());
                 Interlocked.Increment(ref peticiones);
                 byte[] cuerpo = responder(c.Request.Url.AbsolutePath);
                 if (cuerpo == null) c.Response.StatusCode = 404;

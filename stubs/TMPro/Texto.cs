@@ -10,7 +10,7 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
-        Bottom = 1026, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100
+        BottomLeft = 1025, Bottom = 1026, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100
     }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }

@@ -14,6 +14,8 @@ public sealed class ServidorHttpPrueba : IDisposable
     public int Peticiones => Volatile.Read(ref peticiones);
     /// <summary>Each request as "path?body" (the form fields of a POST), in arrival order.</summary>
     public readonly ConcurrentQueue<string> Recibidas = new ConcurrentQueue<string>();
+    /// <summary>Body of the last POST (form fields as sent).</summary>
+    public string UltimoPost { get; private set; }
 
     public ServidorHttpPrueba(Func<string, byte[]> responder)
     {
@@ -31,7 +33,11 @@ public sealed class ServidorHttpPrueba : IDisposable
                 HttpListenerContext c;
                 try { c = http.GetContext(); } catch { return; }
                 using (var lector = new StreamReader(c.Request.InputStream))
-                    Recibidas.Enqueue(c.Request.Url.AbsolutePath + "?" + lector.ReadToEnd());
+                {
+                    string cuerpoPedido = lector.ReadToEnd();
+                    Recibidas.Enqueue(c.Request.Url.AbsolutePath + "?" + cuerpoPedido);
+                    if (c.Request.HttpMethod == "POST") UltimoPost = cuerpoPedido;
+                }
                 Interlocked.Increment(ref peticiones);
                 byte[] cuerpo = responder(c.Request.Url.AbsolutePath);
                 if (cuerpo == null) c.Response.StatusCode = 404;

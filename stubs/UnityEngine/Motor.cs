@@ -125,6 +125,12 @@ namespace UnityEngine
             void Rec(Transform t) { t.gameObject.escena = EscenaPersistente; foreach (var h in t.hijos) Rec(h); }
             Rec(g.transform.root);
         }
+        /// <summary>Destroys every object, DontDestroyOnLoad ones too, and drops pending work (a fresh engine between tests).</summary>
+        public static void DestruirTodo()
+        {
+            foreach (var g in Objetos().Where(g => g.transform.parent == null).ToArray()) DestruirYa(g);
+            rutinas.Clear(); invocaciones.Clear(); porDestruir.Clear();
+        }
         /// <summary>Destroys every object that is not DontDestroyOnLoad (scene change).</summary>
         public static void DescargarEscena()
         {

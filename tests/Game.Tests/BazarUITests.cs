@@ -67,8 +67,8 @@ public class BazarUITests : Entorno
         _consola.Ejecutar("clic BtnPujar_2");             // campo vacío: la mínima siguiente
         Assert.Equal("¡Pujando!", Lider(2));
         Assert.False(Pujar(2).interactable);
-        Esperar(() => srv.UltimoPost != null && Lider(2) != "¡Pujando!");
-        Assert.Contains("loteId=2&monto=301", srv.UltimoPost);
+        Esperar(() => ServidorHttpPrueba.Pedido(srv, "pujar_subasta") != null && Lider(2) != "¡Pujando!");
+        Assert.Contains("loteId=2&monto=301", ServidorHttpPrueba.Pedido(srv, "pujar_subasta"));
         // El servidor aún nombra a Ana, pero la puja fue aceptada: el jugador queda como líder.
         Assert.Equal("¡Vas ganando! (301)", Lider(2));
         Assert.True(Pujar(2).interactable);
@@ -85,8 +85,8 @@ public class BazarUITests : Entorno
             ",{\"id\":2,\"nombre\":\"Perlas\",\"cantidad\":1,\"lider_id\":9,\"lider_nombre\":\"Ana\",\"monto\":400}]}");
         _consola.Ejecutar("escribir MontoPuja_2 350");
         _consola.Ejecutar("clic BtnPujar_2");
-        Esperar(() => srv.UltimoPost != null && Lider(2) != "¡Pujando!");
-        Assert.Contains("monto=350", srv.UltimoPost);
+        Esperar(() => ServidorHttpPrueba.Pedido(srv, "pujar_subasta") != null && Lider(2) != "¡Pujando!");
+        Assert.Contains("monto=350", ServidorHttpPrueba.Pedido(srv, "pujar_subasta"));
         Assert.Equal("Va ganando Ana (400)", Lider(2));
         Assert.True(Pujar(2).interactable);
     }

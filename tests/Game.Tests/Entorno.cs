@@ -16,6 +16,8 @@ public abstract class Entorno : IDisposable
 
     public virtual void Dispose()
     {
+        if (Mirror.NetworkServer.active || Mirror.NetworkClient.active) Mirror.NetworkManager.singleton?.StopHost();
+        Motor.DestruirTodo();
         try { Directory.Delete(Application.CarpetaDatos, true); } catch (IOException) { }
         PlayerPrefs.Recargar();
     }

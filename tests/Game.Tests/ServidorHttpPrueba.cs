@@ -14,8 +14,9 @@ public sealed class ServidorHttpPrueba : IDisposable
     public int Peticiones => Volatile.Read(ref peticiones);
     /// <summary>Each request as "path?body" (the form fields of a POST), in arrival order.</summary>
     public readonly ConcurrentQueue<string> Recibidas = new ConcurrentQueue<string>();
-    /// <summary>Body of the last POST (form fields as sent).</summary>
-    public string UltimoPost { get; private set; }
+    /// <summary>The last request to the named endpoint, as "path?body" (null if none came).</summary>
+    public static string Pedido(ServidorHttpPrueba srv, string endpoint) =>
+        System.Linq.Enumerable.LastOrDefault(srv.Recibidas, r => r.Contains("/" + endpoint + ".php"));
 
     public ServidorHttpPrueba(Func<string, byte[]> responder)
     {
@@ -36,7 +37,6 @@ public sealed class ServidorHttpPrueba : IDisposable
                 {
                     string cuerpoPedido = lector.ReadToEnd();
                     Recibidas.Enqueue(c.Request.Url.AbsolutePath + "?" + cuerpoPedido);
-                    if (c.Request.HttpMethod == "POST") UltimoPost = cuerpoPedido;
                 }
                 Interlocked.Increment(ref peticiones);
                 byte[] cuerpo = responder(c.Request.Url.AbsolutePath);

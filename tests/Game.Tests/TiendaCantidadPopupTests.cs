@@ -40,9 +40,9 @@ public class TiendaCantidadPopupTests : Entorno
         consola.Ejecutar("clic BtnMenos");
 
         consola.Ejecutar("clic BtnComprarCantidad");
-        for (int i = 0; i < 500 && srv.UltimoPost == null; i++) { Motor.Cuadro(); Thread.Sleep(5); }
-        Assert.Contains("idItem=4", srv.UltimoPost);
-        Assert.Contains("unidades=31", srv.UltimoPost);
+        for (int i = 0; i < 500 && ServidorHttpPrueba.Pedido(srv, "comprar_recurso") == null; i++) { Motor.Cuadro(); Thread.Sleep(5); }
+        Assert.Contains("idItem=4", ServidorHttpPrueba.Pedido(srv, "comprar_recurso"));
+        Assert.Contains("unidades=31", ServidorHttpPrueba.Pedido(srv, "comprar_recurso"));
         Motor.Cuadro();
         Assert.Null(_panel.transform.Find("TiendaCantidadPopup"));
     }

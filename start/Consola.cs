@@ -1,5 +1,6 @@
 // The input device stand-in: the console. Each typed line is one action, taken between frames:
-//   clic NOMBRE | escribir NOMBRE TEXTO | enviar NOMBRE | tecla KEYCODE | mar X Y | esperar SEGUNDOS | ver | salir
+//   clic NOMBRE | escribir NOMBRE TEXTO | borrar NOMBRE | enviar NOMBRE | tecla KEYCODE | mar X Y | esperar SEGUNDOS | ver | salir
+// NOMBRE is an active object's name, or a path of names ("VentanaOlvidePassword/Panel/BtnEnviar") when several share one.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -40,6 +41,7 @@ public class Consola
         {
             case "clic": Clic(arg); break;
             case "escribir": Campo(arg)?.Escribir(resto); break;
+            case "borrar": { var c = Campo(arg); if (c != null) c.text = ""; break; }
             case "enviar": Campo(arg)?.Enviar(); break;
             case "tecla":
                 if (Enum.TryParse(arg, true, out KeyCode k)) Input.PulsarTecla(k); else Console.WriteLine("> tecla desconocida: " + arg);
@@ -53,15 +55,23 @@ public class Consola
             case "esperar": esperarHasta = Time.realtimeSinceStartup + Num(arg); break;
             case "ver": Ver(); break;
             case "salir": Application.Quit(); break;
-            default: Console.WriteLine("> órdenes: clic, escribir, enviar, tecla, mar, esperar, ver, salir"); break;
+            default: Console.WriteLine("> órdenes: clic, escribir, borrar, enviar, tecla, mar, esperar, ver, salir"); break;
         }
     }
 
     static float Num(string s) => float.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var f) ? f : 0f;
 
-    static GameObject Buscar(string nombre) =>
-        UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Select(t => t.gameObject)
-            .LastOrDefault(g => g.activeInHierarchy && g.name == nombre);
+    static GameObject Buscar(string nombre)
+    {
+        var partes = nombre.Split('/');
+        bool Coincide(Transform t)
+        {
+            for (int i = partes.Length - 1; i >= 0; i--, t = t.parent)
+                if (t == null || t.name != partes[i]) return false;
+            return true;
+        }
+        return UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).LastOrDefault(Coincide)?.gameObject;
+    }
 
     static TMP_InputField Campo(string nombre)
     {
@@ -85,15 +95,47 @@ public class Consola
             foreach (var c in h) c.OnPointerClick(datos);
             return;
         }
+        var sel = g.GetComponent<UnityEngine.UI.Selectable>();
+        if (sel != null && sel.IsInteractable()) { sel.Select(); (sel as TMP_InputField)?.ActivateInputField(); return; }
         Console.WriteLine("> " + nombre + " no responde a clics");
     }
 
-    /// <summary>Prints the texts of the visible UI, one line each, with the object's name.</summary>
+    /// <summary>Prints the visible UI in hierarchy order, one line each with the object's name (the name to type):
+    /// input fields with their placeholder and text, buttons and toggles with their label, and the other texts.</summary>
     public static void Ver()
     {
-        foreach (var t in UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None))
-            if (!string.IsNullOrWhiteSpace(t.text)) Console.WriteLine("  [" + t.gameObject.name + "] " + t.text.Replace("\n", " / "));
-        foreach (var c in UnityEngine.Object.FindObjectsByType<TMP_InputField>(FindObjectsSortMode.None))
-            Console.WriteLine("  [" + c.gameObject.name + "] campo: " + c.text);
+        Console.WriteLine("  (escena " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + ")");
+        foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.parent == null)) Ver(t);
     }
+
+    static void Ver(Transform t)
+    {
+        var g = t.gameObject;
+        if (!g.activeInHierarchy) return;
+        if (g.TryGetComponent(out TMP_InputField c))
+        {
+            string valor = c.contentType == TMP_InputField.ContentType.Password ? new string('*', c.text.Length) : c.text;
+            Console.WriteLine("  campo [" + g.name + "] (" + Limpio((c.placeholder as TMP_Text)?.text) + "): " + valor);
+            foreach (var o in g.GetComponentsInChildren<UnityEngine.UI.Button>())
+                Console.WriteLine("  botón [" + g.name + "/" + o.gameObject.name + "] " + Etiqueta(o.gameObject));
+            return;
+        }
+        if (g.TryGetComponent(out UnityEngine.UI.Button b))
+        {
+            Console.WriteLine("  botón [" + g.name + "] " + Etiqueta(g) + (b.IsInteractable() ? "" : " (inactivo)"));
+            return;
+        }
+        if (g.TryGetComponent(out UnityEngine.UI.Toggle k))
+        {
+            Console.WriteLine("  casilla [" + g.name + "] " + (k.isOn ? "[x] " : "[ ] ") + Etiqueta(g));
+            return;
+        }
+        if (g.TryGetComponent(out TMP_Text x) && x.enabled && Limpio(x.text) != "") Console.WriteLine("  [" + g.name + "] " + Limpio(x.text));
+        for (int i = 0; i < t.childCount; i++) Ver(t.GetChild(i));
+    }
+
+    static string Etiqueta(GameObject g) =>
+        string.Join(" ", g.GetComponentsInChildren<TMP_Text>().Select(x => Limpio(x.text)).Where(x => x != ""));
+
+    static string Limpio(string s) => (s ?? "").Replace("\u200B", "").Replace("\n", " / ").Trim();
 }

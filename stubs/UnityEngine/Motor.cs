@@ -21,11 +21,13 @@ namespace UnityEngine
         internal static void Registrar(GameObject g) => objetos.Add(g);
         internal static IEnumerable<GameObject> Objetos() => objetos.Where(g => !g.destruido).ToArray();
 
+        /// <summary>Assets are never found: Unity's Find* returns no prefabs and no HideFlags.DontSave objects; here that is whatever hangs from a root marked DontSave (the start's prefab holder).</summary>
+        internal static bool EsRecurso(GameObject g) => (g.transform.root.gameObject.hideFlags & HideFlags.DontSave) == HideFlags.DontSave;
         internal static IEnumerable<T> Buscar<T>(bool inactivos)
         {
             foreach (var g in Objetos())
             {
-                if (!inactivos && !g.activeInHierarchy) continue;
+                if (!inactivos && !g.activeInHierarchy || EsRecurso(g)) continue;
                 foreach (var c in g.GetComponents<T>())
                     if (inactivos || !(c is Behaviour b) || b.enabled) yield return c;
             }
@@ -74,16 +76,17 @@ namespace UnityEngine
         }
         internal static void CambioActivo(GameObject g, bool activado)
         {
-            foreach (var c in ComponentesBajo(g).OrderBy(x => x is Behaviour b ? Orden(b) : 0))
+            foreach (var c in ComponentesBajo(g, true).OrderBy(x => x is Behaviour b ? Orden(b) : 0))
             {
                 if (activado) { if (!despiertos.Contains(c)) Despertar(c); else if (c is Behaviour b && b.enabled) Enviar(c, "OnEnable"); }
                 else if (despiertos.Contains(c) && c is Behaviour b && b.enabled) { Enviar(c, "OnDisable"); DetenerCorrutinas(c as MonoBehaviour); }
             }
         }
-        static List<Component> ComponentesBajo(GameObject g)
+        /// <summary>The components of g and its children; with soloActivos, children that are inactive themselves are left out with their subtree (their state does not change with g's).</summary>
+        static List<Component> ComponentesBajo(GameObject g, bool soloActivos = false)
         {
             var lista = new List<Component>();
-            void Rec(Transform t) { lista.AddRange(t.gameObject.componentes); foreach (var h in t.hijos.ToArray()) Rec(h); }
+            void Rec(Transform t) { lista.AddRange(t.gameObject.componentes); foreach (var h in t.hijos.ToArray()) if (!soloActivos || h.gameObject.activeSelf) Rec(h); }
             Rec(g.transform);
             return lista;
         }
@@ -151,7 +154,7 @@ namespace UnityEngine
             if (padre != null) t.SetParent(padre, mundo && pos == null);
             if (pos != null) { t.position = pos.Value; t.rotation = rot.Value; }
             copia.name = origen.name + "(Clone)";
-            if (copia.activeInHierarchy) foreach (var c in ComponentesBajo(copia)) Despertar(c);
+            if (copia.activeInHierarchy) foreach (var c in ComponentesBajo(copia, true)) Despertar(c);
             return original is Component ? (Object)mapa[original] : copia;
         }
         static GameObject CopiarJerarquia(GameObject g, Dictionary<object, object> mapa)

@@ -40,9 +40,14 @@ public sealed class ServidorHttpPrueba : IDisposable
                 }
                 Interlocked.Increment(ref peticiones);
                 byte[] cuerpo = responder(c.Request.Url.AbsolutePath);
-                if (cuerpo == null) c.Response.StatusCode = 404;
-                else c.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
-                c.Response.Close();
+                try
+                {
+                    if (cuerpo == null) c.Response.StatusCode = 404;
+                    else c.Response.OutputStream.Write(cuerpo, 0, cuerpo.Length);
+                    c.Response.Close();
+                }
+                catch (ObjectDisposedException) { }
+                catch (HttpListenerException) { }
             }
         }) { IsBackground = true }.Start();
     }

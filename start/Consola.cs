@@ -1,5 +1,5 @@
 // The input device stand-in: the console. Each typed line is one action, taken between frames:
-//   clic NOMBRE | escribir NOMBRE TEXTO | borrar NOMBRE | enviar NOMBRE | tecla KEYCODE | mar X Y | esperar SEGUNDOS | ver | salir
+//   clic NOMBRE | escribir NOMBRE TEXTO | borrar NOMBRE | enviar NOMBRE | tecla KEYCODE | mar X Y | esperar SEGUNDOS | ver | barco | salir
 // NOMBRE is an active object's name, or a path of names ("VentanaOlvidePassword/Panel/BtnEnviar") when several share one.
 using System;
 using System.Collections.Concurrent;
@@ -54,8 +54,9 @@ public class Consola
                 break;
             case "esperar": esperarHasta = Time.realtimeSinceStartup + Num(arg); break;
             case "ver": Ver(); break;
+            case "barco": Barco(); break;
             case "salir": Application.Quit(); break;
-            default: Console.WriteLine("> órdenes: clic, escribir, borrar, enviar, tecla, mar, esperar, ver, salir"); break;
+            default: Console.WriteLine("> órdenes: clic, escribir, borrar, enviar, tecla, mar, esperar, ver, barco, salir"); break;
         }
     }
 
@@ -132,6 +133,21 @@ public class Consola
         }
         if (g.TryGetComponent(out TMP_Text x) && x.enabled && Limpio(x.text) != "") Console.WriteLine("  [" + g.name + "] " + Limpio(x.text));
         for (int i = 0; i < t.childCount; i++) Ver(t.GetChild(i));
+    }
+
+    /// <summary>The local ship: owner, map, world position (and whether that point is sea or land), HP.</summary>
+    public static void Barco()
+    {
+        var j = JugadorDatos.localJugador;
+        if (j == null) { Console.WriteLine("> no hay barco local"); return; }
+        var ci = System.Globalization.CultureInfo.InvariantCulture;
+        Vector3 p = j.transform.position, l = j.transform.localPosition;
+        var mapa = j.transform.parent;
+        string suelo = mapa == null ? "fuera de mapa" : SpawnZonaMapa.EsSoloTierra(mapa, l) ? "en tierra" : "en el mar";
+        var vida = j.GetComponent<JugadorVida>();
+        Console.WriteLine("  barco de " + GuardadoTemporal.usuario + " (id " + j.idUsuario + ") en " + j.mapaActual + " (" + (mapa != null ? mapa.name : "-") + "), " + suelo);
+        Console.WriteLine(string.Format(ci, "  posición ({0:0.##}, {1:0.##}), en el mapa ({2:0.##}, {3:0.##})", p.x, p.y, l.x, l.y));
+        if (vida != null) Console.WriteLine("  HP " + vida.hp + " / " + vida.hpMax + (vida.estaMuerto ? " (hundido)" : ""));
     }
 
     static string Etiqueta(GameObject g) =>

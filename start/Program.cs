@@ -27,8 +27,8 @@ public static class Program
         while (!Motor.Saliendo)
         {
             float inicio = Time.realtimeSinceStartup;
-            consola.Atender();
             Motor.Cuadro();
+            consola.Atender();   // after the frame: the first action meets a scene that has run its Start
             int fps = Application.targetFrameRate > 0 ? Application.targetFrameRate : 60;
             int resto = (int)((1f / fps - (Time.realtimeSinceStartup - inicio)) * 1000f);
             if (resto > 0) Thread.Sleep(resto);

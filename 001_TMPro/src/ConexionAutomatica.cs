@@ -74,6 +74,8 @@ public class ConexionAutomatica : MonoBehaviour
     void Start()
     {
         if (DedicatedServerBootstrap.EsServidorDedicado) return;
+        // Una nueva entrada al mapa (tras salir al login) ya no es la salida anterior.
+        SalidaVoluntaria = false;
 
         // If the scene loads with a live client already in the world, the player is marked as
         // present and no new connection is started.

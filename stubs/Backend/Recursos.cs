@@ -149,7 +149,7 @@ public static class Recursos
         };
     });
 
-    /// <summary>Ocho ranuras de cubierta (oro/perla); cada una suma los bonos de su tier del archivo de datos.</summary>
+    /// <summary>Ocho ranuras de cubierta (oro/perla); cada una suma los bonos de su tier del archivo de datos (fracciones: 0.02 = +2 %).</summary>
     static object ObtenerCubiertas(Estado e, Peticion p) => ConCuenta(e, p, c =>
     {
         var slots = new JsonObject();
@@ -163,7 +163,7 @@ public static class Recursos
         }
         var bonos = new JsonObject();
         foreach (var k in new[] { "vida", "danio", "danio_npc", "danio_pvp", "defensa", "pel", "oro", "exp" })
-            bonos[k] = Math.Round(1 + suma.GetValueOrDefault(k), 4);
+            bonos[k] = Math.Round(suma.GetValueOrDefault(k), 4);   // fracción añadida (0 = sin cubiertas): el juego multiplica por 1 + bono
         return new JsonObject
         {
             ["ok"] = true, ["slots"] = slots, ["bonos"] = bonos, ["cubierta_huesos"] = e.Beneficio(c, "cubierta_huesos"),

@@ -406,7 +406,8 @@ namespace Mirror
                 }
         }
 
-        // ---- SyncVar hooks: after each frame, each hooked [SyncVar] field is compared with its last seen value; hooks run on objects the client has started ----
+        // ---- SyncVar hooks: after each frame, each hooked [SyncVar] field is compared with its last seen value; hooks run on objects the client has started,
+        //      and in host mode on every spawned object (Mirror's setter calls the hook when NetworkServer.activeHost); a dedicated server runs none ----
         static readonly Dictionary<Type, (FieldInfo campo, MethodInfo gancho)[]> marcados = new Dictionary<Type, (FieldInfo campo, MethodInfo gancho)[]>();
         const BindingFlags Todos = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
@@ -447,7 +448,7 @@ namespace Mirror
         static void CompararSyncVars()
         {
             foreach (var id in NetworkServer.spawned.Values.ToArray())
-                if (id) foreach (var b in id.comportamientos) if (b) Mirar(b, id.esCliente);
+                if (id) foreach (var b in id.comportamientos) if (b) Mirar(b, id.esCliente || NetworkServer.activeHost);
         }
     }
 }

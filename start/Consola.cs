@@ -1,5 +1,5 @@
 // The input device stand-in: the console. Each typed line is one action, taken between frames:
-//   clic NOMBRE | escribir NOMBRE TEXTO | borrar NOMBRE | enviar NOMBRE | tecla KEYCODE | mar X Y | esperar SEGUNDOS | ver | barco | salir
+//   clic NOMBRE | arrastrar NOMBRE DX DY | escribir NOMBRE TEXTO | borrar NOMBRE | enviar NOMBRE | tecla KEYCODE | mar X Y | esperar SEGUNDOS | ver | barco | salir
 // NOMBRE is an active object's name, or a path of names ("VentanaOlvidePassword/Panel/BtnEnviar") when several share one.
 using System;
 using System.Collections.Concurrent;
@@ -39,7 +39,8 @@ public class Consola
         string orden = p[0].ToLowerInvariant(), arg = p.Length > 1 ? p[1] : "", resto = p.Length > 2 ? p[2] : "";
         switch (orden)
         {
-            case "clic": Clic(arg); break;
+            case "clic": Clic(p.Length > 2 ? arg + " " + resto : arg); break; // a name may hold spaces ("BotonCambiar Mapa")
+            case "arrastrar": Arrastrar(arg, resto); break;
             case "escribir": Campo(arg)?.Escribir(resto); break;
             case "borrar": { var c = Campo(arg); if (c != null) c.text = ""; break; }
             case "enviar": Campo(arg)?.Enviar(); break;
@@ -56,7 +57,7 @@ public class Consola
             case "ver": Ver(); break;
             case "barco": Barco(); break;
             case "salir": Application.Quit(); break;
-            default: Console.WriteLine("> órdenes: clic, escribir, borrar, enviar, tecla, mar, esperar, ver, barco, salir"); break;
+            default: Console.WriteLine("> órdenes: clic, arrastrar, escribir, borrar, enviar, tecla, mar, esperar, ver, barco, salir"); break;
         }
     }
 
@@ -99,6 +100,27 @@ public class Consola
         var sel = g.GetComponent<UnityEngine.UI.Selectable>();
         if (sel != null && sel.IsInteractable()) { sel.Select(); (sel as TMP_InputField)?.ActivateInputField(); return; }
         Console.WriteLine("> " + nombre + " no responde a clics");
+    }
+
+    /// <summary>Drags a UI object by DX DY screen pixels with the pointer, as a mouse does: begin, a few moves, end
+    /// (to the first enabled drag handler on the object or its parents).</summary>
+    static void Arrastrar(string nombre, string delta)
+    {
+        var g = Buscar(nombre);
+        if (g == null) { Console.WriteLine("> no hay " + nombre); return; }
+        var d = delta.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var paso = new Vector2(Num(d.ElementAtOrDefault(0)), Num(d.ElementAtOrDefault(1))) / 4f;
+        for (var t = g.transform; t != null; t = t.parent)
+        {
+            var h = t.GetComponents<MonoBehaviour>().Where(m => m.isActiveAndEnabled && m is IDragHandler).ToArray();
+            if (h.Length == 0) continue;
+            var datos = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = t.position };
+            foreach (var b in h.OfType<IBeginDragHandler>()) b.OnBeginDrag(datos);
+            for (int i = 0; i < 4; i++) { datos.position += paso; foreach (var m in h.OfType<IDragHandler>()) m.OnDrag(datos); }
+            foreach (var e in h.OfType<IEndDragHandler>()) e.OnEndDrag(datos);
+            return;
+        }
+        Console.WriteLine("> " + nombre + " no se puede arrastrar");
     }
 
     /// <summary>Prints the visible UI in hierarchy order, one line each with the object's name (the name to type):

@@ -95,6 +95,7 @@ public partial class LocalBattleOverlayUI : MonoBehaviour
     Button salidaCancelarBtn;
     GameObject _marcador;
     float _proximaBusqueda;
+    bool? _bloqueoVisto;
 
     void Awake()
     {
@@ -122,6 +123,8 @@ public partial class LocalBattleOverlayUI : MonoBehaviour
         }
         ActualizarBarrasHpExp();
         TickHotkeysRapidos();
+        // Candado del HUD cambiado (botón LK/ED o Configuración): su rótulo y el arrastre de las barras le siguen.
+        if (_bloqueoVisto != HudPrefs.UiBloqueado) { _bloqueoVisto = HudPrefs.UiBloqueado; ActualizarCandadoVisual(); AsegurarDragHudSiDesbloqueado(); }
         if (!municionDirty) return;
         municionDirty = false;
         // Filas de balas según el catálogo (llega tarde al entrar al mapa).

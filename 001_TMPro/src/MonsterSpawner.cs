@@ -318,6 +318,7 @@ public class MonsterSpawner : MonoBehaviour
     {
         // Stops top-ups while the world is cleared; they restart once the reload finishes.
         CancelInvoke(nameof(VerificarYCompletar));
+        StopAllCoroutines(); // a load still running and the old reset watcher: the reload below starts one of each
 
         Monster[] todos = FindObjectsByType<Monster>(FindObjectsInactive.Include, FindObjectsSortMode.None);
         for (int i = 0; i < todos.Length; i++)

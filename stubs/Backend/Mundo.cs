@@ -46,6 +46,8 @@ public static class Mundo
     static object ObtenerServidor(Estado e, Peticion p)
     {
         long ahora = Unix(DateTime.UtcNow);
+        // Un reinicio cuya hora pasó hace rato ya terminó (un servidor que corría como host con sus jugadores se paró sin confirmarlo).
+        if (e.ReinicioEn > 0 && ahora - e.ReinicioEn > 30) e.ReinicioEn = 0;
         return new JsonObject
         {
             ["status"] = "ok", ["address"] = e.Host, ["port"] = e.PuertoJuego, ["online"] = true, ["mundo_reset"] = e.MundoReset,
@@ -139,7 +141,7 @@ public static class Mundo
                 if (c != null) e.Registrar(c, $"Moderación: {tipo} {p.S("texto")}".Trim(), "moderacion");
                 e.Avisos.Add(new JsonObject
                 {
-                    ["id"] = e.SigAviso++, ["tipo"] = tipo, ["id_usuario"] = c?.Id ?? 0,
+                    ["id"] = e.SigAviso++, ["unix"] = Unix(DateTime.UtcNow), ["tipo"] = tipo, ["id_usuario"] = c?.Id ?? 0,
                     ["usuario"] = tipo == "mod" ? (p.S("usuario") != "" ? p.S("usuario") : "MOD") : c.Usuario, ["texto"] = p.S("texto"),
                 });
                 return Ok("Aviso publicado.");
@@ -148,12 +150,14 @@ public static class Mundo
         return Fallo("Acción desconocida.");
     }
 
-    /// <summary>Avisos posteriores a «desde»; la primera consulta (desde=0) no repite sanciones viejas, solo los kicks pendientes.</summary>
+    /// <summary>Avisos posteriores a «desde»; la primera consulta (desde=0) no repite sanciones viejas: solo los kicks pendientes
+    /// y lo publicado en el último minuto.</summary>
     static object ChatAvisos(Estado e, Peticion p)
     {
         int desde = p.I("desde");
+        long reciente = Unix(DateTime.UtcNow) - 60;
         var lista = desde <= 0
-            ? e.Avisos.Where(a => Str(a["tipo"]) == "kick" && e.Cuenta(Int(a["id_usuario"]))?.KickPendiente == true)
+            ? e.Avisos.Where(a => Str(a["tipo"]) == "kick" && e.Cuenta(Int(a["id_usuario"]))?.KickPendiente == true || (long)a["unix"] >= reciente)
             : e.Avisos.Where(a => Int(a["id"]) > desde);
         return new JsonObject { ["ok"] = true, ["ultimo"] = e.SigAviso - 1, ["avisos"] = new JsonArray(lista.Select(a => a.DeepClone()).ToArray()) };
     }

@@ -1,0 +1,57 @@
+using System.Linq;
+using Mirror;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+/// <summary>Jobs 92, 93 and 95: what the admin panel (admin.php) sets in the web service reaches the game server's polls.</summary>
+public class AdminServidorTests : PartidaBase
+{
+    static int[] Ids<T>() where T : Component =>
+        Object.FindObjectsByType<T>(FindObjectsSortMode.None).Select(c => c.gameObject.GetInstanceID()).ToArray();
+
+    [Fact]
+    public void ReinicioProgramadoAvisaAlJugadorYLoDevuelveAlLogin()
+    {
+        Entrar();
+        Assert.Contains("programado", Post("admin.php", ("accion", "reinicio"), ("segundos", "2")));
+        Esperar(() => Texto("ReinicioFranja/Texto").StartsWith("El servidor se reiniciará en 10 segundos"));
+        Esperar(() => SceneManager.GetActiveScene().name == "login" && !NetworkClient.active);
+        Assert.Equal("El servidor se está reiniciando. Serás desconectado.", Texto("ReinicioFranja/Texto"));
+        Assert.True(ConexionAutomatica.SalidaVoluntaria);
+    }
+
+    [Fact]
+    public void AvisosDeModeracionLleganAlChatYElKickCallaAlJugador()
+    {
+        JugadorDatos yo = Entrar();
+        Post("admin.php", ("accion", "aviso"), ("tipo", "mod"), ("texto", "Hola marineros"));
+        Esperar(() => Texto("ChatLog").Contains("MOD: Hola marineros"));
+
+        Post("admin.php", ("accion", "aviso"), ("tipo", "kick"), ("id_usuario", yo.idUsuario.ToString()));
+        Esperar(() => Texto("ChatLog").Contains("pepe ha sido Kick"));
+        Cuadros(1.3f);   // la pausa entre mensajes de un mismo jugador
+        Ordenes("escribir ChatInput hola a todos", "enviar ChatInput");
+        Esperar(() => Texto("ChatLog").Contains("Kick del chat: sal del juego y vuelve a entrar para hablar."));
+        Assert.DoesNotContain("hola a todos", Texto("ChatLog"));
+    }
+
+    [Fact]
+    public void ReinicioDelMundoRellenaBarcosCofresYMonstruosNuevos()
+    {
+        ServidorDedicado();
+        Esperar(() => Ids<Monster>().Length > 0 && Ids<Cofre>().Length > 0);
+        Cuadros(1f);   // the watchers have read the current counter
+        int[] barcos = Ids<NPCBarco>(), cofres = Ids<Cofre>(), monstruos = Ids<Monster>();
+
+        Assert.Contains("Mundo reiniciado", Post("admin.php", ("accion", "mundo_reset")));
+        Esperar(() => !Ids<NPCBarco>().Intersect(barcos).Any() && Ids<NPCBarco>().Length == barcos.Length
+            && !Ids<Monster>().Intersect(monstruos).Any() && Ids<Monster>().Length == monstruos.Length);
+        // The chests go with it (they are topped up again on the spawner's next round).
+        Assert.Empty(Ids<Cofre>().Intersect(cofres));
+        // Both watchers (NPCs' and monsters') see the new counter: the world is still reset only once.
+        Cuadros(2.2f);
+        Assert.Equal(monstruos.Length, Ids<Monster>().Length);
+        Assert.Empty(errores);
+    }
+}

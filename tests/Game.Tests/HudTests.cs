@@ -1,0 +1,90 @@
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+/// <summary>Jobs 78, 80, 81 and 82 on the map screen, as a player at sea uses them (keys and clicks through the console).</summary>
+public class HudTests : PartidaBase
+{
+    static bool Activo(string nombre) => GameObject.Find(nombre) != null;
+
+    [Fact]
+    public void AjustesSeAbrenConSuTeclaSeReasignaYEligenGraficos()
+    {
+        Entrar();
+        Ordenes("tecla O");
+        Assert.True(Activo("ConfiguracionRoot/ConfigPanel"));
+        Ordenes("clic Cel_config/Caja", "tecla K");
+        Assert.Equal(KeyCode.K, KeybindPrefs.Get("config"));
+        Assert.Equal("K", Texto("Cel_config/Caja/Label"));
+        // The last cell of the graphics row is the highest level.
+        Ordenes("clic GfxGrid/Cel_/Caja");
+        Assert.Equal(3, GraficaCalidad.Nivel);
+
+        Ordenes("tecla O");
+        Assert.True(Activo("ConfiguracionRoot/ConfigPanel"));
+        Ordenes("tecla K");
+        Assert.False(Activo("ConfiguracionRoot/ConfigPanel"));
+    }
+
+    [Fact]
+    public void ConElCandadoAbiertoLaBarraSeArrastraYCerradoNo()
+    {
+        Entrar();
+        var fila = (RectTransform)GameObject.Find("HudHpExpRow").transform;
+        Vector2 inicio = fila.anchoredPosition;
+        Ordenes("arrastrar HudHpExpRow 40 30");
+        Assert.Equal(inicio, fila.anchoredPosition);
+
+        Ordenes("clic HudLockButton");
+        Assert.Equal("ED", Texto("HudLockButton/T"));
+        Ordenes("arrastrar HudHpExpRow 40 30");
+        Assert.Equal(inicio + new Vector2(40f, 30f), fila.anchoredPosition);
+        Assert.Equal((40f, 30f), (HudPrefs.UiHotbarOffsetX, HudPrefs.UiHotbarOffsetY));
+
+        // Locked again from the settings panel: the button follows and nothing moves.
+        Ordenes("tecla O", "clic Cel_Bloquear HUD/Caja", "tecla O");
+        Assert.Equal("LK", Texto("HudLockButton/T"));
+        Ordenes("arrastrar HudHpExpRow -100 0");
+        Assert.Equal(inicio + new Vector2(40f, 30f), fila.anchoredPosition);
+    }
+
+    [Fact]
+    public void ElAvisoSaleArribaSeVaSoloYNoEnseñaErroresInternos()
+    {
+        Entrar();
+        Ordenes("tecla O", "clic Cel_Niebla/Caja");
+        Assert.False(HudPrefs.EfectoNiebla);
+        Assert.True(Activo("PanelNotificacion"));
+        Assert.Equal("Niebla desactivada.", Texto("PanelNotificacion/TextoNotificacion"));
+        Esperar(() => !Activo("PanelNotificacion"), 4f);
+
+        NotificationManager.instance.ShowMessage("Error al guardar: mysqli no conecta");
+        Motor.Cuadro();
+        Assert.False(Activo("PanelNotificacion"));
+    }
+
+    [Fact]
+    public void LasCoordenadasDeLosBordesSiguenALaCamara()
+    {
+        JugadorDatos yo = Entrar();
+        string[] Etiquetas(string eje) => Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None)
+            .Where(t => t.name == eje && t.gameObject.activeInHierarchy).Select(t => t.text).ToArray();
+        string Columna(float x) => CodigoCuadricula.TextoXDosDigitos(CodigoCuadricula.IndiceDesdeMundo(x, -50f, 50f));
+        string Fila(float y) => CodigoCuadricula.TextoY(CodigoCuadricula.IndiceDesdeMundo(y, -50f, 50f), -50f, 50f);
+
+        Vector3 barco = yo.transform.position;
+        Esperar(() => Etiquetas("X").Contains(Columna(barco.x)) && Etiquetas("Y").Contains(Fila(barco.y)));
+        string[] antes = Etiquetas("X");
+
+        // Holding the right arrow scrolls the camera east: the columns move with it.
+        var camara = Camera.main.GetComponent<CameraController>();
+        Input.MantenerTecla(KeyCode.RightArrow, true);
+        Esperar(() => camara.PuntoMirada.x > barco.x + 6f, 6f);
+        Input.MantenerTecla(KeyCode.RightArrow, false);
+        Motor.Cuadro();
+        Esperar(() => Etiquetas("X").Contains(Columna(camara.PuntoMirada.x)) && !Etiquetas("X").SequenceEqual(antes));
+        Assert.DoesNotContain(antes.Min(), Etiquetas("X"));
+        Assert.Contains(Fila(barco.y), Etiquetas("Y"));
+    }
+}

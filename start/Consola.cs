@@ -1,6 +1,6 @@
 // The input device stand-in: the console. Each typed line is one action, taken between frames:
 //   clic NOMBRE | arrastrar NOMBRE DX DY | escribir NOMBRE TEXTO | borrar NOMBRE | enviar NOMBRE | tecla KEYCODE | mar X Y | esperar SEGUNDOS | ver | barco | salir
-// NOMBRE is an active object's name, or a path of names ("VentanaOlvidePassword/Panel/BtnEnviar") when several share one.
+// NOMBRE is an active object's name, or a path of names ("VentanaOlvidePassword/Panel/BtnEnviar") when several share one. NOMBRE#N: the N-th of several with one name, in `ver` order.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -65,6 +65,9 @@ public class Consola
 
     static GameObject Buscar(string nombre)
     {
+        // "NOMBRE#N": the N-th active match in the order `ver` lists them (rows that repeat one name).
+        int n = nombre.LastIndexOf('#') is int h && h > 0 && int.TryParse(nombre.Substring(h + 1), out int k) ? k : 0;
+        if (n > 0) nombre = nombre.Substring(0, nombre.LastIndexOf('#'));
         var partes = nombre.Split('/');
         bool Coincide(Transform t)
         {
@@ -72,6 +75,9 @@ public class Consola
                 if (t == null || t.name != partes[i]) return false;
             return true;
         }
+        if (n > 0)
+            return UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.parent == null)
+                .SelectMany(r => r.GetComponentsInChildren<Transform>()).Where(Coincide).Skip(n - 1).FirstOrDefault()?.gameObject;
         return UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).LastOrDefault(Coincide)?.gameObject;
     }
 

@@ -113,7 +113,11 @@ public static class EscenaMapa
         var cuaderno = Ui("CuadernoPanel", p, 0.2f, 0.1f, 0.8f, 0.88f, typeof(Image));
         var cuadernoUI = cuaderno.AddComponent<CuadernoUI>();
         cuadernoUI.contenidoCuaderno = Ui("Lista", cuaderno.transform, 0.03f, 0.1f, 0.97f, 0.88f).transform;
-        cuadernoUI.paginaTexto = Texto(Ui("Pie", cuaderno.transform, 0f, 0f, 1f, 0.08f).transform, "Pagina", "");
+        // Page bar: CuadernoUI finds "Botones" and its BtnAnterior/BtnSiguiente and wires them.
+        var pie = Ui("Botones", cuaderno.transform, 0f, 0f, 1f, 0.08f, typeof(HorizontalLayoutGroup)).transform;
+        Boton(pie, "BtnAnterior", "<", 0f, 0f, 0.2f, 1f);
+        cuadernoUI.paginaTexto = Texto(pie, "PaginaTexto", "");
+        Boton(pie, "BtnSiguiente", ">", 0.8f, 0f, 1f, 1f);
         var cuadernoSel = cuaderno.AddComponent<CuadernoSelector>();
         cuadernoSel.cuadernoUI = cuadernoUI;
         cuaderno.SetActive(false);

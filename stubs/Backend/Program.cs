@@ -49,6 +49,7 @@ public static class Servicio
         Islas.Mapear(r);
         Misiones.Mapear(r);
         Mundo.Mapear(r);
+        Arte.Mapear(app, e);
         return app;
     }
 }

@@ -99,7 +99,8 @@ public static class Recursos
         if (e.D["recompensas"]?[tabla] is not JsonArray filas || filas.Count == 0) return Fallo("Recompensa desconocida.");
         var (recurso, cantidad, desc) = e.Sortear(filas);
         if (!e.Dar(c, recurso, cantidad)) return Fallo("No se pudo entregar la recompensa.");
-        e.Registrar(c, $"Recompensa ({tabla}): +{cantidad} {desc}", "recompensa");
+        if (tabla is not ("brillo" or "cofre" or "cofre_evento"))   // los de brillo y cofre los anota el servidor de juego
+            e.Registrar(c, $"Recompensa ({tabla}): +{cantidad} {desc}", "recompensa");
         return new JsonObject { ["ok"] = true, ["recurso"] = Normalizar(recurso), ["cantidad"] = cantidad, ["mensaje"] = $"Has ganado +{cantidad:N0} {desc}." };
     }
 
@@ -135,7 +136,7 @@ public static class Recursos
             if (!e.Dar(c, recurso, cantidad)) continue;
             recurso = Normalizar(recurso);
             cubierta |= recurso == "cubierta_caldero";
-            lista.Add(new JsonObject { ["cantidad"] = cantidad, ["mensaje"] = $"+{cantidad:N0} {desc}", ["recurso"] = recurso });
+            lista.Add(new JsonObject { ["cantidad"] = cantidad, ["mensaje"] = desc, ["recurso"] = recurso });   // el juego antepone la cantidad
             var a = acumulado[recurso] as JsonObject ?? new JsonObject { ["cantidad"] = 0, ["desc"] = desc };
             a["cantidad"] = Int(a["cantidad"]) + cantidad;
             acumulado[recurso] = a;

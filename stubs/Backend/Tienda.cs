@@ -44,7 +44,6 @@ public static class Tienda
             c.Sumar(moneda, precio);
             return Fallo("No se pudo entregar ese artículo.");
         }
-        e.Registrar(c, $"Compraste x{cantidad:N0} {Str(item["nombre"])} por {precio:N0} {moneda}", "compra");
         var r = e.ConRecursos(Ok("Compra exitosa"), c);
         r["cantidad"] = cantidad;
         r["precio"] = precio;
@@ -72,8 +71,7 @@ public static class Tienda
                 int cant = Math.Max(1, Int(l.Def["cantidad"], 1));
                 e.Dar(ganador, Str(l.Def["columna_recurso"]), cant);
                 string texto = $"¡Ganaste la subasta de {Str(l.Def["nombre"])} x{cant:N0} por {l.Monto:N0} oro!";
-                ganador.AvisosSubasta.Add(texto);
-                e.Registrar(ganador, texto, "subasta");
+                ganador.AvisosSubasta.Add(texto);   // el cliente lo anota en el registro al leerlo
             }
             l.UltimoGanadorId = l.LiderId;
             l.UltimoGanadorNombre = ganador?.Usuario ?? "";
@@ -142,7 +140,6 @@ public static class Tienda
                 s.Revision++;
                 tipo = soyLider ? "subida" : "ganando";
                 mensaje = soyLider ? $"Subiste tu puja a {monto:N0} oro." : $"¡Vas ganando {Str(l.Def["nombre"])} con {monto:N0} oro!";
-                e.Registrar(c, $"Pujaste {monto:N0} oro por {Str(l.Def["nombre"])}", "subasta");
             }
         }
         var r = EstadoSubasta(e, c);

@@ -150,7 +150,7 @@ namespace UnityEngine
             foreach (var par in mapa.ToArray())
                 if (par.Key is Component co && !(co is Transform)) CopiarCampos(co, (Component)par.Value, mapa);
             var t = copia.transform;
-            t.localPosition = origen.transform.localPosition; t.localRotation = origen.transform.localRotation; t.localScale = origen.transform.localScale;
+            t.posLocal = origen.transform.posLocal; t.localRotation = origen.transform.localRotation; t.localScale = origen.transform.localScale;
             if (padre != null) t.SetParent(padre, mundo && pos == null);
             if (pos != null) { t.position = pos.Value; t.rotation = rot.Value; }
             copia.name = origen.name + "(Clone)";
@@ -169,16 +169,28 @@ namespace UnityEngine
             {
                 var nh = CopiarJerarquia(h.gameObject, mapa);
                 nh.transform.padre = ng.transform; ng.transform.hijos.Add(nh.transform);
-                nh.transform.localPosition = h.localPosition; nh.transform.localRotation = h.localRotation; nh.transform.localScale = h.localScale;
+                nh.transform.posLocal = h.posLocal; nh.transform.localRotation = h.localRotation; nh.transform.localScale = h.localScale;
             }
             return ng;
+        }
+        // As Unity's serializer: a script's public or [SerializeField] fields of serializable types are copied; its other fields
+        // (private state, dictionaries, sets, delegates) keep what the copy's constructor gives them. The engine's own
+        // components (this assembly's types) keep all their state.
+        static bool SeCopia(FieldInfo f) => f.DeclaringType.Assembly == typeof(Motor).Assembly
+            || (!f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && Serializable(f.FieldType));
+        static bool Serializable(Type t)
+        {
+            if (t.IsArray) return t.GetArrayRank() == 1 && Serializable(t.GetElementType());
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
+            if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t) || t.Assembly == typeof(Motor).Assembly) return true;
+            return !t.IsGenericType && !t.IsAbstract && !typeof(Delegate).IsAssignableFrom(t) && t.IsSerializable;
         }
         static void CopiarCampos(Component de, Component a, Dictionary<object, object> mapa)
         {
             for (var t = de.GetType(); t != null && t != typeof(Component); t = t.BaseType)
                 foreach (var f in t.GetFields(Todos | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || f.IsLiteral) continue;
+                    if (f.IsInitOnly || f.IsLiteral || !SeCopia(f)) continue;
                     var v = f.GetValue(de);
                     if (v != null && mapa.TryGetValue(v, out var nuevo)) v = nuevo;
                     else if (v is IList lista && !(v is Array) && f.FieldType.IsGenericType)

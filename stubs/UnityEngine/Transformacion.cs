@@ -8,7 +8,7 @@ namespace UnityEngine
     {
         internal Transform padre;
         internal readonly List<Transform> hijos = new List<Transform>();
-        Vector3 posLocal;
+        internal Vector3 posLocal;   // a RectTransform keeps its anchoredPosition here; localPosition adds the anchor point
         Quaternion rotLocal = Quaternion.identity;
         Vector3 escalaLocal = Vector3.one;
         public bool hasChanged { get; set; }
@@ -71,7 +71,9 @@ namespace UnityEngine
             return t;
         }
 
-        public Vector3 localPosition { get => posLocal; set { posLocal = value; hasChanged = true; } }
+        public Vector3 localPosition { get => posLocal + Ancla(); set { posLocal = value - Ancla(); hasChanged = true; } }
+        /// <summary>Where a RectTransform's anchors put its pivot inside the parent's rect (zero for a plain Transform).</summary>
+        internal virtual Vector3 Ancla() => Vector3.zero;
         public Quaternion localRotation { get => rotLocal; set { rotLocal = value; hasChanged = true; } }
         public Vector3 localScale { get => escalaLocal; set { escalaLocal = value; hasChanged = true; } }
         public Vector3 localEulerAngles { get => rotLocal.eulerAngles; set => localRotation = Quaternion.Euler(value); }
@@ -79,7 +81,7 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => padre == null ? posLocal : padre.TransformPoint(posLocal);
+            get => padre == null ? localPosition : padre.TransformPoint(localPosition);
             set => localPosition = padre == null ? value : padre.InverseTransformPoint(value);
         }
         public Quaternion rotation
@@ -94,13 +96,13 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p)
         {
-            Vector3 r = rotLocal * Vector3.Scale(escalaLocal, p) + posLocal;
+            Vector3 r = rotLocal * Vector3.Scale(escalaLocal, p) + localPosition;
             return padre == null ? r : padre.TransformPoint(r);
         }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (padre != null) p = padre.InverseTransformPoint(p);
-            Vector3 q = Quaternion.Inverse(rotLocal) * (p - posLocal);
+            Vector3 q = Quaternion.Inverse(rotLocal) * (p - localPosition);
             return new Vector3(Div(q.x, escalaLocal.x), Div(q.y, escalaLocal.y), Div(q.z, escalaLocal.z));
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
@@ -123,8 +125,16 @@ namespace UnityEngine
         public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
         public Vector2 anchoredPosition
         {
-            get => new Vector2(localPosition.x, localPosition.y);
-            set => localPosition = new Vector3(value.x, value.y, localPosition.z);
+            get => new Vector2(posLocal.x, posLocal.y);
+            set { posLocal = new Vector3(value.x, value.y, posLocal.z); hasChanged = true; }
+        }
+        // Unity: localPosition = the parent rect's point at Lerp(anchorMin, anchorMax, pivot) + anchoredPosition.
+        internal override Vector3 Ancla()
+        {
+            if (!(padre is RectTransform p)) return Vector3.zero;
+            Rect r = p.rect;
+            Vector2 a = anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot);
+            return new Vector3(r.xMin + r.width * a.x, r.yMin + r.height * a.y, 0f);
         }
         public Vector2 offsetMin
         {

@@ -93,7 +93,7 @@ public class Consola
     {
         var g = Buscar(nombre);
         if (g == null) { Console.WriteLine("> no hay " + nombre); return; }
-        var datos = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+        var datos = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = CentroEnPantalla(g) };
         for (var t = g.transform; t != null; t = t.parent)
         {
             var h = t.GetComponents<IPointerClickHandler>();
@@ -129,11 +129,24 @@ public class Consola
         Console.WriteLine("> " + nombre + " no se puede arrastrar");
     }
 
+    /// <summary>Where a person clicks an object: the middle of its rect on screen.</summary>
+    static Vector2 CentroEnPantalla(GameObject g)
+    {
+        if (!(g.transform is RectTransform rt)) return Input.mousePosition;
+        var c = new Vector3[4];
+        rt.GetWorldCorners(c);
+        Vector3 centro = (c[0] + c[2]) * 0.5f;
+        var lienzo = g.GetComponentInParent<Canvas>();
+        return lienzo == null || lienzo.renderMode == RenderMode.ScreenSpaceOverlay || Camera.main == null ? centro : Camera.main.WorldToScreenPoint(centro);
+    }
+
     /// <summary>Prints the visible UI in hierarchy order, one line each with the object's name (the name to type):
     /// input fields with their placeholder and text, buttons and toggles with their label, and the other texts.</summary>
     public static void Ver()
     {
         Console.WriteLine("  (escena " + UnityEngine.SceneManagement.SceneManager.GetActiveScene().name + ")");
+        var yo = JugadorDatos.localJugador;
+        if (yo != null) Console.WriteLine("  [barco] " + yo.mapaActual + EnMundo(yo.transform));
         foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.parent == null)) Ver(t);
     }
 
@@ -159,7 +172,8 @@ public class Consola
             Console.WriteLine("  casilla [" + g.name + "] " + (k.isOn ? "[x] " : "[ ] ") + Etiqueta(g));
             return;
         }
-        if (g.TryGetComponent(out TMP_Text x) && x.enabled && Limpio(x.text) != "") Console.WriteLine("  [" + g.name + "] " + Limpio(x.text));
+        if (g.TryGetComponent(out TMP_Text x) && x.enabled && Limpio(x.text) != "")
+            Console.WriteLine("  [" + g.name + "] " + Limpio(x.text) + (x is TextMeshPro ? EnMundo(t.parent ?? t) : ""));   // a world plate: where it is, for `mar X Y`
         for (int i = 0; i < t.childCount; i++) Ver(t.GetChild(i));
     }
 
@@ -177,6 +191,8 @@ public class Consola
         Console.WriteLine(string.Format(ci, "  posición ({0:0.##}, {1:0.##}), en el mapa ({2:0.##}, {3:0.##})", p.x, p.y, l.x, l.y));
         if (vida != null) Console.WriteLine("  HP " + vida.hp + " / " + vida.hpMax + (vida.estaMuerto ? " (hundido)" : ""));
     }
+
+    static string EnMundo(Transform t) => FormattableString.Invariant($" @ ({t.position.x:0.0}, {t.position.y:0.0})");
 
     static string Etiqueta(GameObject g) =>
         string.Join(" ", g.GetComponentsInChildren<TMP_Text>().Select(x => Limpio(x.text)).Where(x => x != ""));

@@ -84,6 +84,7 @@ public static class EscenaMapa
         var agua = Objeto("Mar", m.transform);
         agua.tag = "Mar";
         ConSprite(agua, -100);
+        agua.AddComponent<BoxCollider2D>().isTrigger = true;   // the sea's click surface (scaled with the sprite to 100×100)
         ConSprite(Objeto("Arena", m.transform), -110);
         return m;
     }
@@ -168,7 +169,7 @@ public static class EscenaMapa
         ventana = Ui("VentanaCambioMapa", p, 0.2f, 1f, 0.8f, 1f, typeof(Image));
         ((RectTransform)ventana.transform).sizeDelta = new Vector2(0f, 60f);
         botonCambiar = Boton(ventana.transform, "BotonCambiar Mapa", "", 0f, 0f, 1f, 1f);
-        textoCambio = botonCambiar.GetComponentInChildren<TextMeshProUGUI>();
+        textoCambio = botonCambiar.GetComponentInChildren<TextMeshProUGUI>(true);
         ventana.SetActive(false);
 
         Ui("MiniMapa", p, 0.82f, 0.03f, 0.98f, 0.31f, typeof(RawImage), typeof(MiniMapa));

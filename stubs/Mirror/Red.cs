@@ -445,6 +445,8 @@ namespace Mirror
             }
         }
 
+        // Mirror's generated setter calls the hook on a host (NetworkServer.activeHost) whether or not the host's client
+        // observes the object; without a host, on the client that has the object.
         static void CompararSyncVars()
         {
             foreach (var id in NetworkServer.spawned.Values.ToArray())

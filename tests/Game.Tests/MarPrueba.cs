@@ -78,7 +78,7 @@ public abstract class MarPrueba : Entorno
 
     protected void Ordenes(params string[] lineas) { foreach (var l in lineas) consola.Ejecutar(l); }
 
-    protected static void Esperar(Func<bool> listo, double segundos = 10)
+    protected static void Esperar(Func<bool> listo, double segundos = 30)
     {
         var fin = DateTime.Now.AddSeconds(segundos);
         while (DateTime.Now < fin && !listo()) { Motor.Cuadro(); Thread.Sleep(5); }

@@ -148,30 +148,6 @@ public class Consola
         var yo = JugadorDatos.localJugador;
         if (yo != null) Console.WriteLine("  [barco] " + yo.mapaActual + EnMundo(yo.transform));
         foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.parent == null)) Ver(t);
-        VerMar();
-    }
-
-    /// <summary>What is at sea on screen and can be clicked ("mar X Y"): ships, monsters, towers, each with its HP.</summary>
-    static void VerMar()
-    {
-        var cam = Camera.main;
-        if (cam == null) return;
-        foreach (var s in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).OfType<ISeleccionable>())
-        {
-            var t = s.ObtenerTransform();
-            var col = t != null ? t.GetComponent<Collider2D>() : null;
-            var v = t != null ? cam.WorldToViewportPoint(t.position) : Vector3.zero;
-            if (col == null || !col.enabled || !t.GetComponentsInChildren<Renderer>().Any(r => r.enabled)
-                || v.x < 0f || v.x > 1f || v.y < 0f || v.y > 1f) continue;
-            string que = s switch
-            {
-                NPCBarco n => n.nombre + " " + n.hp + "/" + n.hpMax,
-                Monster m => m.nombre + " " + m.hp + "/" + m.hpMax,
-                TorreIsla r => "Torre " + r.hp + "/" + r.hpMax,
-                _ => (t.GetComponent<MostrarNombreEnPrefab>()?.nombreJugador ?? t.name) + " " + t.GetComponent<JugadorVida>()?.hp,
-            };
-            Console.WriteLine(FormattableString.Invariant($"  en el mar [{que}] {t.position.x:F1} {t.position.y:F1}"));
-        }
     }
 
     static void Ver(Transform t)

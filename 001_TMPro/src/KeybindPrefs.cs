@@ -18,7 +18,7 @@ public static class KeybindPrefs
         ("cam_center", "cfg.center", KeyCode.Space),
         ("attack", "cfg.attack", KeyCode.F),
         ("cancel", "ui.cancel", KeyCode.Escape),
-        ("repair", "cfg.repair", KeyCode.T),
+        ("repair", "cfg.repair", KeyCode.R),
         ("rocket", "cfg.rocket", KeyCode.Q),
         ("speed", "cfg.speed", KeyCode.LeftShift),
         ("map", "cfg.change_map", KeyCode.M),

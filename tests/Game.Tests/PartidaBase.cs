@@ -53,7 +53,7 @@ public abstract class PartidaBase : Entorno
     }
 
     /// <summary>Runs frames until the condition holds (at most about <paramref name="segundos"/>).</summary>
-    protected static void Esperar(Func<bool> listo, float segundos = 30f)
+    protected static void Esperar(Func<bool> listo, float segundos = 10f)
     {
         DateTime fin = DateTime.Now.AddSeconds(segundos);
         while (!listo() && DateTime.Now < fin) { Motor.Cuadro(); Thread.Sleep(5); }

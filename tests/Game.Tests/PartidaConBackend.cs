@@ -47,7 +47,7 @@ public abstract class PartidaConBackend : Entorno
     /// <summary>The account's resource as the web service holds it.</summary>
     protected int Recurso(string nombre) => SimpleJSON.JSON.Parse(Post("get_recursos.php", ("id_usuario", "1")))[nombre].AsInt;
 
-    protected static void Esperar(Func<bool> listo, int segundos = 30)
+    protected static void Esperar(Func<bool> listo, int segundos = 10)
     {
         for (var fin = DateTime.Now.AddSeconds(segundos); DateTime.Now < fin && !listo(); Thread.Sleep(5)) Motor.Cuadro();
         Assert.True(listo(), "tiempo agotado");

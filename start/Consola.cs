@@ -148,6 +148,37 @@ public class Consola
         var yo = JugadorDatos.localJugador;
         if (yo != null) Console.WriteLine("  [barco] " + yo.mapaActual + EnMundo(yo.transform));
         foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Where(t => t.parent == null)) Ver(t);
+        VerMar();
+    }
+
+    /// <summary>What is at sea on screen and can be clicked ("mar X Y"): ships, monsters, towers, other players, sparkles
+    /// and chests, each with its name, HP where it has one, and world position.</summary>
+    static void VerMar()
+    {
+        var cam = Camera.main;
+        var yo = JugadorDatos.localJugador;
+        if (cam == null) return;
+        var cosas = UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
+            .Where(m => m is ISeleccionable || m is Brillo || m is Cofre);
+        foreach (var m in cosas)
+        {
+            var t = m is ISeleccionable s ? s.ObtenerTransform() : m.transform;
+            if (t == null || (yo != null && t.IsChildOf(yo.transform))) continue;
+            var v = cam.WorldToViewportPoint(t.position);
+            var col = t.GetComponentInChildren<Collider2D>();
+            if (col == null || !col.enabled || !t.GetComponentsInChildren<Renderer>().Any(r => r.enabled)
+                || v.x < 0f || v.x > 1f || v.y < 0f || v.y > 1f) continue;
+            string que = m switch
+            {
+                NPCBarco n => n.nombre + " " + n.hp + "/" + n.hpMax,
+                Monster o => o.nombre + " " + o.hp + "/" + o.hpMax,
+                TorreIsla r => "Torre " + r.hp + "/" + r.hpMax,
+                Brillo => "Brillo",
+                Cofre c => c.esEvento ? "Cofre de evento" : "Cofre",
+                _ => (t.GetComponent<MostrarNombreEnPrefab>()?.nombreJugador ?? t.name) + " " + t.GetComponent<JugadorVida>()?.hp + "/" + t.GetComponent<JugadorVida>()?.hpMax,
+            };
+            Console.WriteLine(FormattableString.Invariant($"  en el mar [{que}] {t.position.x:0.0} {t.position.y:0.0}"));
+        }
     }
 
     static void Ver(Transform t)

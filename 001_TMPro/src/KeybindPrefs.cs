@@ -8,7 +8,7 @@ public static class KeybindPrefs
 {
     const string P = "tecla_";
 
-    /// <summary>Acciones, clave de texto (Loc) y tecla por defecto. R repara también fija en JugadorDisparo.</summary>
+    /// <summary>Acciones, clave de texto (Loc) y tecla por defecto. R y H reparan fijas en JugadorDisparo: "repair" usa otra.</summary>
     static readonly (string id, string texto, KeyCode def)[] Acciones =
     {
         ("cam_up", "cfg.up", KeyCode.UpArrow),
@@ -18,7 +18,7 @@ public static class KeybindPrefs
         ("cam_center", "cfg.center", KeyCode.Space),
         ("attack", "cfg.attack", KeyCode.F),
         ("cancel", "ui.cancel", KeyCode.Escape),
-        ("repair", "cfg.repair", KeyCode.R),
+        ("repair", "cfg.repair", KeyCode.T),
         ("rocket", "cfg.rocket", KeyCode.Q),
         ("speed", "cfg.speed", KeyCode.LeftShift),
         ("map", "cfg.change_map", KeyCode.M),

@@ -20,6 +20,7 @@ public static class Cuentas
         r.Get("consultar_elite", ConsultarElite);
         r.Get("obtener_elites", ObtenerElites);
         r.Post("guardar_elite", GuardarElite);
+        r.Post("registrar_hundimiento", RegistrarHundimiento);
     }
 
     static string T(Peticion p, string es, string en) => p.S("idioma") == "en" ? en : es;
@@ -48,7 +49,8 @@ public static class Cuentas
 
         var cuenta = new Cuenta { Id = e.SigCuenta++, Usuario = u, Correo = correo, Hash = Hashear(pass), Mapa = Str(e.Ajuste("mapa_inicial"), "Mapa_1_1") };
         foreach (var k in Columnas) cuenta.R[k] = Int(e.D["cuenta_inicial"]?[k]);
-        foreach (var h in new[] { "velocidad", "cohete", "reparacion", "critico", "vigia", "bala_reparar" }) cuenta.Habilidades[h] = 1;
+        foreach (var h in new[] { "velocidad", "cohete", "reparacion", "critico", "vigia", "bala_reparar" })
+            cuenta.Habilidades[h] = Math.Max(1, Int(e.D["cuenta_inicial"]?["habilidades"]?[h], 1));
         cuenta.Elite = e.EliteDesdePel(cuenta.Get("pel"));
         cuenta.Diseno = cuenta.Elite;
         cuenta.VidaActual = Int(e.EliteDe(cuenta)["vida"]);
@@ -203,5 +205,34 @@ public static class Cuentas
         c.VidaActual = Math.Min(c.VidaActual, Int(el["vida"]));
         e.Registrar(c, "Barco elegido: " + Str(el["nombre"]), "astillero", p.Ip);
         return Ok("Barco guardado.");
+    }
+
+    const int PremioPb = 10, PenalPb = 5, CastigoPb = 7, MaxPbMismoRival = 3;
+
+    /// <summary>Hundimientos del perfil. PvP: +PB al atacante y −PB a la víctima; mismo clan: castigo al atacante;
+    /// más de 3 al día contra el mismo rival: sin PB.</summary>
+    static object RegistrarHundimiento(Estado e, Peticion p)
+    {
+        if (p.S("tipo") == "npc")
+            return Recursos.ConCuenta(e, p, c => { c.Sumar("hundidos_npc", 1); return Ok(); });
+        Cuenta atk = e.Cuenta(p.I("id_atacante")), vic = e.Cuenta(p.I("id_victima"));
+        if (atk == null) return Fallo("Usuario no encontrado.");
+        atk.Sumar("hundidos_pvp", 1);
+        var r = Ok();
+        r["max"] = MaxPbMismoRival;
+        if (vic != null && atk.ClanId > 0 && atk.ClanId == vic.ClanId)
+        {
+            atk.Sumar("pb", -CastigoPb);
+            r["amistad"] = true; r["castigo"] = CastigoPb;
+            return r;
+        }
+        string hoy = "pvp:" + p.I("id_victima") + ":" + DateTime.UtcNow.ToString("yyyyMMdd");
+        atk.Sumar(hoy, 1);
+        r["veces"] = atk.Get(hoy);
+        if (atk.Get(hoy) > MaxPbMismoRival) { r["limitado"] = true; return r; }
+        atk.Sumar("pb", PremioPb);
+        vic?.Sumar("pb", -PenalPb);
+        r["premio"] = PremioPb; r["penal"] = vic != null ? PenalPb : 0;
+        return r;
     }
 }

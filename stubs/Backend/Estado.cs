@@ -228,10 +228,15 @@ public sealed class Estado
         }
         if (recurso is "cubierta_oro" or "cubierta_perla")
         {
-            int libre = Array.IndexOf(c.Cubiertas, null);
-            if (libre < 0 && recurso == "cubierta_perla") libre = Array.IndexOf(c.Cubiertas, "oro");
-            if (libre < 0) return false;
-            c.Cubiertas[libre] = recurso[9..];
+            // Una ranura por unidad: libre, o (perla) una de oro que mejora; sin sitio para todas, nada.
+            int sitio = c.Cubiertas.Count(x => x == null || (recurso == "cubierta_perla" && x == "oro"));
+            if (cantidad < 1 || sitio < cantidad) return false;
+            for (int i = 0; i < cantidad; i++)
+            {
+                int libre = Array.IndexOf(c.Cubiertas, null);
+                if (libre < 0) libre = Array.IndexOf(c.Cubiertas, "oro");
+                c.Cubiertas[libre] = recurso[9..];
+            }
             return true;
         }
         if (!Columnas.Contains(recurso)) return false;

@@ -138,6 +138,11 @@ namespace Mirror
         public abstract bool OnCheckObserver(NetworkIdentity identity, NetworkConnectionToClient newObserver);
         public virtual void OnSpawned(NetworkIdentity identity) { }
         public virtual void OnDestroyed(NetworkIdentity identity) { }
+        // Host mode: what the host's own client does not observe stays in the scene, with its renderers off.
+        public virtual void SetHostVisibility(NetworkIdentity identity, bool visible)
+        {
+            foreach (var r in identity.GetComponentsInChildren<Renderer>()) r.enabled = visible;
+        }
     }
 
     public abstract class InterestManagement : InterestManagementBase

@@ -17,7 +17,7 @@ namespace Mirror
         public NetworkConnectionToClient connectionToClient { get; internal set; }
         public readonly Dictionary<int, NetworkConnectionToClient> observers = new Dictionary<int, NetworkConnectionToClient>();
 
-        internal bool esCliente, deEscena;
+        internal bool esCliente, deEscena, ocultoAlHost;
         internal bool esServidor => netId != 0 && NetworkServer.spawned.TryGetValue(netId, out var x) && ReferenceEquals(x, this);
         internal NetworkBehaviour[] comportamientos = new NetworkBehaviour[0];
 
@@ -35,7 +35,7 @@ namespace Mirror
 
         // Instantiate copies every field, so a copy of a spawned object starts clean here.
         void Awake() { if (!esServidor) Reiniciar(); }
-        internal void Reiniciar() { netId = 0; esCliente = deEscena = isOwned = false; connectionToClient = null; }
+        internal void Reiniciar() { netId = 0; esCliente = deEscena = isOwned = ocultoAlHost = false; connectionToClient = null; }
         void OnDestroy() => Red.Desaparecer(this);
     }
 

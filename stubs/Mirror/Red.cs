@@ -108,6 +108,13 @@ namespace Mirror
             else if (initialize) { foreach (var c in connections.Values) nuevos.Add(c); }
             else return;
             if (identity.connectionToClient != null) nuevos.Add(identity.connectionToClient);
+            // Host mode, as Mirror: spawned unseen by the host's client, or no longer seen by it, it is hidden from it.
+            var local = localConnection;
+            if (aoi && local != null && !nuevos.Contains(local) && (initialize || identity.observers.ContainsKey(local.connectionId)))
+            {
+                identity.ocultoAlHost = true;
+                Red.Seguro(() => aoi.SetHostVisibility(identity, false), "SetHostVisibility");
+            }
             foreach (var c in nuevos)
                 if (c != null && c.isReady && connections.ContainsValue(c) && !identity.observers.ContainsKey(c.connectionId)) Red.Mostrar(identity, c);
             foreach (var c in identity.observers.Values.ToArray()) if (!nuevos.Contains(c)) identity.observers.Remove(c.connectionId);
@@ -358,7 +365,12 @@ namespace Mirror
         internal static void Mostrar(NetworkIdentity id, NetworkConnectionToClient conn)
         {
             id.observers[conn.connectionId] = conn;
-            if (conn == NetworkServer.localConnection) AlCliente(() => IniciarEnCliente(id));
+            if (conn != NetworkServer.localConnection) return;
+            AlCliente(() =>
+            {
+                if (id && id.ocultoAlHost && NetworkServer.aoi) { id.ocultoAlHost = false; Seguro(() => NetworkServer.aoi.SetHostVisibility(id, true), "SetHostVisibility"); }
+                IniciarEnCliente(id);
+            });
         }
 
         static void IniciarEnCliente(NetworkIdentity id)

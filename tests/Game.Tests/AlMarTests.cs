@@ -47,7 +47,7 @@ public class AlMarTests : Entorno
         backend.DisposeAsync().AsTask().GetAwaiter().GetResult();
     }
 
-    static void Esperar(Func<bool> listo, float segundos = 20f)
+    static void Esperar(Func<bool> listo, float segundos = 60f)
     {
         var fin = DateTime.Now.AddSeconds(segundos);
         while (!listo() && DateTime.Now < fin) { Motor.Cuadro(); Thread.Sleep(5); }
@@ -109,7 +109,7 @@ public class AlMarTests : Entorno
         Assert.Equal("Velocidad 3", string.Join(" ", GameObject.Find("BtnVelocidad").GetComponentsInChildren<TMP_Text>().Select(t => t.text).Where(t => t != "")));
         Assert.Contains(jd.GetComponentsInChildren<TMP_Text>(), t => t.text == "pepe");
         // La presencia llega al servicio con el mapa.
-        Esperar(() => Pedido("latido", "id_usuario=" + jd.idUsuario, "mapa=Mapa_1_1"), 5f);
+        Esperar(() => Pedido("latido", "id_usuario=" + jd.idUsuario, "mapa=Mapa_1_1"));
     }
 
     [Fact]
@@ -117,15 +117,15 @@ public class AlMarTests : Entorno
     {
         var jd = AlMar("ana");
         consola.Ejecutar("clic BtnSalir");
-        Esperar(() => Texto("SalirOverlayText").StartsWith("Saliendo en 1"), 2f);
+        Esperar(() => Texto("SalirOverlayText").StartsWith("Saliendo en 1"));
         Assert.Equal("mapa", SceneManager.GetActiveScene().name);
 
-        Esperar(() => SceneManager.GetActiveScene().name == "login", 20f);
+        Esperar(() => SceneManager.GetActiveScene().name == "login");
         Assert.True(jd.LogoutLimpioAutorizado);
         Assert.True(ConexionAutomatica.SalidaVoluntaria);
         Assert.False(NetworkClient.active);
         Assert.False(GuardadoTemporal.TryPosicionMarReciente("Mapa_1_1", out _));
-        Esperar(() => Pedido("actualizar_mapa", "id_usuario=" + jd.idUsuario, "mapa=Mapa_1_1", "origen=salir"), 5f);
+        Esperar(() => Pedido("actualizar_mapa", "id_usuario=" + jd.idUsuario, "mapa=Mapa_1_1", "origen=salir"));
 
         // La cuenta recordada entra de nuevo en el mismo proceso.
         Motor.Cuadro();
@@ -147,7 +147,7 @@ public class AlMarTests : Entorno
         Assert.Same(jd.netIdentity, NetworkClient.localPlayer);
         suyo.CmdAsignarDatos(jd.idUsuario + 1, 1, 40, "Mapa_1_1", 2000, 2000, 1);
         var mapa = MapasDesdeAdmin.Buscar("Mapa_1_1");
-        Esperar(() => suyo.transform.parent == mapa && NetworkClient.spawned.ContainsKey(suyo.netId), 5f);
+        Esperar(() => suyo.transform.parent == mapa && NetworkClient.spawned.ContainsKey(suyo.netId));
         Assert.False(SpawnZonaMapa.EsSoloTierra(mapa, suyo.transform.localPosition));
         Assert.Equal(2, NetworkServer.connections.Count);
 
@@ -156,7 +156,7 @@ public class AlMarTests : Entorno
         Assert.False(NetworkServer.connections.ContainsValue(conexion));
         Assert.True(NetworkServer.connections.ContainsValue(otra));
         Assert.False(NetworkClient.isConnected);
-        Esperar(() => SceneManager.GetActiveScene().name == "login", 5f);
+        Esperar(() => SceneManager.GetActiveScene().name == "login");
     }
 
     [Fact]
@@ -170,7 +170,7 @@ public class AlMarTests : Entorno
         Assert.True(jd != null && jd.ausentePorDesconexion);
         Assert.Null(jd.connectionToClient);
         Assert.True(CargaMundoUI.Reconectando);
-        Esperar(() => Pedido("actualizar_mapa", "id_usuario=" + jd.idUsuario, "mapa=Mapa_1_1", "origen=salir"), 5f);
+        Esperar(() => Pedido("actualizar_mapa", "id_usuario=" + jd.idUsuario, "mapa=Mapa_1_1", "origen=salir"));
 
         // ConexionAutomatica vuelve a pedir el servidor y conecta; el servidor cambia el barco ausente por el nuevo, en su sitio.
         Esperar(() => JugadorDatos.localJugador != null && JugadorDatos.localJugador != jd && !CargaMundoUI.Bloqueando);

@@ -56,7 +56,7 @@ public class EconomiaTests : PartidaConBackend
         // Un premio que llega por fuera del cliente (panel de admin): el HUD lo muestra en su siguiente consulta.
         Post("admin.php", ("accion", "aviso"), ("tipo", "premio"), ("id_usuario", "1"), ("recurso", "perlas"), ("cantidad", "500"));
         int perlas = Recurso("perlas");
-        Esperar(() => Texto("TextoPerlas") == perlas.ToString("N0"), 5);
+        Esperar(() => Texto("TextoPerlas") == perlas.ToString("N0"));
         Assert.Equal(perlas, SessionManager.instance.perlas);
     }
 }

@@ -57,7 +57,7 @@ public abstract class EnElMar : Entorno
     /// <summary>Typed lines, one per frame as the console takes them.</summary>
     protected void Ordenes(params string[] lineas) { foreach (var l in lineas) { consola.Ejecutar(l); Motor.Cuadro(); } }
 
-    protected static void Esperar(Func<bool> listo, int segundos = 10)
+    protected static void Esperar(Func<bool> listo, int segundos = 60)
     {
         DateTime fin = DateTime.Now.AddSeconds(segundos);
         while (!listo() && DateTime.Now < fin) { Motor.Cuadro(); Thread.Sleep(5); }

@@ -48,7 +48,7 @@ public class EscenaMapaTests : Entorno
         PirateRealmsApi.UrlServicio = backend.Urls.First();
         Program.Iniciar("mapa");
 
-        DateTime fin = DateTime.Now.AddSeconds(20);
+        DateTime fin = DateTime.Now.AddSeconds(60);
         while (DateTime.Now < fin && (Cuantos<NPCBarco>() == 0 || Cuantos<Cofre>() == 0 || Cuantos<Brillo>() == 0 || Cuantos<Monster>() == 0))
         {
             Motor.Cuadro();

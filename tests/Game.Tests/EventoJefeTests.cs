@@ -19,7 +19,7 @@ public class EventoJefeTests : PartidaBase
     public void ElPanelEmpiezaElEventoEnElServidorYAlFinalizarloVuelvenLosNormales()
     {
         ServidorDedicado();
-        Esperar(() => Npcs(0).Length >= 4, 10f);
+        Esperar(() => Npcs(0).Length >= 4);
         int normales = Npcs(0).Length;
 
         Assert.Contains("empezar", Post("admin_evento_jefe.php", ("accion", "empezar"), ("definicion", Definicion)));

@@ -57,7 +57,7 @@ public class HudTests : PartidaBase
         Assert.False(HudPrefs.EfectoNiebla);
         Assert.True(Activo("PanelNotificacion"));
         Assert.Equal("Niebla desactivada.", Texto("PanelNotificacion/TextoNotificacion"));
-        Esperar(() => !Activo("PanelNotificacion"), 4f);
+        Esperar(() => !Activo("PanelNotificacion"));
 
         NotificationManager.instance.ShowMessage("Error al guardar: mysqli no conecta");
         Motor.Cuadro();
@@ -80,7 +80,7 @@ public class HudTests : PartidaBase
         // Holding the right arrow scrolls the camera east: the columns move with it.
         var camara = Camera.main.GetComponent<CameraController>();
         Input.MantenerTecla(KeyCode.RightArrow, true);
-        Esperar(() => camara.PuntoMirada.x > barco.x + 6f, 6f);
+        Esperar(() => camara.PuntoMirada.x > barco.x + 6f);
         Input.MantenerTecla(KeyCode.RightArrow, false);
         Motor.Cuadro();
         Esperar(() => Etiquetas("X").Contains(Columna(camara.PuntoMirada.x)) && !Etiquetas("X").SequenceEqual(antes));

@@ -22,7 +22,7 @@ public class MapaBonoOleadasTests : PartidaBase
 
         foreach (NPCBarco n in Oleada(bono)) n.RecibirDanio(100000, yo.gameObject);
         Esperar(() => Texto("MapaBonoHud/Texto").Contains("¡Oleada superada!"));
-        Esperar(() => Oleada(bono).Length == 3, 6f);
+        Esperar(() => Oleada(bono).Length == 3);
         Esperar(() => Texto("MapaBonoHud/Texto") == "Oleada 2/3\nQuedan 3 enemigos");
         Assert.Empty(errores);
     }

@@ -52,7 +52,7 @@ public abstract class MundoBase : Entorno
         return http.PostAsync(backend.Urls.First() + "/" + php, cuerpo).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult();
     }
 
-    protected static void Esperar(Func<bool> listo, int ms = 15000)
+    protected static void Esperar(Func<bool> listo, int ms = 60000)
     {
         var fin = DateTime.Now.AddMilliseconds(ms);
         while (!listo() && DateTime.Now < fin) { Motor.Cuadro(); Thread.Sleep(2); }

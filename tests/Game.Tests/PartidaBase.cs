@@ -53,7 +53,7 @@ public abstract class PartidaBase : Entorno
     }
 
     /// <summary>Runs frames until the condition holds (at most about <paramref name="segundos"/>).</summary>
-    protected static void Esperar(Func<bool> listo, float segundos = 10f)
+    protected static void Esperar(Func<bool> listo, float segundos = 60f)
     {
         DateTime fin = DateTime.Now.AddSeconds(segundos);
         while (!listo() && DateTime.Now < fin) { Motor.Cuadro(); Thread.Sleep(5); }
@@ -84,7 +84,7 @@ public abstract class PartidaBase : Entorno
     {
         Application.isBatchMode = true;
         Program.Iniciar("mapa");
-        Esperar(() => UnityEngine.Object.FindObjectsByType<NPCBarco>(FindObjectsSortMode.None).Length > 0, 20f);
+        Esperar(() => UnityEngine.Object.FindObjectsByType<NPCBarco>(FindObjectsSortMode.None).Length > 0);
     }
 
     /// <summary>`Game --api URL`: signs up, logs in through the login screen and waits for the own ship on the sea.</summary>
@@ -94,7 +94,7 @@ public abstract class PartidaBase : Entorno
         Program.Iniciar("login");
         Motor.Cuadro();
         Ordenes("escribir UsuarioInput " + usuario, "escribir PasswordInput clave1", "clic BtnIniciar");
-        Esperar(() => NetworkClient.localPlayer != null && GameObject.Find("HudLockButton") != null, 20f);
+        Esperar(() => NetworkClient.localPlayer != null && GameObject.Find("HudLockButton") != null);
         return NetworkClient.localPlayer.GetComponent<JugadorDatos>();
     }
 

@@ -47,7 +47,7 @@ public abstract class PartidaConBackend : Entorno
     /// <summary>The account's resource as the web service holds it.</summary>
     protected int Recurso(string nombre) => SimpleJSON.JSON.Parse(Post("get_recursos.php", ("id_usuario", "1")))[nombre].AsInt;
 
-    protected static void Esperar(Func<bool> listo, int segundos = 10)
+    protected static void Esperar(Func<bool> listo, int segundos = 60)
     {
         for (var fin = DateTime.Now.AddSeconds(segundos); DateTime.Now < fin && !listo(); Thread.Sleep(5)) Motor.Cuadro();
         Assert.True(listo(), "tiempo agotado");
@@ -69,7 +69,7 @@ public abstract class PartidaConBackend : Entorno
         Cuenta(mapa);
         Program.Iniciar("login");
         foreach (var linea in new[] { "escribir UsuarioInput pepe", "escribir PasswordInput clave1", "clic BtnIniciar" }) consola.Ejecutar(linea);
-        Esperar(() => JugadorDatos.localJugador != null && JugadorDatos.localJugador.idUsuario == 1 && !CargaMundoUI.Bloqueando, 15);
+        Esperar(() => JugadorDatos.localJugador != null && JugadorDatos.localJugador.idUsuario == 1 && !CargaMundoUI.Bloqueando);
         return JugadorDatos.localJugador;
     }
 

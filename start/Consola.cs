@@ -167,7 +167,7 @@ public class Consola
             var v = cam.WorldToViewportPoint(t.position);
             var col = t.GetComponentInChildren<Collider2D>();
             if (col == null || !col.enabled || !t.GetComponentsInChildren<Renderer>().Any(r => r.enabled)
-                || v.x < 0f || v.x > 1f || v.y < 0f || v.y > 1f) continue;
+                || v.x < 0f || v.x > 1f || v.y < 0f || v.y > 1f || !NieblaVision.EstaEnVision(t.position)) continue;
             string que = m switch
             {
                 NPCBarco n => n.nombre + " " + n.hp + "/" + n.hpMax,

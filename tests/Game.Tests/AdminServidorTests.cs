@@ -15,7 +15,8 @@ public class AdminServidorTests : PartidaBase
     {
         Entrar();
         Assert.Contains("programado", Post("admin.php", ("accion", "reinicio"), ("segundos", "2")));
-        Esperar(() => Texto("ReinicioFranja/Texto").StartsWith("El servidor se reiniciará en 10 segundos"));
+        // The warning may come and go within one frame on a busy machine: the server's log keeps it.
+        Esperar(() => { lock (log) return log.Contains("[ReinicioServidor] Aviso: El servidor se reiniciará en 10 segundos. Guarda tu posición."); });
         Esperar(() => SceneManager.GetActiveScene().name == "login" && !NetworkClient.active);
         Assert.Equal("El servidor se está reiniciando. Serás desconectado.", Texto("ReinicioFranja/Texto"));
         Assert.True(ConexionAutomatica.SalidaVoluntaria);

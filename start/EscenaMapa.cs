@@ -123,7 +123,37 @@ public static class EscenaMapa
         cuadernoSel.cuadernoUI = cuadernoUI;
         cuaderno.SetActive(false);
 
+        // Missions panel: a row per captain-mission type the code sends to mision_accion.php (MisionFilaVista, its
+        // progress label), the level mission's row, a row per season-mission type the code reports; each button's click
+        // is the scene's persistent call to the running service (Asegurar finds the one kept across scenes).
         var misiones = Ui("MisionesPanel", p, 0.25f, 0.15f, 0.75f, 0.85f, typeof(Image));
+        string[] capitan = { "dano", "capitan_jack", "dano_monstruo", "npc_nivel", "brillos_oro", "cofres", "coordenadas" };
+        string[] temporada = { "monstruos", "danio_jack", "danio_almirante", "danio_dragon", "reparar", "cohete" };
+        int filas = capitan.Length + 1 + temporada.Length, fila = 0;
+        Transform Fila(string nombre, string titulo)
+        {
+            float y1 = 1f - (float)fila++ / filas;
+            var f = Ui(nombre, misiones.transform, 0f, y1 - 1f / filas, 1f, y1).transform;
+            ((RectTransform)Texto(f, "Titulo", titulo).transform).anchorMax = new Vector2(0.4f, 1f);
+            return f;
+        }
+        foreach (var tipo in capitan)
+        {
+            var f = Fila("Mision_" + tipo, tipo);
+            var vista = f.gameObject.AddComponent<MisionFilaVista>();
+            vista.tipo = tipo;
+            vista.txtProg = Texto(f, "Progreso", "");
+            ((RectTransform)vista.txtProg.transform).anchorMin = new Vector2(0.4f, 0f);
+            ((RectTransform)vista.txtProg.transform).anchorMax = new Vector2(0.55f, 1f);
+            Boton(f, "Aceptar", "Aceptar", 0.55f, 0f, 0.7f, 1f, () => MisionesServicio.Asegurar().Aceptar(tipo));
+            Boton(f, "Cancelar", "Cancelar", 0.7f, 0f, 0.85f, 1f, () => MisionesServicio.Asegurar().Cancelar(tipo));
+            Boton(f, "Reclamar", "Reclamar", 0.85f, 0f, 1f, 1f, () => MisionesServicio.Asegurar().Reclamar(tipo));
+        }
+        var nivel = Fila("MisionNivel", "nivel");
+        Boton(nivel, "Aceptar", "Aceptar", 0.55f, 0f, 0.7f, 1f, () => MisionNivelServicio.Asegurar().Aceptar());
+        Boton(nivel, "Cancelar", "Cancelar", 0.7f, 0f, 0.85f, 1f, () => MisionNivelServicio.Asegurar().Cancelar());
+        foreach (var tipo in temporada)
+            Boton(Fila("Temporada_" + tipo, tipo), "Reclamar", "Reclamar", 0.85f, 0f, 1f, 1f, () => TemporadaServicio.Asegurar().Reclamar(tipo));
         misiones.SetActive(false);
 
         // Top bar: resources and the buttons with their toggles (each button's click is the scene's persistent call).

@@ -3,8 +3,8 @@ using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 65–69: captain, level and season missions at sea, their waypoint markers, and the missions button.
-/// The list/accept/claim panel is missing from the game, so the tests call the services as that panel would.</summary>
+/// <summary>Jobs 65–69: captain, level and season missions at sea, their waypoint markers, and the missions button
+/// with its panel's rows (accept, cancel, claim).</summary>
 public class MisionesTests : EnElMar
 {
     public MisionesTests() : base(d =>
@@ -36,16 +36,29 @@ public class MisionesTests : EnElMar
     public void MisionDeCapitanAceptarProgresarYReclamar()
     {
         JugadorDatos yo = Entrar();
-        Esperar(() => MisionesServicio.Instance != null && MisionesServicio.Instance.Obtener("brillos_oro") != null);
-        MisionesServicio.Instance.Aceptar("brillos_oro");
+        Ordenes("clic BtnMisiones", "clic Mision_brillos_oro/Aceptar", "clic TabMis");
         Esperar(() => Texto("Txt") == "- Brilloro");
         TocarBrillo(yo);
         // The sparkle's gold counts on the server, the next poll brings it to the HUD panel by the minimap.
         Esperar(() => Texto("Txt") == "[OK] Brilloro");
         int oro = SessionManager.instance.oro;
-        MisionesServicio.Instance.Reclamar("brillos_oro");
+        Ordenes("clic Mision_brillos_oro/Reclamar");
         Esperar(() => SessionManager.instance.oro == oro + 1000);
         Esperar(() => Texto("Txt") == "Ninguna activa.");
+        Assert.Empty(errores);
+    }
+
+    [Fact]
+    public void ConUnaMisionActivaOtraSeRechazaYLaActivaSeCancela()
+    {
+        Entrar();
+        Ordenes("clic BtnMisiones", "clic Mision_cofres/Aceptar");
+        Esperar(() => Texto("Txt") == "- Saqueador (0/3)");
+        Ordenes("clic Mision_brillos_oro/Aceptar");
+        Esperar(() => MisionesServicio.Instance.mensaje == "Ya tienes una misión activa.");
+        Assert.True(MisionesServicio.Instance.Obtener("brillos_oro").EstaDisponible);
+        Ordenes("clic Mision_cofres/Cancelar");
+        Esperar(() => Texto("Txt") == "Ninguna activa." && MisionesServicio.Instance.Obtener("cofres").EstaCancelada);
         Assert.Empty(errores);
     }
 
@@ -77,12 +90,24 @@ public class MisionesTests : EnElMar
     {
         JugadorDatos yo = Entrar();
         Esperar(() => MisionNivelServicio.Instance != null && MisionNivelServicio.Instance.PuedeAceptar);
-        MisionNivelServicio.Instance.Aceptar();
+        Ordenes("clic BtnMisiones", "clic MisionNivel/Aceptar");
         Esperar(() => Texto("Txt") == "* Bautismo de fuego (0/1)");
         TocarBrillo(yo);
         Esperar(() => yo.nivelDesbloqueado == 2);
         Assert.Equal(2, SessionManager.instance.nivelDesbloqueado);
         Esperar(() => TableroEventosRed.LineasCliente.Any(e => e.tipo == TableroEventosRed.TipoLevelUp && e.actor == "pepe" && e.extra == "2"));
+        Assert.Empty(errores);
+    }
+
+    [Fact]
+    public void LaMisionDeNivelAceptadaSeCancelaDesdeElPanel()
+    {
+        Entrar();
+        Esperar(() => MisionNivelServicio.Instance != null && MisionNivelServicio.Instance.PuedeAceptar);
+        Ordenes("clic BtnMisiones", "clic MisionNivel/Aceptar");
+        Esperar(() => Texto("Txt") == "* Bautismo de fuego (0/1)");
+        Ordenes("clic MisionNivel/Cancelar");
+        Esperar(() => Texto("Txt") == "Ninguna activa." && MisionNivelServicio.Instance.EstaCancelada);
         Assert.Empty(errores);
     }
 
@@ -97,7 +122,7 @@ public class MisionesTests : EnElMar
         TemporadaMisionDatos t = null;
         Esperar(() => (t = TemporadaServicio.Instance?.Misiones.FirstOrDefault(x => x.tipo == "monstruos")) != null && t.puedeReclamar);
         int oro = SessionManager.instance.oro;
-        TemporadaServicio.Instance.Reclamar("monstruos");
+        Ordenes("clic BtnMisiones", "clic Temporada_monstruos/Reclamar");
         Esperar(() => SessionManager.instance.oro == oro + 3000);
         Assert.Empty(errores);
     }

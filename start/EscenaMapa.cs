@@ -90,7 +90,7 @@ public static class EscenaMapa
     }
 
     /// <summary>"Panel": the HUD canvas (LocalBattleOverlayUI builds its rows) with the top bar, the panels its buttons open,
-    /// the respawn panel, the notice banner, the map-change band and the minimap.</summary>
+    /// the respawn panel, the notice banner, the map-change band, the "Bala Evento" toggle and the minimap.</summary>
     static GameObject Hud(out GameObject ventana, out TextMeshProUGUI textoCambio, out Button botonCambiar,
         out GameObject notificacion, out TextMeshProUGUI textoNotificacion)
     {
@@ -201,6 +201,13 @@ public static class EscenaMapa
         botonCambiar = Boton(ventana.transform, "BotonCambiar Mapa", "", 0f, 0f, 1f, 1f);
         textoCambio = botonCambiar.GetComponentInChildren<TextMeshProUGUI>(true);
         ventana.SetActive(false);
+
+        // "Bala Evento" right of the bottom hotbar row, where LocalBattleOverlayUI puts the ammunition buttons (BtnBalas, BtnArpones).
+        var balaEvento = Ui("Bala Evento", p, 0.5f, 0f, 0.5f, 0f, typeof(Toggle));
+        ((RectTransform)balaEvento.transform).sizeDelta = new Vector2(120f, 52f);
+        ((RectTransform)balaEvento.transform).anchoredPosition = new Vector2(346f, 54f);
+        Texto(balaEvento.transform, "Label", "Bala Evento");
+        balaEvento.AddComponent<EventoBalaModoUI>().toggleBalaEvento = balaEvento.GetComponent<Toggle>();
 
         Ui("MiniMapa", p, 0.82f, 0.03f, 0.98f, 0.31f, typeof(RawImage), typeof(MiniMapa));
         panel.AddComponent<LocalBattleOverlayUI>();

@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>Jobs 71–73: the boss event driven from the admin panel (admin_evento_jefe.php → evento_jefe_poll.php), its
-/// engine on the server, and its state on a player's screen.</summary>
+/// engine on the server, its state on a player's screen and the "Bala Evento" toggle.</summary>
 public class EventoJefeTests : PartidaBase
 {
     const string Definicion = "{\"nombreEvento\":\"Asalto\",\"mapa\":\"Mapa_1_1\",\"duracionSegundos\":300,\"cantidadAyudantes\":3," +
@@ -84,5 +84,15 @@ public class EventoJefeTests : PartidaBase
         Post("admin_evento_jefe.php", ("accion", "finalizar"));
         Esperar(() => GameObject.Find("EventoInfoPanel") == null);
         Assert.False(EventoJefeServidor.ClienteEventoActivo);
+    }
+
+    [Fact]
+    public void LaCasillaBalaEventoCambiaLaBalaDelBarco()
+    {
+        var combate = Entrar().GetComponent<JugadorCombate>();
+        Ordenes("clic Bala Evento");
+        Assert.Equal(1, combate.tipoBalaLocal);
+        Ordenes("clic Bala Evento");
+        Assert.Equal(0, combate.tipoBalaLocal);
     }
 }

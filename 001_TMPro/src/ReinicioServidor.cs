@@ -577,7 +577,8 @@ public class ReinicioServidorPoll : MonoBehaviour
             {
                 Debug.LogWarning("[ReinicioServidor] StopServer: " + e.Message);
             }
-            yield return null;
+            // StopServer desactiva los objetos de escena spawneados (este también, como hace Mirror) y con ellos esta
+            // corrutina: el cierre sigue en este mismo paso.
             Application.Quit();
             // Kill follows Quit so the process ends even if Quit does not terminate it.
             System.Diagnostics.Process.GetCurrentProcess().Kill();

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Mirror;
 using UnityEngine;
@@ -19,6 +21,32 @@ public class AdminServidorTests : PartidaBase
         Esperar(() => SceneManager.GetActiveScene().name == "login" && !NetworkClient.active);
         Assert.Equal("El servidor se está reiniciando. Serás desconectado.", Texto("ReinicioFranja/Texto"));
         Assert.True(ConexionAutomatica.SalidaVoluntaria);
+    }
+
+    [Fact]
+    public void ReinicioProgramadoCierraElProcesoDelServidorDedicado()
+    {
+        // `Game -batchmode --api URL` en su propio proceso: el cierre termina el proceso.
+        var arranque = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (string a in new[] { Path.Combine(System.AppContext.BaseDirectory, "Game.dll"), "-batchmode", "--api", backend.Urls.First(), "--datos", Application.CarpetaDatos })
+            arranque.ArgumentList.Add(a);
+        using Process servidor = Process.Start(arranque);
+        var salida = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        servidor.OutputDataReceived += (_, l) => { if (l.Data != null) salida.Enqueue(l.Data); };
+        servidor.BeginOutputReadLine();
+        try
+        {
+            Esperar(() => salida.Any(l => l.StartsWith("[EventoJefePoll] Servidor activo")) || servidor.HasExited);
+            Post("admin.php", ("accion", "reinicio"), ("segundos", "1"));
+            Esperar(() => servidor.HasExited);
+            Assert.Contains("[ReinicioServidor] Cerrando proceso del servidor dedicado...", salida);
+            using var http = new System.Net.Http.HttpClient();
+            Assert.Contains("\"reinicio_en\":0,", http.GetStringAsync(backend.Urls.First() + "/obtener_servidor.php").GetAwaiter().GetResult());   // la programación quedó borrada
+        }
+        finally
+        {
+            if (!servidor.HasExited) servidor.Kill(true);
+        }
     }
 
     [Fact]

@@ -1,8 +1,10 @@
 // The input device stand-in: the console. Each typed line is one action, taken between frames:
-//   clic NOMBRE | arrastrar NOMBRE DX DY | escribir NOMBRE TEXTO | borrar NOMBRE | enviar NOMBRE | tecla KEYCODE | mar X Y | esperar SEGUNDOS | ver | barco | salir
+//   clic NOMBRE | arrastrar NOMBRE DX DY (or DESTINO) | escribir NOMBRE TEXTO | borrar NOMBRE | enviar NOMBRE | tecla KEYCODE | mar X Y | esperar SEGUNDOS | ver | barco | salir
 // NOMBRE is an active object's name, or a path of names ("VentanaOlvidePassword/Panel/BtnEnviar") when several share one. NOMBRE#N: the N-th of several with one name, in `ver` order.
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -14,6 +16,7 @@ public class Consola
 {
     readonly ConcurrentQueue<string> lineas = new ConcurrentQueue<string>();
     float esperarHasta;
+    IEnumerator arrastre;   // a drag under way: one step after each frame, the next line waits for it
 
     public Consola(TextReader entrada)
     {
@@ -25,10 +28,10 @@ public class Consola
         hilo.Start();
     }
 
-    /// <summary>Takes the next typed action, unless a wait is running.</summary>
+    /// <summary>Takes the next typed action, unless a wait or a drag is running.</summary>
     public void Atender()
     {
-        if (Time.realtimeSinceStartup < esperarHasta) return;
+        if (Time.realtimeSinceStartup < esperarHasta || arrastre != null) return;
         if (lineas.TryDequeue(out var linea)) Ejecutar(linea);
     }
 
@@ -108,25 +111,69 @@ public class Consola
         Console.WriteLine("> " + nombre + " no responde a clics");
     }
 
-    /// <summary>Drags a UI object by DX DY screen pixels with the pointer, as a mouse does: begin, a few moves, end
-    /// (to the first enabled drag handler on the object or its parents).</summary>
-    static void Arrastrar(string nombre, string delta)
+    /// <summary>Drags with the mouse as a person does, over frames: moves onto the object and presses (its pointer
+    /// handlers), holds still for 0.35 s, moves by DX DY screen pixels (or onto the object DESTINO) and releases there:
+    /// pointer up, click if still on what was pressed, drop on what the event system hits there, end of the drag.</summary>
+    void Arrastrar(string nombre, string resto)
     {
         var g = Buscar(nombre);
         if (g == null) { Console.WriteLine("> no hay " + nombre); return; }
-        var d = delta.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var paso = new Vector2(Num(d.ElementAtOrDefault(0)), Num(d.ElementAtOrDefault(1))) / 4f;
-        for (var t = g.transform; t != null; t = t.parent)
+        var d = resto.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var destino = d.Length == 1 ? Buscar(d[0]) : null;
+        if (d.Length == 1 && destino == null) { Console.WriteLine("> no hay " + d[0]); return; }
+        Vector2 inicio = CentroEnPantalla(g);
+        Vector2 fin = destino != null ? CentroEnPantalla(destino) : inicio + new Vector2(Num(d.ElementAtOrDefault(0)), Num(d.ElementAtOrDefault(1)));
+        arrastre = PasosArrastre(g, inicio, fin);
+        arrastre.MoveNext();
+        Motor.DespuesDelCuadro -= PasoArrastre;
+        Motor.DespuesDelCuadro += PasoArrastre;
+    }
+
+    void PasoArrastre()
+    {
+        if (arrastre.MoveNext()) return;
+        Motor.DespuesDelCuadro -= PasoArrastre;
+        arrastre = null;
+    }
+
+    static IEnumerator PasosArrastre(GameObject g, Vector2 inicio, Vector2 fin)
+    {
+        var datos = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = inicio };
+        GameObject pulsado = Con<IPointerDownHandler>(g) ?? Con<IPointerClickHandler>(g), arrastrado = Con<IDragHandler>(g);
+        Input.MoverRaton(inicio);
+        Input.MantenerTecla(KeyCode.Mouse0, true);
+        A<IPointerDownHandler>(pulsado, h => h.OnPointerDown(datos));
+        for (float desde = Time.unscaledTime; Time.unscaledTime - desde < 0.35f;) yield return null;
+        A<IBeginDragHandler>(arrastrado, h => h.OnBeginDrag(datos));
+        for (int i = 1; i <= 4; i++)
         {
-            var h = t.GetComponents<MonoBehaviour>().Where(m => m.isActiveAndEnabled && m is IDragHandler).ToArray();
-            if (h.Length == 0) continue;
-            var datos = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = t.position };
-            foreach (var b in h.OfType<IBeginDragHandler>()) b.OnBeginDrag(datos);
-            for (int i = 0; i < 4; i++) { datos.position += paso; foreach (var m in h.OfType<IDragHandler>()) m.OnDrag(datos); }
-            foreach (var e in h.OfType<IEndDragHandler>()) e.OnEndDrag(datos);
-            return;
+            datos.position = Vector2.Lerp(inicio, fin, i / 4f);
+            Input.MoverRaton(datos.position);
+            A<IDragHandler>(arrastrado, h => h.OnDrag(datos));
+            yield return null;
         }
-        Console.WriteLine("> " + nombre + " no se puede arrastrar");
+        Input.MantenerTecla(KeyCode.Mouse0, false);
+        var impactos = new List<RaycastResult>();
+        EventSystem.current?.RaycastAll(datos, impactos);
+        GameObject encima = impactos.Count > 0 ? impactos[0].gameObject : null;
+        A<IPointerUpHandler>(pulsado, h => h.OnPointerUp(datos));
+        if (pulsado != null && Con<IPointerClickHandler>(encima) == pulsado) A<IPointerClickHandler>(pulsado, h => h.OnPointerClick(datos));
+        A<IDropHandler>(Con<IDropHandler>(encima), h => h.OnDrop(datos));
+        A<IEndDragHandler>(arrastrado, h => h.OnEndDrag(datos));
+        yield return null;   // the release reaches the next frame (and what the drag drew goes) before the next line
+    }
+
+    /// <summary>The object or nearest parent with an enabled handler of that kind (where the event system sends it).</summary>
+    static GameObject Con<T>(GameObject g) where T : class
+    {
+        for (var t = g != null ? g.transform : null; t != null; t = t.parent)
+            if (t.GetComponents<MonoBehaviour>().Any(m => m.isActiveAndEnabled && m is T)) return t.gameObject;
+        return null;
+    }
+
+    static void A<T>(GameObject g, Action<T> f) where T : class
+    {
+        if (g != null) foreach (var h in g.GetComponents<MonoBehaviour>().Where(m => m.isActiveAndEnabled).OfType<T>().ToArray()) f(h);
     }
 
     /// <summary>Where a person clicks an object: the middle of its rect on screen.</summary>

@@ -8,6 +8,13 @@ public class HudTests : PartidaBase
 {
     static bool Activo(string nombre) => GameObject.Find(nombre) != null;
 
+    /// <summary>A console drag, until the mouse is released (it presses, holds and moves over frames).</summary>
+    void Arrastrar(string linea)
+    {
+        Ordenes("arrastrar " + linea);
+        Esperar(() => !Input.GetMouseButton(0));
+    }
+
     [Fact]
     public void AjustesSeAbrenConSuTeclaSeReasignaYEligenGraficos()
     {
@@ -33,20 +40,29 @@ public class HudTests : PartidaBase
         Entrar();
         var fila = (RectTransform)GameObject.Find("HudHpExpRow").transform;
         Vector2 inicio = fila.anchoredPosition;
-        Ordenes("arrastrar HudHpExpRow 40 30");
+        Arrastrar("HudHpExpRow 40 30");
         Assert.Equal(inicio, fila.anchoredPosition);
 
         Ordenes("clic HudLockButton");
         Assert.Equal("ED", Texto("HudLockButton/T"));
-        Ordenes("arrastrar HudHpExpRow 40 30");
+        Arrastrar("HudHpExpRow 40 30");
         Assert.Equal(inicio + new Vector2(40f, 30f), fila.anchoredPosition);
         Assert.Equal((40f, 30f), (HudPrefs.UiHotbarOffsetX, HudPrefs.UiHotbarOffsetY));
 
         // Locked again from the settings panel: the button follows and nothing moves.
         Ordenes("tecla O", "clic Cel_Bloquear HUD/Caja", "tecla O");
         Assert.Equal("LK", Texto("HudLockButton/T"));
-        Ordenes("arrastrar HudHpExpRow -100 0");
+        Arrastrar("HudHpExpRow -100 0");
         Assert.Equal(inicio + new Vector2(40f, 30f), fila.anchoredPosition);
+    }
+
+    [Fact]
+    public void UnaAccionArrastradaAUnQuickSlotSeGuardaAhi()
+    {
+        Entrar();
+        Arrastrar("BtnBalas BtnHotbarUp2");
+        Assert.Equal("balas", HudPrefs.GetQuickSlot(2));
+        Assert.Null(GameObject.Find("HotbarDragGhost"));
     }
 
     [Fact]

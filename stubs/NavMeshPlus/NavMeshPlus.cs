@@ -1,4 +1,5 @@
-// Stand-in for NavMeshPlus (2D navmesh building): settings are data only; a build records the call and yields an empty NavMeshData at once.
+// Stand-in for NavMeshPlus (2D navmesh building): settings are data only; nothing is baked here: a build yields an empty
+// NavMeshData (no polygons) at once, on which UnityEngine.AI's queries find no path and no point.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
@@ -22,12 +23,9 @@ namespace NavMeshPlus.Components
         public bool ignoreNavMeshAgent { get; set; } = true;
         public bool ignoreNavMeshObstacle { get; set; } = true;
         public NavMeshData navMeshData { get; set; }
-        /// <summary>How many builds were asked for.</summary>
-        public int Construcciones { get; private set; }
 
         public AsyncOperation BuildNavMeshAsync()
         {
-            Construcciones++;
             navMeshData = new NavMeshData { name = name };
             var op = new AsyncOperation();
             op.Completar();

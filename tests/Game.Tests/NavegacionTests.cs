@@ -70,14 +70,17 @@ public class NavegacionTests : MundoBase
         Assert.Equal("Debes darle click en el mar", Aviso);
         Assert.Equal(c + new Vector2(1f, 15f), (Vector2)Yo.transform.localPosition);
 
-        ClicEn(Mundo(c + new Vector2(-2f, -15f)));                      // right across the island
         Time.timeScale = 2f;
         bool pisoTierra = false;
-        Esperar(() =>
+        foreach (var destino in new[] { c + new Vector2(-2f, -15f), c + new Vector2(1f, 15f) })   // right across the island, and back from the south
         {
-            pisoTierra |= IslaLayout.EsBloqueoJugador("Mapa_5_1", Yo.transform.localPosition);
-            return Vector2.Distance(Yo.transform.localPosition, c + new Vector2(-2f, -15f)) < 0.5f;
-        });
+            ClicEn(Mundo(destino));
+            Esperar(() =>
+            {
+                pisoTierra |= IslaLayout.EsBloqueoJugador("Mapa_5_1", Yo.transform.localPosition);
+                return Vector2.Distance(Yo.transform.localPosition, destino) < 0.5f;
+            });
+        }
         Assert.False(pisoTierra);
     }
 

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.AI: there is no baked navmesh here, so every point samples as walkable and paths are straight lines (start, end).
+// Stand-in for UnityEngine.AI: there is no baked navmesh here (a NavMeshPlus build yields no polygons), so the queries answer
+// as Unity's do with no navmesh data: no path (invalid, no corners) and no point to sample.
 namespace UnityEngine.AI
 {
     public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
@@ -31,14 +32,13 @@ namespace UnityEngine.AI
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
-            path.corners = new[] { sourcePosition, targetPosition };
-            path.status = NavMeshPathStatus.PathComplete;
-            return true;
+            path.ClearCorners();
+            return false;
         }
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition };
-            return true;
+            hit = new NavMeshHit { position = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity) };
+            return false;
         }
         public static int GetAreaFromName(string areaName) => System.Array.IndexOf(areas, areaName);
     }

@@ -3,18 +3,14 @@ namespace Backend;
 
 public static class Arte
 {
-    /// <summary>PNG blanco de 64×64: el arte que falta (aquí nadie subió las imágenes que el catálogo nombra).</summary>
+    /// <summary>PNG blanco de 64×64: el arte que falta (aquí nadie subió las imágenes del panel).</summary>
     static readonly byte[] Blanco = Convert.FromBase64String(
         "iVBORw0KGgoAAAANSUhEUgAAAEAAAABACAYAAACqaXHeAAAAYElEQVR42u3QAQ0AAAwCIPuX1hzfIQLpcxEgQIAAAQIECBAgQIAAAQIECBAgQIAAAQIECBAgQIAAAQIECBAgQIAAAQIECBAgQIAAAQIECBAgQIAAAQIECBAgQIAAAQLuG0bQw7Ko2TvAAAAAAElFTkSuQmCC");
 
-    /// <summary>GET /uploads/ruta.png: la imagen que el catálogo nombra (sprite_url); otra ruta no existe.</summary>
-    public static void Mapear(WebApplication app, Estado e)
+    /// <summary>GET /uploads/ruta: cualquier imagen (png, jpg) responde el PNG blanco en su lugar; otra cosa no existe.</summary>
+    public static void Mapear(WebApplication app)
     {
         app.MapGet("/uploads/{**ruta}", (string ruta) =>
-        {
-            bool nombrada;
-            lock (e.Cerrojo) nombrada = e.D.ToJsonString().Contains("\"uploads/" + ruta + "\"");
-            return nombrada && ruta.EndsWith(".png") ? Results.File(Blanco, "image/png") : Results.NotFound();
-        });
+            new[] { ".png", ".jpg", ".jpeg" }.Any(x => ruta.EndsWith(x, StringComparison.OrdinalIgnoreCase)) ? Results.File(Blanco, "image/png") : Results.NotFound());
     }
 }

@@ -49,7 +49,7 @@ public static class Servicio
         Islas.Mapear(r);
         Misiones.Mapear(r);
         Mundo.Mapear(r);
-        Arte.Mapear(app, e);
+        Arte.Mapear(app);
         return app;
     }
 }

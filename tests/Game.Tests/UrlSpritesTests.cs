@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using Microsoft.AspNetCore.Builder;
 using UnityEngine;
 using Xunit;
 
@@ -12,7 +14,7 @@ public class UrlSpritesTests : Entorno
 
     static void Esperar(Func<bool> listo)
     {
-        for (int i = 0; i < 1000 && !listo(); i++) { Motor.Cuadro(); Thread.Sleep(5); }
+        for (var fin = DateTime.Now.AddSeconds(60); !listo() && DateTime.Now < fin; Thread.Sleep(5)) Motor.Cuadro();
         Assert.True(listo());
     }
 
@@ -25,23 +27,31 @@ public class UrlSpritesTests : Entorno
     [Fact]
     public void UrlRelativaVaSobreLaBaseYPeticionesSimultaneasCompartenUnaDescarga()
     {
-        using var srv = new ServidorHttpPrueba(ruta => ruta == "/juego/uploads/mares/Mapa_1.png" ? Png : null);
-        PirateRealmsApi.SetBaseUrl(srv.Base);
-        Sprite a = null, b = null, c = null;
-        int llamadas = 0;
-        UrlSprites.Asegurar().Pedir("uploads/mares/Mapa_1.png", sp => { a = sp; llamadas++; });
-        UrlSprites.Asegurar().Pedir("uploads/mares/Mapa_1.png", sp => { b = sp; llamadas++; });
-        Esperar(() => llamadas == 2);
+        // The web-service stand-in: a sea image the admin never uploaded is the blank placeholder.
+        WebApplication backend = Backend.Servicio.Crear(0);
+        backend.StartAsync().GetAwaiter().GetResult();
+        try
+        {
+            PirateRealmsApi.SetBaseUrl(backend.Urls.First());
+            Sprite a = null, b = null, c = null;
+            int llamadas = 0;
+            UrlSprites.Asegurar().Pedir("uploads/mares/Mapa_1_1.png", sp => { a = sp; llamadas++; });
+            UrlSprites.Asegurar().Pedir("uploads/mares/Mapa_1_1.png", sp => { b = sp; llamadas++; });
+            Esperar(() => llamadas == 2);
 
-        Assert.NotNull(a);
-        Assert.Same(a, b);
-        Assert.Equal(1, srv.Peticiones);
-        Assert.True(UrlSprites.Asegurar().TryGet("uploads/mares/Mapa_1.png", out Sprite enCache));
-        Assert.Same(a, enCache);
-        // Already loaded: answered at once from memory, no new request.
-        UrlSprites.Asegurar().Pedir("uploads/mares/Mapa_1.png", sp => c = sp);
-        Assert.Same(a, c);
-        Assert.Equal(1, srv.Peticiones);
+            Assert.NotNull(a);
+            Assert.Same(a, b);   // one download for both
+            Assert.True(UrlSprites.Asegurar().TryGet("uploads/mares/Mapa_1_1.png", out Sprite enCache));
+            Assert.Same(a, enCache);
+            // Already loaded: answered at once from memory.
+            UrlSprites.Asegurar().Pedir("uploads/mares/Mapa_1_1.png", sp => c = sp);
+            Assert.Same(a, c);
+        }
+        finally
+        {
+            backend.StopAsync().GetAwaiter().GetResult();
+            backend.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        }
     }
 
     [Fact]

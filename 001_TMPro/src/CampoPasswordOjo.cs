@@ -35,7 +35,6 @@ public static class CampoPasswordOjo
         trt.offsetMin = Vector2.zero;
         trt.offsetMax = Vector2.zero;
         TextMeshProUGUI txt = txtGo.GetComponent<TextMeshProUGUI>();
-        txt.text = "Ver";
         txt.fontSize = 18f;
         txt.color = new Color(0.15f, 0.15f, 0.18f, 1f);
         txt.alignment = TextAlignmentOptions.Center;
@@ -45,11 +44,20 @@ public static class CampoPasswordOjo
         if (campo.textViewport != null)
             campo.textViewport.offsetMax -= new Vector2(Ancho, 0f);
 
+        // El rótulo sigue al idioma (las banderas del login) mientras el botón exista.
+        System.Action rotular = null;
+        rotular = () =>
+        {
+            if (txt == null) { Loc.OnChanged -= rotular; return; }
+            txt.text = Loc.T(campo.contentType == TMP_InputField.ContentType.Password ? "login.show" : "login.hide");
+        };
+        Loc.OnChanged += rotular;
+        rotular();
+
         go.GetComponent<Button>().onClick.AddListener(() =>
         {
-            bool ocultar = campo.contentType != TMP_InputField.ContentType.Password;
-            Poner(campo, ocultar);
-            txt.text = ocultar ? "Ver" : "Ocultar";
+            Poner(campo, campo.contentType != TMP_InputField.ContentType.Password);
+            rotular();
         });
     }
 

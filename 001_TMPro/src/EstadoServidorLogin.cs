@@ -16,6 +16,7 @@ public class EstadoServidorLogin : MonoBehaviour
 
     Image _punto;
     TextMeshProUGUI _texto;
+    bool? _online;
 
     public static void Asegurar(Transform canvas)
     {
@@ -58,6 +59,7 @@ public class EstadoServidorLogin : MonoBehaviour
         _instancia._texto.alignment = TextAlignmentOptions.MidlineLeft;
         _instancia._texto.raycastTarget = false;
         _instancia.Pintar(null);
+        Loc.OnChanged += _instancia.Repintar;
     }
 
     public static void OcultarEnMapa()
@@ -102,15 +104,19 @@ public class EstadoServidorLogin : MonoBehaviour
         }
     }
 
+    void Repintar() => Pintar(_online);
+
     void Pintar(bool? online)
     {
+        _online = online;
         _punto.color = online == null ? Color.gray : online.Value ? new Color(0.3f, 0.85f, 0.35f, 1f) : new Color(0.9f, 0.3f, 0.3f, 1f);
         _texto.color = _punto.color;
-        _texto.text = online == null ? "Servidor: comprobando..." : online.Value ? "Servidor: en línea" : "Servidor: fuera de línea";
+        _texto.text = Loc.T(online == null ? "login.server_checking" : online.Value ? "login.server_online" : "login.server_offline");
     }
 
     void OnDestroy()
     {
+        Loc.OnChanged -= Repintar;
         if (_instancia == this) _instancia = null;
     }
 }

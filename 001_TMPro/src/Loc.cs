@@ -130,6 +130,11 @@ public static class Loc
         { "login.resources_error", "No se pudieron cargar tus recursos.", "Could not load your resources." },
         { "login.welcome", "¡Bienvenido, {0}!", "Welcome, {0}!" },
         { "login.entering", "Entrando al mundo…", "Entering the world…" },
+        { "login.server_checking", "Servidor: comprobando...", "Server: checking..." },
+        { "login.server_online", "Servidor: en línea", "Server: online" },
+        { "login.server_offline", "Servidor: fuera de línea", "Server: offline" },
+        { "login.show", "Ver", "Show" },
+        { "login.hide", "Ocultar", "Hide" },
 
         { "hud.repair", "Reparar", "Repair" },
         { "hud.repair_bullet", "Bala reparadora", "Repair shot" },

@@ -29,6 +29,8 @@ public class LocLangBarTests : PartidaBase
         Assert.Equal("Sign in", Texto("Subtitulo"));
         Assert.Equal("Log in", GameObject.Find("BtnIniciar").GetComponentInChildren<TMPro.TMP_Text>().text);
         Assert.Equal((0f, 1f), (Anillo("FlagES"), Anillo("FlagEN")));
+        Assert.Equal("Show", Texto("PasswordInput/BtnOjo/Texto"));
+        Esperar(() => Texto("EstadoServidor/Texto") == "Server: online");
 
         Ordenes("clic CanvasLoginNuevo/LangFlags/FlagES");
         Assert.Equal("Iniciar sesión", Texto("Subtitulo"));

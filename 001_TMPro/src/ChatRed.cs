@@ -176,7 +176,7 @@ public class ChatRed : MonoBehaviour
         // The message is broadcast before it is saved. A mute returned by the backend applies only
         // to later messages, never to this one.
         Difundir(outMsg, mapa, conn);
-        StartCoroutine(CoGuardarHistorial(uid, autor, canal, texto, clanId, conn));
+        CorrutinaHost.Run(CoGuardarHistorial(uid, autor, canal, texto, clanId, conn));
     }
 
     private static string SessionNombre(JugadorDatos datos)
@@ -494,7 +494,7 @@ public class ChatRed : MonoBehaviour
                 }
 
                 if (tipo == "ban" && idU > 0)
-                    StartCoroutine(CoExpulsarBaneado(idU));
+                    CorrutinaHost.Run(CoExpulsarBaneado(idU));
             }
         }
     }

@@ -133,7 +133,7 @@ public partial class LocalBattleOverlayUI : MonoBehaviour
     private System.Collections.IEnumerator CargarCatalogoYSlots()
     {
         yield return null;
-        TiposBalaCatalogo.Asegurar().PedirAlServidor();
+        TiposBalaCatalogo.Asegurar().Recargar();
     }
     private static void PintarSlot(HudSlot slot, bool activo, bool agotado = false, bool enRango = false)
     {

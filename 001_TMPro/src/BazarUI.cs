@@ -260,6 +260,7 @@ public class BazarUI : MonoBehaviour
         _pujando.Remove(loteId);
         if (!_filas.TryGetValue(loteId, out var f)) return;
         PintarFila(f);
+        if (f.lote.lider_id <= 0) return;   // nadie ha pujado: queda la puja mínima
         f.lider.text = Loc.Tf("bazar.leader", texto, OroTxt(f.lote.monto));
         f.lider.color = Color.white;
     }

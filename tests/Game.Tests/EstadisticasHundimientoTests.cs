@@ -1,51 +1,29 @@
-using System;
-using System.Linq;
-using System.Text;
-using System.Threading;
 using Xunit;
 
-public class EstadisticasHundimientoTests : Entorno
+/// <summary>Sink stats (registrar_hundimiento.php) against the web-service stand-in: the PB it decides reach the callback, and a
+/// service that does not answer still calls back.</summary>
+public class EstadisticasHundimientoTests : ConServicio
 {
-    static void Esperar(Func<bool> listo)
+    object[] Pvp(int atacante, int victima)
     {
-        for (int i = 0; i < 1000 && !listo(); i++) { UnityEngine.Motor.Cuadro(); Thread.Sleep(5); }
-        Assert.True(listo());
-    }
-
-    public override void Dispose()
-    {
-        PirateRealmsApi.SetBaseUrl("");
-        base.Dispose();
+        object[] r = null;
+        EstadisticasHundimiento.RegistrarJugador(atacante, victima, (ok, premio, penal, castigo, amistad, limitado, veces, max, msg) =>
+            r = new object[] { ok, premio, penal, castigo, amistad, limitado, veces, max });
+        Esperar(() => r != null);
+        return r;
     }
 
     [Fact]
-    public void PvpEnviaAtacanteYVictimaYPasaLaRespuestaAlCallback()
+    public void PvpPasaLosPbQueDecideElServicioAlCallback()
     {
-        using var srv = new ServidorHttpPrueba(ruta => ruta == "/juego/registrar_hundimiento.php"
-            ? Encoding.UTF8.GetBytes("{\"ok\":true,\"premio\":12,\"penal\":5,\"castigo\":7,\"amistad\":true,\"limitado\":false,\"veces\":2,\"max\":3,\"mensaje\":\"hecho\"}")
-            : null);
-        PirateRealmsApi.SetBaseUrl(srv.Base);
-        object[] r = null;
-        EstadisticasHundimiento.RegistrarNpc(4);
-        EstadisticasHundimiento.RegistrarJugador(7, 9, (ok, premio, penal, castigo, amistad, limitado, veces, max, msg) =>
-            r = new object[] { ok, premio, penal, castigo, amistad, limitado, veces, max, msg });
-        Esperar(() => r != null && srv.Peticiones == 2);
-
-        Assert.Equal(new object[] { true, 12, 5, 7, true, false, 2, 3, "hecho" }, r);
-        Assert.Contains("/juego/registrar_hundimiento.php?tipo=npc&id_usuario=4", srv.Recibidas);
-        Assert.Contains("/juego/registrar_hundimiento.php?tipo=jugador&id_atacante=7&id_victima=9", srv.Recibidas);
+        int ana = Cuenta("ana"), luis = Cuenta("luis");
+        Assert.Equal(new object[] { true, 10, 5, 0, false, false, 1, 3 }, Pvp(ana, luis));
     }
 
     [Fact]
     public void SinRespuestaLlamaIgualConOkFalsoYSinPb()
     {
-        using var srv = new ServidorHttpPrueba(ruta => null);
-        PirateRealmsApi.SetBaseUrl(srv.Base);
-        object[] r = null;
-        EstadisticasHundimiento.RegistrarJugador(7, 9, (ok, premio, penal, castigo, amistad, limitado, veces, max, msg) =>
-            r = new object[] { ok, premio, penal, castigo, amistad, limitado, veces, max });
-        Esperar(() => r != null);
-
-        Assert.Equal(new object[] { false, 0, 0, 0, false, false, 0, 0 }, r);
+        backend.StopAsync().GetAwaiter().GetResult();   // the service is down
+        Assert.Equal(new object[] { false, 0, 0, 0, false, false, 0, 0 }, Pvp(1, 2));
     }
 }

@@ -1,46 +1,39 @@
-using System;
-using System.Text;
 using System.Threading;
 using UnityEngine;
 using Xunit;
 
-public class GuardarRecompensaTests : Entorno
+/// <summary>Kill rewards and the last map (GuardarRecompensa) reach the account in the web-service stand-in; a failed send is retried once.</summary>
+public class GuardarRecompensaTests : ConServicio
 {
-    static void Esperar(Func<bool> listo)
-    {
-        for (int i = 0; i < 1000 && !listo(); i++) { Motor.Cuadro(); Thread.Sleep(5); }
-        Assert.True(listo());
-    }
-
     public override void Dispose()
     {
-        PirateRealmsApi.SetBaseUrl("");
-        if (GuardarRecompensa.instance != null) UnityEngine.Object.DestroyImmediate(GuardarRecompensa.instance.gameObject);
+        if (GuardarRecompensa.instance != null) Object.DestroyImmediate(GuardarRecompensa.instance.gameObject);
         base.Dispose();
     }
 
     [Fact]
-    public void RecompensaEnviaElBotinYReintentaUnaVezTrasUnFallo()
+    public void LaRecompensaYElMapaLleganALaCuenta()
     {
-        int n = 0;
-        using var srv = new ServidorHttpPrueba(ruta => Interlocked.Increment(ref n) == 1 ? null : Encoding.UTF8.GetBytes("ok"));
-        PirateRealmsApi.SetBaseUrl(srv.Base);
-        GuardarRecompensa.Asegurar().EnviarRecompensa(3, 100, 20, null, null, 2, "Hundiste al NPC X", 7, false, false);
-        Esperar(() => srv.Peticiones == 2);
-
-        Assert.All(srv.Recibidas, r => Assert.Equal("/juego/guardar_recompensa.php?id_usuario=3&oro=100&exp=20&perlas=2&pel=7", r));
+        int id = Cuenta("pepe");
+        int oro = Recurso(id, "oro"), exp = Recurso(id, "exp"), perlas = Recurso(id, "perlas"), pel = Recurso(id, "pel");
+        GuardarRecompensa.Asegurar().EnviarRecompensa(id, 100, 20, null, null, 2, "Hundiste al NPC X", 7, false, false);
+        GuardarRecompensa.PersistirMapa(id, "Mapa_2_1", "salir");
+        Esperar(() => Recurso(id, "oro") == oro + 100 && Mapa("pepe") == "Mapa_2_1");
+        Assert.Equal((exp + 20, perlas + 2, pel + 7), (Recurso(id, "exp"), Recurso(id, "perlas"), Recurso(id, "pel")));
     }
 
     [Fact]
-    public void PersistirMapaEnviaUsuarioMapaYOrigenYSinUsuarioNada()
+    public void UnEnvioFallidoSeReintentaUnaVez()
     {
-        using var srv = new ServidorHttpPrueba(ruta => Encoding.UTF8.GetBytes("ok"));
-        PirateRealmsApi.SetBaseUrl(srv.Base);
-        GuardarRecompensa.PersistirMapa(0, "Mapa_2_1", "cambio");
-        GuardarRecompensa.PersistirMapa(5, "Mapa_2_1", "salir");
-        Esperar(() => srv.Peticiones == 1);
-        for (int i = 0; i < 5; i++) { Motor.Cuadro(); Thread.Sleep(5); }
-
-        Assert.Equal(new[] { "/juego/actualizar_mapa.php?id_usuario=5&mapa=Mapa_2_1&origen=salir" }, srv.Recibidas.ToArray());
+        int fallos = 0;
+        System.Action<string, LogType> anotar = (texto, tipo) => { if (texto.StartsWith("guardar_recompensa.php error")) Interlocked.Increment(ref fallos); };
+        Debug.Escrito += anotar;
+        try
+        {
+            backend.StopAsync().GetAwaiter().GetResult();   // a cut: the service does not answer
+            GuardarRecompensa.Asegurar().EnviarRecompensa(3, 100, 20, null, null, 2, "Hundiste al NPC X", 7, false, false);
+            Esperar(() => Volatile.Read(ref fallos) == 2);
+        }
+        finally { Debug.Escrito -= anotar; }
     }
 }

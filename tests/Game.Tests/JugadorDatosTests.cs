@@ -1,34 +1,26 @@
-using System;
 using System.Linq;
-using System.Text;
-using System.Threading;
 using Mirror;
 using TMPro;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Datos de red del jugador: entrar al mundo, cambiar de mapa, reconectar, salir, AFK y a quién se ve.</summary>
-public class JugadorDatosTests : Entorno
+/// <summary>Datos de red del jugador: entrar al mundo, cambiar de mapa, reconectar, salir, AFK y a quién se ve; el mapa se
+/// guarda en la cuenta del servicio web (el sustituto en proceso).</summary>
+public class JugadorDatosTests : ConServicio
 {
-    readonly ServidorHttpPrueba web = new ServidorHttpPrueba(ruta => Encoding.UTF8.GetBytes("{}"));
     GameNetworkManager red;
 
     public override void Dispose()
     {
         Time.timeScale = 1f;
         base.Dispose();
-        // Las peticiones aún en vuelo llegan antes de cerrar el servidor de prueba.
-        for (int n = -1; n != web.Peticiones; Thread.Sleep(100)) n = web.Peticiones;
-        foreach (int id in new[] { 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17 }) GameNetworkManager.OlvidarPosicionUsuario(id);
+        for (int id = 1; id <= 17; id++) GameNetworkManager.OlvidarPosicionUsuario(id);
         GuardadoTemporal.idUsuario = GuardadoTemporal.vidaActual = GuardadoTemporal.vidaMaxElite = GuardadoTemporal.nivelDesbloqueado = 0;
         GuardadoTemporal.mapa = null;
-        PirateRealmsApi.SetBaseUrl("");
-        web.Dispose();
     }
 
     void Arrancar(bool conClienteLocal)
     {
-        PirateRealmsApi.SetBaseUrl(web.Base);
         var go = new GameObject("NetworkManager");
         go.SetActive(false);
         red = go.AddComponent<GameNetworkManager>();
@@ -50,44 +42,39 @@ public class JugadorDatosTests : Entorno
         return jd;
     }
 
-    static void Esperar(Func<bool> listo)
-    {
-        for (int i = 0; i < 600 && !listo(); i++) { Motor.Cuadro(); Thread.Sleep(5); }
-        Assert.True(listo());
-    }
-
-    /// <summary>Los cuerpos enviados a actualizar_mapa.php, en orden de llegada.</summary>
-    string[] MapasGuardados() => web.Recibidas.Where(r => r.StartsWith("/juego/actualizar_mapa.php?")).Select(r => r.Substring(r.IndexOf('?') + 1)).ToArray();
+    /// <summary>Otro mapa guardado en la cuenta, para ver llegar el siguiente guardado.</summary>
+    void Guardar(int id, string mapa) => Post("actualizar_mapa.php", ("id_usuario", id.ToString()), ("mapa", mapa), ("origen", "salir"));
 
     [Fact]
     public void AlEntrarElServidorTomaMapaYVidaDelClienteYGuardaElMapa()
     {
         Arrancar(true);
-        GuardadoTemporal.idUsuario = 7; GuardadoTemporal.mapa = "Mapa_2_1";
+        int id = Cuenta("pepe");
+        GuardadoTemporal.idUsuario = id; GuardadoTemporal.mapa = "Mapa_2_1";
         GuardadoTemporal.vidaMaxElite = 250; GuardadoTemporal.vidaActual = 30;
         JugadorDatos jd = Barco(NetworkServer.localConnection);
-        Esperar(() => MapasGuardados().Length > 0);
+        Esperar(() => Mapa("pepe") == "Mapa_2_1");
 
-        Assert.Equal(7, jd.idUsuario);
+        Assert.Equal(id, jd.idUsuario);
         Assert.Equal("Mapa_2_1", jd.mapaActual);
         var vida = jd.GetComponent<JugadorVida>();
         Assert.Equal((30, 250), (vida.hp, vida.hpMax));
-        Assert.Equal(new[] { "id_usuario=7&mapa=Mapa_2_1&origen=latido" }, MapasGuardados());
     }
 
     [Fact]
     public void UnMapaBonoSeCambiaPorMapa_1_1ConVidaCompletaYSeGuardaComoEntrada()
     {
         Arrancar(false);
+        int id = Cuenta("pepe");
+        Guardar(id, "Mapa_3_1");
         JugadorDatos jd = Barco(NetworkClient.ConectarOtro());
-        jd.CmdAsignarDatos(8, 0, 40, MapaBonoInstancia.CodigoPara(8), -1, -1, 0);
-        Esperar(() => MapasGuardados().Length > 0);
+        jd.CmdAsignarDatos(id, 0, 40, MapaBonoInstancia.CodigoPara(id), -1, -1, 0);
+        Esperar(() => Mapa("pepe") == "Mapa_1_1");
 
         Assert.Equal("Mapa_1_1", jd.mapaActual);
         Assert.Equal(1, jd.nivelDesbloqueado);
         var vida = jd.GetComponent<JugadorVida>();
         Assert.Equal((100, 100), (vida.hp, vida.hpMax));
-        Assert.Equal(new[] { "id_usuario=8&mapa=Mapa_1_1&origen=entrar" }, MapasGuardados());
     }
 
     [Fact]
@@ -95,16 +82,18 @@ public class JugadorDatosTests : Entorno
     {
         Arrancar(false);
         NetworkConnectionToClient antes = NetworkClient.ConectarOtro();
+        int id = Cuenta("pepe");
         JugadorDatos viejo = Barco(antes);
-        viejo.CmdAsignarDatos(9, 0, 40, "Mapa_4_1", 80, 100, 4);
+        viejo.CmdAsignarDatos(id, 0, 40, "Mapa_4_1", 80, 100, 4);
+        Esperar(() => Mapa("pepe") == "Mapa_4_1");
+        Guardar(id, "Mapa_3_1");
         antes.Disconnect();
-        Esperar(() => MapasGuardados().Any(r => r.EndsWith("origen=salir")));
+        Esperar(() => Mapa("pepe") == "Mapa_4_1");
         Assert.True(viejo != null && viejo.ausentePorDesconexion);
-        Assert.Contains("id_usuario=9&mapa=Mapa_4_1&origen=salir", MapasGuardados());
 
         // El cliente vuelve con el mapa de inicio: gana el mapa donde quedó el barco, y el huérfano se va.
         JugadorDatos nuevo = Barco(NetworkClient.ConectarOtro());
-        nuevo.CmdAsignarDatos(9, 0, 40, "Mapa_1_1", 80, 100, 4);
+        nuevo.CmdAsignarDatos(id, 0, 40, "Mapa_1_1", 80, 100, 4);
         Motor.Cuadro();
         Assert.Equal("Mapa_4_1", nuevo.mapaActual);
         Assert.True(viejo == null);
@@ -114,17 +103,19 @@ public class JugadorDatosTests : Entorno
     public void SalirDesdeUnBonoGuardaElMapaDeAntesYCierraLaSesion()
     {
         Arrancar(true);
-        GuardadoTemporal.idUsuario = 10; GuardadoTemporal.mapa = "Mapa_2_1";
+        int id = Cuenta("pepe");
+        GuardadoTemporal.idUsuario = id; GuardadoTemporal.mapa = "Mapa_2_1";
         JugadorDatos jd = Barco(NetworkServer.localConnection);
-        Esperar(() => MapasGuardados().Length > 0);
-        jd.mapaActual = MapaBonoInstancia.CodigoPara(10);
+        Esperar(() => Mapa("pepe") == "Mapa_2_1");
+        jd.mapaActual = MapaBonoInstancia.CodigoPara(id);
         Motor.Cuadro();
+        Guardar(id, "Mapa_3_1");
 
         jd.CmdSolicitarLogoutLimpio();
-        Esperar(() => MapasGuardados().Any(r => r.EndsWith("origen=salir")) && jd == null);
-        Assert.Equal("id_usuario=10&mapa=Mapa_2_1&origen=salir", MapasGuardados().Last());
+        Esperar(() => Mapa("pepe") != "Mapa_3_1" && jd == null);
+        Assert.Equal("Mapa_2_1", Mapa("pepe"));
         Assert.False(NetworkClient.isConnected);
-        Assert.Null(GameNetworkManager.MapaHuerfanoDe(10));
+        Assert.Null(GameNetworkManager.MapaHuerfanoDe(id));
     }
 
     [Fact]
@@ -145,8 +136,9 @@ public class JugadorDatosTests : Entorno
         Assert.Equal("Mapa_1_1", atacado.mapaActual);
         Assert.Equal("No puedes entrar a zona PvE bajo ataque.", avisos.textoNotificacion.text);
 
+        int id = Cuenta("pepe");
         JugadorDatos jd = Barco(NetworkClient.ConectarOtro());
-        jd.CmdAsignarDatos(12, 0, 40, "Mapa_1_1", 100, 100, 1);
+        jd.CmdAsignarDatos(id, 0, 40, "Mapa_1_1", 100, 100, 1);
         var vida = jd.GetComponent<JugadorVida>();
         vida.estaMuerto = true;
         jd.CmdCambiarMapa("Mapa_1_2", "derecha", Vector3.zero);
@@ -161,7 +153,7 @@ public class JugadorDatosTests : Entorno
         Assert.Equal("Mapa_1_1", jd.mapaActual);
         jd.CmdCambiarMapa("Tortuga_1", "traslado", Vector3.zero);
         Assert.Equal("Tortuga_1", jd.mapaActual);
-        Esperar(() => MapasGuardados().Contains("id_usuario=12&mapa=Tortuga_1&origen=cambio"));
+        Esperar(() => Mapa("pepe") == "Tortuga_1");
 
         // Justo después de un cambio, otro (aunque válido) se ignora.
         jd.CmdCambiarMapa("Mapa_1_2", "abajo", Vector3.zero);

@@ -38,6 +38,10 @@ public abstract class ConServicio : Entorno
         try { return JsonNode.Parse(r); } catch (System.Text.Json.JsonException) { return JsonValue.Create(r); }
     }
 
+    /// <summary>A GET to the service ("x.php?consulta"); its JSON answer.</summary>
+    protected JsonNode Get(string consulta) =>
+        JsonNode.Parse(http.GetStringAsync(backend.Urls.First() + "/" + consulta).GetAwaiter().GetResult());
+
     JsonNode Login(string usuario) => Post("login.php", ("usuario", usuario), ("password", "clave1"), ("version", Application.version));
 
     /// <summary>Signs the account up; its id.</summary>
@@ -49,6 +53,14 @@ public abstract class ConServicio : Entorno
 
     /// <summary>The account's saved map, as the login gives it.</summary>
     protected string Mapa(string usuario) => (string)Login(usuario)["mapa"];
+
+    /// <summary>A clan made in the service by a new account (its leader), with the gold the seed asks for; its id.</summary>
+    protected int Clan(string lider, string tag)
+    {
+        int id = Cuenta(lider);
+        Post("admin.php", ("accion", "aviso"), ("tipo", "premio"), ("id_usuario", id.ToString()), ("recurso", "oro"), ("cantidad", "300000"));
+        return (int)Post("clan_accion.php", ("idUsuario", id.ToString()), ("accion", "crear"), ("nombre", "Clan " + tag), ("tag", tag))["clan_id"];
+    }
 
     protected int Recurso(int id, string nombre) => (int)Post("get_recursos.php", ("id_usuario", id.ToString()))[nombre];
 

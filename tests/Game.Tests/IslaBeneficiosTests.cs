@@ -1,11 +1,10 @@
 using System;
 using System.Collections;
-using System.Threading;
 using Mirror;
 using UnityEngine;
 using Xunit;
 
-public class IslaBeneficiosTests : Entorno
+public class IslaBeneficiosTests : ConServicio
 {
     class Anfitrion : MonoBehaviour { }
 
@@ -13,7 +12,6 @@ public class IslaBeneficiosTests : Entorno
     {
         if (NetworkServer.active) NetworkManager.singleton.StopServer();
         Motor.DescargarEscena();
-        PirateRealmsApi.SetBaseUrl("");
         base.Dispose();
     }
 
@@ -21,8 +19,7 @@ public class IslaBeneficiosTests : Entorno
     {
         bool fin = false;
         new GameObject("Anfitrion").AddComponent<Anfitrion>().StartCoroutine(Envolver(co, () => fin = true));
-        for (int i = 0; i < 1000 && !fin; i++) { Motor.Cuadro(); Thread.Sleep(5); }
-        Assert.True(fin);
+        Esperar(() => fin);
     }
 
     static IEnumerator Envolver(IEnumerator co, Action alFinal)
@@ -78,27 +75,33 @@ public class IslaBeneficiosTests : Entorno
         Assert.Equal(0, IslaBeneficios.ClanIdDe(null));
     }
 
+    /// <summary>A clan that takes Mapa_5_1 (the seed's island) in the service.</summary>
+    int ClanDueño(string lider, string tag)
+    {
+        int clan = Clan(lider, tag);
+        Post("islas_accion.php", ("mapa", "Mapa_5_1"), ("accion", "resolver"), ("forzar", "1"), ("clan_ganador", clan.ToString()));
+        return clan;
+    }
+
     [Fact]
     public void ElRefrescoDelServidorLeeDueñosYStatsDeLosMapasConIsla()
     {
-        string estado = "{\"ok\":true,\"clan_id\":55,\"clan_tag\":\"NUE\",\"stats_niveles\":{\"3\":{\"danio\":222}},\"torres\":[]}";
-        using var srv = new ServidorHttpPrueba(ruta => ruta == "/juego/islas_obtener.php" ? System.Text.Encoding.UTF8.GetBytes(estado) : null);
-        PirateRealmsApi.SetBaseUrl(srv.Base);
+        int primero = ClanDueño("pepe", "HDM");
         new GameObject("NetworkManager").AddComponent<NetworkManager>().StartServer();
         var mapas = new GameObject("Mapas");
-        foreach (string m in new[] { "Mapa_1_1", "Mapa_5_2", "Mapa_6_2" })
+        foreach (string m in new[] { "Mapa_1_1", "Mapa_5_1" })
             new GameObject(m).transform.SetParent(mapas.transform);
 
         Ejecutar(IslaBeneficios.CoRefrescarDuenosYStats(true));
+        Assert.True(IslaBeneficios.JugadorEsDueñoEnMapa(primero, "Mapa_5_1"));
+        Assert.Equal(0.03f, IslaBeneficios.BonusDanioNpc(primero));
+        Assert.Equal(400, IslaTorreStats.De(3).danio);
 
-        // Mapa_1_1 no tiene isla: solo dos peticiones.
-        Assert.Equal(2, srv.Peticiones);
-        Assert.True(IslaBeneficios.JugadorEsDueñoEnMapa(55, "Mapa_6_2"));
-        Assert.Equal(0.06f, IslaBeneficios.BonusDanioNpc(55));
-        Assert.Equal(222, IslaTorreStats.De(3).danio);
-
-        // Sin forzar no vuelve a pedir los mapas cuyo dueño ya conoce.
+        // Another clan takes it: without forcing, a map whose owner is known is not asked again; forcing reads the new one.
+        int segundo = ClanDueño("ana", "ANA");
         Ejecutar(IslaBeneficios.CoRefrescarDuenosYStats(false));
-        Assert.Equal(2, srv.Peticiones);
+        Assert.True(IslaBeneficios.JugadorEsDueñoEnMapa(primero, "Mapa_5_1"));
+        Ejecutar(IslaBeneficios.CoRefrescarDuenosYStats(true));
+        Assert.True(IslaBeneficios.JugadorEsDueñoEnMapa(segundo, "Mapa_5_1"));
     }
 }

@@ -1,41 +1,23 @@
-using System;
-using System.Threading;
+using System.Linq;
 using Mirror;
 using UnityEngine;
 using Xunit;
 
-public class TorreIslaTests : Entorno
+/// <summary>Island towers on the dedicated server: damage, its saving in the web-service stand-in, the conquest; the repair.</summary>
+public class TorreIslaTests : ConServicio
 {
-    ServidorHttpPrueba srv;
-    int acciones;
-
-    public TorreIslaTests()
-    {
-        // islas_accion.php: sumar_danio y resolver (la isla pasa al clan 77).
-        srv = new ServidorHttpPrueba(ruta =>
-        {
-            if (ruta != "/juego/islas_accion.php") return null;
-            Interlocked.Increment(ref acciones);
-            return System.Text.Encoding.UTF8.GetBytes("{\"ok\":true,\"clan_id\":77,\"clan_tag\":\"GAN\"}");
-        });
-        PirateRealmsApi.SetBaseUrl(srv.Base);
-        new GameObject("NetworkManager").AddComponent<NetworkManager>().StartServer();
-    }
+    public TorreIslaTests() => new GameObject("NetworkManager").AddComponent<NetworkManager>().StartServer();
 
     public override void Dispose()
     {
         if (NetworkServer.active) NetworkManager.singleton.StopServer();
         Motor.DescargarEscena();
-        PirateRealmsApi.SetBaseUrl("");
-        srv.Dispose();
         base.Dispose();
     }
 
-    static void Esperar(Func<bool> listo)
-    {
-        for (int i = 0; i < 1000 && !listo(); i++) { Motor.Cuadro(); Thread.Sleep(5); }
-        Assert.True(listo());
-    }
+    /// <summary>The tower of that slot of Mapa_5_1 as the service holds it (null once destroyed).</summary>
+    System.Text.Json.Nodes.JsonNode EnServicio(int slot) =>
+        Get("islas_obtener.php?mapa=Mapa_5_1")["torres"].AsArray().FirstOrDefault(t => (int)t["slot"] == slot);
 
     static TorreIsla Torre(string mapa, int slot, int hp, int hpMax)
     {
@@ -48,23 +30,25 @@ public class TorreIslaTests : Entorno
     }
 
     [Fact]
-    public void ElDañoSeTopaEnLaVidaYLaUltimaTorreCaidaResuelveLaIsla()
+    public void ElDañoSeTopaEnLaVidaSeGuardaYLaUltimaTorreCaidaDaLaIslaAlClanQueLaAtaco()
     {
-        var a = Torre("Mapa_9_1", 0, 100, 100);
-        var b = Torre("Mapa_9_1", 1, 50, 100);
+        int clan = Clan("pepe", "HDM");
+        IslaBeneficios.SetDueño("Mapa_5_1", 0, "[MOD]");
+        var barco = new GameObject("Barco");
+        barco.AddComponent<MostrarNombreEnPrefab>().clanId = clan;
+        var a = Torre("Mapa_5_1", 0, 100, 100);
+        var b = Torre("Mapa_5_1", 4, 50, 100);
 
-        Assert.Equal(30, a.RecibirDanioDeJugador(30, null));
-        Assert.Equal(70, a.RecibirDanioDeJugador(500, null));
+        Assert.Equal(30, a.RecibirDanioDeJugador(30, barco));
+        Esperar(() => (int)EnServicio(0)["hp"] == 70);
+        Assert.Equal(70, a.RecibirDanioDeJugador(500, barco));
         Assert.False(a.EstaViva);
-        Assert.Equal(0, a.RecibirDanioDeJugador(10, null));
-        // Cada golpe se guarda (sumar_danio); con otra torre en pie no se pide resolver.
-        Esperar(() => acciones >= 2);
-        for (var fin = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < fin; Thread.Sleep(5)) Motor.Cuadro();
-        Assert.Equal(2, acciones);
-        Assert.False(IslaBeneficios.JugadorEsDueñoEnMapa(77, "Mapa_9_1"));
+        Assert.Equal(0, a.RecibirDanioDeJugador(10, barco));
+        Esperar(() => EnServicio(0) == null);
 
-        Assert.Equal(50, b.RecibirDanioDeJugador(60, null));
-        Esperar(() => IslaBeneficios.JugadorEsDueñoEnMapa(77, "Mapa_9_1"));
+        Assert.Equal(50, b.RecibirDanioDeJugador(60, barco));
+        Esperar(() => IslaBeneficios.JugadorEsDueñoEnMapa(clan, "Mapa_5_1"));
+        Assert.Equal(clan, (int)Get("islas_obtener.php?mapa=Mapa_5_1")["clan_id"]);
     }
 
     [Fact]

@@ -31,7 +31,7 @@ public static class Mundo
         r.Get("obtener_hora_servidor", (e, p) =>
         {
             var ahora = DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(-5));
-            return new JsonObject { ["ok"] = true, ["zona"] = "America/Bogota", ["unix"] = ahora.ToUnixTimeSeconds(), ["fecha"] = ahora.ToString("yyyy-MM-dd"), ["hora"] = ahora.ToString("HH:mm:ss") };
+            return new JsonObject { ["ok"] = true, ["zona"] = "America/Bogota", ["epoch"] = ahora.ToUnixTimeSeconds(), ["fecha"] = ahora.ToString("yyyy-MM-dd"), ["hora"] = ahora.ToString("HH:mm:ss") };
         });
         r.Post("almirante_evento", Almirante);
         r.Get("evento_jefe_poll", PollEventoJefe);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json.Nodes;
@@ -8,15 +9,20 @@ using Microsoft.AspNetCore.Builder;
 using UnityEngine;
 using Xunit;
 
-/// <summary>A test of the game's own code against the in-process web-service stand-in (its seed): the game's requests go to it
-/// through the API class's base URL; accounts are made on it and read back as the game reads them.</summary>
+/// <summary>A test of the game's own code against the in-process web-service stand-in (its seed, with the test's tweaks): the
+/// game's requests go to it through the API class's base URL; accounts are made on it and read back as the game reads them.</summary>
 public abstract class ConServicio : Entorno
 {
-    protected readonly WebApplication backend = Backend.Servicio.Crear(0);
+    protected readonly WebApplication backend;
     readonly HttpClient http = new HttpClient();
+    readonly string datos = Path.Combine(Path.GetTempPath(), "datos-" + Guid.NewGuid().ToString("N") + ".json");
 
-    protected ConServicio()
+    protected ConServicio(Action<JsonNode> ajustar = null)
     {
+        var d = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "datos.json")));
+        ajustar?.Invoke(d);
+        File.WriteAllText(datos, d.ToJsonString());
+        backend = Backend.Servicio.Crear(0, archivoDatos: datos);
         backend.StartAsync().GetAwaiter().GetResult();
         PirateRealmsApi.SetBaseUrl(backend.Urls.First());
     }
@@ -28,6 +34,7 @@ public abstract class ConServicio : Entorno
         http.Dispose();
         backend.StopAsync().GetAwaiter().GetResult();
         backend.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        File.Delete(datos);
     }
 
     /// <summary>A form POST to the service, as another program (a client, the admin panel) sends it; its JSON answer.</summary>

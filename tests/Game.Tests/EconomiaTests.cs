@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -11,22 +12,29 @@ public class EconomiaTests : PartidaConBackend
     static string Texto(string objeto) => GameObject.Find(objeto)?.GetComponent<TMP_Text>().text ?? "";
 
     [Fact]
-    public void ComprarEnLaTiendaCobraYEntregaElArticulo()
+    public void ComprarEnLaTiendaCobraYEntregaLasUnidadesElegidas()
     {
         Entrar();
         consola.Ejecutar("clic Tienda");
         Esperar(() => Todos<TextMeshProUGUI>().Any(t => t.name == "Nombre" && t.text == "Llave"));
-        // La fila de la llave (10 perlas): su botón Comprar abre el pedido de unidades.
+        // El mercado muestra la hora del servicio, la de Bogotá (UTC−5).
+        string Bogota(int atras) => DateTimeOffset.UtcNow.AddSeconds(-atras).ToOffset(TimeSpan.FromHours(-5)).ToString("HH:mm");
+        Esperar(() => Texto("HoraServidorColombia").Contains(Bogota(0)) || Texto("HoraServidorColombia").Contains(Bogota(60)));
+        // La fila de la llave (10 perlas): su botón Comprar abre el pedido de unidades (nunca menos de 1).
         var fila = Todos<TextMeshProUGUI>().First(t => t.name == "Nombre" && t.text == "Llave").transform.parent;
         fila.Find("Boton").GetComponent<Button>().OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
         int llaves = Recurso("llaves"), perlas = Recurso("perlas");   // el barco pudo aparecer sobre algún botín
+        consola.Ejecutar("clic BtnMenos");
+        consola.Ejecutar("clic BtnMas");
+        Assert.Equal("2", GameObject.Find("CantidadInput").GetComponent<TMP_InputField>().text);
         consola.Ejecutar("clic BtnComprarCantidad");
 
         Esperar(() => Texto("MensajeCompraTexto").Contains("Llave"));
-        Assert.Equal(llaves + 1, Recurso("llaves"));
-        Assert.Equal(perlas - 10, Recurso("perlas"));
-        Assert.Equal(llaves + 1, SessionManager.instance.llaves);
-        Assert.Equal((perlas - 10).ToString("N0"), Texto("TextoPerlas"));
+        Assert.Equal(llaves + 2, Recurso("llaves"));
+        Assert.Equal(perlas - 20, Recurso("perlas"));
+        Assert.Equal(llaves + 2, SessionManager.instance.llaves);
+        Assert.Equal((perlas - 20).ToString("N0"), Texto("TextoPerlas"));
+        Assert.Null(GameObject.Find("TiendaCantidadPopup"));
     }
 
     [Fact]

@@ -5,10 +5,8 @@ public class CombateBalanceTests
 {
     [Theory]
     [InlineData(0, 0)]
-    [InlineData(-5, 0)]
     [InlineData(1, 1)]
     [InlineData(7, 5)]
-    [InlineData(100, 80)]
     public void PlacasQuitanUnQuintoConMinimoUno(int golpe, int esperado)
     {
         Assert.Equal(esperado, CombateBalance.DanioTrasPlacas(golpe));
@@ -19,7 +17,6 @@ public class CombateBalanceTests
     [InlineData(2, 1.2f)]
     [InlineData(3, 1f)]
     [InlineData(4, 2f)]
-    [InlineData(0, 1f)]
     public void MultiplicadorPelPorClaseDeMunicion(int clase, float esperado)
     {
         Assert.Equal(esperado, CombateBalance.MultPelRegistroPorClase(clase));

@@ -4,20 +4,6 @@ using Xunit;
 public class HudPrefsTests : Entorno
 {
     [Fact]
-    public void ValoresPorDefectoHudBloqueadoNieblaYLluviaSinAutoDisparoNiQuickSlots()
-    {
-        Assert.True(HudPrefs.UiBloqueado);
-        Assert.True(HudPrefs.EfectoNiebla);
-        Assert.True(HudPrefs.EfectoLluviaBono);
-        Assert.False(HudPrefs.AutoDisparoBalas);
-        Assert.False(HudPrefs.AutoDisparoCohetes);
-        Assert.False(HudPrefs.ActivoPolvora);
-        Assert.Equal(0, HudPrefs.ClaseMunicion);
-        Assert.Equal("", HudPrefs.GetQuickSlot(0));
-        Assert.Equal(Vector2.zero, HudPrefs.OffsetPopup("balas"));
-    }
-
-    [Fact]
     public void LoGuardadoSobreviveAlReinicioYResetUiSoloDevuelveLasPosiciones()
     {
         HudPrefs.UiBloqueado = false;

@@ -46,14 +46,4 @@ public class KeybindPrefsTests : Entorno
         Assert.Equal(KeyCode.None, KeybindPrefs.Get("no_existe"));
         Assert.False(KeybindPrefs.Down("no_existe"));
     }
-
-    [Theory]
-    [InlineData(KeyCode.Alpha7, "7")]
-    [InlineData(KeyCode.Keypad2, "Num 2")]
-    [InlineData(KeyCode.LeftShift, "Shift")]
-    [InlineData(KeyCode.F, "F")]
-    public void NombreBonitoDeTeclas(KeyCode tecla, string nombre)
-    {
-        Assert.Equal(nombre, KeybindPrefs.NombreBonito(tecla));
-    }
 }

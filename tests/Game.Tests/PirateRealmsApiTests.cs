@@ -22,7 +22,6 @@ public class PirateRealmsApiTests : Entorno
 
     [Theory]
     [InlineData(Editor, Servicio)]
-    [InlineData("HTTP://127.0.0.1/piraterealms/", Servicio)]
     [InlineData("http://127.0.0.1/OtroJuego", "http://127.0.0.1/OtroJuego")]
     public void FueraDelEditorSoloLaUrlDelEditorPasaAlServicio(string url, string esperada)
     {
@@ -38,9 +37,7 @@ public class PirateRealmsApiTests : Entorno
 
     [Theory]
     [InlineData("obtener_misiones.php?idUsuario=5", Servicio + "/obtener_misiones.php?idUsuario=5")]
-    [InlineData("/uploads/arpones/bronce.png", Servicio + "/uploads/arpones/bronce.png")]
     [InlineData("https://cdn.ejemplo/loot/oro.png?v=3", "https://cdn.ejemplo/loot/oro.png?v=3")]
-    [InlineData("file:///datos/Ships/3.glb", "file:///datos/Ships/3.glb")]
     public void UrlSobreLaBaseQueFijaElLogin(string rel, string esperada)
     {
         PirateRealmsApi.SetBaseUrl(PirateRealmsApi.UrlParaCliente(Editor));

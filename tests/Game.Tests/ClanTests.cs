@@ -4,7 +4,8 @@ using Xunit;
 /// <summary>Job 60: the clan panel at sea (button "BtnClan"): create a clan, take in a pirate who asked to join.</summary>
 public class ClanTests : EnElMar
 {
-    public ClanTests() : base(d => d["ajustes"]["coste_crear_clan"] = 1000) { }
+    // No chest key: an opened chest's gold stays out of the purse.
+    public ClanTests() : base(d => { d["ajustes"]["coste_crear_clan"] = 1000; d["cuenta_inicial"]["llaves"] = 0; }) { }
 
     [Fact]
     public void CrearClanYAceptarAUnPirataQuePideEntrar()
@@ -15,8 +16,9 @@ public class ClanTests : EnElMar
         Ordenes("clic BtnCrearGremio", "escribir Input#1 Hermanos del Mar", "escribir Input#2 hdm", "clic B#1");
         Esperar(() => Texto("Aviso") == "Clan [HDM] Hermanos del Mar creado.");
         Assert.Equal("[HDM] pepe", yo.transform.Find("Placa/Nombre").GetComponent<TMPro.TextMeshPro>().text);
-        // The creation cost left the purse (5,000 - 1,000).
-        Esperar(() => Texto("TextoOro") == "4,000");
+        // The creation cost left the purse (5,000 - 1,000; a sparkle met meanwhile adds at most 200) and the HUD shows it.
+        Esperar(() => (int)Pedir("get_recursos.php", ("id_usuario", yo.idUsuario.ToString()))["oro"] is int oro && oro >= 4000 && oro < 4500
+            && Texto("TextoOro") == oro.ToString("N0"));
 
         // Another pirate asks to join from his own client; the leader reopens the panel and accepts him.
         int ana = Cuenta("ana");

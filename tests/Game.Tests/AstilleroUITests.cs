@@ -11,7 +11,7 @@ public class AstilleroUITests : EnElMar
     public void ElCandadoSigueLosPelYElegirGuardaElBarcoEnLaCuenta()
     {
         int id = Cuenta("pepe");
-        Pedir("admin.php", ("accion", "aviso"), ("tipo", "premio"), ("id_usuario", id.ToString()), ("recurso", "pel"), ("cantidad", "500"));
+        Post("admin.php", ("accion", "aviso"), ("tipo", "premio"), ("id_usuario", id.ToString()), ("recurso", "pel"), ("cantidad", "500"));
         Entrar("pepe", crearCuenta: false);
         Ordenes("clic BtnAbrirAstillero");
         Esperar(() => GameObject.Find("BtnElite_3") != null);
@@ -23,7 +23,7 @@ public class AstilleroUITests : EnElMar
 
         Ordenes("clic BtnElite_2");
         Assert.Equal(2, GuardadoTemporal.diseño);
-        Esperar(() => (int)Pedir("login.php", ("usuario", "pepe"), ("password", "clave1"), ("version", Application.version))["diseño"] == 2);
+        Esperar(() => (int)Post("login.php", ("usuario", "pepe"), ("password", "clave1"), ("version", Application.version))["diseño"] == 2);
         // El barco en uso queda marcado y no se vuelve a elegir.
         Assert.False(Boton(2).interactable);
         Assert.Equal(Loc.T("astillero.en_uso"), Boton(2).GetComponentInChildren<TMPro.TextMeshProUGUI>().text);

@@ -26,7 +26,7 @@ public class ChatRedTests : EnElMar
     public void ClanSoloALosSuyosBarcoSoloEnSuMapaYComoGlobo()
     {
         int pepe = Cuenta("pepe");
-        var clan = Pedir("clan_accion.php", ("idUsuario", pepe.ToString()), ("accion", "crear"), ("nombre", "Hermanos"), ("tag", "HDM"));
+        var clan = Post("clan_accion.php", ("idUsuario", pepe.ToString()), ("accion", "crear"), ("nombre", "Hermanos"), ("tag", "HDM"));
         int clanId = (int)clan["clan_id"];
         JugadorDatos yo = Entrar("pepe", crearCuenta: false);
         // Opening the clan panel fetches the clan at once (the background poll runs every 8 s); the ship takes its tag.

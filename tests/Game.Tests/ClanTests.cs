@@ -17,13 +17,13 @@ public class ClanTests : EnElMar
         Esperar(() => Texto("Aviso") == "Clan [HDM] Hermanos del Mar creado.");
         Assert.Equal("[HDM] pepe", yo.transform.Find("Placa/Nombre").GetComponent<TMPro.TextMeshPro>().text);
         // The creation cost left the purse (5,000 - 1,000; a sparkle met meanwhile adds at most 200) and the HUD shows it.
-        Esperar(() => (int)Pedir("get_recursos.php", ("id_usuario", yo.idUsuario.ToString()))["oro"] is int oro && oro >= 4000 && oro < 4500
+        Esperar(() => (int)Post("get_recursos.php", ("id_usuario", yo.idUsuario.ToString()))["oro"] is int oro && oro >= 4000 && oro < 4500
             && Texto("TextoOro") == oro.ToString("N0"));
 
         // Another pirate asks to join from his own client; the leader reopens the panel and accepts him.
         int ana = Cuenta("ana");
         int clanId = ClanServicio.Instance.ClanId;
-        Assert.True((bool)Pedir("clan_accion.php", ("idUsuario", ana.ToString()), ("accion", "solicitar"), ("clan_id", clanId.ToString()))["ok"]);
+        Assert.True((bool)Post("clan_accion.php", ("idUsuario", ana.ToString()), ("accion", "solicitar"), ("clan_id", clanId.ToString()))["ok"]);
         Ordenes("clic BtnCerrarPanel", "clic BtnClan", "clic Tab_solicitudes");
         Esperar(() => Boton("SolBtn") == "Aceptar a ana");
         Ordenes("clic SolBtn#1");

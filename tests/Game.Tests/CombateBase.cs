@@ -41,25 +41,18 @@ public abstract class CombateBase : EnElMar
     {
         Cuenta("pepe");
         antesDelLogin?.Invoke();
-        if (mapa != null) Pedir("actualizar_mapa.php", ("id_usuario", "1"), ("mapa", mapa));
-        if (vida > 0) Pedir("actualizar_vida_jugador.php", ("id_usuario", "1"), ("vida_actual", vida.ToString()));
+        if (mapa != null) Post("actualizar_mapa.php", ("id_usuario", "1"), ("mapa", mapa));
+        if (vida > 0) Post("actualizar_vida_jugador.php", ("id_usuario", "1"), ("vida_actual", vida.ToString()));
         Entrar("pepe", crearCuenta: false);
         Esperar(() => !CargaMundoUI.Bloqueando);
         return Yo;
     }
 
-    /// <summary>The account's resource as the web service holds it.</summary>
-    protected int Recurso(string nombre) => (int)Pedir("get_recursos.php", ("id_usuario", "1"))[nombre];
+    /// <summary>pepe's resource as the web service holds it.</summary>
+    protected int Recurso(string nombre) => Recurso(1, nombre);
 
-    /// <summary>The account's stock of one bullet type as the web service holds it (-1: none yet).</summary>
-    protected int Stock(int tipo) => (int?)Pedir("get_recursos.php", ("id_usuario", "1"))["stock_balas"]?[tipo.ToString()] ?? -1;
-
-    /// <summary>A GET to the web service (endpoint and query), as the game asks it.</summary>
-    protected JsonNode Leer(string phpYConsulta)
-    {
-        using var http = new System.Net.Http.HttpClient();
-        return JsonNode.Parse(http.GetStringAsync(Api + "/" + phpYConsulta).GetAwaiter().GetResult());
-    }
+    /// <summary>pepe's stock of one bullet type as the web service holds it (-1: none yet).</summary>
+    protected int Stock(int tipo) => (int?)Post("get_recursos.php", ("id_usuario", "1"))["stock_balas"]?[tipo.ToString()] ?? -1;
 
     /// <summary>A cannonball's damage: base × multiplier with its ±5 % spread, or twice that on a critical hit.</summary>
     protected static void Golpe(int danio, int min, int max) =>

@@ -54,7 +54,7 @@ public abstract class ConServicio : Entorno
     /// <summary>Signs the account up; its id.</summary>
     protected int Cuenta(string usuario)
     {
-        Post("register.php", ("usuario", usuario), ("correo", usuario + "@mar.com"), ("password", "clave1"), ("version", Application.version));
+        Assert.Equal("ok", (string)Post("register.php", ("usuario", usuario), ("correo", usuario + "@mar.com"), ("password", "clave1"), ("version", Application.version))["status"]);
         return (int)Login(usuario)["id"];
     }
 

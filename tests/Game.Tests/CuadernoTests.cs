@@ -15,7 +15,7 @@ public class CuadernoTests : EnElMar
         JugadorDatos yo = Entrar();
         // 80 lines besides the sign-up and the login: more than the three pages the notebook shows.
         for (int i = 1; i <= 80; i++)
-            Pedir("registrar_accion.php", ("idUsuario", yo.idUsuario.ToString()), ("descripcion", "Línea " + i), ("razon", "prueba"));
+            Post("registrar_accion.php", ("idUsuario", yo.idUsuario.ToString()), ("descripcion", "Línea " + i), ("razon", "prueba"));
 
         Ordenes("clic BtnCuaderno");
         Esperar(() => Filas().Length == 25 && Filas()[0].EndsWith("Línea 80"));

@@ -73,7 +73,7 @@ public class DisparoTests : CombateBase
         Assert.Equal(4, Combate.cntCohete);
         Esperar(() => Recurso("cohete") == 4);
         // La temporada cuenta el cohete (misión «cohete»), en el envío agrupado de cada 3 s.
-        Esperar(() => Leer("temporada_estado.php?idUsuario=1")["misiones"].AsArray()
+        Esperar(() => Get("temporada_estado.php?idUsuario=1")["misiones"].AsArray()
             .Any(m => (string)m["tipo"] == "cohete" && (int)m["progreso"] == 1));
         Assert.Empty(errores);
     }
@@ -102,7 +102,7 @@ public class DisparoTests : CombateBase
     public void ElDanioDeUnCoheteSumaSuPelYAlPasarElUmbralSubeAGoleta()
     {
         // 480 PEL: a 20 de la Goleta (500).
-        Zarpar(antesDelLogin: () => Pedir("guardar_recompensa.php", ("id_usuario", "1"), ("pel", "480")));
+        Zarpar(antesDelLogin: () => Post("guardar_recompensa.php", ("id_usuario", "1"), ("pel", "480")));
         NPCBarco npc = Npc();
         ApuntarA(npc.transform);
         Ordenes("tecla Q");

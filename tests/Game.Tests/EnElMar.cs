@@ -2,35 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Threading;
-using Microsoft.AspNetCore.Builder;
 using Mirror;
 using TMPro;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using Xunit;
 
 /// <summary>A player at sea, as the program gets there: the in-process web service (its seed, with the test's
 /// tweaks), an account, the start's login scene, the console typing and clicking, the mapa scene from the start's
 /// builder, until the local ship is spawned.</summary>
-public abstract class EnElMar : Entorno
+public abstract class EnElMar : ConServicio
 {
-    protected readonly WebApplication backend;
     protected readonly Consola consola = new Consola(TextReader.Null);
     protected readonly List<string> errores = new List<string>();
-    readonly string datos = Path.Combine(Path.GetTempPath(), "datos-" + Guid.NewGuid().ToString("N") + ".json");
-    protected string Api => backend.Urls.First();
 
-    protected EnElMar(Action<JsonNode> ajustar = null)
+    protected EnElMar(Action<JsonNode> ajustar = null) : base(ajustar)
     {
-        var d = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "datos.json")));
-        ajustar?.Invoke(d);
-        File.WriteAllText(datos, d.ToJsonString());
-        backend = Backend.Servicio.Crear(0, archivoDatos: datos);
-        backend.StartAsync().GetAwaiter().GetResult();
-        PirateRealmsApi.UrlServicio = Api;
+        PirateRealmsApi.SetBaseUrl("");   // the login sets it, from the start's --api
+        PirateRealmsApi.UrlServicio = backend.Urls.First();
         Debug.Escrito += Anotar;
     }
 
@@ -48,21 +37,10 @@ public abstract class EnElMar : Entorno
         GuardadoTemporal.vidaActual = GuardadoTemporal.vidaMaxElite = GuardadoTemporal.nivelDesbloqueado = GuardadoTemporal.pel = 0;
         GuardadoTemporal.usuario = GuardadoTemporal.mapa = null;
         PirateRealmsApi.UrlServicio = null;
-        PirateRealmsApi.SetBaseUrl("");
-        backend.StopAsync().GetAwaiter().GetResult();
-        backend.DisposeAsync().AsTask().GetAwaiter().GetResult();
-        File.Delete(datos);
     }
 
     /// <summary>Typed lines, one per frame as the console takes them.</summary>
     protected void Ordenes(params string[] lineas) { foreach (var l in lineas) { consola.Ejecutar(l); Motor.Cuadro(); } }
-
-    protected static void Esperar(Func<bool> listo, int segundos = 60)
-    {
-        DateTime fin = DateTime.Now.AddSeconds(segundos);
-        while (!listo() && DateTime.Now < fin) { Motor.Cuadro(); Thread.Sleep(5); }
-        Assert.True(listo(), "tiempo agotado");
-    }
 
     protected static void Cuadros(int n) { for (int i = 0; i < n; i++) { Motor.Cuadro(); Thread.Sleep(5); } }
 
@@ -70,21 +48,6 @@ public abstract class EnElMar : Entorno
 
     protected static string[] Textos(string objeto) => UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None)
         .Where(t => t.gameObject.name == objeto && t.gameObject.activeInHierarchy).Select(t => t.text).ToArray();
-
-    /// <summary>A web-service call as another program (the dedicated server, another player's client) makes it.</summary>
-    protected JsonNode Pedir(string endpoint, params (string, string)[] campos)
-    {
-        using var http = new HttpClient();
-        var r = http.PostAsync(Api + "/" + endpoint, new FormUrlEncodedContent(campos.Select(c => new KeyValuePair<string, string>(c.Item1, c.Item2))))
-            .GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult();
-        try { return JsonNode.Parse(r); } catch (System.Text.Json.JsonException) { return JsonValue.Create(r); }
-    }
-
-    protected int Cuenta(string usuario)
-    {
-        Assert.Equal("ok", (string)Pedir("register.php", ("usuario", usuario), ("correo", usuario + "@mar.com"), ("password", "clave1"), ("version", Application.version))["status"]);
-        return (int)Pedir("login.php", ("usuario", usuario), ("password", "clave1"), ("version", Application.version))["id"];
-    }
 
     /// <summary>Logs in through the login scene and waits for the own ship at sea.</summary>
     protected JugadorDatos Entrar(string usuario = "pepe", bool crearCuenta = true)
@@ -95,7 +58,7 @@ public abstract class EnElMar : Entorno
         Ordenes("borrar UsuarioInput", "borrar PasswordInput", "escribir UsuarioInput " + usuario, "escribir PasswordInput clave1", "clic BtnIniciar");
         // Until the server has put the ship in the water of its map (it hangs from the map's root then).
         Esperar(() => JugadorDatos.localJugador is JugadorDatos j && j.idUsuario > 0 && j.transform.parent != null
-            && MapaRutas.MismoCodigo(j.transform.parent.name, j.mapaActual), 20);
+            && MapaRutas.MismoCodigo(j.transform.parent.name, j.mapaActual));
         Cuadros(5);
         return JugadorDatos.localJugador;
     }

@@ -18,10 +18,10 @@ public class IslaClanTests : EnElMar
     public void ElLiderColocaYMejoraUnaTorreDeSuIsla()
     {
         int pepe = Cuenta("pepe");
-        int clanId = (int)Pedir("clan_accion.php", ("idUsuario", pepe.ToString()), ("accion", "crear"), ("nombre", "Hermanos"), ("tag", "HDM"))["clan_id"];
+        int clanId = (int)Post("clan_accion.php", ("idUsuario", pepe.ToString()), ("accion", "crear"), ("nombre", "Hermanos"), ("tag", "HDM"))["clan_id"];
         // The clan took the island (the server's conquest resolves it) and the pirate last sailed on that map.
-        Assert.Equal(clanId, (int)Pedir("islas_accion.php", ("accion", "resolver"), ("mapa", "Mapa_5_1"), ("forzar", "1"), ("clan_ganador", clanId.ToString()))["clan_id"]);
-        Pedir("actualizar_mapa.php", ("id_usuario", pepe.ToString()), ("mapa", "Mapa_5_1"));
+        Assert.Equal(clanId, (int)Post("islas_accion.php", ("accion", "resolver"), ("mapa", "Mapa_5_1"), ("forzar", "1"), ("clan_ganador", clanId.ToString()))["clan_id"]);
+        Post("actualizar_mapa.php", ("id_usuario", pepe.ToString()), ("mapa", "Mapa_5_1"));
         JugadorDatos yo = Entrar("pepe", crearCuenta: false);
         Esperar(() => yo.mapaActual == "Mapa_5_1");
         // The ship sails into the island's lagoon.

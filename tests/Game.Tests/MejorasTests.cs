@@ -34,7 +34,7 @@ public class MejorasTests : CombateBase
     [Fact]
     public void OchoCubiertasDeOroSubenLaVidaYElDanioUn8PorCiento()
     {
-        Zarpar(antesDelLogin: () => Assert.Contains("Compra exitosa", Pedir("comprar_recurso.php", ("id_usuario", "1"), ("idItem", "15"), ("unidades", "8")).ToJsonString()));
+        Zarpar(antesDelLogin: () => Assert.Contains("Compra exitosa", Post("comprar_recurso.php", ("id_usuario", "1"), ("idItem", "15"), ("unidades", "8")).ToJsonString()));
         var cubiertas = Yo.GetComponent<JugadorCubiertas>();
         var vida = Yo.GetComponent<JugadorVida>();
         Esperar(() => vida.HpMax == 2160);

@@ -42,7 +42,7 @@ public class NpcTests : CombateBase
         int oro = int.Parse(botin.Groups[1].Value);
         Assert.InRange(oro, 20, 60);
         Esperar(() => Recurso("oro") >= 5000 + oro && Recurso("exp") >= 15);   // (plus any sparkle met on the way)
-        Assert.Equal(5000, (int)Pedir("get_recursos.php", ("id_usuario", "2"))["oro"]);
+        Assert.Equal(5000, (int)Post("get_recursos.php", ("id_usuario", "2"))["oro"]);
         Assert.Empty(errores);
     }
 }

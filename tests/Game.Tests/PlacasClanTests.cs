@@ -9,7 +9,7 @@ public class PlacasClanTests : EnElMar
     public PlacasClanTests() : base(d => d["ajustes"]["coste_crear_clan"] = 1000) { }
 
     int Clan(int lider, string nombre, string tag) =>
-        (int)Pedir("clan_accion.php", ("idUsuario", lider.ToString()), ("accion", "crear"), ("nombre", nombre), ("tag", tag))["clan_id"];
+        (int)Post("clan_accion.php", ("idUsuario", lider.ToString()), ("accion", "crear"), ("nombre", nombre), ("tag", tag))["clan_id"];
 
     [Fact]
     public void LaSiglaDeOtroBarcoSaleVerdeSiEsAliadoYRojaSiEsEnemigo()
@@ -17,8 +17,8 @@ public class PlacasClanTests : EnElMar
         int pepe = Cuenta("pepe");
         Clan(pepe, "Hermanos", "HDM");
         int aliados = Clan(Cuenta("ana"), "Amigos", "AMI"), rivales = Clan(Cuenta("luis"), "Rivales", "RIV");
-        Pedir("clan_accion.php", ("idUsuario", pepe.ToString()), ("accion", "relacion"), ("tag", "AMI"), ("tipo", "alianza"));
-        Pedir("clan_accion.php", ("idUsuario", pepe.ToString()), ("accion", "relacion"), ("tag", "RIV"), ("tipo", "enemigo"));
+        Post("clan_accion.php", ("idUsuario", pepe.ToString()), ("accion", "relacion"), ("tag", "AMI"), ("tipo", "alianza"));
+        Post("clan_accion.php", ("idUsuario", pepe.ToString()), ("accion", "relacion"), ("tag", "RIV"), ("tipo", "enemigo"));
         JugadorDatos yo = Entrar("pepe", crearCuenta: false);
         NetworkConnectionToClient ana = OtroJugador(2, "ana", yo.mapaActual, aliados, "AMI");
         NetworkConnectionToClient luis = OtroJugador(3, "luis", yo.mapaActual, rivales, "RIV");

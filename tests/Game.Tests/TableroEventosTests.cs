@@ -9,7 +9,7 @@ public class TableroEventosTests : EnElMar
     public void UnHundimientoLlegaAlTableroYQuienEntraDespuesRecibeElHistorial()
     {
         // PvP is off in the first zone: the pirate last sailed a level-5 map.
-        Pedir("actualizar_mapa.php", ("id_usuario", Cuenta("pepe").ToString()), ("mapa", "Mapa_5_1"));
+        Post("actualizar_mapa.php", ("id_usuario", Cuenta("pepe").ToString()), ("mapa", "Mapa_5_1"));
         JugadorDatos yo = Entrar("pepe", crearCuenta: false);
         Esperar(() => yo.mapaActual == "Mapa_5_1");
         NetworkConnectionToClient ana = OtroJugador(901, "ana", yo.mapaActual);

@@ -10,9 +10,9 @@ public class VidaTests : CombateBase
 {
     public VidaTests() : base(d => d["npcs"][0]["hp"] = 5000) { }
 
-    int VidaGuardada() => (int)Pedir("login.php", ("usuario", "pepe"), ("password", "clave1"), ("version", Application.version))["vida_actual"];
+    int VidaGuardada() => (int)Post("login.php", ("usuario", "pepe"), ("password", "clave1"), ("version", Application.version))["vida_actual"];
 
-    bool EnCuaderno(int id, string linea) => Leer("obtener_registros.php?idUsuario=" + id)["registros"].AsArray()
+    bool EnCuaderno(int id, string linea) => Get("obtener_registros.php?idUsuario=" + id)["registros"].AsArray()
         .Any(r => ((string)r["descripcion"]).Contains(linea));
 
     /// <summary>ana (id 2) joins as a second connection, on the map and with the hull given, as her client sends them.</summary>
@@ -100,7 +100,7 @@ public class VidaTests : CombateBase
     public void LaBalaReparadoraElegidaEnElHudCuraAUnAliadoYGastaUna()
     {
         // pepe lleva 5 balas reparadoras; ana entra herida en el mismo mapa.
-        Zarpar(antesDelLogin: () => Pedir("actualizar_municion_combate.php", ("id_usuario", "1"), ("stock_balas", "{\"3\":5}")));
+        Zarpar(antesDelLogin: () => Post("actualizar_municion_combate.php", ("id_usuario", "1"), ("stock_balas", "{\"3\":5}")));
         Esperar(() => Combate.StockTipo(3) == 5);
         var vidaAna = Ana("Mapa_1_1", 1000).GetComponent<JugadorVida>();
         vidaAna.transform.position = new Vector3(-40f, -40f, 0f);

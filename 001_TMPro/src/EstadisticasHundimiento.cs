@@ -16,23 +16,15 @@ public static class EstadisticasHundimiento
     public static void RegistrarNpc(int idUsuario)
     {
         if (idUsuario <= 0) return;
-        Runner().StartCoroutine(Enviar(null, ("tipo", "npc"), ("id_usuario", idUsuario.ToString())));
+        CorrutinaHost.Run(Enviar(null, ("tipo", "npc"), ("id_usuario", idUsuario.ToString())));
     }
 
     /// <summary>cb(ok, premio, penal, castigo, amistad, limitado, veces, max, mensaje); también si la petición falla (ok false, todo a 0).</summary>
     public static void RegistrarJugador(int idAtacante, int idVictima,
         Action<bool, int, int, int, bool, bool, int, int, string> cb)
     {
-        Runner().StartCoroutine(Enviar(cb, ("tipo", "jugador"),
+        CorrutinaHost.Run(Enviar(cb, ("tipo", "jugador"),
             ("id_atacante", idAtacante.ToString()), ("id_victima", idVictima.ToString())));
-    }
-
-    static CoroutineRunner Runner()
-    {
-        if (CoroutineRunner.Instance != null) return CoroutineRunner.Instance;
-        GameObject go = new GameObject("CoroutineRunner");
-        UnityEngine.Object.DontDestroyOnLoad(go);
-        return go.AddComponent<CoroutineRunner>();
     }
 
     static IEnumerator Enviar(Action<bool, int, int, int, bool, bool, int, int, string> cb,

@@ -21,10 +21,8 @@ namespace UnityEngine.UI
         public bool childControlHeight { get; set; } = true;
         internal abstract int Eje { get; }
 
-        static HorizontalOrVerticalLayoutGroup() => Motor.AntesDelCuadro += () =>
-        {
-            foreach (var g in FindObjectsByType<HorizontalOrVerticalLayoutGroup>(FindObjectsSortMode.None)) if (g.isActiveAndEnabled) g.Disponer();
-        };
+        // The engine stand-in calls it on active, enabled groups each frame, as Unity's layout pass runs before drawing.
+        void LateUpdate() => Disponer();
 
         // Unity's placement of children that keep their own size (sizeDelta): in a row along the group's axis, spacing
         // apart, the row aligned by childAlignment inside the padding; centred (or aligned) across it. Anchors go top-left.

@@ -12,6 +12,7 @@ public class BarcoTests : MundoBase
 
     static JugadorDatos OtroJuntoAMi(int id)
     {
+        Yo.transform.position = Libre();   // open water inside the NPCs' patrol box, away from the edges, wherever the ship came out
         var jd = NetworkClient.ConectarOtro().identity.GetComponent<JugadorDatos>();
         jd.CmdAsignarDatos(id, 0, 40, "Mapa_1_1", 100000, 100000, 1);
         Esperar(() => jd.transform.parent != null && jd.transform.parent.name == "Mapa_1_1");

@@ -84,6 +84,7 @@ public class HudTests : PartidaBase
     public void LasCoordenadasDeLosBordesSiguenALaCamara()
     {
         JugadorDatos yo = Entrar();
+        yo.transform.position = Libre();   // away from the edges, where the camera can scroll east
         string[] Etiquetas(string eje) => Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None)
             .Where(t => t.name == eje && t.gameObject.activeInHierarchy).Select(t => t.text).ToArray();
         string Columna(float x) => CodigoCuadricula.TextoXDosDigitos(CodigoCuadricula.IndiceDesdeMundo(x, -50f, 50f));

@@ -15,6 +15,7 @@ public class NavegacionTests : MundoBase
     public void ClicEnElMarNavegaEnUnBarcoALaVistaLoApuntaYElClicDerechoLoSuelta()
     {
         Zarpar(50);
+        Yo.transform.position = Libre();
         Vector2 inicio = Yo.transform.position;
         ClicEn(inicio + new Vector2(0f, 5f));
         Esperar(() => ((Vector2)Yo.transform.position - inicio).y > 1f);

@@ -55,8 +55,6 @@ public abstract class PartidaConBackend : Entorno
 
     protected static void Cuadros(int n) { for (int i = 0; i < n; i++) { Motor.Cuadro(); Thread.Sleep(5); } }
 
-    protected static T[] Todos<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
-
     void Cuenta(string mapa)
     {
         Assert.Contains("ok", Post("register.php", ("usuario", "pepe"), ("correo", "pepe@mar.com"), ("password", "clave1"), ("version", Application.version)));
@@ -89,17 +87,6 @@ public abstract class PartidaConBackend : Entorno
         datos.idUsuario = 1;
         datos.mapaActual = "Mapa_1_1";
         return barco;
-    }
-
-    /// <summary>A point of Mapa_1_1 with no loot or ship within reach, where the ship waits without touching anything.</summary>
-    static Vector3 Libre()
-    {
-        var ocupados = Todos<Brillo>().Select(b => b.transform.position).Concat(Todos<Cofre>().Select(c => c.transform.position))
-            .Concat(Todos<NPCBarco>().Select(n => n.transform.position)).ToList();
-        for (float x = -24f; x <= 24f; x += 3f)
-            for (float y = -24f; y <= 24f; y += 3f)
-                if (ocupados.All(o => Vector2.Distance(o, new Vector2(x, y)) > 8f)) return new Vector3(x, y, 0f);
-        return new Vector3(-28f, -28f, 0f);
     }
 
     protected static bool EnMapa11(Component c) => MapaRutas.MismoCodigo(MapaRutas.CodigoDeEntidad(c.transform), "Mapa_1_1");

@@ -11,6 +11,7 @@ public class VisibilidadTests : MundoBase
     public void BarcosNpcMonstruosYBotinSoloSeVenEnTuMapaYDentroDeTuVision()
     {
         Zarpar(60);
+        Yo.transform.position = Libre();   // open water inside the NPCs' patrol box, wherever the ship came out
         NPCBarco npcAca = Object.FindObjectsByType<NPCBarco>(FindObjectsSortMode.None).First(n => n.mapaActual == "Mapa_1_1");
         NPCBarco npcAlla = Object.FindObjectsByType<NPCBarco>(FindObjectsSortMode.None).First(n => n.mapaActual == "Mapa_1_2");
         Cofre cofreAca = Object.FindObjectsByType<Cofre>(FindObjectsSortMode.None).First(c => c.mapa == "Mapa_1_1");
@@ -34,7 +35,7 @@ public class VisibilidadTests : MundoBase
         Cuadros(2);
         Assert.Null(Yo.GetComponent<JugadorCombate>().objetivoActual);
 
-        Cerca(Pos.x > 0f ? -30f : 30f);   // beyond the 18 × 12 vision ellipse, towards the middle (an NPC's patrol stays within ±32)
+        Cerca(Pos.x > 0f ? -30f : 30f);   // beyond the 18 × 12 vision ellipse, towards the middle (within ±32 from |x| ≤ 28)
         Esperar(() => !Visto(npcAca) && !Visto(cofreAca));
         Assert.False(Visto(npcAlla) || Visto(cofreAlla));
     }

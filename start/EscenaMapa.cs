@@ -129,7 +129,7 @@ public static class EscenaMapa
         var misiones = Ui("MisionesPanel", p, 0.25f, 0.15f, 0.75f, 0.85f, typeof(Image));
         string[] capitan = { "dano", "capitan_jack", "dano_monstruo", "npc_nivel", "brillos_oro", "cofres", "coordenadas" };
         string[] temporada = { "monstruos", "danio_jack", "danio_almirante", "danio_dragon", "reparar", "cohete" };
-        int filas = capitan.Length + 1 + temporada.Length, fila = 0;
+        int filas = capitan.Length + 1 + temporada.Length + 1, fila = 0;   // and the message line at the bottom
         Transform Fila(string nombre, string titulo)
         {
             float y1 = 1f - (float)fila++ / filas;
@@ -154,6 +154,9 @@ public static class EscenaMapa
         Boton(nivel, "Cancelar", "Cancelar", 0.7f, 0f, 0.85f, 1f, () => MisionNivelServicio.Asegurar().Cancelar());
         foreach (var tipo in temporada)
             Boton(Fila("Temporada_" + tipo, tipo), "Reclamar", "Reclamar", 0.85f, 0f, 1f, 1f, () => TemporadaServicio.Asegurar().Reclamar(tipo));
+        var vistaPanel = misiones.AddComponent<MisionesPanelVista>();
+        vistaPanel.mensaje = Texto(misiones.transform, "MensajeMisiones", "");
+        ((RectTransform)vistaPanel.mensaje.transform).anchorMax = new Vector2(1f, 1f / filas);
         misiones.SetActive(false);
 
         // Top bar: resources and the buttons with their toggles (each button's click is the scene's persistent call).
@@ -219,5 +222,29 @@ public static class EscenaMapa
         var b = Boton(barra, nombre, texto, 1f, 0.5f, 1f, 0.5f);
         ((RectTransform)b.transform).sizeDelta = new Vector2(110f, 40f);
         return b;
+    }
+}
+
+/// <summary>The missions panel built above: on each MisionesServicio update, every row's progress label (as the HUD box
+/// by the minimap shows it) and the service's last message (a refused action's text).</summary>
+public class MisionesPanelVista : MonoBehaviour
+{
+    public TextMeshProUGUI mensaje;
+
+    void Awake() => MisionesServicio.OnMisionesActualizadas += Pintar;
+
+    // The static event would otherwise keep calling into a destroyed panel (as TableroMisionesUI).
+    void OnDestroy() => MisionesServicio.OnMisionesActualizadas -= Pintar;
+
+    void Pintar()
+    {
+        MisionesServicio srv = MisionesServicio.Instance;
+        if (srv == null) return;
+        mensaje.text = srv.mensaje;
+        foreach (MisionFilaVista fila in GetComponentsInChildren<MisionFilaVista>(true))
+        {
+            MisionDatos m = srv.Obtener(fila.tipo);
+            fila.txtProg.text = m == null ? "" : m.EstaLista ? "[OK]" : m.EstaActiva ? m.progreso + "/" + m.objetivo : "";
+        }
     }
 }

@@ -53,9 +53,10 @@ public class MisionesTests : EnElMar
     {
         Entrar();
         Ordenes("clic BtnMisiones", "clic Mision_cofres/Aceptar");
-        Esperar(() => Texto("Txt") == "- Saqueador (0/3)");
+        // The HUD box and the panel's row show the progress; the refused accept's message shows in the panel.
+        Esperar(() => Texto("Txt") == "- Saqueador (0/3)" && Texto("Mision_cofres/Progreso") == "0/3");
         Ordenes("clic Mision_brillos_oro/Aceptar");
-        Esperar(() => MisionesServicio.Instance.mensaje == "Ya tienes una misión activa.");
+        Esperar(() => Texto("MisionesPanel/MensajeMisiones") == "Ya tienes una misión activa.");
         Assert.True(MisionesServicio.Instance.Obtener("brillos_oro").EstaDisponible);
         Ordenes("clic Mision_cofres/Cancelar");
         Esperar(() => Texto("Txt") == "Ninguna activa." && MisionesServicio.Instance.Obtener("cofres").EstaCancelada);

@@ -238,8 +238,7 @@ public class MisionesPanelVista : MonoBehaviour
 
     void Pintar()
     {
-        MisionesServicio srv = MisionesServicio.Instance;
-        if (srv == null) return;
+        MisionesServicio srv = MisionesServicio.Instance;   // the one that fired the event
         mensaje.text = srv.mensaje;
         foreach (MisionFilaVista fila in GetComponentsInChildren<MisionFilaVista>(true))
         {

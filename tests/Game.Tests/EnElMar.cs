@@ -57,8 +57,7 @@ public abstract class EnElMar : ConServicio
         Cuadros(2);
         Ordenes("borrar UsuarioInput", "borrar PasswordInput", "escribir UsuarioInput " + usuario, "escribir PasswordInput clave1", "clic BtnIniciar");
         // Until the server has put the ship in the water of its map (it hangs from the map's root then).
-        Esperar(() => JugadorDatos.localJugador is JugadorDatos j && j.idUsuario > 0 && j.transform.parent != null
-            && MapaRutas.MismoCodigo(j.transform.parent.name, j.mapaActual));
+        Esperar(() => JugadorDatos.localJugador is JugadorDatos j && j.idUsuario > 0 && EnSuMapa(j));
         Cuadros(5);
         return JugadorDatos.localJugador;
     }

@@ -23,6 +23,10 @@ public abstract class Entorno : IDisposable
         PlayerPrefs.Recargar();
     }
 
+    /// <summary>The server has put the ship in the water of its map: it hangs from the map's root then.</summary>
+    protected static bool EnSuMapa(JugadorDatos barco) =>
+        barco.transform.parent != null && MapaRutas.MismoCodigo(barco.transform.parent.name, barco.mapaActual);
+
     protected static T[] Todos<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 
     /// <summary>A point of Mapa_1_1 with no loot or ship within reach, where the ship waits without touching anything;

@@ -94,9 +94,8 @@ public abstract class PartidaBase : Entorno
         Program.Iniciar("login");
         Motor.Cuadro();
         Ordenes("escribir UsuarioInput " + usuario, "escribir PasswordInput clave1", "clic BtnIniciar");
-        // Until the HUD is up and the server has put the ship in the water of its map (it hangs from the map's root then).
-        Esperar(() => NetworkClient.localPlayer != null && GameObject.Find("HudLockButton") != null && NetworkClient.localPlayer.transform.parent is Transform p
-            && MapaRutas.MismoCodigo(p.name, NetworkClient.localPlayer.GetComponent<JugadorDatos>().mapaActual));
+        Esperar(() => NetworkClient.localPlayer != null && GameObject.Find("HudLockButton") != null
+            && EnSuMapa(NetworkClient.localPlayer.GetComponent<JugadorDatos>()));
         return NetworkClient.localPlayer.GetComponent<JugadorDatos>();
     }
 

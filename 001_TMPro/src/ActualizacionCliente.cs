@@ -119,7 +119,11 @@ public class ActualizacionCliente : MonoBehaviour
     {
         // Once an update is required no new query is sent, so a later scene load cannot clear the
         // block.
-        if (DebeActualizar) yield break;
+        if (DebeActualizar)
+        {
+            Mostrar("Hay una nueva versión. Debes actualizar el juego para entrar.", Application.version, VersionServidor);
+            yield break;
+        }
 
         DebeActualizar = false;
         string local = Application.version;

@@ -54,7 +54,7 @@ public class AlmiranteJackFX : MonoBehaviour
         {
             // The combined bounds cover every enabled mesh of the model, so smoke scales with the
             // whole ship and not with a single part.
-            if (EsMalla(_mallas[i]) && _mallas[i].enabled) b.Encapsulate(_mallas[i].bounds);
+            if (EsMalla(_mallas[i]) && _mallas[i].enabled && _mallas[i].gameObject.activeInHierarchy) b.Encapsulate(_mallas[i].bounds);
         }
         // Takes the larger of the horizontal and vertical half-extents, floored at 0.1 so later
         // offsets and scales never collapse to zero.

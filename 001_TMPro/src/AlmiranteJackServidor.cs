@@ -338,7 +338,7 @@ public class AlmiranteJackServidor : MonoBehaviour
             JSONNode s = spawn[i];
             int zid = s["zona_id"].AsInt;
             // Without "mapa", the spawn goes to the map where Jack sank.
-            string mv = s["mapa"]?.Value ?? mapa;
+            string mv = !string.IsNullOrEmpty(s["mapa"]?.Value) ? s["mapa"].Value : mapa;
             if (!_zonas.TryGetValue(zid, out Zona z))
             {
                 z = new Zona { id = zid, nombre = s["nombre"]?.Value ?? "" };

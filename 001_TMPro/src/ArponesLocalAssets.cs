@@ -19,7 +19,7 @@ public static class ArponesLocalAssets
         string ruta = RutaDisco(clase).Replace('\\', '/');
         // Some platforms already give the streaming assets path as a URL; it is returned
         // unchanged.
-        if (ruta.StartsWith("file://", System.StringComparison.OrdinalIgnoreCase))
+        if (ruta.Contains("://"))
             return ruta;
         return "file:///" + ruta.TrimStart('/');
     }

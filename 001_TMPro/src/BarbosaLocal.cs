@@ -212,7 +212,7 @@ public class BarbosaLocal : MonoBehaviour
         // Removes the root SpriteRenderer left by the fallback path so it is not drawn under the
         // prefab visual.
         if (sr != null)
-            Destroy(sr);
+            DestroyImmediate(sr);
 
         GameObject npcPrefab = PrefabNpc();
         if (npcPrefab != null)

@@ -276,7 +276,14 @@ public class BrilloSpawner : NetworkBehaviour
                 Destroy(brillos[i].gameObject);
         }
 
-        // The refill happens in the same call, so a reset leaves each map at its target count.
+        // The refill waits one frame so the destroyed items are gone before the maps are counted,
+        // so a reset leaves each map at its target count.
+        StartCoroutine(CompletarTrasFrame());
+    }
+
+    IEnumerator CompletarTrasFrame()
+    {
+        yield return null;
         VerificarYCompletarBrillos();
     }
     [ClientRpc]

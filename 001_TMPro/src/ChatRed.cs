@@ -542,8 +542,8 @@ public class ChatRed : MonoBehaviour
     public void LimpiarKickAlEntrar(int idUsuario)
     {
         if (idUsuario <= 0) return;
-        _silencioHasta.Remove(idUsuario);
-        _kicksActivos.Remove(idUsuario);
+        if (_kicksActivos.Remove(idUsuario))
+            _silencioHasta.Remove(idUsuario);
         // A coroutine cannot start on an inactive component, so the backend call is skipped then
         // while the in-memory mute is still cleared.
         if (isActiveAndEnabled)

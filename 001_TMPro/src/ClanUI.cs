@@ -704,7 +704,8 @@ public class ClanUI : MonoBehaviour
                 { "texto", _inAnuncio != null ? _inAnuncio.text : "" } })));
         }
 
-        FilaBoton("Salir del clan", () => StartCoroutine(Hacer("salir", null)), true);
+        if (!_confirmaSalir) FilaBoton("Salir del clan", () => { _confirmaSalir = true; Pintar(); }, true);
+        else FilaBoton(s.EsLider() ? "¿Salir? Si no hay colíder, el clan se eliminará." : "¿Confirmar salir del clan?", () => { _confirmaSalir = false; StartCoroutine(Hacer("salir", null)); }, true);
         if (s.EsLider())
         {
             // Deleting takes two clicks: the first only arms the flag and repaints, the second

@@ -208,6 +208,13 @@ public class Cofre : NetworkBehaviour
             yield break;
         }
 
+        // Another opening for the same user may have claimed the chest during the wait.
+        if (yaRecogido.Contains(id))
+        {
+            abriendo.Remove(id);
+            yield break;
+        }
+
         if (esEvento)
         {
             if (jugador.llavesEvento <= 0)

@@ -350,7 +350,13 @@ public class CofreSpawner : NetworkBehaviour
             else Destroy(todos[i].gameObject);
         }
 
-        // All chests are destroyed first, so this pass refills every map from zero.
+        // All chests are destroyed first; the pass runs next frame, once they are gone, so it refills every map from zero.
+        StartCoroutine(VerificarSiguienteFrame());
+    }
+
+    private IEnumerator VerificarSiguienteFrame()
+    {
+        yield return null;
         VerificarYCompletarCofres();
     }
 

@@ -463,13 +463,13 @@ public class CombatHUD : MonoBehaviour
     static void RellenarTrapecio(Texture2D tex, float xTopL, float yTop, float xTopR, float yBotUnused,
         float xBotL, float yBot, Color c)
     {
-        int j0 = Mathf.Clamp(Mathf.FloorToInt(yBot), 0, tex.height - 1);
-        int j1 = Mathf.Clamp(Mathf.CeilToInt(yTop), 0, tex.height - 1);
+        int j0 = Mathf.Clamp(Mathf.FloorToInt(Mathf.Min(yBot, yTop)), 0, tex.height - 1);
+        int j1 = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(yBot, yTop)), 0, tex.height - 1);
         for (int y = j0; y <= j1; y++)
         {
-            // t goes from 0 at the lower row to 1 at the upper row and interpolates both
+            // t goes from 0 at the yBot row to 1 at the yTop row and interpolates both
             // horizontal limits. If there is only one row, that row uses the lower edge.
-            float t = j1 == j0 ? 0f : (y - j0) / (float)(j1 - j0);
+            float t = j1 == j0 ? 0f : (yBot <= yTop ? y - j0 : j1 - y) / (float)(j1 - j0);
             float left = Mathf.Lerp(xBotL, xTopL, t);
             float right = Mathf.Lerp(tex.width - xBotL, xTopR, t);
             int i0 = Mathf.Clamp(Mathf.FloorToInt(left), 0, tex.width - 1);

@@ -464,7 +464,9 @@ public class CuadernoUI : MonoBehaviour
             return;
         // Loading is delegated to CuadernoSelector, which is expected to call Inicializar again
         // with the new page.
-        var selector = GetComponent<CuadernoSelector>() ?? FindFirstObjectByType<CuadernoSelector>(FindObjectsInactive.Include);
+        var selector = GetComponent<CuadernoSelector>();
+        if (selector == null)
+            selector = FindFirstObjectByType<CuadernoSelector>(FindObjectsInactive.Include);
         if (selector == null)
             return;
         selector.CargarPagina(paginaActual - 1);
@@ -474,7 +476,9 @@ public class CuadernoUI : MonoBehaviour
     {
         if (!hayMasPaginas)
             return;
-        var selector = GetComponent<CuadernoSelector>() ?? FindFirstObjectByType<CuadernoSelector>(FindObjectsInactive.Include);
+        var selector = GetComponent<CuadernoSelector>();
+        if (selector == null)
+            selector = FindFirstObjectByType<CuadernoSelector>(FindObjectsInactive.Include);
         if (selector == null)
             return;
         selector.CargarPagina(paginaActual + 1);

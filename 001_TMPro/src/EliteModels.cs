@@ -820,7 +820,11 @@ public class EliteModels : MonoBehaviour
             Encolar(id, cb);
             // The callback is always queued. A new download starts only when none is running for
             // this id.
-            if (!_descargando.Contains(id)) StartCoroutine(ConSlotCarga(Descargar(id, url)));
+            if (!_descargando.Contains(id))
+            {
+                _descargando.Add(id);
+                StartCoroutine(ConSlotCarga(Descargar(id, url)));
+            }
             return;
         }
         if (!_listaLista)
@@ -868,7 +872,7 @@ public class EliteModels : MonoBehaviour
                 if (_imports.TryGetValue(id, out GltfImport viejo) && viejo != null && viejo != import)
                     viejo.Dispose();
                 _imports[id] = import;
-                _urlImportada[id] = "cache:" + claveShip;
+                _urlImportada[id] = url;
             }
         }
 
@@ -1013,7 +1017,11 @@ public class EliteModels : MonoBehaviour
             }
             EncolarInstancia(import, parent, cb);
         });
-        if (!_descargandoUrl.Contains(url)) StartCoroutine(ConSlotCarga(DescargarUrl(url)));
+        if (!_descargandoUrl.Contains(url))
+        {
+            _descargandoUrl.Add(url);
+            StartCoroutine(ConSlotCarga(DescargarUrl(url)));
+        }
     }
 
     /// <summary>
@@ -1994,7 +2002,10 @@ public class EliteModels : MonoBehaviour
             if (!string.IsNullOrEmpty(url))
             {
                 if (!_descargando.Contains(id))
+                {
+                    _descargando.Add(id);
                     StartCoroutine(ConSlotCarga(Descargar(id, url)));
+                }
                 continue;
             }
             if (_esperando.TryGetValue(id, out List<System.Action<GltfImport>> cola))

@@ -960,6 +960,13 @@ public class EventoJefeServidor : NetworkBehaviour
         // Maps dropped from the new config lose their event NPCs. An empty map list is ignored
         // instead of wiping every map.
         QuitarNpcsEventoFueraDeMapas(mapasNuevos);
+        if (mapasNuevos.Count > 0)
+        {
+            var fuera = new List<string>();
+            foreach (string k in _estadoPorMapa.Keys)
+                if (!mapasNuevos.Exists(x => MapaRutas.MismoCodigo(k, x))) fuera.Add(k);
+            foreach (string k in fuera) _estadoPorMapa.Remove(k);
+        }
 
         float dur = def.duracionSegundos > 0 ? Mathf.Min(def.duracionSegundos, 2592000f) : 120f;
         // Live adjustments restart the timer with the full new duration from now. The elapsed time

@@ -26,7 +26,7 @@ public static class EventoLocalAssets
     public static string UrlArchivo(string nombreArchivo)
     {
         string p = RutaDisco(nombreArchivo).Replace('\\', '/');
-        if (p.StartsWith("file://", System.StringComparison.OrdinalIgnoreCase)) return p;
+        if (p.Contains("://")) return p;
         return "file:///" + p.TrimStart('/');
     }
 

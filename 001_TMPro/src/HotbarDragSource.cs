@@ -63,6 +63,7 @@ public class HotbarDragSource : MonoBehaviour,
     {
         _downAt = Time.unscaledTime;
         _dragging = false;
+        _consumioArrastre = false;
     }
 
     public void OnBeginDrag(PointerEventData eventData) { }

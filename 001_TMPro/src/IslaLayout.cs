@@ -1047,7 +1047,7 @@ public static class IslaLayout
 
             Vector2 fuera = destino - c;
             Vector2 dirT = fuera.sqrMagnitude > 0.01f ? fuera.normalized : Vector2.down;
-            return c + dirT * (RadioArenaExt + 0.6f);
+            return c + dirT * (RadioArenaNavExt + 0.6f);
         }
 
         return destino;

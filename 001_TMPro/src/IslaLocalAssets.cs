@@ -26,7 +26,7 @@ public static class IslaLocalAssets
     public static string UrlArchivo(string archivo)
     {
         string p = RutaDisco(archivo).Replace('\\', '/');
-        if (p.StartsWith("file://", StringComparison.OrdinalIgnoreCase)) return p;
+        if (p.Contains("://")) return p;
         return "file:///" + p.TrimStart('/');
     }
 

@@ -251,6 +251,9 @@ public class IslaNavMesh : MonoBehaviour
         // starts the bake.
         if (!isActiveAndEnabled)
             return;
+        // A running bake is left to finish; it starts another bake when it sees a newer request.
+        if (_bakeEnCurso)
+            return;
         // Stops any pending bake coroutine so only the latest request runs.
         StopAllCoroutines();
         StartCoroutine(CoBakeCuandoToque());
@@ -280,6 +283,7 @@ public class IslaNavMesh : MonoBehaviour
         // half-built mesh.
         _bakeEnCurso = true;
         _listo = false;
+        float pedido = _proxRebake;
         AsyncOperation op = null;
         if (_surface != null)
         {
@@ -308,6 +312,11 @@ public class IslaNavMesh : MonoBehaviour
         else
             AsegurarDummyAgent();
         _bakeEnCurso = false;
+        if (_proxRebake != pedido)
+        {
+            _listo = false;
+            StartCoroutine(CoBakeCuandoToque());
+        }
     }
 
     private void AsegurarJerarquia()

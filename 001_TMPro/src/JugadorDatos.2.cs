@@ -30,6 +30,7 @@ public partial class JugadorDatos : NetworkBehaviour
     public void CmdAplicarEstadoIsla(string mapa, string estadoJson)
     {
         if (!NetworkServer.active) return;
+        if (string.IsNullOrEmpty(mapa) || !MapaRutas.MismoCodigo(MapaEfectivo(), mapa)) return;
         var v = NetworkServer.spawned.Values;
         foreach (var nb in v)
         {

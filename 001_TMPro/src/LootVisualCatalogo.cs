@@ -59,6 +59,7 @@ public class LootVisualCatalogo : MonoBehaviour
     void OnDisable()
     {
         if (_poll != null) { StopCoroutine(_poll); _poll = null; }
+        _pidiendo = false;
     }
 
     IEnumerator Bucle()
@@ -226,6 +227,7 @@ public class LootVisualCatalogo : MonoBehaviour
             }
         }
 
+        if (d.tex == null) _firma = "";
         // If the download fails for the same path, the old texture and old URL are kept while the
         // new glow and scale values still apply.
         if (d.tex == null && previo.tex != null && UrlSinVersion(previo.url) == UrlSinVersion(d.url))

@@ -298,6 +298,16 @@ public class NPCBarco : NetworkBehaviour, ISeleccionable, IRecibirDanio
         MapaInterestManagement.NotificarCambioMapa(netIdentity, anterior, nuevo);
     }
 
+    [Server]
+    void AsignarMapaActualServidor(string nuevo)
+    {
+        string anterior = mapaActual;
+        mapaActual = nuevo;
+        // Sin cliente local el hook del SyncVar no se ejecuta en el servidor.
+        if (!isClient)
+            OnMapaActualNpcCambiado(anterior, nuevo);
+    }
+
     bool EstaEnCombateConJugador()
     {
         // Event NPCs stay in combat only while an answerable attacker is in range. Others stay for
@@ -922,7 +932,7 @@ public class NPCBarco : NetworkBehaviour, ISeleccionable, IRecibirDanio
         {
             string codBono = MapaBonoInstancia.CodigoPara(bonoDueñoUsuarioId);
             if (!string.IsNullOrEmpty(codBono) && mapaActual != codBono)
-                mapaActual = codBono;
+                AsignarMapaActualServidor(codBono);
             return;
         }
         string m = CodigoDeEntidadCache();
@@ -933,7 +943,7 @@ public class NPCBarco : NetworkBehaviour, ISeleccionable, IRecibirDanio
             && !MapaBonoInstancia.EsInstancia(m))
             return;
         if (!MapaRutas.MismoCodigo(mapaActual, m))
-            mapaActual = m;
+            AsignarMapaActualServidor(m);
     }
 
     [Server]
@@ -942,7 +952,7 @@ public class NPCBarco : NetworkBehaviour, ISeleccionable, IRecibirDanio
         if (bonoDueñoUsuarioId <= 0) return;
         string codigo = MapaBonoInstancia.CodigoPara(bonoDueñoUsuarioId);
         if (string.IsNullOrEmpty(mapaActual) || !MapaBonoInstancia.EsInstancia(mapaActual))
-            mapaActual = codigo;
+            AsignarMapaActualServidor(codigo);
         Transform zona = MapaBonoInstancia.Asegurar(bonoDueñoUsuarioId);
         if (zona == null)
             zona = MapasDesdeAdmin.Buscar(codigo);

@@ -177,7 +177,7 @@ public class RecursoCacheBoot : MonoBehaviour
     {
         string disco = Path.Combine(Application.streamingAssetsPath, rel.Replace('/', Path.DirectorySeparatorChar))
             .Replace('\\', '/');
-        if (disco.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
+        if (disco.IndexOf("://", StringComparison.Ordinal) >= 0)
             return disco;
         return "file:///" + disco.TrimStart('/');
     }

@@ -44,6 +44,11 @@ public class ReinicioServidorNet : MonoBehaviour
         {
             Instance = null;
         }
+        // An exit sequence cut short by destruction must not leave the guard set.
+        if (_coSalida != null)
+        {
+            _salidaEnCurso = false;
+        }
     }
 
     public static void RegistrarCliente()
@@ -245,11 +250,11 @@ public class ReinicioServidorNet : MonoBehaviour
             SceneManager.LoadScene("login");
         }
 
-        _coSalida = null;
         // The guard stays set for another second so late notices do not start a second exit during
         // the scene load.
         yield return new WaitForSecondsRealtime(1f);
         _salidaEnCurso = false;
+        _coSalida = null;
     }
 }
 

@@ -165,6 +165,9 @@ public class TemporadaServicio : MonoBehaviour
             PirateRealmsApi.Preparar(www);
             www.timeout = 8;
             yield return www.SendWebRequest();
+            // A timeout or network error puts the amount back into the buffer for the next flush.
+            if (www.result == UnityWebRequest.Result.ConnectionError && idUsuario == GuardadoTemporal.Id)
+                Encolar(idUsuario, tipo, cantidad);
         }
         _enviando.Remove(key);
     }

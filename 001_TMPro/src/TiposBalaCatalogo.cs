@@ -200,7 +200,7 @@ public class TiposBalaCatalogo : MonoBehaviour
                 {
                     JSONNode root = JSON.Parse(www.downloadHandler.text);
                     if (root != null)
-                        arr = root["tipos"] ?? root["tipos_bala"];
+                        arr = root["tipos"] != null ? root["tipos"] : root["tipos_bala"];
                 }
                 catch { }
             }

@@ -81,7 +81,7 @@ public static class CapitanJackLocalAssets
     public static string UrlGlb()
     {
         string path = RutaDisco().Replace('\\', '/');
-        if (path.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
+        if (path.Contains("://"))
             return path;
         return "file:///" + path.TrimStart('/');
     }

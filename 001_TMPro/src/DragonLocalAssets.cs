@@ -78,7 +78,7 @@ public static class DragonLocalAssets
     public static string UrlGlb()
     {
         string path = RutaDisco().Replace('\\', '/');
-        if (path.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
+        if (path.Contains("://"))
             return path;
         return "file:///" + path.TrimStart('/');
     }

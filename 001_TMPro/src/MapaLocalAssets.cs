@@ -44,7 +44,7 @@ public static class MapaLocalAssets
     {
         // Backslashes are normalised so Windows paths become valid file URLs.
         string ruta = RutaDisco(carpeta, codigo).Replace('\\', '/');
-        if (ruta.StartsWith("file://", System.StringComparison.OrdinalIgnoreCase))
+        if (ruta.Contains("://"))
             return ruta;
         return "file:///" + ruta.TrimStart('/');
     }

@@ -22,7 +22,7 @@ public static class MonsterLocalAssets
     public static string UrlArchivo(string nombreArchivo)
     {
         string ruta = RutaDisco(nombreArchivo).Replace('\\', '/');
-        if (ruta.StartsWith("file://", System.StringComparison.OrdinalIgnoreCase))
+        if (ruta.Contains("://"))
             return ruta;
         return "file:///" + ruta.TrimStart('/');
     }

@@ -30,7 +30,7 @@ public static class NpcLocalAssets
     public static string UrlArchivo(string nombreArchivo)
     {
         string ruta = RutaDisco(nombreArchivo).Replace('\\', '/');
-        if (ruta.StartsWith("file://", System.StringComparison.OrdinalIgnoreCase))
+        if (ruta.Contains("://"))
             return ruta;
         return "file:///" + ruta.TrimStart('/');
     }

@@ -20,7 +20,7 @@ public static class ShipLocalAssets
     public static string UrlArchivo(string nombreArchivo)
     {
         string disco = RutaDisco(nombreArchivo).Replace('\\', '/');
-        if (disco.StartsWith("file://", StringComparison.OrdinalIgnoreCase))
+        if (disco.Contains("://"))
             return disco;
         return "file:///" + disco.TrimStart('/');
     }

@@ -12,6 +12,7 @@ public partial class JugadorDatos : NetworkBehaviour
     {
         if (!IslaBeneficios.MapaTieneIsla(mapa) || string.IsNullOrEmpty(estadoJson))
             return;
+        if (!MapaRutas.MismoCodigo(MapaEfectivo(), mapa)) return;
         try
         {
             var raiz = SimpleJSON.JSON.Parse(estadoJson);

@@ -329,6 +329,13 @@ public class MisionesServicio : MonoBehaviour
             yield return www.SendWebRequest();
             if (www.result == UnityWebRequest.Result.Success && idUsuario == GuardadoTemporal.Id)
                 AplicarJson(www.downloadHandler.text);
+            // A timeout or network error puts a flushed damage amount back into its buffer.
+            else if (www.result == UnityWebRequest.Result.ConnectionError && idUsuario == GuardadoTemporal.Id)
+            {
+                if (tipo == "dano") _danoBuf += cantidad;
+                else if (tipo == "capitan_jack") _danoJackBuf += cantidad;
+                else if (tipo == "dano_monstruo") _danoMonstruoBuf += cantidad;
+            }
         }
         _enviando.Remove(key);
     }

@@ -1237,7 +1237,7 @@ public class EventoJefeServidor : NetworkBehaviour
         // The replacement waits 0.9 s after the death, then trims excess, so a replacement cannot
         // push the map over the cap.
         yield return new WaitForSeconds(0.9f);
-        if (!EventoActivo || _cfg == null)
+        if (!EventoActivo || _cfg == null || !TryGetEstadoMapa(mapa, out _, out _))
             yield break;
         RecortarExcesoAyudantesEnMapa(mapa);
         if (ContarAyudantesEnMapa(mapa) >= EnAguaPorMapa)

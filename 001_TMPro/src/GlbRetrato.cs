@@ -43,7 +43,7 @@ public static class GlbRetrato
         Bounds bounds = renderers[0].bounds;
         for (int i = 1; i < renderers.Length; i++)
         {
-            if (renderers[i] != null && renderers[i].enabled)
+            if (renderers[i] != null && renderers[i].enabled && renderers[i].gameObject.activeInHierarchy)
                 bounds.Encapsulate(renderers[i].bounds);
         }
 

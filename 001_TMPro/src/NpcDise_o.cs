@@ -185,7 +185,7 @@ public class NpcDiseño : MonoBehaviour
         bool primero = false;
         for (int i = 0; i < rends.Length; i++)
         {
-            if (rends[i] == null || !rends[i].enabled)
+            if (rends[i] == null || !rends[i].enabled || !rends[i].gameObject.activeInHierarchy)
                 continue;
             if (!primero)
             {

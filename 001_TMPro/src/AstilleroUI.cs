@@ -67,7 +67,8 @@ public class AstilleroUI : MonoBehaviour
     {
         if (_lista != null) return;
         UiResponsive.AnclarPanelMovil(GetComponent<RectTransform>(), 0.25f, 0.15f, 0.75f, 0.85f);
-        Image fondo = GetComponent<Image>() ?? gameObject.AddComponent<Image>();
+        Image fondo = GetComponent<Image>();
+        if (fondo == null) fondo = gameObject.AddComponent<Image>();
         fondo.color = Fondo;
         Texto(transform, "Titulo", Loc.T("astillero.title"), TextAlignmentOptions.Top).fontStyle = FontStyles.Bold;
         _cabecera = Texto(transform, "PelJugador", "", TextAlignmentOptions.Top);

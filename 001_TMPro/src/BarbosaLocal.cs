@@ -37,7 +37,8 @@ public class BarbosaLocal : MonoBehaviour
         if (barbosa == null || JugadorDatos.localJugador == null) return false;
         // Accepts either the component's own transform or a child such as the click collider's
         // object.
-        BarbosaLocal bl = barbosa.GetComponent<BarbosaLocal>() ?? barbosa.GetComponentInParent<BarbosaLocal>();
+        BarbosaLocal bl = barbosa.GetComponent<BarbosaLocal>();
+        if (bl == null) bl = barbosa.GetComponentInParent<BarbosaLocal>();
         // An empty mapaAsignado skips the map check, so an unassigned Barbosa is reachable from
         // any map.
         if (bl != null && !string.IsNullOrEmpty(bl.mapaAsignado)

@@ -38,7 +38,8 @@ public class CalderoLocal : MonoBehaviour
 
         // The component may sit on the given transform or on a parent; when none is found the map
         // check is skipped and only the island and distance tests apply.
-        CalderoLocal cl = caldero.GetComponent<CalderoLocal>() ?? caldero.GetComponentInParent<CalderoLocal>();
+        CalderoLocal cl = caldero.GetComponent<CalderoLocal>();
+        if (cl == null) cl = caldero.GetComponentInParent<CalderoLocal>();
         if (cl != null && !string.IsNullOrEmpty(cl.mapaAsignado) &&
             !MapaRutas.MismoCodigo(cl.mapaAsignado, JugadorDatos.localJugador.mapaActual))
             return false;

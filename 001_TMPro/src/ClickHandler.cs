@@ -968,7 +968,8 @@ public class ClickHandler : MonoBehaviour
 
         var nombreCom = t.GetComponent<MostrarNombreEnPrefab>()
                         ?? t.GetComponentInParent<MostrarNombreEnPrefab>();
-        var jd = t.GetComponent<JugadorDatos>() ?? t.GetComponentInParent<JugadorDatos>();
+        var jd = t.GetComponent<JugadorDatos>();
+        if (jd == null) jd = t.GetComponentInParent<JugadorDatos>();
 
         string nombre = nombreCom != null && !string.IsNullOrEmpty(nombreCom.nombreJugador)
             ? nombreCom.nombreJugador

@@ -307,7 +307,8 @@ public class Cofre : NetworkBehaviour
         if (!isServer) return;
 
         // The collider may belong to a child of the player object.
-        JugadorRecompensas jug = other.GetComponent<JugadorRecompensas>() ?? other.GetComponentInParent<JugadorRecompensas>();
+        JugadorRecompensas jug = other.GetComponent<JugadorRecompensas>();
+        if (jug == null) jug = other.GetComponentInParent<JugadorRecompensas>();
         NetworkIdentity net = jug != null ? jug.GetComponent<NetworkIdentity>() : other.GetComponent<NetworkIdentity>();
         if (net != null && tiempos.ContainsKey(net))
         {

@@ -69,7 +69,8 @@ public class DisparoJugador : NetworkBehaviour
             // The source's netId is stored, both locally and in the SyncVar, so clients can tell
             // whether the local player fired the shot and recover the source after the reference
             // is gone.
-            var fuenteId = fuenteDanio.GetComponent<NetworkIdentity>() ?? fuenteDanio.GetComponentInParent<NetworkIdentity>();
+            var fuenteId = fuenteDanio.GetComponent<NetworkIdentity>();
+            if (fuenteId == null) fuenteId = fuenteDanio.GetComponentInParent<NetworkIdentity>();
             if (fuenteId != null)
             {
                 _fuenteNetId = fuenteId.netId;
@@ -1008,14 +1009,16 @@ public class DisparoJugador : NetworkBehaviour
             {
                 // Sin JugadorCombate de la fuente, se resuelve el receptor directo y se aplica el
                 // daño sin los extras de combate.
-                JugadorVida directo = objetivo.GetComponent<JugadorVida>() ?? objetivo.GetComponentInParent<JugadorVida>();
+                JugadorVida directo = objetivo.GetComponent<JugadorVida>();
+                if (directo == null) directo = objetivo.GetComponentInParent<JugadorVida>();
                 if (directo != null)
                 {
                     directo.RecibirDanio(danio, fuente != null ? fuente : gameObject);
                 }
                 else
                 {
-                    JugadorDisparo directoNaval = objetivo.GetComponent<JugadorDisparo>() ?? objetivo.GetComponentInParent<JugadorDisparo>();
+                    JugadorDisparo directoNaval = objetivo.GetComponent<JugadorDisparo>();
+                    if (directoNaval == null) directoNaval = objetivo.GetComponentInParent<JugadorDisparo>();
                     if (directoNaval != null)
                     {
                         directoNaval.RecibirDanio(danio, fuente != null ? fuente : gameObject);
@@ -1024,7 +1027,8 @@ public class DisparoJugador : NetworkBehaviour
             }
 
             // El daño realmente aplicado lo tiene el objetivo; se muestra ese valor.
-            JugadorVida v = objetivo.GetComponent<JugadorVida>() ?? objetivo.GetComponentInParent<JugadorVida>();
+            JugadorVida v = objetivo.GetComponent<JugadorVida>();
+            if (v == null) v = objetivo.GetComponentInParent<JugadorVida>();
             // The shown number is replaced by the damage the receiver reports as actually applied,
             // for example after plates absorbed part of it. A value of 0 keeps the projectile's
             // own damage.
@@ -1035,7 +1039,8 @@ public class DisparoJugador : NetworkBehaviour
             }
             else
             {
-                NPCBarco npcAplicado = objetivo.GetComponent<NPCBarco>() ?? objetivo.GetComponentInParent<NPCBarco>();
+                NPCBarco npcAplicado = objetivo.GetComponent<NPCBarco>();
+                if (npcAplicado == null) npcAplicado = objetivo.GetComponentInParent<NPCBarco>();
                 if (npcAplicado != null && npcAplicado.UltimoDanioAplicado > 0)
                     danio = npcAplicado.UltimoDanioAplicado;
             }
@@ -1068,14 +1073,16 @@ public class DisparoJugador : NetworkBehaviour
             return;
         }
 
-        NPCBarco npcOrigen = objetivo.GetComponent<NPCBarco>() ?? objetivo.GetComponentInParent<NPCBarco>();
+        NPCBarco npcOrigen = objetivo.GetComponent<NPCBarco>();
+        if (npcOrigen == null) npcOrigen = objetivo.GetComponentInParent<NPCBarco>();
         if (npcOrigen != null)
         {
             npcOrigen.MostrarNumeroDanio(danio, _golpePolvora, coheteVisual, _esCritico);
             return;
         }
 
-        JugadorVida jugadorOrigen = objetivo.GetComponent<JugadorVida>() ?? objetivo.GetComponentInParent<JugadorVida>();
+        JugadorVida jugadorOrigen = objetivo.GetComponent<JugadorVida>();
+        if (jugadorOrigen == null) jugadorOrigen = objetivo.GetComponentInParent<JugadorVida>();
         if (jugadorOrigen != null)
         {
             if (_esCura)
@@ -1085,7 +1092,8 @@ public class DisparoJugador : NetworkBehaviour
             return;
         }
 
-        TorreIsla torreOrigen = objetivo.GetComponent<TorreIsla>() ?? objetivo.GetComponentInParent<TorreIsla>();
+        TorreIsla torreOrigen = objetivo.GetComponent<TorreIsla>();
+        if (torreOrigen == null) torreOrigen = objetivo.GetComponentInParent<TorreIsla>();
         if (torreOrigen != null)
         {
             RpcDanioFlotante(torreOrigen.transform.position, danio, c.r, c.g, c.b, _esCritico ? 26f : 22f);
@@ -1274,7 +1282,8 @@ public class DisparoJugador : NetworkBehaviour
             && NetworkClient.spawned.TryGetValue(propagarId, out NetworkIdentity fuenteSpawneada)
             && fuenteSpawneada != null)
         {
-            NPCBarco npcFuente = fuenteSpawneada.GetComponent<NPCBarco>() ?? fuenteSpawneada.GetComponentInParent<NPCBarco>();
+            NPCBarco npcFuente = fuenteSpawneada.GetComponent<NPCBarco>();
+            if (npcFuente == null) npcFuente = fuenteSpawneada.GetComponentInParent<NPCBarco>();
             if (npcFuente != null && MapaRutas.LocalPuedeVerInstanciaBono(npcFuente.bonoDueñoUsuarioId))
                 return true;
         }

@@ -79,7 +79,8 @@ public static class IslaBeneficios
     public static int ClanIdDe(GameObject jugador)
     {
         if (jugador == null) return 0;
-        var placa = jugador.GetComponent<MostrarNombreEnPrefab>() ?? jugador.GetComponentInParent<MostrarNombreEnPrefab>();
+        var placa = jugador.GetComponent<MostrarNombreEnPrefab>();
+        if (placa == null) placa = jugador.GetComponentInParent<MostrarNombreEnPrefab>();
         return placa != null ? Mathf.Max(0, placa.clanId) : 0;
     }
 
@@ -97,7 +98,7 @@ public static class IslaBeneficios
     public static bool EsObjetivoDanioNpc(GameObject objetivo)
     {
         return objetivo != null
-            && (objetivo.GetComponent<NPCBarco>() ?? objetivo.GetComponentInParent<NPCBarco>()) != null;
+            && (objetivo.GetComponent<NPCBarco>() != null || objetivo.GetComponentInParent<NPCBarco>() != null);
     }
 
     public static bool JugadorEsDueñoEnMapa(int clanId, string mapa)

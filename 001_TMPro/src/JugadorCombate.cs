@@ -72,7 +72,8 @@ public class JugadorCombate : NetworkBehaviour
     private bool BloquearNpcAseguradoPve(GameObject objetivo)
     {
         if (objetivo == null) return false;
-        var npc = objetivo.GetComponent<NPCBarco>() ?? objetivo.GetComponentInParent<NPCBarco>();
+        var npc = objetivo.GetComponent<NPCBarco>();
+        if (npc == null) npc = objetivo.GetComponentInParent<NPCBarco>();
         if (npc == null || !npc.EstaAseguradoPvePorOtro(netId))
             return false;
 
@@ -114,7 +115,8 @@ public class JugadorCombate : NetworkBehaviour
     private bool RechazarNpcAseguradoPve(GameObject objetivo)
     {
         if (objetivo == null) return false;
-        var npc = objetivo.GetComponent<NPCBarco>() ?? objetivo.GetComponentInParent<NPCBarco>();
+        var npc = objetivo.GetComponent<NPCBarco>();
+        if (npc == null) npc = objetivo.GetComponentInParent<NPCBarco>();
         if (npc == null || !npc.OtroJugadorAseguraPve(gameObject))
             return false;
 
@@ -449,7 +451,8 @@ public class JugadorCombate : NetworkBehaviour
     private static Monster ObjetivoComoMonstruo(GameObject o)
     {
         if (o == null) return null;
-        return o.GetComponent<Monster>() ?? o.GetComponentInParent<Monster>();
+        Monster m = o.GetComponent<Monster>();
+        return m != null ? m : o.GetComponentInParent<Monster>();
     }
 
     /// <summary>
@@ -696,7 +699,8 @@ public class JugadorCombate : NetworkBehaviour
         bool placas = false;
         if (objetivo != null)
         {
-            var jv = objetivo.GetComponent<JugadorVida>() ?? objetivo.GetComponentInParent<JugadorVida>();
+            var jv = objetivo.GetComponent<JugadorVida>();
+            if (jv == null) jv = objetivo.GetComponentInParent<JugadorVida>();
             if (jv != null && jv.UltimoDanioAplicado > 0)
             {
                 mostrar = jv.UltimoDanioAplicado;
@@ -704,12 +708,14 @@ public class JugadorCombate : NetworkBehaviour
             }
             else
             {
-                var npc = objetivo.GetComponent<NPCBarco>() ?? objetivo.GetComponentInParent<NPCBarco>();
+                var npc = objetivo.GetComponent<NPCBarco>();
+                if (npc == null) npc = objetivo.GetComponentInParent<NPCBarco>();
                 if (npc != null && npc.UltimoDanioAplicado > 0)
                     mostrar = npc.UltimoDanioAplicado;
                 else
                 {
-                    var mon = objetivo.GetComponent<Monster>() ?? objetivo.GetComponentInParent<Monster>();
+                    var mon = objetivo.GetComponent<Monster>();
+                    if (mon == null) mon = objetivo.GetComponentInParent<Monster>();
                     if (mon != null && mon.UltimoDanioAplicado > 0)
                         mostrar = mon.UltimoDanioAplicado;
                 }
@@ -749,16 +755,21 @@ public class JugadorCombate : NetworkBehaviour
         hpMax = 1;
         if (objetivo == null) return;
 
-        var oid = objetivo.GetComponent<NetworkIdentity>() ?? objetivo.GetComponentInParent<NetworkIdentity>();
+        var oid = objetivo.GetComponent<NetworkIdentity>();
+        if (oid == null) oid = objetivo.GetComponentInParent<NetworkIdentity>();
         if (oid != null) netId = oid.netId;
 
-        var jv = objetivo.GetComponent<JugadorVida>() ?? objetivo.GetComponentInParent<JugadorVida>();
+        var jv = objetivo.GetComponent<JugadorVida>();
+        if (jv == null) jv = objetivo.GetComponentInParent<JugadorVida>();
         if (jv != null) { hp = jv.hp; hpMax = jv.HpMax; return; }
-        var npc = objetivo.GetComponent<NPCBarco>() ?? objetivo.GetComponentInParent<NPCBarco>();
+        var npc = objetivo.GetComponent<NPCBarco>();
+        if (npc == null) npc = objetivo.GetComponentInParent<NPCBarco>();
         if (npc != null) { hp = npc.hp; hpMax = Mathf.Max(1, npc.hpMax); return; }
-        var torre = objetivo.GetComponent<TorreIsla>() ?? objetivo.GetComponentInParent<TorreIsla>();
+        var torre = objetivo.GetComponent<TorreIsla>();
+        if (torre == null) torre = objetivo.GetComponentInParent<TorreIsla>();
         if (torre != null) { hp = torre.hp; hpMax = Mathf.Max(1, torre.hpMax); return; }
-        var mon = objetivo.GetComponent<Monster>() ?? objetivo.GetComponentInParent<Monster>();
+        var mon = objetivo.GetComponent<Monster>();
+        if (mon == null) mon = objetivo.GetComponentInParent<Monster>();
         if (mon != null) { hp = mon.hp; hpMax = Mathf.Max(1, mon.hpMax); return; }
     }
 
@@ -989,7 +1000,8 @@ public class JugadorCombate : NetworkBehaviour
         var jd = GetComponent<JugadorDatos>();
         if (jd == null || !jd.cubiertaCalderoActiva)
             return danio;
-        var jv = objetivo.GetComponent<JugadorVida>() ?? objetivo.GetComponentInParent<JugadorVida>();
+        var jv = objetivo.GetComponent<JugadorVida>();
+        if (jv == null) jv = objetivo.GetComponentInParent<JugadorVida>();
         if (jv == null || jv.gameObject == gameObject)
             return danio;
         float pct = 0.05f;
@@ -1013,7 +1025,8 @@ public class JugadorCombate : NetworkBehaviour
         // NPC-flagged target could get both, up to +100 %.
         if (vsNpc)
             mult += Mathf.Clamp(jd.cubiertaHuesosDanioNpcPct, 0, 50) / 100f;
-        var jv = objetivo.GetComponent<JugadorVida>() ?? objetivo.GetComponentInParent<JugadorVida>();
+        var jv = objetivo.GetComponent<JugadorVida>();
+        if (jv == null) jv = objetivo.GetComponentInParent<JugadorVida>();
         if (jv != null && jv.gameObject != gameObject)
             mult += Mathf.Clamp(jd.cubiertaHuesosDanioPvpPct, 0, 50) / 100f;
         if (mult <= 0.0001f)
@@ -1106,7 +1119,8 @@ public class JugadorCombate : NetworkBehaviour
     {
         // The true argument also finds components on inactive parents, so a disabled NPC hierarchy
         // still counts as an NPC target.
-        var npc = objetivo.GetComponent<NPCBarco>() ?? objetivo.transform.GetComponentInParent<NPCBarco>(true);
+        var npc = objetivo.GetComponent<NPCBarco>();
+        if (npc == null) npc = objetivo.transform.GetComponentInParent<NPCBarco>(true);
         if (npc != null)
         {
             // Repair rounds never damage NPCs, players or towers; they return 0 so the caller
@@ -1153,7 +1167,8 @@ public class JugadorCombate : NetworkBehaviour
             return aplicadoNpc;
         }
 
-        var jv = objetivo.GetComponent<JugadorVida>() ?? objetivo.transform.GetComponentInParent<JugadorVida>(true);
+        var jv = objetivo.GetComponent<JugadorVida>();
+        if (jv == null) jv = objetivo.transform.GetComponentInParent<JugadorVida>(true);
         // Self-hits fall through to the tower check and then return 0.
         if (jv != null && jv.gameObject != gameObject)
         {
@@ -1173,7 +1188,8 @@ public class JugadorCombate : NetworkBehaviour
             return Mathf.Max(0, jv.UltimoDanioAplicado);
         }
 
-        var torre = objetivo.GetComponent<TorreIsla>() ?? objetivo.transform.GetComponentInParent<TorreIsla>(true);
+        var torre = objetivo.GetComponent<TorreIsla>();
+        if (torre == null) torre = objetivo.transform.GetComponentInParent<TorreIsla>(true);
         // Towers at 0 HP are skipped before any damage is applied.
         if (torre != null && torre.hp > 0)
         {
@@ -1204,7 +1220,8 @@ public class JugadorCombate : NetworkBehaviour
     private static bool ObjetivoJackAceptaLag(GameObject objetivo)
     {
         if (objetivo == null) return false;
-        var npc = objetivo.GetComponent<NPCBarco>() ?? objetivo.GetComponentInParent<NPCBarco>();
+        var npc = objetivo.GetComponent<NPCBarco>();
+        if (npc == null) npc = objetivo.GetComponentInParent<NPCBarco>();
         // Lag-tolerant NPCs let early shots bypass queues and gates.
         return npc != null && npc.AceptaDanioLagJack;
     }
@@ -1212,15 +1229,19 @@ public class JugadorCombate : NetworkBehaviour
     public static bool ObjetivoCombateVivo(GameObject objetivo)
     {
         if (objetivo == null) return false;
-        var mon = objetivo.GetComponent<Monster>() ?? objetivo.GetComponentInParent<Monster>();
+        var mon = objetivo.GetComponent<Monster>();
+        if (mon == null) mon = objetivo.GetComponentInParent<Monster>();
         if (mon != null) return mon.hp > 0;
-        var torre = objetivo.GetComponent<TorreIsla>() ?? objetivo.GetComponentInParent<TorreIsla>();
+        var torre = objetivo.GetComponent<TorreIsla>();
+        if (torre == null) torre = objetivo.GetComponentInParent<TorreIsla>();
         if (torre != null) return torre.hp > 0;
-        var npc = objetivo.GetComponent<NPCBarco>() ?? objetivo.GetComponentInParent<NPCBarco>();
+        var npc = objetivo.GetComponent<NPCBarco>();
+        if (npc == null) npc = objetivo.GetComponentInParent<NPCBarco>();
         // NPCs that accept lagged damage stay targetable at 0 HP, so in-flight shots can still
         // land.
         if (npc != null) return npc.hp > 0 || npc.AceptaDanioLagJack;
-        var jv = objetivo.GetComponent<JugadorVida>() ?? objetivo.GetComponentInParent<JugadorVida>();
+        var jv = objetivo.GetComponent<JugadorVida>();
+        if (jv == null) jv = objetivo.GetComponentInParent<JugadorVida>();
         // Objects without any combat component count as alive. The server's damage path then
         // returns 0 for them.
         return jv == null || (!jv.estaMuerto && jv.hp > 0);
@@ -1288,7 +1309,8 @@ public class JugadorCombate : NetworkBehaviour
             return;
         }
 
-        Monster monstruo = objetivoNet.GetComponent<Monster>() ?? objetivoNet.GetComponentInParent<Monster>();
+        Monster monstruo = objetivoNet.GetComponent<Monster>();
+        if (monstruo == null) monstruo = objetivoNet.GetComponentInParent<Monster>();
         if (monstruo == null || monstruo.hp <= 0)
         {
             RechazarPrediccion("Los arpones solo sirven contra monstruos.", 100);
@@ -1965,7 +1987,8 @@ public class JugadorCombate : NetworkBehaviour
 
         TipoBalaInfo tipoBalaCombate = claseMunicion > 0 ? TiposBalaCatalogo.Asegurar().Obtener(claseMunicion) : null;
 
-        var npcBajo = objetivo.GetComponent<NPCBarco>() ?? objetivo.GetComponentInParent<NPCBarco>();
+        var npcBajo = objetivo.GetComponent<NPCBarco>();
+        if (npcBajo == null) npcBajo = objetivo.GetComponentInParent<NPCBarco>();
         npcBajo?.MarcarBajoFuego(gameObject);
 
         JugadorDatos datos = GetComponent<JugadorDatos>();
@@ -2054,7 +2077,8 @@ public class JugadorCombate : NetworkBehaviour
         // The placas flag is read after the hit, so it reflects whether the target's last received
         // blow used a plate.
         bool placasImpacto = false;
-        var jvCombate = objetivo.GetComponent<JugadorVida>() ?? objetivo.GetComponentInParent<JugadorVida>();
+        var jvCombate = objetivo.GetComponent<JugadorVida>();
+        if (jvCombate == null) jvCombate = objetivo.GetComponentInParent<JugadorVida>();
         if (jvCombate != null)
             placasImpacto = jvCombate.UltimoGolpeUsoPlacas;
         ServidorEmitirProyectilLigero(objetivo, origenLigero, destinoLigero, claseVisual,
@@ -2068,14 +2092,16 @@ public class JugadorCombate : NetworkBehaviour
     [Server]
     private void ServidorDispararCura(GameObject objetivo, int claseMunicion)
     {
-        var npcCura = objetivo.GetComponent<NPCBarco>() ?? objetivo.GetComponentInParent<NPCBarco>();
+        var npcCura = objetivo.GetComponent<NPCBarco>();
+        if (npcCura == null) npcCura = objetivo.GetComponentInParent<NPCBarco>();
         if (npcCura != null)
         {
             RechazarPrediccion("La bala reparadora solo cura a jugadores.", claseMunicion);
             return;
         }
 
-        var jv = objetivo.GetComponent<JugadorVida>() ?? objetivo.GetComponentInParent<JugadorVida>();
+        var jv = objetivo.GetComponent<JugadorVida>();
+        if (jv == null) jv = objetivo.GetComponentInParent<JugadorVida>();
         if (jv == null)
         {
             RechazarPrediccion("Elige a un jugador para repararlo.", claseMunicion);
@@ -2422,7 +2448,8 @@ public class JugadorCombate : NetworkBehaviour
         Vector3 destinoCoh = objetivo.transform.position;
         Vector3 origenCoh = CombateBalance.OrigenCohete(transform.position, destinoCoh);
         bool placasImpactoCoh = false;
-        var jvCoh = objetivo.GetComponent<JugadorVida>() ?? objetivo.GetComponentInParent<JugadorVida>();
+        var jvCoh = objetivo.GetComponent<JugadorVida>();
+        if (jvCoh == null) jvCoh = objetivo.GetComponentInParent<JugadorVida>();
         if (jvCoh != null)
             placasImpactoCoh = jvCoh.UltimoGolpeUsoPlacas;
         ServidorEmitirProyectilLigero(objetivo, origenCoh, destinoCoh,

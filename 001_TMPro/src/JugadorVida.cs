@@ -792,7 +792,8 @@ public class JugadorVida : NetworkBehaviour
         if (danio <= 0 || atacante == null) return danio;
         var vjd = GetComponent<JugadorDatos>();
         if (vjd == null || !vjd.cubiertaHuesosActiva) return danio;
-        var jv = atacante.GetComponent<JugadorVida>() ?? atacante.GetComponentInParent<JugadorVida>();
+        var jv = atacante.GetComponent<JugadorVida>();
+        if (jv == null) jv = atacante.GetComponentInParent<JugadorVida>();
         if (jv == null || jv.gameObject == gameObject) return danio;
         if (atacante.GetComponent<NPCBarco>() != null || atacante.GetComponentInParent<NPCBarco>() != null) return danio;
         float p = Mathf.Clamp(vjd.cubiertaHuesosRedPvpPct, 0, 50) / 100f;
@@ -820,7 +821,8 @@ public class JugadorVida : NetworkBehaviour
         if (defended > 0.0001f)
             d = Mathf.Max(0, Mathf.FloorToInt(d * (1f - Mathf.Clamp01(defended))));
         d = AplicarReduccionCubiertaHuesosPvp(d, atacante);
-        var vCombat = GetComponent<JugadorCombate>() ?? GetComponentInParent<JugadorCombate>();
+        var vCombat = GetComponent<JugadorCombate>();
+        if (vCombat == null) vCombat = GetComponentInParent<JugadorCombate>();
         bool victimaTenosEscudoAlGolpear = false;
         if (vCombat != null)
         {
@@ -989,7 +991,8 @@ public class JugadorVida : NetworkBehaviour
         int idAtk = atkDatos.idUsuario;
         var connAtk = atkDatos.connectionToClient;
         var connVic = connectionToClient;
-        var dispAtk = atkDatos.GetComponent<JugadorDisparo>() ?? atkDatos.GetComponentInParent<JugadorDisparo>();
+        var dispAtk = atkDatos.GetComponent<JugadorDisparo>();
+        if (dispAtk == null) dispAtk = atkDatos.GetComponentInParent<JugadorDisparo>();
         var dispVictima = GetComponent<JugadorDisparo>();
         if (idAtk > 0)
             EstadisticasHundimiento.RegistrarJugador(idAtk, miId, (ok, premio, penal, castigo, amistad, limitado, veces, max, msg) =>

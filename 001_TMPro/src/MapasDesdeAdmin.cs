@@ -126,7 +126,8 @@ public static class MapasDesdeAdmin
         else if (MapaRutas.EsMapaBono(codigo)) LimpiarLootDeMapaBono(m);
         else QuitarCalderosDeMapaNormal(m);
 
-        MapaInfo mi = m.GetComponent<MapaInfo>() ?? m.gameObject.AddComponent<MapaInfo>();
+        MapaInfo mi = m.GetComponent<MapaInfo>();
+        if (mi == null) mi = m.gameObject.AddComponent<MapaInfo>();
         mi.nombreMapa = codigo;
         // Local fallback levels: 0 for Tortuga maps, 1 for all others. The sea is dark for bonus
         // maps and normal otherwise.
@@ -417,7 +418,8 @@ public static class MapasDesdeAdmin
         BordesDeMapa.AsegurarEn(m);
         LimpiarLootDeMapaBono(m);
 
-        MapaInfo info = m.GetComponent<MapaInfo>() ?? m.gameObject.AddComponent<MapaInfo>();
+        MapaInfo info = m.GetComponent<MapaInfo>();
+        if (info == null) info = m.gameObject.AddComponent<MapaInfo>();
         info.nombreMapa = "Mapa_Bono_1";
         info.nivelRequerido = 1;
         info.mar = "oscuro";
@@ -586,7 +588,8 @@ public static class MapasDesdeAdmin
                             LimpiarLootDeMapaBono(m);
                         else
                             QuitarCalderosDeMapaNormal(m);
-                        MapaInfo mi = m.GetComponent<MapaInfo>() ?? m.gameObject.AddComponent<MapaInfo>();
+                        MapaInfo mi = m.GetComponent<MapaInfo>();
+                        if (mi == null) mi = m.gameObject.AddComponent<MapaInfo>();
                         mi.nombreMapa = codigo;
                         // Missing fields default to level 1 and a "normal" sea.
                         mi.nivelRequerido = row["nivel_requerido"] != null ? row["nivel_requerido"].AsInt : 1;

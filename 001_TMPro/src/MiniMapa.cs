@@ -21,7 +21,9 @@ public class MiniMapa : MonoBehaviour
     {
         _img = GetComponent<RawImage>();
         _img.raycastTarget = true;
-        (GetComponent<MiniMapaClickRelay>() ?? gameObject.AddComponent<MiniMapaClickRelay>()).Init(this);
+        var relay = GetComponent<MiniMapaClickRelay>();
+        if (relay == null) relay = gameObject.AddComponent<MiniMapaClickRelay>();
+        relay.Init(this);
     }
 
     private void Start()

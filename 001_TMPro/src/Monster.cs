@@ -421,8 +421,9 @@ public class Monster : NetworkBehaviour, ISeleccionable
             // que el jugador podía enfrentar (no era spam de monstruos chicos).
             // Compara contra el nivel desbloqueado del jugador EN ESE MOMENTO.
             var jdAtq = atacante != null
-                ? (atacante.GetComponent<JugadorDatos>() ?? atacante.GetComponentInParent<JugadorDatos>())
+                ? atacante.GetComponent<JugadorDatos>()
                 : null;
+            if (jdAtq == null && atacante != null) jdAtq = atacante.GetComponentInParent<JugadorDatos>();
             int nivelCap = jdAtq != null ? Mathf.Max(1, jdAtq.nivelDesbloqueado) : 0;
             // The season point counts only when the monster level equals the attacker's unlocked
             // level right now; a level-3 kill by a player unlocked to 5 does not count. Both sides
@@ -444,9 +445,11 @@ public class Monster : NetworkBehaviour, ISeleccionable
     static int IdUsuarioDeAtacante(GameObject atacante)
     {
         if (atacante == null) return 0;
-        var jd = atacante.GetComponent<JugadorDatos>() ?? atacante.GetComponentInParent<JugadorDatos>();
+        var jd = atacante.GetComponent<JugadorDatos>();
+        if (jd == null) jd = atacante.GetComponentInParent<JugadorDatos>();
         if (jd != null && jd.idUsuario > 0) return jd.idUsuario;
-        var rec = atacante.GetComponent<JugadorRecompensas>() ?? atacante.GetComponentInParent<JugadorRecompensas>();
+        var rec = atacante.GetComponent<JugadorRecompensas>();
+        if (rec == null) rec = atacante.GetComponentInParent<JugadorRecompensas>();
         return rec != null ? rec.idUsuario : 0;
     }
 

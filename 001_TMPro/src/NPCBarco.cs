@@ -208,9 +208,9 @@ public class NPCBarco : NetworkBehaviour, ISeleccionable, IRecibirDanio
     void AsegurarReferenciasTextoDano()
     {
         if (textoDanoGO != null && _tmpDanoBala == null)
-            _tmpDanoBala = textoDanoGO.GetComponent<TextMeshProUGUI>() ?? textoDanoGO.GetComponentInChildren<TextMeshProUGUI>(true);
+            _tmpDanoBala = textoDanoGO.GetComponentInChildren<TextMeshProUGUI>(true);
         if (textoDanoCoheteGO != null && _tmpDanoCohete == null)
-            _tmpDanoCohete = textoDanoCoheteGO.GetComponent<TextMeshProUGUI>() ?? textoDanoCoheteGO.GetComponentInChildren<TextMeshProUGUI>(true);
+            _tmpDanoCohete = textoDanoCoheteGO.GetComponentInChildren<TextMeshProUGUI>(true);
     }
 
     void Awake()

@@ -59,9 +59,11 @@ public class PerfilPanelUI : MonoBehaviour
     public static void AplicarEstiloCuaderno(GameObject panel)
     {
         if (panel == null) return;
-        Image img = panel.GetComponent<Image>() ?? panel.AddComponent<Image>();
+        Image img = panel.GetComponent<Image>();
+        if (img == null) img = panel.AddComponent<Image>();
         img.color = Fondo;
-        Outline borde = panel.GetComponent<Outline>() ?? panel.AddComponent<Outline>();
+        Outline borde = panel.GetComponent<Outline>();
+        if (borde == null) borde = panel.AddComponent<Outline>();
         borde.effectColor = Borde;
         borde.effectDistance = new Vector2(2f, -2f);
     }
@@ -69,7 +71,8 @@ public class PerfilPanelUI : MonoBehaviour
     void AsegurarPanel()
     {
         if (_panel != null) return;
-        Canvas canvas = GameObject.Find("Panel")?.GetComponent<Canvas>() ?? FindFirstObjectByType<Canvas>();
+        Canvas canvas = GameObject.Find("Panel")?.GetComponent<Canvas>();
+        if (canvas == null) canvas = FindFirstObjectByType<Canvas>();
         if (canvas == null) return;
         _panel = new GameObject("PerfilPanel", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
         _panel.transform.SetParent(canvas.transform, false);

@@ -22,6 +22,15 @@ public class AdminServidorTests : PartidaBase
         Esperar(() => SceneManager.GetActiveScene().name == "login" && !NetworkClient.active);
         Assert.Equal("El servidor se está reiniciando. Serás desconectado.", Texto("ReinicioFranja/Texto"));
         Assert.True(ConexionAutomatica.SalidaVoluntaria);
+
+        // Later in the same session (the admin moves the next restart to well after the new login), a restart sends the
+        // player out again.
+        Post("admin.php", ("accion", "reinicio"), ("segundos", "600"));
+        Esperar(() => GameObject.Find("UsuarioInput")?.GetComponent<TMPro.TMP_InputField>().text == "pepe");   // the remembered account
+        Ordenes("clic BtnIniciar");
+        Esperar(() => NetworkClient.localPlayer != null && EnSuMapa(NetworkClient.localPlayer.GetComponent<JugadorDatos>()));
+        Post("admin.php", ("accion", "reinicio"), ("segundos", "2"));
+        Esperar(() => SceneManager.GetActiveScene().name == "login" && !NetworkClient.active);
     }
 
     [Fact]
@@ -69,15 +78,18 @@ public class AdminServidorTests : PartidaBase
     public void ReinicioDelMundoRellenaBarcosCofresYMonstruosNuevos()
     {
         ServidorDedicado();
-        Esperar(() => Ids<Monster>().Length > 0 && Ids<Cofre>().Length > 0);
+        Esperar(() => Ids<Monster>().Length > 0 && Ids<Cofre>().Length > 0 && Ids<Brillo>().Length > 0);
         Cuadros(1f);   // the watchers have read the current counter
-        int[] barcos = Ids<NPCBarco>(), cofres = Ids<Cofre>(), monstruos = Ids<Monster>();
+        int[] barcos = Ids<NPCBarco>(), cofres = Ids<Cofre>(), monstruos = Ids<Monster>(), brillos = Ids<Brillo>();
 
         Assert.Contains("Mundo reiniciado", Post("admin.php", ("accion", "mundo_reset")));
         Esperar(() => !Ids<NPCBarco>().Intersect(barcos).Any() && Ids<NPCBarco>().Length == barcos.Length
             && !Ids<Monster>().Intersect(monstruos).Any() && Ids<Monster>().Length == monstruos.Length);
-        // The chests go with it (they are topped up again on the spawner's next round).
+        // Chests and sparkles are new and back at their count at once, not on their spawners' next 60 s round.
         Assert.Empty(Ids<Cofre>().Intersect(cofres));
+        Assert.Equal(cofres.Length, Ids<Cofre>().Length);
+        Assert.Empty(Ids<Brillo>().Intersect(brillos));
+        Assert.Equal(brillos.Length, Ids<Brillo>().Length);
         // Both watchers (NPCs' and monsters') see the new counter: the world is still reset only once.
         Cuadros(2.2f);
         Assert.Equal(monstruos.Length, Ids<Monster>().Length);

@@ -30,6 +30,13 @@ public class ClanTests : EnElMar
         Esperar(() => Texto("Aviso") == "ana se unió al clan.");
         Ordenes("clic Tab_miembros");
         Esperar(() => Textos("C").Contains("ana"));
+
+        // On the clan-info tab the leader's first click on "Salir del clan" only asks for confirmation.
+        Ordenes("clic Tab_anuncio");
+        Esperar(() => Textos("Txt").Contains("Enviar anuncio"));
+        Ordenes("clic B#2");
+        Esperar(() => Textos("Txt").Contains("¿Salir? Si no hay colíder, el clan se eliminará."));
+        Assert.Equal(clanId, ClanServicio.Instance.ClanId);
         Assert.Empty(errores);
     }
 

@@ -82,7 +82,7 @@ public class LocTests : Entorno
     {
         string dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "Game.csproj"))) dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-        var fuentes = Directory.GetFiles(Path.Combine(dir, "001_TMPro", "src"), "*.cs", SearchOption.AllDirectories)
+        var fuentes = Directory.GetFiles(dir, "*.cs", SearchOption.TopDirectoryOnly)
             .Select(File.ReadAllText).ToList();
         var claves = fuentes.SelectMany(s => Regex.Matches(s, @"Loc\.Tf?\(""([^""]+)""").Select(m => m.Groups[1].Value)).Distinct().ToList();
         var items = fuentes.SelectMany(s => Regex.Matches(s, @"Loc\.Item\(""([^""]+)""").Select(m => m.Groups[1].Value)).Distinct().ToList();

@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-/// <summary>Jobs 92, 93 and 95: what the admin panel (admin.php) sets in the web service reaches the game server's polls.</summary>
+/// <summary>What the admin panel (admin.php) sets in the web service reaches the game server's polls.</summary>
 public class AdminServidorTests : PartidaBase
 {
     static int[] Ids<T>() where T : Component =>

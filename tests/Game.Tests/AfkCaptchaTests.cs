@@ -2,7 +2,7 @@ using Mirror;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 91: after 20 idle minutes at sea, a 4-digit code must be typed to keep playing.</summary>
+/// <summary>After 20 idle minutes at sea, a 4-digit code must be typed to keep playing.</summary>
 public class AfkCaptchaTests : PartidaBase
 {
     [Fact]

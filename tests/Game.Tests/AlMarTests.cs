@@ -12,7 +12,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-/// <summary>Jobs 3–8, 14, 18, 79, 90, 94 as a player runs them: log in through the login scene against the in-process
+/// <summary>As a player runs it: log in through the login scene against the in-process
 /// backend, the mapa scene connects to the server in this process, the ship comes out at sea with the HUD; logging out,
 /// a second connection, a cut.</summary>
 public class AlMarTests : Entorno

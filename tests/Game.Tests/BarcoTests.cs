@@ -4,7 +4,7 @@ using Mirror;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 26, 27 and 85 in the mapa scene: ships without glTF models fall back to their hull sprite, design and
+/// <summary>In the mapa scene: ships without glTF models fall back to their hull sprite, design and
 /// heading reach the other players, and the own ship's cosmetics.</summary>
 public class BarcoTests : MundoBase
 {

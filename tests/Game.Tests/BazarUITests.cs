@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Job 55: the auction tab of the market at sea, against the web-service stand-in's round (lot 1: minimum 5,000; lot 2: 2,000).</summary>
+/// <summary>The auction tab of the market at sea, against the web-service stand-in's round (lot 1: minimum 5,000; lot 2: 2,000).</summary>
 public class BazarUITests : PartidaConBackend
 {
     static string Lider(int lote) => GameObject.Find("Lote_" + lote + "/CLider/Lider").GetComponent<TextMeshProUGUI>().text;

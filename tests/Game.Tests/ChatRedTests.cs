@@ -5,7 +5,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 59: the chat at sea, typed in the chat box, routed by the server to the players of each channel.</summary>
+/// <summary>The chat at sea, typed in the chat box, routed by the server to the players of each channel.</summary>
 public class ChatRedTests : EnElMar
 {
     public ChatRedTests() : base(d => d["ajustes"]["coste_crear_clan"] = 1000) { }

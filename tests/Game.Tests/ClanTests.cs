@@ -1,7 +1,7 @@
 using System.Linq;
 using Xunit;
 
-/// <summary>Job 60: the clan panel at sea (button "BtnClan"): create a clan, take in a pirate who asked to join.</summary>
+/// <summary>The clan panel at sea (button "BtnClan"): create a clan, take in a pirate who asked to join.</summary>
 public class ClanTests : EnElMar
 {
     // No chest key: an opened chest's gold stays out of the purse.

@@ -3,7 +3,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 15–16: the account notebook, opened from the top bar at sea, and the lines the game writes into it.</summary>
+/// <summary>The account notebook, opened from the top bar at sea, and the lines the game writes into it.</summary>
 public class CuadernoTests : EnElMar
 {
     static string[] Filas() => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None)

@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-/// <summary>Jobs 10–13 as a player runs them: the start's login/registro scenes, typing and clicking through the console, against the in-process backend.</summary>
+/// <summary>As a player runs it: the start's login/registro scenes, typing and clicking through the console, against the in-process backend.</summary>
 public class CuentaTests : Entorno
 {
     readonly WebApplication backend;

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 31–33, 36 and 41: a target picked from the console's list, cannonballs, rockets and harpoons as a player
+/// <summary>A target picked from the console's list, cannonballs, rockets and harpoons as a player
 /// fires them at sea, the damage that the server posts with its PEL, and the target's combat bar.</summary>
 public class DisparoTests : CombateBase
 {

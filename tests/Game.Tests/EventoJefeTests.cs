@@ -3,7 +3,7 @@ using Mirror;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 71–73: the boss event driven from the admin panel (admin_evento_jefe.php → evento_jefe_poll.php), its
+/// <summary>The boss event driven from the admin panel (admin_evento_jefe.php → evento_jefe_poll.php), its
 /// engine on the server, its state on a player's screen and the "Bala Evento" toggle.</summary>
 public class EventoJefeTests : PartidaBase
 {

@@ -3,7 +3,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 78, 80, 81 and 82 on the map screen, as a player at sea uses them (keys and clicks through the console).</summary>
+/// <summary>The map screen, as a player at sea uses it (keys and clicks through the console).</summary>
 public class HudTests : PartidaBase
 {
     static bool Activo(string nombre) => GameObject.Find(nombre) != null;

@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 61: the clan's island towers from the clan panel's islands tab, with the ship inside its island.</summary>
+/// <summary>The clan's island towers from the clan panel's islands tab, with the ship inside its island.</summary>
 public class IslaClanTests : EnElMar
 {
     public IslaClanTests() : base(d =>

@@ -3,7 +3,7 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 77: enemy waves in the player's own bonus map (the entry command has no caller in the game: the test
+/// <summary>Enemy waves in the player's own bonus map (the entry command has no caller in the game: the test
 /// sends it as the client would).</summary>
 public class MapaBonoOleadasTests : PartidaBase
 {

@@ -5,7 +5,7 @@ using Mirror;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 17, 19–21 in the mapa scene: the world maps from the admin list, crossing an edge, the position check
+/// <summary>In the mapa scene: the world maps from the admin list, crossing an edge, the position check
 /// after a map change, and per-map network visibility.</summary>
 public class MapasTests : MundoBase
 {

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 47–48: skill levels (obtener_habilidades.php) and the ship's decks (obtener_cubiertas.php) turned into
+/// <summary>Skill levels (obtener_habilidades.php) and the ship's decks (obtener_cubiertas.php) turned into
 /// stats on the server and the client.</summary>
 public class MejorasTests : CombateBase
 {

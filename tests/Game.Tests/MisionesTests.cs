@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 65–69: captain, level and season missions at sea, their waypoint markers, and the missions button
+/// <summary>Captain, level and season missions at sea, their waypoint markers, and the missions button
 /// with its panel's rows (accept, cancel, claim).</summary>
 public class MisionesTests : EnElMar
 {

@@ -3,7 +3,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 34–35: the ammunition a ship carries (stock synced from the web service, powder and plate toggles) and the
+/// <summary>The ammunition a ship carries (stock synced from the web service, powder and plate toggles) and the
 /// bullet-type catalogue behind the HUD's ammunition list.</summary>
 public class MunicionTests : CombateBase
 {

@@ -4,7 +4,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 23–25 and 84 in the mapa scene: click-to-sail and targets, the speed boost, sailing round an island, the minimap.</summary>
+/// <summary>In the mapa scene: click-to-sail and targets, the speed boost, sailing round an island, the minimap.</summary>
 public class NavegacionTests : MundoBase
 {
     static string Num(float f) => f.ToString(CultureInfo.InvariantCulture);

@@ -5,7 +5,7 @@ using Mirror;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 43: NPC ships on the server: the PvE claim of the first attacker and the kill reward.</summary>
+/// <summary>NPC ships on the server: the PvE claim of the first attacker and the kill reward.</summary>
 public class NpcTests : CombateBase
 {
     // Balandros de 100: tres balas.

@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Job 83: the language flags of the login screen, as `Game --api URL` shows it.</summary>
+/// <summary>The language flags of the login screen, as `Game --api URL` shows it.</summary>
 public class LocLangBarTests : PartidaBase
 {
     public override void Dispose()
@@ -38,7 +38,7 @@ public class LocLangBarTests : PartidaBase
     }
 }
 
-/// <summary>Job 88: a client older than the service's minimum version is stopped at the door.</summary>
+/// <summary>A client older than the service's minimum version is stopped at the door.</summary>
 public class ActualizacionClienteTests : PartidaBase
 {
     static string archivo;

@@ -1,6 +1,6 @@
 using Xunit;
 
-/// <summary>Job 64: the player's profile panel, opened with the "profile" key (P) or the top-bar button.</summary>
+/// <summary>The player's profile panel, opened with the "profile" key (P) or the top-bar button.</summary>
 public class PerfilTests : EnElMar
 {
     [Fact]

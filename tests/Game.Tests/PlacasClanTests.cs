@@ -3,7 +3,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 63: the plates over other players' ships show their clan tag in the colour of the own clan's relation.</summary>
+/// <summary>The plates over other players' ships show their clan tag in the colour of the own clan's relation.</summary>
 public class PlacasClanTests : EnElMar
 {
     public PlacasClanTests() : base(d => d["ajustes"]["coste_crear_clan"] = 1000) { }

@@ -2,7 +2,7 @@ using System.Linq;
 using Mirror;
 using Xunit;
 
-/// <summary>Job 62: the event feed: a sinking at sea reaches every player's feed, and a player who joins later gets the history.</summary>
+/// <summary>The event feed: a sinking at sea reaches every player's feed, and a player who joins later gets the history.</summary>
 public class TableroEventosTests : EnElMar
 {
     [Fact]

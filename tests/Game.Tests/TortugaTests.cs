@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 28–29 in the mapa scene: the Tortuga hubs' local Barbosa and cauldron, and the ferry with Barbosa.</summary>
+/// <summary>In the mapa scene: the Tortuga hubs' local Barbosa and cauldron, and the ferry with Barbosa.</summary>
 public class TortugaTests : MundoBase
 {
     static string Num(float f) => f.ToString(CultureInfo.InvariantCulture);

@@ -4,7 +4,7 @@ using Mirror;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 37–40: taking hits and sinking (PvP accounting included), respawning, repairing with kits, the repair
+/// <summary>Taking hits and sinking (PvP accounting included), respawning, repairing with kits, the repair
 /// bullet on an ally.</summary>
 public class VidaTests : CombateBase
 {

@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 22 in the mapa scene: on the client, NPC ships, monsters and loot show only on the player's map and inside its vision.</summary>
+/// <summary>In the mapa scene: on the client, NPC ships, monsters and loot show only on the player's map and inside its vision.</summary>
 public class VisibilidadTests : MundoBase
 {
     static bool Visto(Component c) => c.GetComponentsInChildren<SpriteRenderer>().Any(r => r.enabled);

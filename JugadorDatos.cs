@@ -744,7 +744,7 @@ IEnumerator CoRecargarCubiertaHuesos(int id)
             return;
         }
         float prev = _fadeVis;
-        _fadeVis = VisionDifuminado.Avanzar(_fadeVis, _wantVisibleFade, Time.unscaledDeltaTime, 0.42f);
+        _fadeVis = VisionDifuminado.Avanzar(_fadeVis, _wantVisibleFade, Time.unscaledDeltaTime, VisionDifuminado.Duracion);
         if (Mathf.Abs(prev - _fadeVis) < 0.0005f && prev >= 0.999f) return;
 
         RefrescarCacheVisibilidad();

@@ -222,7 +222,7 @@ public class Monster : NetworkBehaviour, ISeleccionable
             if (EstadoRenderDesincronizado()) _necesitaAplicar = true;
         }
         float prev = _fade;
-        _fade = VisionDifuminado.Avanzar(_fade, _wantVisible, Time.unscaledDeltaTime, 0.42f);
+        _fade = VisionDifuminado.Avanzar(_fade, _wantVisible, Time.unscaledDeltaTime, VisionDifuminado.Duracion);
         // Skips rewriting renderers when alpha barely changed and nothing was marked dirty.
         if (Mathf.Abs(prev - _fade) < 0.0005f && !_necesitaAplicar) return;
         CacheRenderersSiHaceFalta();
@@ -286,10 +286,10 @@ public class Monster : NetworkBehaviour, ISeleccionable
         string codLocal = jd.MapaEfectivo();
         if (string.IsNullOrEmpty(codLocal)) return;
         // Monstruo muerto (hp<=0): fade out aunque sea del tileset de proximidad.
-        bool muertoOInvisible = hp <= 0;
+        bool muerto = hp <= 0;
         // Visible if the map codes match, or if both transforms sit under the same map root, which
         // covers mismatched codes on a shared grid. Dead monsters are never visible.
-        bool showBody = !muertoOInvisible && ((!string.IsNullOrEmpty(mapaActual) && MapaRutas.MismoCodigo(codLocal, mapaActual))
+        bool showBody = !muerto && ((!string.IsNullOrEmpty(mapaActual) && MapaRutas.MismoCodigo(codLocal, mapaActual))
             || MismoMapaFisicoQueLocal(jd));
         bool wantVis = showBody;
         if (wantVis && NieblaVision.ActivaEnMapaActual())

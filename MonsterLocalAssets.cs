@@ -10,8 +10,7 @@ public static class MonsterLocalAssets
 
     public static string RutaDisco(string nombreArchivo)
     {
-        string ruta = Path.Combine(Application.streamingAssetsPath, Carpeta, nombreArchivo);
-        return ruta;
+        return Path.Combine(Application.streamingAssetsPath, Carpeta, nombreArchivo);
     }
 
     /// <summary>

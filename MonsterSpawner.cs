@@ -6,7 +6,7 @@ using UnityEngine.Networking;
 using Mirror;
 
 /// <summary>
-/// Fase 1: SOLO en servidor. Carga los monstruos desde la BD vía PHP y los instancia
+/// SOLO en servidor. Carga los monstruos desde la BD vía PHP y los instancia
 /// como NetworkObjects (se replican a todos los clientes). Si un mapa ya está lleno,
 /// no se generan monstruos de más en ese mapa.
 /// </summary>

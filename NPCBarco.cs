@@ -444,8 +444,8 @@ public class NPCBarco : NetworkBehaviour, ISeleccionable, IRecibirDanio
     }
 
     public bool EsCapitanJack() => rolEventoNpc == 60;
-    public bool EsAlmiranteJack() => rolEventoNpc == 61;
-    public bool EsTipoJack() => rolEventoNpc == 60 || rolEventoNpc == 61;
+    public bool EsAlmiranteJack() => rolEventoNpc == AlmiranteJackServidor.RolAlmirante;
+    public bool EsTipoJack() => rolEventoNpc == 60 || rolEventoNpc == AlmiranteJackServidor.RolAlmirante;
     public bool EsDragon() => rolEventoNpc == 62;
     public bool EsNpcBotinPorDanio() => EsTipoJack() || EsDragon();
     public bool AceptaDanioLagJack => EsNpcBotinPorDanio() && _recompensaJackPendiente;
@@ -506,10 +506,10 @@ public class NPCBarco : NetworkBehaviour, ISeleccionable, IRecibirDanio
         if (direccionMovimiento.sqrMagnitude < 0.01f)
             direccionMovimiento = Random.insideUnitCircle.normalized;
 
-        const float minX = -19f;
-        const float maxX = 19f;
-        const float minY = -19f;
-        const float maxY = 19f;
+        const float minX = SpawnZonaMapa.CapitanJack.XMin;
+        const float maxX = SpawnZonaMapa.CapitanJack.XMax;
+        const float minY = SpawnZonaMapa.CapitanJack.YMin;
+        const float maxY = SpawnZonaMapa.CapitanJack.YMax;
         Vector3 pos = transform.localPosition;
         if (!SpawnZonaMapa.CapitanJack.EstaDentro(pos))
             pos = SpawnZonaMapa.CapitanJack.ClampLocal(pos);
@@ -912,8 +912,7 @@ public class NPCBarco : NetworkBehaviour, ISeleccionable, IRecibirDanio
 
         // Ángulo en grados (0° mira a la derecha)
         float angulo = Mathf.Atan2(direccion.y, direccion.x) * Mathf.Rad2Deg;
-        var diseñoRot = NpcDiseño.Asegurar(gameObject);
-        diseñoRot?.AplicarRotacionVisual(angulo, false);
+        NpcDiseño.Asegurar(gameObject)?.AplicarRotacionVisual(angulo, false);
         // The synced angle changes only on turns of 3° or more, which avoids a SyncVar update
         // every frame.
         if (Mathf.Abs(Mathf.DeltaAngle(rotacionVisualZ, angulo)) >= 3f)

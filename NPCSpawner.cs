@@ -86,8 +86,8 @@ public class NPCSpawner : NetworkBehaviour
 
             // Last resort: a player parented directly under a map object counts as being on that
             // map.
-            var parentName = jd.transform.parent;
-            if (parentName != null && MapaRutas.MismoCodigo(parentName.name, mapa))
+            var padre = jd.transform.parent;
+            if (padre != null && MapaRutas.MismoCodigo(padre.name, mapa))
                 return true;
         }
 
@@ -511,7 +511,7 @@ public class NPCSpawner : NetworkBehaviour
 
         var ocupados = SpawnZonaMapa.RecolectarNpcLocal(nombreMapa);
         // Picks a point in the map zone at least 5 units from other NPCs, with up to 48 tries.
-        Vector2 spawnLocal = SpawnZonaMapa.PuntoAleatorioLejosDe(nombreMapa, ocupados, 5f, 48);
+        Vector2 spawnLocal = SpawnZonaMapa.PuntoAleatorioLejosDe(nombreMapa, ocupados, SpawnZonaMapa.SepNpc, 48);
         Vector3 posLocal = new Vector3(spawnLocal.x, spawnLocal.y, 0f);
         // Instantiated as a child of the map, so the position set next is local to that map.
         GameObject npcObj = Instantiate(npcPrefab, mapa);
@@ -732,7 +732,7 @@ public class NPCSpawner : NetworkBehaviour
         var ocupados = SpawnZonaMapa.RecolectarNpcLocal(mapa.name);
         Vector2 spawnLocal = posLocalFija.HasValue
             ? (Vector2)posLocalFija.Value
-            : SpawnZonaMapa.PuntoAleatorioLejosDe(nombreMapa, ocupados, 5f, 48);
+            : SpawnZonaMapa.PuntoAleatorioLejosDe(nombreMapa, ocupados, SpawnZonaMapa.SepNpc, 48);
 
         // Bonus wave: the owning player is moved onto this map if needed and the NPC is placed
         // near them.

@@ -165,7 +165,7 @@ public class NPCVisibilidad : NetworkBehaviour
         float prevFade = _fade;
         bool wantStep = _wantVisible && !_forzarOculto;
         // The fade moves toward 1 or 0 at the rate given by 0.42, using unscaled time.
-        _fade = VisionDifuminado.Avanzar(_fade, wantStep, Time.unscaledDeltaTime, 0.42f);
+        _fade = VisionDifuminado.Avanzar(_fade, wantStep, Time.unscaledDeltaTime, VisionDifuminado.Duracion);
 
         // A change below 0.0005 with nothing pending is not worth touching every renderer and
         // collider.
@@ -185,7 +185,7 @@ public class NPCVisibilidad : NetworkBehaviour
     {
         CacheComponentesSiHaceFalta();
         bool wantVisual = _fade > 0.02f;
-        bool wantSprite = _fade > 0.55f;
+        bool wantMalla = _fade > 0.55f;
         if (renderers != null)
         {
             for (int i = 0; i < renderers.Length; i++)
@@ -203,7 +203,7 @@ public class NPCVisibilidad : NetworkBehaviour
                 }
                 if (r is SpriteRenderer && r.enabled != wantVisual)
                     return true;
-                if (!(r is SpriteRenderer) && r.enabled != wantSprite)
+                if (!(r is SpriteRenderer) && r.enabled != wantMalla)
                     return true;
             }
         }

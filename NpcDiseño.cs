@@ -18,7 +18,7 @@ public class NpcDiseño : MonoBehaviour
     [SerializeField] float escalaModelo = 1f;
     [SerializeField, Tooltip("Igual que el jugador: tumbar el GLB para top-down.")]
     Vector3 rotacionBaseModelo = new Vector3(-90f, 0f, 0f);
-    float _yawDragonExtra = -90f;
+    float _yawDragonExtra = OffsetYawDragon;
 
     [SerializeField] float velocidadGiroGradosPorSeg = 480f;
 
@@ -1113,7 +1113,7 @@ public class NpcDiseño : MonoBehaviour
 
         // The sprite path mirrors instead of turning past ±90°, so the hull never shows upside
         // down. Example: a = 120 becomes -60 with flipX set; a = -150 becomes 30 with flipX set.
-        bool flip = a > 90f || a < OffsetYawDragon;
+        bool flip = a > 90f || a < -90f;
         float angFin = flip ? (a > 0f ? a - 180f : a + 180f) : a;
         angFin += offsetRotacionVisualGrados;
         if (visual != null)

@@ -189,8 +189,7 @@ public class RecursosHUD : MonoBehaviour
         // icons are loaded from the catalogue URL.
         if (img == null || string.IsNullOrEmpty(clave) || img.sprite != null)
             return;
-        var manifest = ItemsCatalogo.Asegurar();
-        var info = manifest.Obtener(clave);
+        var info = ItemsCatalogo.Asegurar().Obtener(clave);
         if (info == null || string.IsNullOrWhiteSpace(info.spriteUrl))
             return;
         UrlSprites.Asegurar().Pedir(info.spriteUrl, (sp) =>

@@ -262,9 +262,9 @@ public class SessionManager : MonoBehaviour
         stock[key] = Mathf.Max(0, cur + cantidad);
         // Types 1 and 2 and the healing type are mirrored into the plain counters, so UI that
         // reads those fields matches the stock JSON.
-        if (tipoId == 1)
+        if (tipoId == TiposBalaCatalogo.ClaseMunicionFuego)
             instance.balaFuego = stock[key].AsInt;
-        if (tipoId == 2)
+        if (tipoId == TiposBalaCatalogo.ClaseMunicionLuminosa)
             instance.balaLuminosa = stock[key].AsInt;
         if (TiposBalaCatalogo.EsCura(tipoId))
             instance.balaReparadora = stock[key].AsInt;
@@ -488,8 +488,8 @@ public class SessionManager : MonoBehaviour
         }
         // The visual refresh runs even when there is no local player; the null-conditional calls
         // then do nothing.
-        var torreCubierta = JugadorDatos.localJugador?.GetComponent<MostrarNombreEnPrefab>();
-        torreCubierta?.RefrescarCubiertasVisual();
+        var placa = JugadorDatos.localJugador?.GetComponent<MostrarNombreEnPrefab>();
+        placa?.RefrescarCubiertasVisual();
     }
 
     public static void AplicarVipDesdeJson(JSONNode v)
@@ -528,8 +528,8 @@ public class SessionManager : MonoBehaviour
             if (JugadorDatos.localJugador != null)
             {
                 JugadorDatos.localJugador.CmdSetVip(instance.vipActivo, instance.VidaMaxCombate);
-                var torreBonos = JugadorDatos.localJugador.GetComponent<MostrarNombreEnPrefab>();
-                torreBonos?.RefrescarCubiertasVisual();
+                var placa = JugadorDatos.localJugador.GetComponent<MostrarNombreEnPrefab>();
+                placa?.RefrescarCubiertasVisual();
             }
         }
     }

@@ -163,8 +163,7 @@ public class TiendaSelector : MonoBehaviour
     /// <summary>GET plano (sin multipart POST).</summary>
     IEnumerator CargarSubasta()
     {
-        int encId = GuardadoTemporal.Id;
-        string url = PirateRealmsApi.Url("obtener_subasta.php?idUsuario=" + encId);
+        string url = PirateRealmsApi.Url("obtener_subasta.php?idUsuario=" + GuardadoTemporal.Id);
         try
         {
         using (UnityWebRequest www = UnityWebRequest.Get(url))

@@ -221,8 +221,8 @@ public class CalderoLocal : MonoBehaviour
     {
         // This picks the first SpriteRenderer in the hierarchy, which is the body unless another
         // child holds one; the label is then drawn one order above it on the same layer.
-        SpriteRenderer mirrorRenderer = GetComponentInChildren<SpriteRenderer>(true);
-        if (mirrorRenderer != null) AplicarCapaDibujo(mirrorRenderer);
+        SpriteRenderer cuerpo = GetComponentInChildren<SpriteRenderer>(true);
+        if (cuerpo != null) AplicarCapaDibujo(cuerpo);
 
         TextMeshPro tm = GetComponentInChildren<TextMeshPro>(true);
         if (tm == null) return;
@@ -230,7 +230,7 @@ public class CalderoLocal : MonoBehaviour
         var mr = tm.GetComponent<MeshRenderer>();
         if (mr != null)
         {
-            mr.sortingLayerID = mirrorRenderer != null ? mirrorRenderer.sortingLayerID : CapaObjetos();
+            mr.sortingLayerID = cuerpo != null ? cuerpo.sortingLayerID : CapaObjetos();
             mr.sortingOrder = 1;
         }
     }
@@ -284,7 +284,7 @@ public class CalderoLocal : MonoBehaviour
         tm.fontSize = 4.2f;
         tm.alignment = TextAlignmentOptions.Center;
         tm.color = new Color(0.95f, 0.78f, 0.28f, 1f);
-        tm.rectTransform.sizeDelta = new Vector2(RangoUsar, 2f);
+        tm.rectTransform.sizeDelta = new Vector2(10f, 2f);
         tm.raycastTarget = false;
 
         var mr = tm.GetComponent<MeshRenderer>();

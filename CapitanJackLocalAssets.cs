@@ -52,9 +52,9 @@ public static class CapitanJackLocalAssets
         }
 
         string alternativo = null;
-        foreach (string accion in Directory.GetFiles(carpetaAbs, "*.glb"))
+        foreach (string ruta in Directory.GetFiles(carpetaAbs, "*.glb"))
         {
-            string archivo = Path.GetFileName(accion);
+            string archivo = Path.GetFileName(ruta);
             if (string.IsNullOrEmpty(archivo)) continue;
             if (archivo.IndexOf(" HD", StringComparison.OrdinalIgnoreCase) >= 0
                 || archivo.IndexOf("_hd", StringComparison.OrdinalIgnoreCase) >= 0

@@ -956,13 +956,13 @@ public class ClanUI : MonoBehaviour
                 if (esMiembro && puedeMod && hp > 0)
                 {
                     int slotTorre = slot;
-                    bool repararMs = t["reparando"] != null && t["reparando"].AsBool;
-                    int restMs = t["reparacion_seg_restantes"] != null ? t["reparacion_seg_restantes"].AsInt : 0;
-                    if (repararMs && hp < hpMax)
+                    bool reparando = t["reparando"] != null && t["reparando"].AsBool;
+                    int segRestantes = t["reparacion_seg_restantes"] != null ? t["reparacion_seg_restantes"].AsInt : 0;
+                    if (reparando && hp < hpMax)
                     {
                         // Rounds up and never shows less than 1 minute. For example, 61 s shows 2,
                         // and 0 s shows 1.
-                        int minR = Mathf.Max(1, Mathf.CeilToInt(restMs / 60f));
+                        int minR = Mathf.Max(1, Mathf.CeilToInt(segRestantes / 60f));
                         FilaTexto(string.Format("Reparando… ~{0} min restantes", minR), new Color(0.55f, 0.9f, 0.65f));
                     }
                     else if (hp < hpMax)

@@ -518,8 +518,8 @@ public class ClickHandler : MonoBehaviour
 
     public void IniciarNavegacionA(Vector2 destino)
     {
-        var dbg = GetComponent<JugadorDatos>();
-        if (dbg != null && dbg.SnapMapaActivo)
+        var datos = GetComponent<JugadorDatos>();
+        if (datos != null && datos.SnapMapaActivo)
             return;
 
         var root = SpawnZonaMapa.RaizMapaDe(transform);
@@ -644,7 +644,7 @@ public class ClickHandler : MonoBehaviour
                             dirVisual = Vector2.Lerp(_ultimaDirMovimiento, dirVisual, gira).normalized;
                     }
                     else if (dot < -0.35f)
-                        dirVisual = Vector2.Lerp(_ultimaDirMovimiento, dirVisual, VentanaDobleTap).normalized;
+                        dirVisual = Vector2.Lerp(_ultimaDirMovimiento, dirVisual, 0.4f).normalized;
                 }
                 diseño?.ActualizarRotacionVisual(dirVisual, boostVelocidadActivo || stepWorld > 0.22f);
                 _ultimaDirMovimiento = dirVisual;

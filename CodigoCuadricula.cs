@@ -47,8 +47,8 @@ public static class CodigoCuadricula
         char b = char.ToUpperInvariant(letras[1]);
         // Characters outside A–Z are clamped into 0..25, so digits or symbols still yield a row
         // instead of failing.
-        int i1 = Mathf.Clamp((int)(a - 'A'), 0, 25);
-        int i2 = Mathf.Clamp((int)(b - 'A'), 0, 25);
+        int i1 = Mathf.Clamp(a - 'A', 0, 25);
+        int i2 = Mathf.Clamp(b - 'A', 0, 25);
         // Base-26 value: "BC" = 1*26 + 2 = 28; "ZZ" = 675.
         return i1 * 26 + i2;
     }

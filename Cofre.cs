@@ -221,9 +221,9 @@ public class Cofre : NetworkBehaviour
             {
                 AvisoSinLlavesThrottled(jugador, id, true);
                 abriendo.Remove(id);
-                NetworkIdentity voereset = jugador.GetComponent<NetworkIdentity>();
-                if (voereset != null && tiempos.ContainsKey(voereset))
-                    tiempos[voereset] = 0f;
+                NetworkIdentity identidad = jugador.GetComponent<NetworkIdentity>();
+                if (identidad != null && tiempos.ContainsKey(identidad))
+                    tiempos[identidad] = 0f;
                 yield break;
             }
         }
@@ -233,9 +233,9 @@ public class Cofre : NetworkBehaviour
             {
                 AvisoSinLlavesThrottled(jugador, id, false);
                 abriendo.Remove(id);
-                NetworkIdentity voereset = jugador.GetComponent<NetworkIdentity>();
-                if (voereset != null && tiempos.ContainsKey(voereset))
-                    tiempos[voereset] = 0f;
+                NetworkIdentity identidad = jugador.GetComponent<NetworkIdentity>();
+                if (identidad != null && tiempos.ContainsKey(identidad))
+                    tiempos[identidad] = 0f;
                 yield break;
             }
         }
@@ -280,9 +280,9 @@ public class Cofre : NetworkBehaviour
             // A failure lets the same player try again after standing still for the full required
             // time once more.
             yaRecogido.Remove(id);
-            NetworkIdentity voereset = jugador != null ? jugador.GetComponent<NetworkIdentity>() : null;
-            if (voereset != null && tiempos.ContainsKey(voereset))
-                tiempos[voereset] = 0f;
+            NetworkIdentity identidad = jugador != null ? jugador.GetComponent<NetworkIdentity>() : null;
+            if (identidad != null && tiempos.ContainsKey(identidad))
+                tiempos[identidad] = 0f;
         }
     }
 

@@ -165,7 +165,7 @@ public class CofreSpawner : NetworkBehaviour
         const float margenDist = 4.2f;
         const float margenDist2 = margenDist * margenDist;
 
-        Cofre[] cuant = TodosCofres();
+        Cofre[] cofres = TodosCofres();
 
         var posBrillos = new List<Vector2>(16);
         foreach (Brillo b in TodosBrillos())
@@ -178,9 +178,9 @@ public class CofreSpawner : NetworkBehaviour
         // Overlap is checked only against chests already accepted in this scan. Of two overlapping
         // chests, the later one in the array is removed.
         var aceptados = new List<Vector2>(32);
-        for (int i = 0; i < cuant.Length; i++)
+        for (int i = 0; i < cofres.Length; i++)
         {
-            Cofre c = cuant[i];
+            Cofre c = cofres[i];
             if (c == null || !MapaRutas.MismoCodigo(c.mapa, mapa)) continue;
             Vector3 loc = raiz.InverseTransformPoint(c.transform.position);
             Vector2 posCofre = new Vector2(loc.x, loc.y);

@@ -141,8 +141,8 @@ public class CombatHUD : MonoBehaviour
         fondo.raycastTarget = false;
         // An Outline left on the root would draw a border around the invisible background, so it
         // is removed.
-        Outline toxico = GetComponent<Outline>();
-        if (toxico != null) DestroyImmediate(toxico);
+        Outline contorno = GetComponent<Outline>();
+        if (contorno != null) DestroyImmediate(contorno);
 
         _lblArAs = CrearTmp(transform, "Lbl", "AR", 15f, FontStyles.Bold, TextAlignmentOptions.Center,
             new Vector2(0f, 0.5f), new Vector2(0f, 0.5f), new Vector2(14f, 0f), new Vector2(28f, 28f));

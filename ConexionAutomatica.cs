@@ -203,7 +203,7 @@ public class ConexionAutomatica : MonoBehaviour
                 if (!primerIntento)
                     CargaMundoUI.MostrarReconectando("Reconectando...");
                 else
-                    CargaMundoUI.Progreso(TimeoutConexionSeg, "Consultando el servidor...");
+                    CargaMundoUI.Progreso(12f, "Consultando el servidor...");
 
                 yield return ConectarInterno(primerIntento);
                 primerIntento = false;
@@ -240,7 +240,7 @@ public class ConexionAutomatica : MonoBehaviour
 
         // NUNCA vaciar escena aquí: si ya estábamos en el mar y cae Wi‑Fi, quedarnos quietos
         string mensaje = primerIntento ? "Consultando el servidor..." : "Reconectando...";
-        CargaMundoUI.Progreso(TimeoutConexionSeg, mensaje);
+        CargaMundoUI.Progreso(12f, mensaje);
 
         int consulta = 0;
         while (consulta < 3)
@@ -348,11 +348,11 @@ public class ConexionAutomatica : MonoBehaviour
         yield return IntentarCliente(address, port);
 
         // This also requires ready, which is stricter than the checks in Conectar.
-        bool miListoMyNetwork = NetworkClient.isConnected
+        bool clienteListo = NetworkClient.isConnected
             && NetworkClient.ready
             && NetworkClient.localPlayer != null;
 
-        if (miListoMyNetwork)
+        if (clienteListo)
         {
             HuboJugadorLocal = true;
             DiagnosticoRedUI.Paso("CLIENTE OK " + address + ":" + port + " localPlayer=OK");

@@ -27,7 +27,7 @@ public class CuadernoSelector : MonoBehaviour
         }
 
         // Pages outside 1-3 are clamped, e.g. 0 becomes 1 and 5 becomes 3.
-        pagina = Mathf.Clamp(pagina, 1, 3);
+        pagina = Mathf.Clamp(pagina, 1, CuadernoUI.PaginasMax);
         int porPagina = CuadernoUI.PorPagina;
 
         string url = PirateRealmsApi.Url("obtener_registros.php?idUsuario=" + id + "&pagina=" + pagina + "&porPagina=" + porPagina);
@@ -73,7 +73,7 @@ public class CuadernoSelector : MonoBehaviour
                     hayMas = registros.Count >= porPagina;
 
                 // Past page 3 no further page is ever offered, even if the server reports more.
-                hayMas = hayMas && pagina < 3; // límite de 3 páginas
+                hayMas = hayMas && pagina < CuadernoUI.PaginasMax; // límite de 3 páginas
             }
 
             if (cuadernoUI != null)

@@ -172,11 +172,10 @@ public class CuadriculaBordesCamara : MonoBehaviour
             rt.anchorMax = new Vector2(1f, 1f);
             rt.pivot = new Vector2(0.5f, 1f);
             float altoMenu = AltoMenuReservado();
-            float altoF = alturaFranjaSuperior;
             // Top strip: from the menu height down to menu plus strip height. Example: menu 80 and
             // strip 28 give the band -80 to -108 from the top.
             rt.offsetMax = new Vector2(0f, -altoMenu);
-            rt.offsetMin = new Vector2(0f, -(altoMenu + altoF));
+            rt.offsetMin = new Vector2(0f, -(altoMenu + alturaFranjaSuperior));
             _franjaSuperior = rt;
         }
         else
@@ -371,12 +370,12 @@ public class CuadriculaBordesCamara : MonoBehaviour
             // World corners run bottom-left, top-left, top-right, bottom-right, so index 1 is the
             // top edge and index 0 the bottom edge. Only the vertical distance between them is
             // used.
-            Vector2 bl = RectTransformUtility.WorldToScreenPoint(null, _esquinas[1]);
-            Vector2 tl = RectTransformUtility.WorldToScreenPoint(null, _esquinas[0]);
-            if (RectTransformUtility.ScreenPointToLocalPointInRectangle(_labelsRoot, bl, null, out Vector2 lbl) &&
-                RectTransformUtility.ScreenPointToLocalPointInRectangle(_labelsRoot, tl, null, out Vector2 ltl))
+            Vector2 arribaIzq = RectTransformUtility.WorldToScreenPoint(null, _esquinas[1]);
+            Vector2 abajoIzq = RectTransformUtility.WorldToScreenPoint(null, _esquinas[0]);
+            if (RectTransformUtility.ScreenPointToLocalPointInRectangle(_labelsRoot, arribaIzq, null, out Vector2 locArriba) &&
+                RectTransformUtility.ScreenPointToLocalPointInRectangle(_labelsRoot, abajoIzq, null, out Vector2 locAbajo))
             {
-                float altoPanel = Mathf.Abs(lbl.y - ltl.y);
+                float altoPanel = Mathf.Abs(locArriba.y - locAbajo.y);
                 // Heights of 20 or less are treated as a panel that is not laid out yet, and the
                 // fixed fallback is used instead. Example: a panel 60 units tall reserves 64.
                 if (altoPanel > 20f)

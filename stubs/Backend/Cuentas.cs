@@ -48,9 +48,9 @@ public static class Cuentas
             return Fallo(T(p, "Ese correo ya está registrado.", "That email is already registered."));
 
         var cuenta = new Cuenta { Id = e.SigCuenta++, Usuario = u, Correo = correo, Hash = Hashear(pass), Mapa = Str(e.Ajuste("mapa_inicial"), "Mapa_1_1") };
-        foreach (var k in Columnas) cuenta.R[k] = Int(e.D["cuenta_inicial"]?[k]);
+        foreach (var k in Columnas) cuenta.R[k] = Int(e.Datos["cuenta_inicial"]?[k]);
         foreach (var h in new[] { "velocidad", "cohete", "reparacion", "critico", "vigia", "bala_reparar" })
-            cuenta.Habilidades[h] = Math.Max(1, Int(e.D["cuenta_inicial"]?["habilidades"]?[h], 1));
+            cuenta.Habilidades[h] = Math.Max(1, Int(e.Datos["cuenta_inicial"]?["habilidades"]?[h], 1));
         cuenta.Elite = e.EliteDesdePel(cuenta.Get("pel"));
         cuenta.Diseno = cuenta.Elite;
         cuenta.VidaActual = Int(e.EliteDe(cuenta)["vida"]);

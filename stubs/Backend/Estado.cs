@@ -52,7 +52,7 @@ public sealed class Estado
     public static readonly string[] Temporales = { "vip", "cubierta_caldero", "cubierta_huesos", "buff_hp_bono" };
 
     public readonly object Cerrojo = new();
-    public readonly JsonObject D;
+    public readonly JsonObject Datos;
     public readonly string Host;
     public readonly int PuertoJuego;
     public readonly Random Azar = new();
@@ -71,7 +71,7 @@ public sealed class Estado
 
     public Estado(string archivo, string host, int puertoJuego)
     {
-        D = JsonNode.Parse(File.ReadAllText(archivo)).AsObject();
+        Datos = JsonNode.Parse(File.ReadAllText(archivo)).AsObject();
         bool loopback = string.IsNullOrWhiteSpace(host) || host == "localhost" || (System.Net.IPAddress.TryParse(host, out var ip) && (System.Net.IPAddress.IsLoopback(ip) || ip.Equals(System.Net.IPAddress.Any)));
         Host = loopback ? System.Net.Dns.GetHostName() : host;
         PuertoJuego = puertoJuego > 0 ? puertoJuego : Int(Ajuste("puerto_juego"), 7777);
@@ -85,12 +85,12 @@ public sealed class Estado
     }
 
     // ---- lectura del catálogo ----
-    public JsonNode Ajuste(string k) => D["ajustes"]?[k];
-    public JsonArray Lista(string k) => D[k] as JsonArray ?? new JsonArray();
-    public JsonObject Copia(string k) => D[k]?.DeepClone() as JsonObject ?? new JsonObject();
+    public JsonNode Ajuste(string k) => Datos["ajustes"]?[k];
+    public JsonArray Lista(string k) => Datos[k] as JsonArray ?? new JsonArray();
+    public JsonObject Copia(string k) => Datos[k]?.DeepClone() as JsonObject ?? new JsonObject();
     public JsonArray CopiaLista(string k) => Lista(k).DeepClone().AsArray();
     public JsonNode BuscarPorId(string lista, int id) => Lista(lista).FirstOrDefault(n => Int(n["id"]) == id);
-    public int TorreStat(int nivel, string k) => Int(D["torres"]?["niveles"]?[nivel.ToString()]?[k]);
+    public int TorreStat(int nivel, string k) => Int(Datos["torres"]?["niveles"]?[nivel.ToString()]?[k]);
 
     public static int Int(JsonNode n, int def = 0)
     {
@@ -186,7 +186,7 @@ public sealed class Estado
     {
         var ahora = DateTime.UtcNow;
         if (!c.Hasta.TryGetValue(clave, out var h) || h <= ahora) return new JsonObject { ["activo"] = false };
-        var o = D["beneficios"]?[clave]?.DeepClone() as JsonObject ?? new JsonObject();
+        var o = Datos["beneficios"]?[clave]?.DeepClone() as JsonObject ?? new JsonObject();
         var resto = h - ahora;
         o["activo"] = true;
         o["hasta"] = h.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");

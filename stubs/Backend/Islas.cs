@@ -30,8 +30,8 @@ public static class Islas
         r.Post("islas_accion", Accion);
     }
 
-    static int Coste(Estado e, string k) => Int(e.D["torres"]?["costes"]?[k]);
-    static int SegundosReparacion(Estado e) => Math.Max(1, Int(e.D["torres"]?["reparacion_seg"], 2700));
+    static int Coste(Estado e, string k) => Int(e.Datos["torres"]?["costes"]?[k]);
+    static int SegundosReparacion(Estado e) => Math.Max(1, Int(e.Datos["torres"]?["reparacion_seg"], 2700));
 
     /// <summary>Segundos totales de una reparación: la vida completa tarda reparacion_seg.</summary>
     static int SegTotal(Estado e, Torre t) => Math.Max(1, SegundosReparacion(e) * (e.TorreStat(t.Nivel, "hp") - t.HpInicio) / Math.Max(1, e.TorreStat(t.Nivel, "hp")));
@@ -53,7 +53,7 @@ public static class Islas
         {
             AvanzarReparacion(e, t);
             int total = t.Reparando ? SegTotal(e, t) : 0;
-            var stats = e.D["torres"]?["niveles"]?[t.Nivel.ToString()];
+            var stats = e.Datos["torres"]?["niveles"]?[t.Nivel.ToString()];
             torres.Add(new JsonObject
             {
                 ["slot"] = slot, ["nivel"] = t.Nivel, ["hp"] = t.Hp, ["hp_max"] = Int(stats?["hp"]), ["danio"] = Int(stats?["danio"]),
@@ -68,7 +68,7 @@ public static class Islas
         return new JsonObject
         {
             ["ok"] = true, ["clan_id"] = isla.ClanId, ["clan_tag"] = e.Clanes.TryGetValue(isla.ClanId, out var k) ? k.Tag : "",
-            ["stats_niveles"] = e.D["torres"]?["niveles"]?.DeepClone(), ["cooldowns"] = cooldowns, ["torres"] = torres,
+            ["stats_niveles"] = e.Datos["torres"]?["niveles"]?.DeepClone(), ["cooldowns"] = cooldowns, ["torres"] = torres,
         };
     }
 
@@ -87,7 +87,7 @@ public static class Islas
                 if (t.Hp <= 0)
                 {
                     isla.Torres.Remove(slot);
-                    isla.Cooldown[slot] = DateTime.UtcNow.AddSeconds(Int(e.D["torres"]?["cooldown_slot_seg"], 600));
+                    isla.Cooldown[slot] = DateTime.UtcNow.AddSeconds(Int(e.Datos["torres"]?["cooldown_slot_seg"], 600));
                 }
                 return Ok();
             case "resolver":

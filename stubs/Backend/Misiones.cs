@@ -249,9 +249,9 @@ public static class Misiones
     // ================= temporada =================
 
     static int SegundosTemporada(Estado e) =>
-        e.D["temporada"] == null ? 0 : Math.Max(0, (int)(e.Inicio.AddDays(Num(e.D["temporada"]["duracion_dias"], 30)) - DateTime.UtcNow).TotalSeconds);
+        e.Datos["temporada"] == null ? 0 : Math.Max(0, (int)(e.Inicio.AddDays(Num(e.Datos["temporada"]["duracion_dias"], 30)) - DateTime.UtcNow).TotalSeconds);
 
-    static IEnumerable<JsonNode> MisionesTemporada(Estado e) => e.D["temporada"]?["misiones"] as JsonArray ?? new JsonArray();
+    static IEnumerable<JsonNode> MisionesTemporada(Estado e) => e.Datos["temporada"]?["misiones"] as JsonArray ?? new JsonArray();
 
     static (long prog, int hechas, int reclamadas) Avance(Cuenta c, JsonNode def)
     {
@@ -281,7 +281,7 @@ public static class Misiones
         return new JsonObject
         {
             ["ok"] = true, ["mensaje"] = mensaje, ["activa"] = seg > 0, ["temporada_viva"] = seg > 0,
-            ["temporada"] = new JsonObject { ["nombre"] = Str(e.D["temporada"]?["nombre"]), ["segundos_restantes"] = seg },
+            ["temporada"] = new JsonObject { ["nombre"] = Str(e.Datos["temporada"]?["nombre"]), ["segundos_restantes"] = seg },
             ["misiones"] = seg > 0 ? lista : new JsonArray(),
         };
     }

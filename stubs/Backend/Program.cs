@@ -90,22 +90,22 @@ public sealed class Rutas
 /// <summary>Campos de la petición: query y formulario juntos (como $_REQUEST).</summary>
 public sealed class Peticion
 {
-    readonly Dictionary<string, string> v = new();
+    readonly Dictionary<string, string> campos = new();
     public string Ip = "";
     public string Ruta = "";
 
     public static async Task<Peticion> Leer(HttpContext ctx)
     {
         var p = new Peticion { Ip = ctx.Connection.RemoteIpAddress?.ToString() ?? "", Ruta = ctx.Request.Path };
-        foreach (var q in ctx.Request.Query) p.v[q.Key] = q.Value.ToString();
+        foreach (var q in ctx.Request.Query) p.campos[q.Key] = q.Value.ToString();
         if (ctx.Request.HasFormContentType)
-            foreach (var f in await ctx.Request.ReadFormAsync()) p.v[f.Key] = f.Value.ToString();
-        foreach (var rv in ctx.Request.RouteValues) p.v["ruta_" + rv.Key] = rv.Value?.ToString() ?? "";
+            foreach (var f in await ctx.Request.ReadFormAsync()) p.campos[f.Key] = f.Value.ToString();
+        foreach (var rv in ctx.Request.RouteValues) p.campos["ruta_" + rv.Key] = rv.Value?.ToString() ?? "";
         return p;
     }
 
-    public bool Tiene(string k) => v.ContainsKey(k);
-    public string Crudo(string k) => v.TryGetValue(k, out var s) ? s : "";
+    public bool Tiene(string k) => campos.ContainsKey(k);
+    public string Crudo(string k) => campos.TryGetValue(k, out var s) ? s : "";
     public string S(string k) => Crudo(k).Trim();
 
     public int I(string k, int def = 0)

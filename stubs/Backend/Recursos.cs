@@ -96,7 +96,7 @@ public static class Recursos
     /// <summary>Sortea un premio de la tabla recompensas[tabla] y lo entrega.</summary>
     static JsonObject Premio(Estado e, Cuenta c, string tabla)
     {
-        if (e.D["recompensas"]?[tabla] is not JsonArray filas || filas.Count == 0) return Fallo("Recompensa desconocida.");
+        if (e.Datos["recompensas"]?[tabla] is not JsonArray filas || filas.Count == 0) return Fallo("Recompensa desconocida.");
         var (recurso, cantidad, desc) = e.Sortear(filas);
         if (!e.Dar(c, recurso, cantidad)) return Fallo("No se pudo entregar la recompensa.");
         if (tabla is not ("brillo" or "cofre" or "cofre_evento"))   // los de brillo y cofre los anota el servidor de juego
@@ -125,7 +125,7 @@ public static class Recursos
         if (!VecesValidas.Contains(veces)) return Fallo("Cantidad de conjuros no válida.");
         int coste = veces * Math.Max(1, Int(e.Ajuste("caldero_coste_mojos"), 1));
         if (c.Get("mojos") < coste) return Fallo($"Necesitas {coste} mojos.");
-        if (e.D["recompensas"]?["caldero"] is not JsonArray tabla || tabla.Count == 0) return Fallo("El caldero está vacío.");
+        if (e.Datos["recompensas"]?["caldero"] is not JsonArray tabla || tabla.Count == 0) return Fallo("El caldero está vacío.");
         c.Sumar("mojos", -coste);
         var acumulado = new JsonObject();
         var lista = new JsonArray();
@@ -159,7 +159,7 @@ public static class Recursos
         {
             if (c.Cubiertas[s] == null) continue;
             slots[(s + 1).ToString()] = c.Cubiertas[s];
-            foreach (var kv in e.D["cubiertas"]?[c.Cubiertas[s]] as JsonObject ?? new JsonObject())
+            foreach (var kv in e.Datos["cubiertas"]?[c.Cubiertas[s]] as JsonObject ?? new JsonObject())
                 suma[kv.Key] = suma.GetValueOrDefault(kv.Key) + Num(kv.Value);
         }
         var bonos = new JsonObject();

@@ -55,11 +55,11 @@ public static class Tienda
     {
         var s = e.Subasta;
         var ahora = DateTime.UtcNow;
-        int segundos = Math.Max(10, Int(e.D["subasta"]?["segundos_ronda"], 120));
+        int segundos = Math.Max(10, Int(e.Datos["subasta"]?["segundos_ronda"], 120));
         if (s == null)
         {
             s = e.Subasta = new Subasta { Ronda = 1, Revision = 1, Fin = ahora.AddSeconds(segundos) };
-            foreach (var def in e.D["subasta"]?["lotes"] as JsonArray ?? new JsonArray()) s.Lotes.Add(new Lote { Def = def });
+            foreach (var def in e.Datos["subasta"]?["lotes"] as JsonArray ?? new JsonArray()) s.Lotes.Add(new Lote { Def = def });
             return s;
         }
         if (ahora < s.Fin) return s;
@@ -70,8 +70,7 @@ public static class Tienda
             {
                 int cant = Math.Max(1, Int(l.Def["cantidad"], 1));
                 e.Dar(ganador, Str(l.Def["columna_recurso"]), cant);
-                string texto = $"¡Ganaste la subasta de {Str(l.Def["nombre"])} x{cant:N0} por {l.Monto:N0} oro!";
-                ganador.AvisosSubasta.Add(texto);   // el cliente lo anota en el registro al leerlo
+                ganador.AvisosSubasta.Add($"¡Ganaste la subasta de {Str(l.Def["nombre"])} x{cant:N0} por {l.Monto:N0} oro!");   // el cliente lo anota en el registro al leerlo
             }
             l.UltimoGanadorId = l.LiderId;
             l.UltimoGanadorNombre = ganador?.Usuario ?? "";

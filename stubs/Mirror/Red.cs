@@ -451,8 +451,7 @@ namespace Mirror
                 object viejo = b.vistos[i], nuevo = campos[i].campo.GetValue(b);
                 if (Equals(viejo, nuevo)) continue;
                 b.vistos[i] = nuevo;
-                var m = campos[i].gancho;
-                try { m.Invoke(b, new[] { viejo, nuevo }); }
+                try { campos[i].gancho.Invoke(b, new[] { viejo, nuevo }); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
             }
         }

@@ -49,8 +49,8 @@ namespace UnityEngine
 
     public sealed class CanvasGroup : Behaviour
     {
-        float a = 1f;
-        public float alpha { get => a; set => a = Mathf.Clamp01(value); }
+        float alfa = 1f;
+        public float alpha { get => alfa; set => alfa = Mathf.Clamp01(value); }
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
 

@@ -139,7 +139,7 @@ namespace UnityEngine
     {
         static Dictionary<string, string> datos;
         static string Archivo => Path.Combine(Application.persistentDataPath, "playerprefs.txt");
-        static Dictionary<string, string> D
+        static Dictionary<string, string> Valores
         {
             get
             {
@@ -153,19 +153,19 @@ namespace UnityEngine
         }
         /// <summary>Forgets the loaded values (after the data folder moves).</summary>
         public static void Recargar() { datos = null; }
-        public static bool HasKey(string k) => D.ContainsKey(k);
-        public static void DeleteKey(string k) => D.Remove(k);
-        public static void DeleteAll() => D.Clear();
-        public static string GetString(string k, string def = "") => D.TryGetValue(k, out var v) ? v : def;
-        public static void SetString(string k, string v) => D[k] = v ?? "";
-        public static int GetInt(string k, int def = 0) => D.TryGetValue(k, out var v) && int.TryParse(v, out var n) ? n : def;
-        public static void SetInt(string k, int v) => D[k] = v.ToString();
-        public static float GetFloat(string k, float def = 0f) => D.TryGetValue(k, out var v) && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : def;
-        public static void SetFloat(string k, float v) => D[k] = v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+        public static bool HasKey(string k) => Valores.ContainsKey(k);
+        public static void DeleteKey(string k) => Valores.Remove(k);
+        public static void DeleteAll() => Valores.Clear();
+        public static string GetString(string k, string def = "") => Valores.TryGetValue(k, out var v) ? v : def;
+        public static void SetString(string k, string v) => Valores[k] = v ?? "";
+        public static int GetInt(string k, int def = 0) => Valores.TryGetValue(k, out var v) && int.TryParse(v, out var n) ? n : def;
+        public static void SetInt(string k, int v) => Valores[k] = v.ToString();
+        public static float GetFloat(string k, float def = 0f) => Valores.TryGetValue(k, out var v) && float.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : def;
+        public static void SetFloat(string k, float v) => Valores[k] = v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
         public static void Save()
         {
             var l = new List<string>();
-            foreach (var kv in D) l.Add(Uri.EscapeDataString(kv.Key) + "\t" + Uri.EscapeDataString(kv.Value));
+            foreach (var kv in Valores) l.Add(Uri.EscapeDataString(kv.Key) + "\t" + Uri.EscapeDataString(kv.Value));
             File.WriteAllLines(Archivo, l);
         }
     }

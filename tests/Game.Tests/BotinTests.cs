@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Loot and rewards (jobs 49–52): sparkles, chests and keys, loot skins, kill rewards, against the web-service stand-in.</summary>
+/// <summary>Loot and rewards: sparkles, chests and keys, loot skins, kill rewards, against the web-service stand-in.</summary>
 public class BotinTests : PartidaConBackend
 {
     [Fact]

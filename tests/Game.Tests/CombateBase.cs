@@ -58,7 +58,7 @@ public abstract class CombateBase : EnElMar
     protected static void Golpe(int danio, int min, int max) =>
         Assert.True(danio >= min && danio <= max || danio >= 2 * min && danio <= 2 * max, $"daño {danio} fuera de {min}–{max} (o crítico)");
 
-    static string N(float f) => f.ToString(CultureInfo.InvariantCulture);
+    static string Num(float f) => f.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>The first NPC ship of the player's map, once the spawner has put them at sea.</summary>
     protected static NPCBarco Npc()
@@ -80,7 +80,7 @@ public abstract class CombateBase : EnElMar
         {
             if (Combate.objetivoActual == objetivo.gameObject) return true;
             Yo.transform.position = objetivo.position + new Vector3(distancia, 0f, 0f);
-            Ordenes("mar " + N(objetivo.position.x) + " " + N(objetivo.position.y));
+            Ordenes("mar " + Num(objetivo.position.x) + " " + Num(objetivo.position.y));
             return Combate.objetivoActual == objetivo.gameObject;
         });
     }

@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Economy (jobs 54, 56, 58) as a player runs it in the mapa scene, against the web-service stand-in.</summary>
+/// <summary>Economy as a player runs it in the mapa scene, against the web-service stand-in.</summary>
 public class EconomiaTests : PartidaConBackend
 {
     static string Texto(string objeto) => GameObject.Find(objeto)?.GetComponent<TMP_Text>().text ?? "";

@@ -87,8 +87,8 @@ public class HudTests : PartidaBase
         yo.transform.position = Libre();   // away from the edges, where the camera can scroll east
         string[] Etiquetas(string eje) => Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None)
             .Where(t => t.name == eje && t.gameObject.activeInHierarchy).Select(t => t.text).ToArray();
-        string Columna(float x) => CodigoCuadricula.TextoXDosDigitos(CodigoCuadricula.IndiceDesdeMundo(x, -50f, 50f));
-        string Fila(float y) => CodigoCuadricula.TextoY(CodigoCuadricula.IndiceDesdeMundo(y, -50f, 50f), -50f, 50f);
+        string Columna(float x) => CodigoCuadricula.TextoXDosDigitos(CodigoCuadricula.IndiceDesdeMundo(x, SpawnZonaMapa.CuadMin, SpawnZonaMapa.CuadMax));
+        string Fila(float y) => CodigoCuadricula.TextoY(CodigoCuadricula.IndiceDesdeMundo(y, SpawnZonaMapa.CuadMin, SpawnZonaMapa.CuadMax), SpawnZonaMapa.CuadMin, SpawnZonaMapa.CuadMax);
 
         Vector3 barco = yo.transform.position;
         Esperar(() => Etiquetas("X").Contains(Columna(barco.x)) && Etiquetas("Y").Contains(Fila(barco.y)));

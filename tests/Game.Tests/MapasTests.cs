@@ -14,8 +14,7 @@ public class MapasTests : MundoBase
     /// <summary>A second player joined to the scene's server (the player prefab, as the manager adds it) on <paramref name="mapa"/>.</summary>
     static JugadorDatos Otro(int id, string mapa)
     {
-        var conn = NetworkClient.ConectarOtro();
-        var jd = conn.identity.GetComponent<JugadorDatos>();
+        var jd = NetworkClient.ConectarOtro().identity.GetComponent<JugadorDatos>();
         jd.CmdAsignarDatos(id, 0, 40, mapa, 100, 100, 1);
         return jd;
     }

@@ -35,11 +35,11 @@ public class NavegacionTests : MundoBase
     {
         Entrar("veloz");
         var nav = Yo.GetComponent<ClickHandler>();
-        float base_ = nav.speed;
+        float velocidadBase = nav.speed;
         int antes = SessionManager.instance.velocidad;
 
         consola.Ejecutar("clic BtnVelocidad");
-        Assert.Equal(base_ * 1.5f, nav.speed, 3);
+        Assert.Equal(velocidadBase * 1.5f, nav.speed, 3);
         Assert.Equal(antes - 1, SessionManager.instance.velocidad);
         Esperar(() => Post("get_recursos.php", ("id_usuario", Yo.idUsuario.ToString())).Contains("\"velocidad\":" + (antes - 1)));
 
@@ -49,7 +49,7 @@ public class NavegacionTests : MundoBase
 
         Time.timeScale = 10f;
         Esperar(() => !nav.BoostVelocidadActivo);
-        Assert.Equal(base_, nav.speed);
+        Assert.Equal(velocidadBase, nav.speed);
         Esperar(() => nav.CdVelocidadSegundos == 0);
         Time.timeScale = 1f;
         consola.Ejecutar("clic BtnVelocidad");

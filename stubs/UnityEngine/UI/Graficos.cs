@@ -7,8 +7,8 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform)), RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour
     {
-        Color c = Color.white;
-        public virtual Color color { get => c; set => c = value; }
+        Color tinte = Color.white;
+        public virtual Color color { get => tinte; set => tinte = value; }
         public bool raycastTarget { get; set; } = true;
         public Canvas canvas => GetComponentInParent<Canvas>();
         public RectTransform rectTransform => transform as RectTransform;

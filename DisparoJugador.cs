@@ -11,7 +11,7 @@ public class DisparoJugador : NetworkBehaviour
     public NetworkConnectionToClient connectionToClient;
     private Rigidbody2D rb;
 
-    // [Paso Clave: Variables sincronizadas usando Mirror]
+    // Variables sincronizadas usando Mirror
     [SyncVar] public GameObject objetivoAsociado;
     [SyncVar] public string mapaOrigen;
     [SyncVar(hook = nameof(OnObjetivoPosChanged))] public Vector3 objetivoPosicionFija;
@@ -476,7 +476,7 @@ public class DisparoJugador : NetworkBehaviour
 
         // A zero synced origin means it has not arrived yet, so the current position is used until
         // the origin hook corrects it.
-        var origen = origenSincronizado.sqrMagnitude > 0.0001f ? origenSincronizado : (Vector3)transform.position;
+        var origen = origenSincronizado.sqrMagnitude > 0.0001f ? origenSincronizado : transform.position;
         transform.position = origen;
         posicionInicial = origen;
         posicionFrameAnterior = origen;
@@ -779,7 +779,7 @@ public class DisparoJugador : NetworkBehaviour
             yield break;
         }
 
-        var origen = origenSincronizado.sqrMagnitude > 0.0001f ? origenSincronizado : (Vector3)transform.position;
+        var origen = origenSincronizado.sqrMagnitude > 0.0001f ? origenSincronizado : transform.position;
         transform.position = origen;
         posicionInicial = origen;
         posicionFrameAnterior = origen;
@@ -827,7 +827,7 @@ public class DisparoJugador : NetworkBehaviour
         // servidor ya lo destruyó y la estela se quedaría sola en mitad del agua (fantasma).
         if (tiempoTranscurrido < 0.2f)
         {
-            var origen = origenSincronizado.sqrMagnitude > 0.0001f ? origenSincronizado : (Vector3)transform.position;
+            var origen = origenSincronizado.sqrMagnitude > 0.0001f ? origenSincronizado : transform.position;
             transform.position = origen;
             posicionInicial = origen;
             posicionFrameAnterior = origen;
@@ -1236,18 +1236,17 @@ public class DisparoJugador : NetworkBehaviour
         string miMapa = JugadorDatos.localJugador.MapaEfectivo();
         // Además del código de mapa, se compara contra el nombre de la raíz del mapa actual del
         // jugador local, para reconocer ambas notaciones.
-        Transform rozVisible = SpawnZonaMapa.RaizMapaDe(JugadorDatos.localJugador.transform);
+        Transform raizMapaLocal = SpawnZonaMapa.RaizMapaDe(JugadorDatos.localJugador.transform);
         // The map is compared both by code and by the name of the local player's map root, since
         // either notation can appear in mapaOrigen.
         bool miMapaEsLocalPorNombreRaiz =
-            rozVisible != null && MapaRutas.MismoCodigo(rozVisible.name, mapaOrigen);
+            raizMapaLocal != null && MapaRutas.MismoCodigo(raizMapaLocal.name, mapaOrigen);
         bool mismoMapa = MapaRutas.MismoCodigo(miMapa, mapaOrigen) || miMapaEsLocalPorNombreRaiz;
         // En mapas de bono, solo el autor de esa instancia ve sus proyectiles.
         if (mismoMapa)
         {
-            string efectivo = miMapa;
             // A bonus map on either side restricts visibility to that instance's owner.
-            if (MapaRutas.EsMapaBono(efectivo) || MapaRutas.EsMapaBono(mapaOrigen))
+            if (MapaRutas.EsMapaBono(miMapa) || MapaRutas.EsMapaBono(mapaOrigen))
                 mismoMapa = EsProyectilVisibleEnMapaBono();
         }
         foreach (var r in renderers)

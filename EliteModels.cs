@@ -111,7 +111,7 @@ public class EliteModels : MonoBehaviour
     public static float FactorDesdeTamano(float tamano)
     {
         if (!(tamano > 0f)) return 1f;
-        return Mathf.Clamp(tamano, 1f, 40f) / 8f;
+        return Mathf.Clamp(tamano, 1f, 40f) / TamanoNormal;
     }
 
     /// <summary>Invalida la plantilla del barco; opcionalmente obliga reimport.</summary>
@@ -700,9 +700,9 @@ public class EliteModels : MonoBehaviour
             yield break;
 
         h.hecho = 0;
-        int cache8 = 0;
+        int enCache = 0;
 
-        ReportarProgresoGlb(cache8 > 0 ? "Calentando barcos (cache)..." : "Calentando barcos...", ref h);
+        ReportarProgresoGlb(enCache > 0 ? "Calentando barcos (cache)..." : "Calentando barcos...", ref h);
         for (int i = 0; i < barcos.Count; i++)
         {
             int id = barcos[i];
@@ -712,7 +712,7 @@ public class EliteModels : MonoBehaviour
             ReportarProgresoGlb("Calentando " + lbl + "...", ref h);
             yield return CoCalentarPlantillaShip(id, to);
             h.hecho++;
-            if (esCache) cache8++;
+            if (esCache) enCache++;
             ReportarProgresoGlb("Modelos 3D (" + h.hecho + "/" + h.total + ") — " + lbl, ref h);
         }
 
@@ -736,7 +736,7 @@ public class EliteModels : MonoBehaviour
                 yield return null;
             }
             h.hecho++;
-            if (esCache) cache8++;
+            if (esCache) enCache++;
             ReportarProgresoGlb("Modelos NPC (" + h.hecho + "/" + h.total + ")", ref h);
         }
 
@@ -757,7 +757,7 @@ public class EliteModels : MonoBehaviour
                 yield return null;
             }
             h.hecho++;
-            if (esCache) cache8++;
+            if (esCache) enCache++;
             ReportarProgresoGlb("Modelos NPC (" + h.hecho + "/" + h.total + ")", ref h);
         }
 
@@ -795,7 +795,7 @@ public class EliteModels : MonoBehaviour
             ReportarProgresoGlb("Modelos listos (" + h.hecho + "/" + h.total + ")", ref h);
         }
 
-        if (cache8 > 0)
+        if (enCache > 0)
             CargaMundoUI.Progreso(70f, "GLB listos (cache dispositivo)");
     }
 
@@ -1079,11 +1079,11 @@ public class EliteModels : MonoBehaviour
     void PedirInstanciaDesdeUrlOArchivo(string claveCache, string pathDisco, string urlFallback, Transform parent, System.Action<GameObject> cb)
     {
         GameObject prefab = ModelosEmpaquetados.CargarPrefab(ModelosEmpaquetados.RutaDesdePathStreaming(pathDisco));
-        bool petTienePrefabListo = prefab != null && PrefabHorneadoListo(prefab, pathDisco);
-        bool tieneGlbPet = GlbExisteEnDisco(pathDisco);
+        bool tienePrefabListo = prefab != null && PrefabHorneadoListo(prefab, pathDisco);
+        bool tieneGlbEnDisco = GlbExisteEnDisco(pathDisco);
         // A packaged prefab is also used when it lacks animation, provided no GLB exists on disk
         // to replace it.
-        if (petTienePrefabListo || (prefab != null && !tieneGlbPet))
+        if (tienePrefabListo || (prefab != null && !tieneGlbEnDisco))
         {
             StartCoroutine(CoInstanciarEmpaquetado(prefab, parent, cb));
             return;

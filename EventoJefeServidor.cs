@@ -562,8 +562,7 @@ public class EventoJefeServidor : NetworkBehaviour
 
             if (mapasLista.Count == 0 || _spawner == null || !_spawner.PrefabNpcListo)
             {
-                string diag = DescribirHijosMapas();
-                Debug.LogError("EventoJefe: no hay mapas o prefab de NPC. " + diag + " El poll reintentará en 12 s.");
+                Debug.LogError("EventoJefe: no hay mapas o prefab de NPC. " + DescribirHijosMapas() + " El poll reintentará en 12 s.");
                 AbortarPobladoFallido();
                 yield break;
             }

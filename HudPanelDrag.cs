@@ -90,19 +90,19 @@ public class HudPanelDrag : MonoBehaviour, IBeginDragHandler, IDragHandler, IEnd
     {
         // Uses the overlay when one is present; otherwise places the named objects directly from
         // the same row heights.
-        LocalBattleOverlayUI ll = UnityEngine.Object.FindFirstObjectByType<LocalBattleOverlayUI>();
-        if (ll != null)
+        LocalBattleOverlayUI interfazBatalla = UnityEngine.Object.FindFirstObjectByType<LocalBattleOverlayUI>();
+        if (interfazBatalla != null)
         {
-            ll.AplicarOffsetHotbarCon(ox, oy);
+            interfazBatalla.AplicarOffsetHotbarCon(ox, oy);
             return;
         }
         SetPos("BattleHotbarAbajo", ox, LocalBattleOverlayUI.YFilaAbajoPublica + oy);
         SetPos("BattleHotbarArriba", ox, LocalBattleOverlayUI.YFilaArribaPublica + oy);
         SetPos("HudHpExpRow", ox, LocalBattleOverlayUI.YFilaHpPublica + oy);
         // 556 is used as a width; the lock button sits at half of it plus 10 to the right.
-        float btnLock = 556f;
+        float anchoHotbar = 556f;
         SetPos("HudLockButton",
-            (btnLock * 0.5f) + 10f + ox,
+            (anchoHotbar * 0.5f) + 10f + ox,
             LocalBattleOverlayUI.YFilaArribaPublica + 26f + oy);
     }
 

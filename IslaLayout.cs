@@ -430,10 +430,10 @@ public static class IslaLayout
         // A numeric third part of the name (after splitting on '_') takes priority over the second
         // as the depth. For example "a_b_3" gives depth 3, which shifts ix by 6 mod 4 = 2 cells
         // and iy by 3 cells.
-        if (p.Length >= 3 && int.TryParse(p[2], out int numerar))
-            depth = Mathf.Abs(numerar);
-        else if (p.Length >= 2 && int.TryParse(p[1], out int tercer))
-            depth = Mathf.Abs(tercer);
+        if (p.Length >= 3 && int.TryParse(p[2], out int tercero))
+            depth = Mathf.Abs(tercero);
+        else if (p.Length >= 2 && int.TryParse(p[1], out int segundo))
+            depth = Mathf.Abs(segundo);
         // Depth shifts x two cells per level and y one, so consecutive depths tend to land in
         // different cells. Any depth multiple of 4 cancels out and gives the same cell as depth 0.
         ix = (ix + depth * 2) % 4;
@@ -723,7 +723,7 @@ public static class IslaLayout
     private static bool PuntoChocaTorre(string mapa, Vector2 p)
     {
         RecogerCentrosTorre(mapa);
-        const float rTorre = 1.55f;
+        const float rTorre = RadioTorreNav;
         float rT2 = rTorre * rTorre;
         for (int i = 0; i < _centrosTorreTmp.Count; i++)
         {
@@ -736,7 +736,7 @@ public static class IslaLayout
     private static bool SegmentoChocaTorre(string mapa, Vector2 a, Vector2 b)
     {
         RecogerCentrosTorre(mapa);
-        const float rTorre = 1.55f;
+        const float rTorre = RadioTorreNav;
         float rT2 = rTorre * rTorre;
         for (int i = 0; i < _centrosTorreTmp.Count; i++)
         {
@@ -771,8 +771,7 @@ public static class IslaLayout
 
         Vector2 c = CentroLocalDeMapa(mapa);
         Vector2 p = localMapa;
-        const float rs = 1.55f;
-        const float min = rs + 0.12f;
+        const float min = RadioTorreNav + 0.12f;
 
         for (int pass = 0; pass < MaxSlots; pass++)
         {
@@ -864,7 +863,7 @@ public static class IslaLayout
         float angTorre = relHacia.sqrMagnitude > 0.01f ? Mathf.Atan2(relHacia.y, relHacia.x) : angDesde;
         float deltaTorre = Mathf.DeltaAngle(angDesde * Mathf.Rad2Deg, angTorre * Mathf.Rad2Deg);
 
-        const float radioAlrededor = 1.55f + 0.1f;
+        const float radioAlrededor = RadioTorreNav + 0.1f;
         const float histeresis = 0.35f;
 
         // Beyond 90° off, the previous side is kept so the entity does not flip sides around a
@@ -1161,7 +1160,7 @@ public static class IslaLayout
     private static Vector2 DeslizarExteriorDisco(string mapa, Vector2 desde, Vector2 destino, float stepMax, float radioMin, ref int sentido)
     {
         Vector2 c = CentroLocalDeMapa(mapa);
-        const float rBlock = 8.0f;
+        const float rBlock = RadioBloqueoNpc;
 
         Vector2 relDesde = desde - c;
         if (relDesde.sqrMagnitude < 0.01f)
@@ -1316,7 +1315,7 @@ public static class IslaLayout
 
         if (esNpc)
         {
-            const float rBlock = 8f;
+            const float rBlock = RadioBloqueoNpc;
             float rOrbitaNpc = RadioOrbitaExteriorIsla;
 
             if (EsBloqueoNpc(mapa, desde))
@@ -1450,8 +1449,8 @@ public static class IslaLayout
         if (relExt.sqrMagnitude < 0.55f * 0.55f)
             return SanearPasoLocal(mapa, desde, Vector2.MoveTowards(desde, bocaInt, stepMax), stepMax, ref sentido);
 
-        Vector2 lodo = PasoPerimetroHaciaBoca(mapa, c, desde, bocaExt, rOrbita, stepMax, ref sentido);
-        return SanearPasoLocal(mapa, desde, lodo, stepMax, ref sentido);
+        Vector2 rodea = PasoPerimetroHaciaBoca(mapa, c, desde, bocaExt, rOrbita, stepMax, ref sentido);
+        return SanearPasoLocal(mapa, desde, rodea, stepMax, ref sentido);
     }
 
     private static Vector2 DeslizarHaciaBocaSur(
@@ -1567,11 +1566,11 @@ public static class IslaLayout
             || SegmentoChocaTorre(nombre, curLocal, dstLocal)
             || (curInLagoon && !dstInLagoon)
             || forzarLocal;
-        bool curInTree = PuntoChocaTorre(nombre, curLocal);
-        bool pasoInTree = PuntoChocaTorre(nombre, pasoLocalDirecto);
+        bool curEnTorre = PuntoChocaTorre(nombre, curLocal);
+        bool pasoEnTorre = PuntoChocaTorre(nombre, pasoLocalDirecto);
         // Si el personaje esta a salvo y el paso directo no toca tierra ni torres, camina DIRECTO
         // (sin nav local ni NavMesh) para evitar que el sentido acumulado lo haga rebotar.
-        bool pasoDirectoSeguro = !curInTree && !pasoInTree
+        bool pasoDirectoSeguro = !curEnTorre && !pasoEnTorre
             && !EsTierraLocal(nombre, curLocal) && !EsTierraLocal(nombre, pasoLocalDirecto)
             && !SegmentoChocaTierra(nombre, curLocal, pasoLocalDirecto)
             && !SegmentoChocaTorre(nombre, curLocal, pasoLocalDirecto);
@@ -1581,8 +1580,7 @@ public static class IslaLayout
             sentidoDesliz = 0;
             // Se descarta la ruta cacheada del NavMesh mientras se camina directo.
             IslaNavMesh.InvalidarPath(entidad);
-            Vector2 next = DevolverPasoMundo(mapa, curMundo, curLocal, pasoLocalDirecto, stepMax, ref sentidoDesliz, out dirVisual);
-            return next;
+            return DevolverPasoMundo(mapa, curMundo, curLocal, pasoLocalDirecto, stepMax, ref sentidoDesliz, out dirVisual);
         }
 
         bool necesitaResolverLocal = forzarLocal || (curInLagoon && !dstInLagoon);

@@ -48,7 +48,7 @@ public static class IslaLocalAssets
     public static string ArchivoTorre(int nivel)
     {
         // The level is clamped, so 0 is treated as level 1 and 7 as level 3.
-        nivel = Mathf.Clamp(nivel, 1, 3);
+        nivel = Mathf.Clamp(nivel, 1, IslaTorreStats.NivelMax);
         string nombre = "torre_nv" + nivel + ".glb";
         if (Existe(nombre))
             return nombre;
@@ -62,7 +62,7 @@ public static class IslaLocalAssets
             if (Existe(alt))
                 return alt;
         }
-        for (int n = nivel + 1; n <= 3; n++)
+        for (int n = nivel + 1; n <= IslaTorreStats.NivelMax; n++)
         {
             string alt = "torre_nv" + n + ".glb";
             if (Existe(alt))

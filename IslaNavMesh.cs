@@ -486,13 +486,12 @@ public class IslaNavMesh : MonoBehaviour
 
         if (IslaLocalAssets.ExisteSpriteIsla())
         {
-            Sprite spr = IslaLocalAssets.CargarSpritePng("isla_u.png", 256f);
+            Sprite spr = IslaLocalAssets.CargarSpritePng(IslaLocalAssets.IslaSpritePng, 256f);
             // An art PNG with an opaque centre falls back to the ring so the central portals stay
             // reachable.
             if (spr != null && spr.texture != null && PngTieneHuecoCentral(spr))
             {
-                float stamp = IslaLayout.DiametroArteIsla;
-                TessellarSpriteComoObstaculo(isla, spr, stamp);
+                TessellarSpriteComoObstaculo(isla, spr, IslaLayout.DiametroArteIsla);
                 return;
             }
         }

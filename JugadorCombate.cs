@@ -192,7 +192,7 @@ public class JugadorCombate : NetworkBehaviour
         {
             // Forced to 3 s each frame so inspector edits cannot speed up the client; the server
             // uses the same gate.
-            tiempoEntreDisparos = 3f;
+            tiempoEntreDisparos = CombateBalance.TiempoRecargaDisparo;
             if (Time.time - tiempoUltimoDisparo >= tiempoEntreDisparos)
             {
                 if (GetComponent<JugadorVida>()?.estaMuerto == true
@@ -336,11 +336,11 @@ public class JugadorCombate : NetworkBehaviour
 
         // The local lock is set before the command is sent, so the next frames wait for the
         // server.
-        _cdCoheteClienteHasta = Time.time + 10f;
+        _cdCoheteClienteHasta = Time.time + CombateBalance.CooldownCoheteSegundos;
         _debounceCmdCohete = Time.time;
 
         Vector3 origenCohete = CombateBalance.OrigenCohete(transform.position, objetivoActual.transform.position);
-        DisparoVisualLocal.Lanzar(origenCohete, objetivoActual.transform.position, TiposBalaCatalogo.ClaseMunicionCohete, 0.85f, null, true, 0);
+        DisparoVisualLocal.Lanzar(origenCohete, objetivoActual.transform.position, TiposBalaCatalogo.ClaseMunicionCohete, CombateBalance.TiempoVueloCohete, null, true, 0);
 
         CmdDispararCohete(oidCohete);
     }
@@ -1099,7 +1099,7 @@ public class JugadorCombate : NetworkBehaviour
     {
         // The countdown writes 10, 9 … 1, one per second, then 0. The SyncVar therefore shows the
         // remaining seconds, and the rocket is usable again about 10 s after the hit.
-        for (int t = 10; t >= 0; t--)
+        for (int t = CombateBalance.CooldownCoheteSegundos; t >= 0; t--)
         {
             cdCoheteSegundos = t;
             if (t == 0)
@@ -1346,7 +1346,7 @@ public class JugadorCombate : NetworkBehaviour
             JugadorDisparo.NetIdDe(monstruo.gameObject));
 
         // Harpoons share the ball gate, so a harpoon and a cannonball cannot both fire within 3 s.
-        _proxBalaServidor = Time.time + 3f;
+        _proxBalaServidor = Time.time + CombateBalance.TiempoRecargaDisparo;
 
         var jd = GetComponent<JugadorDatos>();
         string mapaArpon = jd != null ? jd.MapaEfectivo() : MapaRutas.CodigoMapaDe(transform);
@@ -1723,7 +1723,7 @@ public class JugadorCombate : NetworkBehaviour
     private void Start()
     {
         AsegurarPrefabsMunicion();
-        tiempoEntreDisparos = 3f; // Tiempo entre disparos
+        tiempoEntreDisparos = CombateBalance.TiempoRecargaDisparo; // Tiempo entre disparos
 
         if (jugadorVida == null)
         {
@@ -1968,7 +1968,7 @@ public class JugadorCombate : NetworkBehaviour
         if (esCura)
         {
             ServidorDispararCura(objetivo, claseMunicion);
-            _proxBalaServidor = Time.time + 3f;
+            _proxBalaServidor = Time.time + CombateBalance.TiempoRecargaDisparo;
             return;
         }
 
@@ -2010,7 +2010,7 @@ public class JugadorCombate : NetworkBehaviour
         // A catalogue multiplier under 0.1 is treated as unset. Clases 1 and 2 then fall back to
         // ×1.2 and everything else to ×1.0.
         if (multBala < 0.1f)
-            multBala = (claseMunicion == 1 || claseMunicion == 2) ? 1.2f : 1f;
+            multBala = (claseMunicion == TiposBalaCatalogo.ClaseMunicionFuego || claseMunicion == TiposBalaCatalogo.ClaseMunicionLuminosa) ? CombateBalance.MultDanioBalaFuegoYLuminosa : 1f;
         // Clase 0 (hueca) never gets the calibre multiplier, even when the catalogue has one.
         if (claseMunicion > 0)
             dañoFinal = Mathf.FloorToInt(dañoFinal * multBala);
@@ -2052,7 +2052,7 @@ public class JugadorCombate : NetworkBehaviour
 
         // The 3 s server gate starts only on a successful hit. A rejected shot lets the next
         // command go through at once.
-        _proxBalaServidor = Time.time + 3f;
+        _proxBalaServidor = Time.time + CombateBalance.TiempoRecargaDisparo;
 
         // The typed stock drops by one through SetStockTipo, which keeps the JSON, the legacy
         // SyncVars and the owner's copy aligned.
@@ -2440,7 +2440,7 @@ public class JugadorCombate : NetworkBehaviour
 
         // This server gate matches the 10 s visible cooldown. A rocket arriving earlier is queued
         // in ServidorEncolarCohete rather than dropped.
-        _proxCoheteServidor = Time.time + 10f;
+        _proxCoheteServidor = Time.time + CombateBalance.CooldownCoheteSegundos;
 
         IniciarCooldownCohete();
 
@@ -2453,7 +2453,7 @@ public class JugadorCombate : NetworkBehaviour
         if (jvCoh != null)
             placasImpactoCoh = jvCoh.UltimoGolpeUsoPlacas;
         ServidorEmitirProyectilLigero(objetivo, origenCoh, destinoCoh,
-            TiposBalaCatalogo.ClaseMunicionCohete, 0.85f, mapaCoh, null, aplicado, false, placasImpactoCoh, false, false);
+            TiposBalaCatalogo.ClaseMunicionCohete, CombateBalance.TiempoVueloCohete, mapaCoh, null, aplicado, false, placasImpactoCoh, false, false);
         SchedulePersistMunicion();
     }
 }

@@ -100,7 +100,7 @@ public void CmdCambiarMapa(string nuevoMapa, string direccionSalida, Vector3 pos
     string mapaAnterior = mapaActual;
     mapaActual = nuevoMapa;
 
-    Transform padreAnterius = MapasDesdeAdmin.Buscar(mapaAnterior);
+    Transform padreAnterior = MapasDesdeAdmin.Buscar(mapaAnterior);
     Transform padreNuevo = MapasDesdeAdmin.Buscar(nuevoMapa);
 
     Vector3 nuevaPos = transform.localPosition;
@@ -119,9 +119,9 @@ public void CmdCambiarMapa(string nuevoMapa, string direccionSalida, Vector3 pos
         // When the player is not parented under the old map, its world position is converted into
         // that map's local space and clamped to ±49.8, just inside the old border, before the
         // entry point is mirrored.
-        if (padreAnterius != null && transform.parent != padreAnterius)
+        if (padreAnterior != null && transform.parent != padreAnterior)
         {
-            localSnap = padreAnterius.InverseTransformPoint(transform.position);
+            localSnap = padreAnterior.InverseTransformPoint(transform.position);
             const float lim = 49.8f;
             localSnap.x = Mathf.Clamp(localSnap.x, -lim, lim);
             localSnap.y = Mathf.Clamp(localSnap.y, -lim, lim);

@@ -8,7 +8,7 @@ public partial class JugadorDatos : NetworkBehaviour
     [Command]
     public void CmdAsignarDatos(int id, int elite, int danio, string mapa, int vidaActualCliente, int vidaMaxEliteCliente, int nivelDesbloq)
     {
-        bool teniaPosTemporal = GameNetworkManager.TryPosicionReconexion(id, out string mapaReconexion, out Vector3 posEsperada, out bool regresarEstar);
+        bool teniaPosTemporal = GameNetworkManager.TryPosicionReconexion(id, out string mapaReconexion, out Vector3 posEsperada, out bool mismaPosicion);
         string mapaHuerfano = GameNetworkManager.MapaHuerfanoDe(id);
 
         (Mirror.NetworkManager.singleton as GameNetworkManager)?.RegistrarSesionUnica(id, connectionToClient);
@@ -62,7 +62,7 @@ public partial class JugadorDatos : NetworkBehaviour
         GetComponent<JugadorCubiertas>()?.IniciarCargaDesdeServidor(id);
         ServidorRecargarCubiertaCalderoDesdePhp();
 
-        StartCoroutine(ServidorColocarAlEntrarAlAgua(mapaActual, teniaPosTemporal && regresarEstar, posEsperada));
+        StartCoroutine(ServidorColocarAlEntrarAlAgua(mapaActual, teniaPosTemporal && mismaPosicion, posEsperada));
 
         if (teniaPosTemporal)
             GameNetworkManager.OlvidarPosicionUsuario(id);

@@ -240,9 +240,9 @@ _posAntesBonoValida = true;
         SpawnZonaMapa.ColocarEnAgua(transform, zonaBono, codigoBono);
         if (transform.parent != zonaBono)
         {
-            Vector3 mundo = transform.localPosition;
+            Vector3 posLocal = transform.localPosition;
             transform.SetParent(zonaBono, false);
-            transform.localPosition = mundo;
+            transform.localPosition = posLocal;
         }
        
         transform.localPosition = SpawnZonaMapa.PosicionLocalAguaBono(zonaBono, codigoBono, transform);
@@ -274,8 +274,7 @@ _posAntesBonoValida = true;
         // start.
         yield return null;
         yield return null;
-        var bono = MapaBonoOleadas.Asegurar();
-        bono?.ServidorEmpezarSiJugadorPresente(this, mapaGo);
+        MapaBonoOleadas.Asegurar()?.ServidorEmpezarSiJugadorPresente(this, mapaGo);
     }
 
     [TargetRpc]
@@ -581,8 +580,8 @@ _posAntesBonoValida = true;
 
         // This is the code of the bonus instance being left. It is passed as the previous map for
         // interest management.
-        string instDest = MapaBonoInstancia.CodigoPara(idBono);
-        MapaInterestManagement.NotificarCambioMapa(netIdentity, instDest, mapaDestino);
+        string codigoInstanciaBono = MapaBonoInstancia.CodigoPara(idBono);
+        MapaInterestManagement.NotificarCambioMapa(netIdentity, codigoInstanciaBono, mapaDestino);
 
         // Runs after this frame: syncDirection is reasserted and the anchor is released on
         // clients.
@@ -590,7 +589,7 @@ _posAntesBonoValida = true;
         // The instance is destroyed two frames later, so reparenting and the RPCs above go out
         // first.
         StartCoroutine(CoDestruirInstanciaBonoTrasSalida(idBono));
-        StartCoroutine(CoInterestTrasCambioMapa(mapaDestino, instDest));
+        StartCoroutine(CoInterestTrasCambioMapa(mapaDestino, codigoInstanciaBono));
         // The destination is stored both in the database and in the manager's memory, so a
         // reconnect lands on the returned map.
         ActualizarMapaEnBD(mapaDestino, "salida_bono");

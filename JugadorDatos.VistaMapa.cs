@@ -270,7 +270,7 @@ public partial class JugadorDatos : NetworkBehaviour
 
             // Entering Mapa_1_1 from an empty, placeholder or bonus map does not overwrite a
             // different world map already cached locally.
-            bool moverAMapa1Desde1_2FuerteDesdeCache =
+            bool entraMapa1_1ConOtroMapaEnCache =
                 MapaRutas.MismoCodigo(newMapa, "Mapa_1_1")
                 && MapaRutas.EsCodigoMundo(GuardadoTemporal.mapa)
                 && !MapaRutas.MismoCodigo(GuardadoTemporal.mapa, "Mapa_1_1")
@@ -280,7 +280,7 @@ public partial class JugadorDatos : NetworkBehaviour
                 || EsMapaPlaceholder(oldMapa)
                 || MapaRutas.EsMapaBono(oldMapa);
 
-            if (!(moverAMapa1Desde1_2FuerteDesdeCache && oldVacioSeguro))
+            if (!(entraMapa1_1ConOtroMapaEnCache && oldVacioSeguro))
             {
                 if (MapaRutas.EsCodigoMundo(newMapa))
                 {

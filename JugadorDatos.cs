@@ -517,8 +517,7 @@ public partial class JugadorDatos : NetworkBehaviour
         if (json == null)
             yield break;
 
-        bool activo = json["activo"] != null && json["activo"].AsBool;
-        cubiertaCalderoActiva = activo;
+        cubiertaCalderoActiva = json["activo"] != null && json["activo"].AsBool;
     }
 
     public void ServidorRecargarCubiertaHuesosDesdePhp()
@@ -586,8 +585,7 @@ IEnumerator CoRecargarCubiertaHuesos(int id)
         // mantiene mapaActual (último mapa conocido).
         ausentePorDesconexion = true;
         LogoutLimpioAutorizado = false;
-        string mapaParaBd = mapaActual;
-        ActualizarMapaEnBD(mapaParaBd, "salir");
+        ActualizarMapaEnBD(mapaActual, "salir");
         var click = GetComponent<ClickHandler>();
         if (click != null)
             click.enabled = false;

@@ -78,7 +78,7 @@ public class JugadorDisparo : NetworkBehaviour
         if (canvas != null)
         {
             // HUD propio: jinete = jugador actual.
-            GameObject hudGO = (GameObject)Object.Instantiate(combateHUDPrefab, canvas.transform);
+            GameObject hudGO = Object.Instantiate(combateHUDPrefab, canvas.transform);
             combateHUDScript = hudGO.GetComponent<CombatHUD>();
 
             RectTransform hudMyRt = hudGO.GetComponent<RectTransform>();
@@ -95,7 +95,7 @@ public class JugadorDisparo : NetworkBehaviour
             hudGO.SetActive(false);
 
              // HUD del enemigo recibido: abajo
-            GameObject hudGOjugador = (GameObject)Object.Instantiate(combateHUDPrefab, canvas.transform);
+            GameObject hudGOjugador = Object.Instantiate(combateHUDPrefab, canvas.transform);
             combateHUDRecibido = hudGOjugador.GetComponent<CombatHUD>();
 
             RectTransform hudOtroRt = hudGOjugador.GetComponent<RectTransform>();
@@ -367,8 +367,7 @@ public static uint NetIdDe(GameObject go)
         }
 
         // Saving and further handling are delegated to GuardarRecompensa.
-        var guardarServidor = GuardarRecompensa.Asegurar();
-        guardarServidor.EnviarRecompensa(idUsuario, oro, exp, datos, this, perlas, origen, pel, npcEvento, almirante);
+        GuardarRecompensa.Asegurar().EnviarRecompensa(idUsuario, oro, exp, datos, this, perlas, origen, pel, npcEvento, almirante);
     }
 
     [TargetRpc]

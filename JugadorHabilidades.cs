@@ -82,7 +82,7 @@ public class JugadorHabilidades : NetworkBehaviour
     ElegirFloat(_predichoDuracion, efectoDuracionSync, _efectoDuracion, ValorTabla(DuracionVelocidad, nivelVelocidad, 2.5f));
 
   public int DanioCoheteBase =>
-    ElegirInt(_predichoCohete, efectoCoheteSync, _efectoCohete, ValorTabla(DanioCohete, nivelCohete, 900));
+    ElegirInt(_predichoCohete, efectoCoheteSync, _efectoCohete, ValorTabla(DanioCohete, nivelCohete, CombateBalance.DanioBaseCohete));
 
   public int ReparacionPorTick =>
     ElegirInt(_predichoReparacion, efectoReparacionSync, _efectoReparacion, ValorTabla(ReparacionHp, nivelReparacion, 400));
@@ -100,7 +100,7 @@ public class JugadorHabilidades : NetworkBehaviour
     h != null ? h.DuracionBoostSeg : 2.5f;
 
   public static int DanioCoheteDe(JugadorHabilidades h) =>
-    h != null ? h.DanioCoheteBase : 900;
+    h != null ? h.DanioCoheteBase : CombateBalance.DanioBaseCohete;
 
   public static int ReparacionDe(JugadorHabilidades h) =>
     h != null ? h.ReparacionPorTick : 400;
@@ -152,7 +152,7 @@ public class JugadorHabilidades : NetworkBehaviour
       return danio;
     // The spread is ±5%, clamped to at most 50%. For example, 1000 damage gives a result between
     // 950 and 1050.
-    float v = Mathf.Clamp(0.05f, 0f, 0.5f);
+    float v = Mathf.Clamp(CombateBalance.VariacionDanioPct, 0f, 0.5f);
     if (v <= 0.0001f)
       return danio;
     float factor = 1f + UnityEngine.Random.Range(-v, v);
@@ -452,7 +452,7 @@ public class JugadorHabilidades : NetworkBehaviour
     }
 
     float dur = ValorTabla(DuracionVelocidad, vel, 2.5f);
-    int dCohete = ValorTabla(DanioCohete, coh, 900);
+    int dCohete = ValorTabla(DanioCohete, coh, CombateBalance.DanioBaseCohete);
     int dRep = ValorTabla(ReparacionHp, rep, 400);
     int dCri = ValorTabla(CriticoPct, cri, 5);
     float dRango = ValorTabla(RangoVigia, vig, 3.5f);
@@ -558,7 +558,7 @@ public class JugadorHabilidades : NetworkBehaviour
     int g = Mathf.Clamp(vig, 1, 15);
 
     float dur2 = ValorTabla(DuracionVelocidad, v, 2.5f);
-    int dC2 = ValorTabla(DanioCohete, c, 900);
+    int dC2 = ValorTabla(DanioCohete, c, CombateBalance.DanioBaseCohete);
     int dR2 = ValorTabla(ReparacionHp, r, 400);
     int dK2 = ValorTabla(CriticoPct, k, 5);
     float dG2 = ValorTabla(RangoVigia, g, 3.5f);
@@ -615,8 +615,7 @@ public class JugadorHabilidades : NetworkBehaviour
   /// </summary>
   public void AplicarCuraBalaRepararEnServidor(int nivel, int cura)
   {
-    int n = Mathf.Clamp(nivel, 1, 10);
-    nivelBalaReparar = n;
+    nivelBalaReparar = Mathf.Clamp(nivel, 1, 10);
     _efectoCuraBalaReparar = ValorTabla(CuraBalaReparar, nivelBalaReparar, 1500);
     _predichoCuraBalaReparar = _efectoCuraBalaReparar;
 

@@ -202,9 +202,9 @@ public class JugadorRecompensas : NetworkBehaviour
 
                     if (json != null)
                     {
-                        string msgOk = json["mensaje"] != null ? json["mensaje"].Value : "Recompensa de brillo fallida.";
-                        NotificarAlCliente(msgOk);
-                        Debug.LogWarning("Recompensa de brillo fallida: " + msgOk + " | url=" + PirateRealmsApi.Url("asignar_recompensa_brillo.php") + " | body: " + body);
+                        string msgError = json["mensaje"] != null ? json["mensaje"].Value : "Recompensa de brillo fallida.";
+                        NotificarAlCliente(msgError);
+                        Debug.LogWarning("Recompensa de brillo fallida: " + msgError + " | url=" + PirateRealmsApi.Url("asignar_recompensa_brillo.php") + " | body: " + body);
                         onDone?.Invoke(false);
                         yield break;
                     }
@@ -329,8 +329,8 @@ public class JugadorRecompensas : NetworkBehaviour
                     // HTTP OK pero lógica falló (PHP devuelve ok:false) — no reintentar
                     if (json != null)
                     {
-                        string msgOk = json["mensaje"] != null ? json["mensaje"].Value : "No se pudo abrir el cofre.";
-                        NotificarAlCliente(msgOk);
+                        string msgError = json["mensaje"] != null ? json["mensaje"].Value : "No se pudo abrir el cofre.";
+                        NotificarAlCliente(msgError);
                         // Refresca las llaves desde la BD.
                         yield return CoRefrescarLlavesDesdePhpServidor();
                         onDone?.Invoke(false);
@@ -664,7 +664,7 @@ public class JugadorRecompensas : NetworkBehaviour
     IEnumerator CargarLlavesDesdeBD()
     {
         const int maxIntentos = 3;
-        // JugadorRecompensas a veces arranca antes que JugadorDatos.StartLocalPayload; no enviar idUsuario=0.
+        // JugadorRecompensas a veces arranca antes que JugadorDatos.OnStartLocalPlayer; no enviar idUsuario=0.
         float esperaId = 0f;
         while (GuardadoTemporal.idUsuario <= 0 && esperaId < 5f)
         {

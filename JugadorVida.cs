@@ -823,12 +823,12 @@ public class JugadorVida : NetworkBehaviour
         d = AplicarReduccionCubiertaHuesosPvp(d, atacante);
         var vCombat = GetComponent<JugadorCombate>();
         if (vCombat == null) vCombat = GetComponentInParent<JugadorCombate>();
-        bool victimaTenosEscudoAlGolpear = false;
+        bool usoPlacaAlGolpear = false;
         if (vCombat != null)
         {
-            int cPlacasTrasPre = vCombat.cntPlacas;
+            int placasAntes = vCombat.cntPlacas;
             d = vCombat.AplicarPlacasSiHay(d);
-            victimaTenosEscudoAlGolpear = vCombat.cntPlacas < cPlacasTrasPre;
+            usoPlacaAlGolpear = vCombat.cntPlacas < placasAntes;
         }
         int hpAntes = Mathf.Max(0, hp);
         int restados = Mathf.Min(d, hpAntes);
@@ -840,7 +840,7 @@ public class JugadorVida : NetworkBehaviour
         _reparandoSync = false;
         if (estabaReparando && connectionToClient != null) TargetReparacionCanceladaPorDanio(connectionToClient);
         UltimoDanioAplicado = restados;
-        UltimoGolpeUsoPlacas = victimaTenosEscudoAlGolpear;
+        UltimoGolpeUsoPlacas = usoPlacaAlGolpear;
         if (atacante != null) _ultimoAtacante = atacante;
         if (connectionToClient != null)
         {
@@ -1452,8 +1452,7 @@ public class JugadorVida : NetworkBehaviour
         if (isClient && !DedicatedServerBootstrap.EsServidorDedicado && nueva > 0 && !estaMuerto)
         {
             // Los barcos remotos actualizan el fuego como mucho cada 0.25 s.
-            bool esJugadorLocal = isLocalPlayer;
-            if (esJugadorLocal || Time.unscaledTime >= _proxFxVidaRemota)
+            if (isLocalPlayer || Time.unscaledTime >= _proxFxVidaRemota)
             {
                 if (!isLocalPlayer)
                     _proxFxVidaRemota = Time.unscaledTime + 0.25f;

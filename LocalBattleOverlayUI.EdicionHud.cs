@@ -410,7 +410,7 @@ public partial class LocalBattleOverlayUI : MonoBehaviour
         AplicarOffsetHotbarCon(HudPrefs.UiHotbarOffsetX, HudPrefs.UiHotbarOffsetY);
     }
 
-    /// <summary>Aplica deltas de hotbar/HP/EXP sin depender del panel de config (command_ui.cs).</summary>
+    /// <summary>Aplica deltas de hotbar/HP/EXP sin depender del panel de config (ConfiguracionUI.cs).</summary>
     public void AplicarOffsetHotbarCon(float ox, float oy)
     {
         void Pos(string name, float yBase)
@@ -439,7 +439,7 @@ public partial class LocalBattleOverlayUI : MonoBehaviour
         Pos("BattleHotbarAbajo", YFilaAbajo);
         Pos("BattleHotbarArriba", YFilaArriba);
         // The HP/EXP row sits one slot height plus 4 above the upper hotbar row.
-        Pos("HudHpExpRow", YFilaArriba + HotbarSlot + 4f);
+        Pos("HudHpExpRow", YFilaHp);
         GameObject candado = GameObject.Find("HudLockButton");
         if (candado != null)
         {
@@ -456,7 +456,7 @@ public partial class LocalBattleOverlayUI : MonoBehaviour
     {
         Transform canvas = GameObject.Find("Panel")?.transform;
 
-        void PosBoton(string name, float hp, float id, float tam)
+        void PosBoton(string name, float x, float y, float tam)
         {
             GameObject go = GameObject.Find(name);
             if (go == null)
@@ -490,10 +490,10 @@ public partial class LocalBattleOverlayUI : MonoBehaviour
             rt.anchorMax = new Vector2(1f, 0f);
             rt.pivot = new Vector2(0.5f, 0.5f);
             rt.sizeDelta = new Vector2(tam, tam);
-            rt.anchoredPosition = new Vector2(hp + ox, id + oy);
+            rt.anchoredPosition = new Vector2(x + ox, y + oy);
         }
 
-        void PosCaja(string name, float lp, float alto, float mn, float ms)
+        void PosCaja(string name, float ancho, float alto, float x, float y)
         {
             GameObject go = GameObject.Find(name);
             if (go == null)
@@ -511,8 +511,8 @@ public partial class LocalBattleOverlayUI : MonoBehaviour
             rt.anchorMin = new Vector2(1f, 0f);
             rt.anchorMax = new Vector2(1f, 0f);
             rt.pivot = new Vector2(1f, 0f);
-            rt.sizeDelta = new Vector2(lp, alto);
-            rt.anchoredPosition = new Vector2(mn + ox, ms + oy);
+            rt.sizeDelta = new Vector2(ancho, alto);
+            rt.anchoredPosition = new Vector2(x + ox, y + oy);
             Image img = go.GetComponent<Image>();
             if (img != null)
             {
@@ -642,10 +642,10 @@ public partial class LocalBattleOverlayUI : MonoBehaviour
 
     void PosicionarPopupsMovil()
     {
-        PosicionarPopupsMovilEn(-26f - MovilGridW, MovilPadAbajo + MovilGridH + MovilGap);
+        PosicionarPopupsMovilEn(-MovilPadDer - MovilGridW, MovilPadAbajo + MovilGridH + MovilGap);
     }
 
-    /// <summary>Aplica offsets de command_ui sin depender del Update del overlay.</summary>
+    /// <summary>Aplica offsets de ConfiguracionUI sin depender del Update del overlay.</summary>
     public static void AplicarOffsetHotbarEstatico()
     {
         // Does nothing if there is no overlay in the scene.

@@ -358,16 +358,15 @@ public partial class LocalBattleOverlayUI : MonoBehaviour
             // Clicks solo los aportan los propios botones.
             var zona = NewUI(nombre, parent,
                 new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(1f, 0f),
-                new Vector2(-26f, MovilPadAbajo), new Vector2(80f, 80f));
+                new Vector2(-MovilPadDer, MovilPadAbajo), new Vector2(80f, 80f));
             var zoneImg = zona.AddComponent<Image>();
             zoneImg.color = new Color(0f, 0f, 0f, 0.01f);
             zoneImg.raycastTarget = false;
             return zona;
         }
-        float wFila = HotbarAncho;
         var hbar = NewUI(nombre, parent,
             new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0.5f, 0f),
-            new Vector2(0, y), new Vector2(wFila, HotbarSlot));
+            new Vector2(0, y), new Vector2(HotbarAncho, HotbarSlot));
 
         // The layout must not resize children, because each slot sets its own size through
         // LayoutElement.

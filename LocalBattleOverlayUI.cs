@@ -193,7 +193,7 @@ public partial class LocalBattleOverlayUI : MonoBehaviour
                 Button old = salirGo.GetComponent<Button>();
                 // Read the highlight graphic before the old Button is destroyed. Once it is gone
                 // its targetGraphic can no longer be read. The clone's Image is the fallback.
-                Graphic g = old != null ? (Graphic)old.targetGraphic : (Graphic)salirGo.GetComponent<Image>();
+                Graphic g = old != null ? old.targetGraphic : salirGo.GetComponent<Image>();
                 // DestroyImmediate, not Destroy, so the old Button is gone this frame. Otherwise
                 // GetComponent<Button> below could still return the cloned one, along with any
                 // onClick listeners copied from the lobby.

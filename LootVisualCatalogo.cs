@@ -180,8 +180,8 @@ public class LootVisualCatalogo : MonoBehaviour
             // Scale is clamped to 0.05–5 and glow size to 0.2–12; a missing field keeps the
             // default from the initializer above.
             d.escala = n["escala"] != null ? Mathf.Clamp(n["escala"].AsFloat, 0.05f, 5f) : 1f;
-            d.destelloTamano = n["destello_tamano"] != null ? Mathf.Clamp(n["destello_tamano"].AsFloat, 0.2f, 12f) : 1.35f;
-            d.destelloIntensidad = n["destello_intensidad"] != null ? Mathf.Clamp(n["destello_intensidad"].AsFloat, 0.1f, 3f) : 1f;
+            d.destelloTamano = n["destello_tamano"] != null ? Mathf.Clamp(n["destello_tamano"].AsFloat, LootDestellos.TamanoMin, LootDestellos.TamanoMax) : 1.35f;
+            d.destelloIntensidad = n["destello_intensidad"] != null ? Mathf.Clamp(n["destello_intensidad"].AsFloat, LootDestellos.IntensidadMin, LootDestellos.IntensidadMax) : 1f;
             d.destelloModo = n["destello_modo"] != null ? n["destello_modo"].Value : "destello";
             d.destelloTono = n["destello_tono"] != null ? n["destello_tono"].Value : "claro";
             Color color;

@@ -262,13 +262,13 @@ public static class MapaRutas
         if (EsMapaBono(bd)) bd = "";
         if (EsMapaBono(local)) local = "";
 
-        bool localTorre = EsCodigoMundo(local)
+        bool localMapaMundoNoInicial = EsCodigoMundo(local)
                           && !EsTortuga(local)
                           && !string.Equals(local, "Mapa_1_1", StringComparison.OrdinalIgnoreCase);
 
         // Rule order sets priority. A tortuga in the database loses to any non-start world map in
         // the cache.
-        if (EsTortuga(bd) && localTorre)
+        if (EsTortuga(bd) && localMapaMundoNoInicial)
             return local;
 
         // An empty or start map in the database also yields to a non-start cached world map. bd is
@@ -279,7 +279,7 @@ public static class MapaRutas
             return local;
 
         // Otherwise the database wins when it holds a world code. The bonus check is redundant
-        // after line 219 but harmless.
+        // after the bonus blanking above but harmless.
         if (EsCodigoMundo(bd) && !EsMapaBono(bd))
             return bd;
 

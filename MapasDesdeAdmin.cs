@@ -546,7 +546,7 @@ public static class MapasDesdeAdmin
                     {
                         JSONNode row = kv;
                         if (row == null || !row.HasKey("codigo")) continue;
-                        string codigo = (string)row["codigo"];
+                        string codigo = row["codigo"];
                         if (string.IsNullOrEmpty(codigo)) continue;
                         // A missing grid_col or grid_fila becomes -1. Only rows with both values 0
                         // or more go to the grid layout.

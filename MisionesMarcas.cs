@@ -4,7 +4,7 @@ using UnityEngine;
 /// <summary>
 /// Marca lo que hay que hacer ahora en el mapa actual:
 /// - misión clásica (coordenadas del NPC/misión activa),
-/// - misión por niveles (MisionNivelDatos).
+/// - misión por niveles (MisionNivelServicio).
 /// </summary>
 public class MisionesMarcas : MonoBehaviour
 {

@@ -88,14 +88,12 @@ public class MisionesServicio : MonoBehaviour
         // Cuenta regresiva suave mientras no llega el siguiente poll.
         if (_cicloFinRealtime > 0f)
         {
-            int suave = Mathf.Max(0, Mathf.CeilToInt(_cicloFinRealtime - Time.realtimeSinceStartup));
-            segundosCiclo = suave;
+            segundosCiclo = Mathf.Max(0, Mathf.CeilToInt(_cicloFinRealtime - Time.realtimeSinceStartup));
         }
 
         if (_diaFinRealtime > 0f)
         {
-            int suaveDia = Mathf.Max(0, Mathf.CeilToInt(_diaFinRealtime - Time.realtimeSinceStartup));
-            segundosDia = suaveDia;
+            segundosDia = Mathf.Max(0, Mathf.CeilToInt(_diaFinRealtime - Time.realtimeSinceStartup));
         }
 
         float dt = Time.unscaledDeltaTime;
@@ -320,8 +318,7 @@ public class MisionesServicio : MonoBehaviour
         // Solo el reporte del propio jugador genera el siguiente punto del camino.
         if (tipo == "coordenadas" && idUsuario == GuardadoTemporal.Id)
         {
-            var m1 = Obtener("coordenadas");
-            form.AddField("puntos", GenerarSiguientePuntoJson(m1));
+            form.AddField("puntos", GenerarSiguientePuntoJson(Obtener("coordenadas")));
         }
 
         using (UnityWebRequest www = UnityWebRequest.Post(PirateRealmsApi.Url("mision_accion.php"), form))

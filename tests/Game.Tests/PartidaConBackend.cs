@@ -61,13 +61,14 @@ public abstract class PartidaConBackend : Entorno
         if (mapa != null) Post("actualizar_mapa.php", ("id_usuario", "1"), ("mapa", mapa), ("origen", "salir"));
     }
 
-    /// <summary>The player's path: login scene, typed and clicked as on the console, until the ship is at sea in <paramref name="mapa"/> (the account's last map).</summary>
+    /// <summary>The player's path: login scene, typed and clicked as on the console, until the ship is at sea in <paramref name="mapa"/> (the account's last map), hanging from that map.</summary>
     protected JugadorDatos Entrar(string mapa = null)
     {
         Cuenta(mapa);
         Program.Iniciar("login");
         foreach (var linea in new[] { "escribir UsuarioInput pepe", "escribir PasswordInput clave1", "clic BtnIniciar" }) consola.Ejecutar(linea);
-        Esperar(() => JugadorDatos.localJugador != null && JugadorDatos.localJugador.idUsuario == 1 && !CargaMundoUI.Bloqueando);
+        Esperar(() => JugadorDatos.localJugador != null && JugadorDatos.localJugador.idUsuario == 1 && !CargaMundoUI.Bloqueando
+            && EnSuMapa(JugadorDatos.localJugador));
         return JugadorDatos.localJugador;
     }
 

@@ -39,7 +39,8 @@ public struct ReinicioServidorAvisoMessage : NetworkMessage
 {
     public string mensaje;
     /// <summary>
-    /// Countdown length in whole seconds, sent together with the reason text.
+    /// Countdown length in whole seconds, sent together with the reason text; negative when the
+    /// restart was cancelled.
     /// </summary>
     public int segundos;
 }

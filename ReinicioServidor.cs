@@ -149,6 +149,17 @@ public class ReinicioServidorNet : MonoBehaviour
         {
             return;
         }
+        // Negative seconds mean the restart was cancelled: the warning and the exit deadline go.
+        if (msg.segundos < 0)
+        {
+            if (Instance != null && Instance._coDeadlineCliente != null)
+            {
+                Instance.StopCoroutine(Instance._coDeadlineCliente);
+                Instance._coDeadlineCliente = null;
+            }
+            ReinicioServidorUI.Ocultar();
+            return;
+        }
         ReinicioServidorUI.Mostrar(msg.mensaje, msg.segundos);
 
         // Zero seconds means the server is disconnecting now, so the client exits immediately
@@ -400,9 +411,13 @@ public class ReinicioServidorPoll : MonoBehaviour
             int segPhp = root["reinicio_en_seg"] != null ? root["reinicio_en_seg"].AsInt : -1;
 
             // Zero or a missing "reinicio_en" means the restart was cancelled, and all warning
-            // state is cleared.
+            // state is cleared; clients already warned drop their exit deadline.
             if (reinicioEn <= 0)
             {
+                if (_reinicioUnix > 0)
+                {
+                    ReinicioServidorNet.ServidorAvisarTodos("", -1);
+                }
                 ResetEstado();
                 yield break;
             }

@@ -26,6 +26,11 @@ public class ReinicioServidorUI : MonoBehaviour
         _instancia.Pintar();
     }
 
+    public static void Ocultar()
+    {
+        if (_instancia != null) Destroy(_instancia.gameObject);
+    }
+
     static void Crear()
     {
         GameObject raiz = new GameObject("ReinicioServidorCanvas", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler));

@@ -111,7 +111,7 @@ public static class Mundo
         return Ok("Orden enviada: " + accion);
     }
 
-    /// <summary>Panel de admin: accion = reinicio (segundos) | mundo_reset | aviso (tipo mod/ban/kick/sancion/premio, id_usuario, texto, minutos, recurso, cantidad).</summary>
+    /// <summary>Panel de admin: accion = reinicio (segundos) | cancelar_reinicio | mundo_reset | aviso (tipo mod/ban/kick/sancion/premio, id_usuario, texto, minutos, recurso, cantidad).</summary>
     static object Admin(Estado e, Peticion p)
     {
         switch (p.S("accion"))
@@ -119,6 +119,9 @@ public static class Mundo
             case "reinicio":
                 e.ReinicioEn = Unix(DateTime.UtcNow) + Math.Max(1, p.I("segundos", 300));
                 return Ok("Reinicio programado.");
+            case "cancelar_reinicio":
+                e.ReinicioEn = 0;
+                return Ok("Reinicio cancelado.");
             case "mundo_reset":
                 e.MundoReset++;
                 return Ok("Mundo reiniciado: " + e.MundoReset);

@@ -34,6 +34,21 @@ public class AdminServidorTests : PartidaBase
     }
 
     [Fact]
+    public void UnReinicioCanceladoTrasSuAvisoDejaAlJugadorEnElMar()
+    {
+        Entrar();
+        Post("admin.php", ("accion", "reinicio"), ("segundos", "15"));
+        Esperar(() => GameObject.Find("ReinicioFranja") != null);
+        float plazo = Time.realtimeSinceStartup + 16f;   // the client's exit deadline: 15 s and its margin
+        Assert.Contains("cancelado", Post("admin.php", ("accion", "cancelar_reinicio")));
+        // The warning goes, and the old deadline passes with the player still at sea.
+        Esperar(() => GameObject.Find("ReinicioFranja") == null || !NetworkClient.active);
+        Esperar(() => Time.realtimeSinceStartup > plazo || !NetworkClient.active);
+        Assert.True(NetworkClient.active);
+        Assert.Equal("mapa", SceneManager.GetActiveScene().name);
+    }
+
+    [Fact]
     public void ReinicioProgramadoCierraElProcesoDelServidorDedicado()
     {
         // `Game -batchmode --api URL` en su propio proceso: el cierre termina el proceso.

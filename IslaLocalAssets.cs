@@ -321,9 +321,9 @@ public static class IslaLocalAssets
 
         for (int i = 0; i < px.Length; i++)
         {
-            // Any background-coloured pixel becomes transparent, even one not reached by the flood
-            // fill, whenever the image had little transparency.
-            if (!mark[i] && !EsFondo(px[i])) continue;
+            // Only background reached by the flood fill becomes transparent; light pixels inside
+            // the artwork stay.
+            if (!mark[i]) continue;
             var c = px[i];
             c.a = 0;
             px[i] = c;

@@ -162,13 +162,13 @@ public class AlmiranteJackFX : MonoBehaviour
         Color color;
         if (negro)
         {
-            float v = Random.Range(0.62f, 0.78f);
-            color = new Color(v, v, v * 1.03f, 0.55f);
+            float v = Random.Range(0.10f, 0.24f);
+            color = new Color(v, v * 0.97f, v * 0.95f, 0.72f);
         }
         else
         {
-            float v = Random.Range(0.10f, 0.24f);
-            color = new Color(v, v * 0.97f, v * 0.95f, 0.72f);
+            float v = Random.Range(0.62f, 0.78f);
+            color = new Color(v, v, v * 1.03f, 0.55f);
         }
 
         Vector3 velInicial = (Vector3)(Random.insideUnitCircle * tam * 0.06f)

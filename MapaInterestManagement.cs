@@ -19,11 +19,10 @@ public class MapaInterestManagement : InterestManagement
     // Ciclo de vida
     // ─────────────────────────────────────────
 
-    [ServerCallback]
     void Awake()
     {
-        // Instance is only set on the server, so NotificarCambioMapa is a no-op on clients.
-        if (!NetworkServer.active) return;
+        // Set even before the server starts (a component loaded with the scene); NotificarCambioMapa
+        // itself does nothing unless the server is active.
         Instance = this;
     }
 

@@ -362,9 +362,12 @@ public static class VisionDifuminado
 
     private static void AplicarAlphaMesh(Renderer r, float alpha)
     {
-        // Near full alpha the property block is left alone and the existing material color stays.
+        // Near full alpha the fade's property block is dropped, so the material's own color shows.
         if (alpha >= 0.98f)
+        {
+            r.SetPropertyBlock(null);
             return;
+        }
         if (_mpb == null) _mpb = new MaterialPropertyBlock();
         r.GetPropertyBlock(_mpb);
         Color baseC = Color.white;

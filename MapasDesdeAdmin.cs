@@ -294,13 +294,14 @@ public static class MapasDesdeAdmin
         }
 
         // The instance ID of the "Mapas" root identifies the loaded scene. A new root means the
-        // scene was reloaded, so the cached "ready" state and last-load time belong to objects
-        // that are gone.
+        // scene was reloaded, so the cached "ready" state, last-load time and busy flag belong to
+        // objects that are gone (a load cut short with its host never reaches its finally).
         int id = raizGo.GetInstanceID();
         if (_raizId != id)
         {
             _raizId = id;
             _listo = false;
+            _corriendo = false;
             _ultimaCarga = -999f;
         }
         while (_corriendo) yield return null;

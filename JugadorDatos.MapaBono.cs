@@ -13,13 +13,8 @@ public partial class JugadorDatos : NetworkBehaviour
         if (!IslaBeneficios.MapaTieneIsla(mapa) || string.IsNullOrEmpty(estadoJson))
             return;
         if (!MapaRutas.MismoCodigo(MapaEfectivo(), mapa)) return;
-        try
-        {
-            var raiz = SimpleJSON.JSON.Parse(estadoJson);
-            if (raiz != null)
-                IslaConquistaServicio.AplicarEstadoInmediato(mapa, raiz);
-        }
-        catch { }
+        // The client's copy only tells that the island changed: the server reads the state itself.
+        StartCoroutine(IslaConquistaServicio.CoSincronizarMapaDesdePhp(mapa));
     }
 
     [Command]

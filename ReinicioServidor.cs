@@ -511,6 +511,11 @@ public class ReinicioServidorPoll : MonoBehaviour
     {
         Debug.Log("[ReinicioServidor] Tiempo agotado → expulsar jugadores y cerrar proceso.");
 
+        // A host stops with its local client's exit (and this poll with it): the schedule is cleared first.
+        if (NetworkClient.active && !DedicatedServerBootstrap.EsServidorDedicado)
+        {
+            yield return LimpiarProgramacionPhp();
+        }
         ReinicioServidorNet.ServidorAvisarTodos("El servidor se está reiniciando. Serás desconectado.", 0);
         yield return new WaitForSecondsRealtime(2.5f);
 

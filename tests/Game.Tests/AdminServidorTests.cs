@@ -22,6 +22,8 @@ public class AdminServidorTests : PartidaBase
         Esperar(() => SceneManager.GetActiveScene().name == "login" && !NetworkClient.active);
         Assert.Equal("El servidor se está reiniciando. Serás desconectado.", Texto("ReinicioFranja/Texto"));
         Assert.True(ConexionAutomatica.SalidaVoluntaria);
+        using (var http = new System.Net.Http.HttpClient())   // the host cleared the schedule before it stopped
+            Assert.Contains("\"reinicio_en\":0,", http.GetStringAsync(backend.Urls.First() + "/obtener_servidor.php").GetAwaiter().GetResult());
 
         // Later in the same session (the admin moves the next restart to well after the new login), a restart sends the
         // player out again.

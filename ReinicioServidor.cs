@@ -525,12 +525,12 @@ public class ReinicioServidorPoll : MonoBehaviour
         }
 
         // In a non-dedicated host, the local client receives the zero-second notice and calls
-        // StopHost itself, so here only the schedule is cleared.
+        // StopHost itself, and the schedule was cleared before the notice, so here only the
+        // poll's state is reset.
         if (NetworkClient.active && !DedicatedServerBootstrap.EsServidorDedicado)
         {
             // Host: el cliente local se encarga de cerrar con StopHost.
             Debug.Log("[ReinicioServidor] Host local: esperando StopHost del cliente.");
-            yield return LimpiarProgramacionPhp();
             ResetEstado();
             yield break;
         }

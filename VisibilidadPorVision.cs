@@ -365,7 +365,7 @@ public static class VisionDifuminado
         // Near full alpha the fade's property block is dropped, so the material's own color shows.
         if (alpha >= 0.98f)
         {
-            r.SetPropertyBlock(null);
+            if (r.HasPropertyBlock()) r.SetPropertyBlock(null);
             return;
         }
         if (_mpb == null) _mpb = new MaterialPropertyBlock();

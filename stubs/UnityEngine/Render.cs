@@ -72,6 +72,7 @@ namespace UnityEngine
         public Material[] sharedMaterials { get => (Material[])materiales.Clone(); set => materiales = value != null ? (Material[])value.Clone() : new Material[0]; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public void GetPropertyBlock(MaterialPropertyBlock b) => b.CopiarDe(bloques[0]);
+        public bool HasPropertyBlock() => bloques[0] != null;
         public void SetPropertyBlock(MaterialPropertyBlock b) => SetPropertyBlock(b, 0);
         public void SetPropertyBlock(MaterialPropertyBlock b, int indice)
         {

@@ -91,11 +91,15 @@ public class HudTests : PartidaBase
         string Fila(float y) => CodigoCuadricula.TextoY(CodigoCuadricula.IndiceDesdeMundo(y, SpawnZonaMapa.CuadMin, SpawnZonaMapa.CuadMax), SpawnZonaMapa.CuadMin, SpawnZonaMapa.CuadMax);
 
         Vector3 barco = yo.transform.position;
+        // The labels are read once the camera has followed the ship there and a frame has redrawn them (near the spawn
+        // point the spawn's labels could already hold that column).
+        var camara = Camera.main.GetComponent<CameraController>();
+        Esperar(() => camara.PuntoMirada == (Vector2)barco);
+        Motor.Cuadro();
         Esperar(() => Etiquetas("X").Contains(Columna(barco.x)) && Etiquetas("Y").Contains(Fila(barco.y)));
         string[] antes = Etiquetas("X");
 
         // Holding the right arrow scrolls the camera east: the columns move with it.
-        var camara = Camera.main.GetComponent<CameraController>();
         Input.MantenerTecla(KeyCode.RightArrow, true);
         Esperar(() => camara.PuntoMirada.x > barco.x + 6f);
         Input.MantenerTecla(KeyCode.RightArrow, false);
